@@ -1,0 +1,10 @@
+using System.Net.Http;
+using System.Text.Json;
+
+namespace ZaltaTro.Core.Admin;
+
+/// <summary>
+/// Autocomplete suggestion for a tenant user — just id + email.
+/// Spec §6.9 Device Sharing.
+/// </summary>
+public record TenantUserSuggestion(int Id, string Email);

@@ -1,0 +1,3 @@
+namespace ZaltaTro.Core.Discovery;
+
+public record GenericDiscoveredDevice(string Source, string DeviceType, string Name, string Detail);

@@ -1,0 +1,9 @@
+namespace ZaltaTro.Core.Discovery;
+
+/// <summary>
+/// Returns null when the host does not answer as a known device; mac may be null.
+/// </summary>
+public interface IDeviceCgiProbe
+{
+    Task<ProbedDevice?> ProbeAsync(string ip, string? mac);
+}

@@ -1,0 +1,13 @@
+namespace ZaltaTro.Core.Fleet;
+
+public interface IAlarmClient
+{
+    /// <summary>
+    /// By default this returns active alarms only; pass cleared = true to get cleared ones instead.
+    /// </summary>
+    Task<IReadOnlyList<Alarm>> GetAlertsAsync(int limit = 200, bool cleared = false);
+    /// <summary>
+    /// The alert is addressed by its numeric id.
+    /// </summary>
+    Task AcknowledgeAsync(int alertId);
+}

@@ -1,0 +1,13 @@
+namespace ZaltaTro.Core.Fleet;
+
+using System.Text.Json;
+// ══════════════════════════════════════════════════
+// VPN credentials record
+// ══════════════════════════════════════════════════
+
+public record VpnCredentials(
+    string Protocol,
+    string ServerLan,
+    string ServerWan,
+    string Username,
+    string Password);

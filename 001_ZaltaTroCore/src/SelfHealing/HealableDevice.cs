@@ -1,0 +1,15 @@
+namespace ZaltaTro.Core.SelfHealing;
+
+/// <summary>
+/// Self-healing の自動修繕対象デバイス。
+/// </summary>
+public record HealableDevice(
+    int Id,
+    string Name,
+    string Ip,
+    string DeviceType,
+    string? Status,
+    int? UplinkSwitchId,
+    int? UplinkPort,
+    string? SwitchName,
+    string? SwitchIp);

@@ -1,0 +1,15 @@
+namespace ZaltaTro.Core.Surveillance;
+
+/// <summary>
+/// A synchronized slot's own data state, orthogonal to its playback state. Extracted pure so
+/// read failures, gaps, and genuine no-recordings keep three distinct operator messages (S3B Q2).
+/// </summary>
+public enum SyncSlotState
+{
+    /// <summary>
+    /// Gap and NoRecordings stay distinct, so a gap is never reported as empty.
+    /// </summary>
+    Ready,
+    Gap,
+    NoRecordings,
+}

@@ -1,0 +1,10 @@
+namespace ZaltaTro.Core.Surveillance;
+
+/// <summary>
+/// None means the timeline is available.
+/// </summary>
+public enum TimelineUnavailableReason
+{
+    None,
+    DurationUnknown,
+}

@@ -1,0 +1,9 @@
+namespace ZaltaTro.Core.Updates;
+
+/// <summary>
+/// One pending release's notes, as read from the update manifest.
+/// </summary>
+public record ReleaseNoteEntry(
+    string Version,
+    string? Notes,
+    IReadOnlyList<string> Tickets);

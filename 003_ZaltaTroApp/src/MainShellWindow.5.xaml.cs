@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ZaltaTro.App;
+
+public partial class MainShellWindow : Window
+{
+}

@@ -1,0 +1,10 @@
+using System.Windows;
+using System.Windows.Controls;
+using ZaltaTro.App.Controls;
+
+namespace ZaltaTro.App.Tabs;
+
+/// <summary>
+/// Positional record, so equality compares all seven values, including CanClaim.
+/// </summary>
+internal sealed record NmsDiscoveredHostItem(string Summary, string Detail, string Mac, string Ip, string Name, string ActionLabel, bool CanClaim);

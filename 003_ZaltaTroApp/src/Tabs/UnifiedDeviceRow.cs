@@ -1,0 +1,62 @@
+using ZaltaTro.Core.Fleet;
+
+namespace ZaltaTro.App.Tabs;
+
+public class UnifiedDeviceRow
+{
+    public required string Key { get; init; }
+
+    public required string Name { get; init; }
+
+    public string Ip { get; init; }
+
+    public required string Type { get; init; }
+
+    public required string Vendor { get; init; }
+
+    public required string Status { get; init; }
+
+    public int? SiteId { get; init; }
+
+    public required string SiteLabel { get; init; }
+
+    public required string LastSeenDisplay { get; init; }
+
+    public int? Id { get; init; }
+
+    public bool Pingable { get; init; }
+
+    /// <summary>
+    /// Builds a display row. An empty or null IP shows as "N/A", and the last-seen time is
+    /// reformatted for display.
+    /// </summary>
+    public static UnifiedDeviceRow From(UnifiedDevice d) => new()
+    {
+        Key = d.Key,
+        Name = d.Name,
+        Ip = string.IsNullOrEmpty(d.Ip) ? "N/A" : d.Ip,
+        Type = d.Type,
+        Vendor = d.Vendor,
+        Status = d.Status,
+        SiteId = d.SiteId,
+        SiteLabel = d.SiteLabel,
+        LastSeenDisplay = FormatLastSeen(d.LastSeen),
+        Id = d.Id,
+        Pingable = d.Pingable,
+    };
+
+    /// <summary>
+    /// Empty input gives "N/A". If the wire time cannot be converted to local time, the raw string
+    /// is shown unchanged instead of being dropped.
+    /// </summary>
+    private static string FormatLastSeen(string raw)
+    {
+        if (string.IsNullOrEmpty(raw))
+        {
+            return "N/A";
+        }
+        return DeviceOnline.WireTimeToLocal(raw) is { } local
+            ? local.ToString("g")
+            : raw;
+    }
+}
