@@ -152,7 +152,7 @@ public class HelpCentreClient : IHelpCentreClient
             {
                 if (item.ValueKind != JsonValueKind.Object) continue;
                 result.Add(new HelpDownload(
-                    DownloadId:   TryGetInt(item, "id") ?? 0,
+                    Id:           TryGetInt(item, "id") ?? 0,
                     Title:        TryGetString(item, "title") ?? string.Empty,
                     Brief:        TryGetString(item, "brief"),
                     FileUrl:      TryGetString(item, "file_url"),

@@ -216,7 +216,7 @@ public partial class CameraRecordingCoordinator : IActiveCameraSource
             return new RecordingStatus(
                 CameraId: cameraId,
                 IsRecording: isRecording,
-                RootDirectory: Path.Combine(_rootDirectory, cameraId.Replace(':', '-')),
+                SegmentDirectory: Path.Combine(_rootDirectory, cameraId.Replace(':', '-')),
                 RtspUrl: isRecording ? recorder?.RtspUrl : null);
         }
     }
@@ -301,6 +301,102 @@ public partial class CameraRecordingCoordinator : IActiveCameraSource
             catch (Exception deleteEx) when (deleteEx is IOException or UnauthorizedAccessException)
             {
                 // Swallowed; the next tick retries.
+            }
+        }
+    }
+
+    /// <summary>
+    /// One maintenance pass for a camera: closed segments are backed up to the NAS (when a NAS
+    /// root is configured), full recordings outside the event windows are pruned, and then the
+    /// per-camera storage cap is enforced, oldest segments first.
+    /// </summary>
+    public async Task RunMaintenanceOnceAsync(string cameraId)
+    {
+        var cameraDirectory = Path.Combine(_rootDirectory, cameraId.Replace(':', '-'));
+        if (!Directory.Exists(cameraDirectory))
+        {
+            return;
+        }
+
+        // Backup runs before any pruning so a segment is copied before the cap can delete it.
+        if (!string.IsNullOrEmpty(_nasBackupRootDirectory))
+        {
+            await BackUpClosedSegmentsAsync(cameraId, cameraDirectory, _nasBackupRootDirectory);
+        }
+
+        await RunEventRetentionOnceAsync(cameraId, cameraDirectory);
+
+        try
+        {
+            await _storageManager.EnforceCapAsync(cameraDirectory, _capBytesPerCamera);
+        }
+        catch (RecordingStorageException ex)
+        {
+            MaintenanceFailed?.Invoke(this, new RecordingMaintenanceFailure(cameraId,
+                "Storage cap could not be enforced; the next pass tries again.", ex));
+        }
+    }
+
+    private async Task BackUpClosedSegmentsAsync(string cameraId, string cameraDirectory, string nasRootDirectory)
+    {
+        HashSet<string> queued;
+        lock (_lock)
+        {
+            if (!_backedUpFileNames.TryGetValue(cameraId, out queued!))
+            {
+                queued = _backedUpFileNames[cameraId] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            }
+        }
+
+        // The newest file is still being written by ffmpeg, so only closed segments are copied.
+        var closedSegments = await new SegmentWatcher().FindNewlyClosedSegmentsAsync(cameraDirectory, queued);
+        var cameraMac = _cameraMacLookup?.Invoke(cameraId) ?? cameraId;
+        foreach (var segmentPath in closedSegments)
+        {
+            var fileName = Path.GetFileName(segmentPath);
+            var nasRelativePath = Path.GetFileName(cameraDirectory) + "/" + fileName;
+            try
+            {
+                await _nasBackupWriter.CopyAsync(segmentPath, nasRootDirectory, nasRelativePath);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // Not marked as queued, so the next pass copies it again.
+                MaintenanceFailed?.Invoke(this, new RecordingMaintenanceFailure(cameraId,
+                    $"NAS backup of '{fileName}' failed; it is retried on the next pass.", ex));
+                continue;
+            }
+
+            lock (_lock)
+            {
+                queued.Add(fileName);
+            }
+
+            if (_recordingMqttPublisher is not null)
+            {
+                try
+                {
+                    await _recordingMqttPublisher.PublishNasBackupCompletedAsync(cameraMac, segmentPath, nasRelativePath);
+                }
+                catch (Exception)
+                {
+                    // A broker failure must not stop maintenance.
+                }
+            }
+
+            await EnqueueNasBackupAsync(cameraMac, segmentPath, nasRelativePath);
+
+            if (_shouldDeleteLocalAfterNasBackup())
+            {
+                try
+                {
+                    _fileDeleter.Delete(segmentPath);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    LocalDeleteAfterNasBackupFailedEvent?.Invoke(this,
+                        new LocalDeleteAfterNasBackupFailed(cameraId, segmentPath, ex));
+                }
             }
         }
     }

@@ -142,6 +142,39 @@ public partial class InstantReplayCoordinator
     }
 
     /// <summary>
+    /// Stops the camera's recorder and cancels its maintenance loop; the segments already written
+    /// stay on disk. Stopping a camera that is not active does nothing.
+    /// </summary>
+    public async Task StopAsync(string cameraId)
+    {
+        CancellationTokenSource? maintenanceCancellation;
+        RtspSegmentRecorder? recorder;
+        lock (_lock)
+        {
+            _maintenanceLoops.Remove(cameraId, out maintenanceCancellation);
+            _recorders.Remove(cameraId, out recorder);
+        }
+
+        if (maintenanceCancellation is not null)
+        {
+            maintenanceCancellation.Cancel();
+            maintenanceCancellation.Dispose();
+        }
+
+        if (recorder is not null)
+        {
+            await recorder.StopAsync();
+        }
+
+        lock (_lock)
+        {
+            // Marked inactive only once the recorder has stopped, so a StartAsync racing this
+            // stop cannot start a second recorder into the same directory.
+            _active.Remove(cameraId);
+        }
+    }
+
+    /// <summary>
     /// Whether an instant-replay rolling buffer is actively recording for <paramref name="cameraId"/>.
     /// </summary>
     public bool IsActive(string cameraId)

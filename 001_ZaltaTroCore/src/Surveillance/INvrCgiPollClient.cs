@@ -17,7 +17,7 @@ public interface INvrCgiPollClient
         string deviceIp, string username, string password,
         CancellationToken cancellationToken = default);
 
-    /// <summary>GET /cgi-bin/configManager.cgi?action=getConfig&amp;name=Network — JSON pairs parsed to Eth0 IP/Mask/Gateway/DHCP.</summary>
+    /// <summary>GET /cgi-bin/configManager.cgi?action=getConfig&amp;name=Network — the reply's XML attributes parsed to IP/Mask/Gateway/DHCP.</summary>
     Task<NvrCgiNetworkConfig> GetNetworkConfigAsync(
         string deviceIp, string username, string password,
         CancellationToken cancellationToken = default);

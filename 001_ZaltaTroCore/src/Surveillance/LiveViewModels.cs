@@ -44,33 +44,6 @@ public record WhepSession(string WhepUrl, string AuthHeader, string IceServersJs
 }
 
 /// <summary>
-/// Outcome of the WHEP offer/answer exchange
-/// (<see cref="ILiveViewClient.ExchangeWhepOfferAsync"/>): a structured success/failure result
-/// instead of throwing, since an unreachable gateway or a refused offer is an expected,
-/// user-actionable outcome rather than a programming error.
-/// </summary>
-public record WhepExchangeResult(bool Success, string? AnswerSdp, int? HttpStatus, string? Host, string? Problem)
-{
-    /// <summary>A redaction-safe render — just the gateway host (never the secret auth header or
-    /// whole URL).</summary>
-    public string? GatewayHost => WhepSession.DescribeHost(Host ?? string.Empty);
-
-    /// <summary>
-    /// A success carries no HTTP status or problem. HttpStatus is set only by Rejected.
-    /// </summary>
-    public static WhepExchangeResult Ok(string host, string answerSdp) =>
-        new(true, answerSdp, null, host, null);
-
-    /// <summary>The gateway itself was reached but refused the offer (a non-2xx status).</summary>
-    public static WhepExchangeResult Rejected(string host, int httpStatus, string problem) =>
-        new(false, null, httpStatus, host, problem);
-
-    /// <summary>The gateway could not be reached at all (connection failure or timeout).</summary>
-    public static WhepExchangeResult Unreachable(string host, string problem) =>
-        new(false, null, null, host, problem);
-}
-
-/// <summary>
 /// Raised by start and stop when the gateway returns a non-success status. StatusCode holds that
 /// HTTP status.
 /// </summary>

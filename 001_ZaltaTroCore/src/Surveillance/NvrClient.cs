@@ -398,7 +398,7 @@ public class NvrClient : INvrClient
             JsonElement data = GetResponseData(JsonDocument.Parse(body).RootElement);
             return new NvrTime(
                 LocalTime: TryGetString(data, "LocalTime"),
-                Timezone: TryGetString(data, "Timezone"),
+                TimeZone: TryGetString(data, "Timezone"),
                 DstEnabled: TryGetOneAsTrue(data, "DSTEnabled"));
         }
         catch (JsonException)
@@ -554,10 +554,10 @@ public class NvrClient : INvrClient
                             ? (bool?)null
                             : status is not (2 or 3);
                         disks.Add(new NvrDisk(
-                            Label: TryGetString(disk, "Name") ?? TryGetString(disk, "Manufacturer"),
-                            CapacityMb: total / 1024.0,
-                            UsedMb: used / 1024.0,
-                            Health: status is null ? null : (normal == true ? "Normal" : "Fault")));
+                            Name: TryGetString(disk, "Name") ?? TryGetString(disk, "Manufacturer"),
+                            TotalGb: total / 1024.0,
+                            UsedGb: used / 1024.0,
+                            Status: status is null ? null : (normal == true ? "Normal" : "Fault")));
                     }
                 }
             }
@@ -596,14 +596,14 @@ public class NvrClient : INvrClient
                 diskNums = TryGetInt(deviceCaps, "DiskNums");
             }
             return new NvrCapabilities(
-                IsSupportSnapshot: TryGetOneAsTrue(data, "IsSupportSnapshot"),
-                IsSupportCloudUpgrade: TryGetOneAsTrue(data, "IsSupportCloudUpgrade"),
-                IsSupportRedundancy: TryGetOneAsTrue(data, "IsSupportRedundancy"),
-                IsSupportAutoSwitchH265: TryGetOneAsTrue(data, "IsSupportAutoSwitchH265"),
-                SupportAutoAddDevice: TryGetOneAsTrue(data, "SupportAutoAddDevice"),
-                SupportShieldLinkage: TryGetOneAsTrue(data, "SupportShieldLinkage"),
-                DiskNums: diskNums,
-                AudioChannelNum: TryGetInt(data, "AudioChannelNum"));
+                Snapshot: TryGetOneAsTrue(data, "IsSupportSnapshot"),
+                CloudUpgrade: TryGetOneAsTrue(data, "IsSupportCloudUpgrade"),
+                Redundancy: TryGetOneAsTrue(data, "IsSupportRedundancy"),
+                AutoH265: TryGetOneAsTrue(data, "IsSupportAutoSwitchH265"),
+                AutoAddDevice: TryGetOneAsTrue(data, "SupportAutoAddDevice"),
+                ShieldLinkage: TryGetOneAsTrue(data, "SupportShieldLinkage"),
+                DiskCount: diskNums,
+                AudioChannels: TryGetInt(data, "AudioChannelNum"));
         }
         catch (JsonException)
         {
@@ -1743,8 +1743,8 @@ public class NvrClient : INvrClient
             Sn: root.GetProperty("sn").GetString() ?? sn,
             CloudPort: root.GetProperty("cloud_port").GetInt32(),
             AuthKey: root.GetProperty("auth_key").GetString() ?? "",
-            Destination: setup.GetProperty("destination").GetString() ?? "",
-            Port: setup.GetProperty("port").GetInt32());
+            SetupDestination: setup.GetProperty("destination").GetString() ?? "",
+            SetupPort: setup.GetProperty("port").GetInt32());
     }
 
     /// <summary>
@@ -1767,7 +1767,7 @@ public class NvrClient : INvrClient
         // throw, as does a body that is not JSON.
         int GetInt(string prop) => root.TryGetProperty(prop, out JsonElement v) ? v.GetInt32() : 0;
         return new NvrSyncChannelsResult(
-            Channels: GetInt("channels"),
+            ChannelsFound: GetInt("channels"),
             Created: GetInt("created"),
             Updated: GetInt("updated"),
             Linked: GetInt("linked"),
@@ -1820,10 +1820,10 @@ public class NvrClient : INvrClient
             NvrId: root.TryGetProperty("nvr_id", out JsonElement n) ? n.GetInt32() : nvrId,
             ChannelId: root.TryGetProperty("channel_id", out JsonElement c) ? c.GetInt32() : channelId,
             Configured: configured,
-            SourceAddress: device is { } d ? TryGetString(d, "Address") : null,
-            SourcePort: device is { } d2 ? TryGetInt(d2, "Port") : null,
-            LoginName: device is { } d3 ? TryGetString(d3, "LoginName") : null,
-            AccessProtocol: device is { } d4 ? TryGetInt(d4, "AccessProtocol") : null,
+            DeviceAddress: device is { } d ? TryGetString(d, "Address") : null,
+            DevicePort: device is { } d2 ? TryGetInt(d2, "Port") : null,
+            DeviceLoginName: device is { } d3 ? TryGetString(d3, "LoginName") : null,
+            DeviceAccessProtocol: device is { } d4 ? TryGetInt(d4, "AccessProtocol") : null,
             CameraDeviceId: root.TryGetProperty("camera_device_id", out JsonElement cd)
                             && cd.ValueKind == JsonValueKind.Number
                 ? cd.GetInt32()

@@ -7,9 +7,9 @@ namespace ZaltaTro.Core.Surveillance;
 public enum SyncSlotState
 {
     /// <summary>
-    /// Gap and NoRecordings stay distinct, so a gap is never reported as empty.
+    /// Gap and Empty stay distinct, so a gap is never reported as empty.
     /// </summary>
-    Ready,
+    Playing,
     Gap,
-    NoRecordings,
+    Empty,
 }
