@@ -31,6 +31,38 @@ public static class SavedCameraViewOperations
         return new SavedCameraViewSet(list);
     }
 
+    /// <summary>The set without the view of that name; unchanged when there is none.</summary>
+    public static SavedCameraViewSet Delete(SavedCameraViewSet views, string name) =>
+        new(views.Views.Where(v => !string.Equals(v.Name, name, StringComparison.Ordinal)).ToList());
+
+    /// <summary>
+    /// The set with the view <paramref name="oldName"/> renamed in place. Its screen assignments
+    /// carry the view name too, so they follow the rename.
+    /// </summary>
+    /// <exception cref="InvalidOperationException">No view has the old name, or another view already has the new one.</exception>
+    public static SavedCameraViewSet Rename(SavedCameraViewSet views, string oldName, string newName)
+    {
+        var view = Find(views, oldName)
+            ?? throw new InvalidOperationException($"There is no saved view named '{oldName}'.");
+        if (string.Equals(oldName, newName, StringComparison.Ordinal))
+        {
+            return views;
+        }
+        if (Find(views, newName) is not null)
+        {
+            throw new InvalidOperationException($"A saved view named '{newName}' already exists.");
+        }
+
+        var renamed = view with
+        {
+            Name = newName,
+            ScreenAssignments = view.ScreenAssignments?
+                .Select(a => string.Equals(a.GroupKey, oldName, StringComparison.Ordinal) ? a with { GroupKey = newName } : a)
+                .ToList(),
+        };
+        return new SavedCameraViewSet(views.Views.Select(v => ReferenceEquals(v, view) ? renamed : v).ToList());
+    }
+
     /// <summary>
     /// The screen assignments with <paramref name="assignment"/> replacing the entry for its
     /// screen (or added when that screen had none), ordered by screen index. A view saved before
