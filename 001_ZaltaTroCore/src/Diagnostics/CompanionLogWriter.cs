@@ -7,6 +7,8 @@ public enum CompanionLogLevel
 {
     Debug,
     Info,
+    /// <summary>Shown to the user but not a fault (e.g. a recovery after failed launches).</summary>
+    NonCritical,
     Warning,
     Error
 }
