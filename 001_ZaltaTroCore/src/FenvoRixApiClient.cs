@@ -576,14 +576,14 @@ public class FenvoRixApiClient
                     Mac: JsonString(item, "mac") ?? String.Empty,
                     Hostname: JsonString(item, "hostname"),
                     Ip: JsonString(item, "ip"),
-                    IsAldaTec: vendor.ValueKind == JsonValueKind.Object ? JsonBool(vendor, "is_aldatec") : false,
-                    Brand: vendor.ValueKind == JsonValueKind.Object ? JsonString(vendor, "brand") : null,
+                    IsAldatecVendor: vendor.ValueKind == JsonValueKind.Object ? JsonBool(vendor, "is_aldatec") : false,
+                    VendorBrand: vendor.ValueKind == JsonValueKind.Object ? JsonString(vendor, "brand") : null,
                     Ssid: attachment.ValueKind == JsonValueKind.Object ? JsonString(attachment, "ssid") : null,
                     Band: attachment.ValueKind == JsonValueKind.Object ? JsonString(attachment, "band") : null,
-                    Rssi: attachment.ValueKind == JsonValueKind.Object && attachment.TryGetProperty("rssi", out var rssiElement) && rssiElement.ValueKind == JsonValueKind.Number
+                    RssiDbm: attachment.ValueKind == JsonValueKind.Object && attachment.TryGetProperty("rssi", out var rssiElement) && rssiElement.ValueKind == JsonValueKind.Number
                         ? rssiElement.GetInt32()
                         : null,
-                    AgeS: item.TryGetProperty("age_s", out var ageElement) && ageElement.ValueKind == JsonValueKind.Number
+                    AgeSeconds: item.TryGetProperty("age_s", out var ageElement) && ageElement.ValueKind == JsonValueKind.Number
                         ? ageElement.GetInt32()
                         : null,
                     Source: JsonString(item, "source") ?? String.Empty);
@@ -596,7 +596,7 @@ public class FenvoRixApiClient
                 Rows: item.TryGetProperty("rows", out var rowsElement) && rowsElement.ValueKind == JsonValueKind.Number
                     ? rowsElement.GetInt32()
                     : null,
-                NewestAgeS: item.TryGetProperty("newest_age_s", out var ageElement) && ageElement.ValueKind == JsonValueKind.Number
+                NewestAgeSeconds: item.TryGetProperty("newest_age_s", out var ageElement) && ageElement.ValueKind == JsonValueKind.Number
                     ? ageElement.GetInt32()
                     : null))
             .ToList();

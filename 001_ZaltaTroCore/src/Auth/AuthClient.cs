@@ -117,14 +117,14 @@ public class AuthClient
             return new LoginResult(false, null, $"Service token exchange timed out: {ex.Message}", LoginFailureReason.Timeout);
         }
         var body = await response.Content.ReadAsStringAsync();
-        // Only 401 is reported as Unauthorized. Every other non-success status, including 403 and
+        // Only 401 is reported as InvalidCredentials. Every other non-success status, including 403 and
         // 5xx, maps to ServerError.
         if (!response.IsSuccessStatusCode)
         {
             var fallback = $"Service token exchange rejected ({(int)response.StatusCode})";
             // 401 = stored token no longer valid (revoked/invalidated).
             return new LoginResult(false, null, ExtractDetailMessage(body, fallback),
-                response.StatusCode == HttpStatusCode.Unauthorized ? LoginFailureReason.Unauthorized : LoginFailureReason.ServerError);
+                response.StatusCode == HttpStatusCode.Unauthorized ? LoginFailureReason.InvalidCredentials : LoginFailureReason.ServerError);
         }
         var doc = JsonDocument.Parse(body);
         var serviceJwt = doc.RootElement.GetProperty("access_token").GetString()!;
@@ -153,9 +153,9 @@ public class AuthClient
         var body = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            // The mapping matches the service-token exchange: 401 gives Unauthorized and any other
+            // The mapping matches the service-token exchange: 401 gives InvalidCredentials and any other
             // non-success status gives ServerError.
-            var failure = response.StatusCode == HttpStatusCode.Unauthorized ? LoginFailureReason.Unauthorized : LoginFailureReason.ServerError;
+            var failure = response.StatusCode == HttpStatusCode.Unauthorized ? LoginFailureReason.InvalidCredentials : LoginFailureReason.ServerError;
             return new LoginResult(false, null, ExtractDetailMessage(body, "Token refresh failed"), failure);
         }
         var doc = JsonDocument.Parse(body);

@@ -6,8 +6,11 @@ namespace ZaltaTro.Core.Auth;
 public enum LoginFailureReason
 {
     None,
-    AuthRejected,
+    /// <summary>The server refused the credentials or the token (401); a stored token is no longer valid.</summary>
+    InvalidCredentials,
     NetworkUnavailable,
     Timeout,
+    /// <summary>The server answered with another non-success status (403, 5xx...).</summary>
+    ServerError,
     Other,
 }

@@ -11,8 +11,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using ZaltaTro.Core.Discovery;
-using ZaltaTro.Core.LocalUi;
-using ZaltaTro.Core.Models;
 using ZaltaTro.Core.Storage;
 
 namespace ZaltaTro.Core.Diagnostics;

@@ -20,6 +20,23 @@ public sealed record LicenseResult(
     string? Reason,
     IReadOnlyList<string> Features)
 {
+    /// <summary>
+    /// The form <see cref="LicenseTokenVerifier"/> returns: the status, whether the unlicensed
+    /// grace applies, and the verified payload (its expiry and features fill the other fields).
+    /// </summary>
+    public LicenseResult(LicenseStatus Status, bool Grace = false, LicensePayload? Payload = null)
+        : this(Status, Payload?.ExpiresAt, null, Payload?.Features ?? Array.Empty<string>())
+    {
+        this.Grace = Grace;
+        this.Payload = Payload;
+    }
+
+    /// <summary>True when an unlicensed result runs under the grace policy.</summary>
+    public bool Grace { get; init; }
+
+    /// <summary>The verified token payload; null unless the token was valid.</summary>
+    public LicensePayload? Payload { get; init; }
+
     /// <summary>Convenience: whether the license is entitled (valid and in window).</summary>
     public bool IsEntitled => Status == LicenseStatus.Valid;
 

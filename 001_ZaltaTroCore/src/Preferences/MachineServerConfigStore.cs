@@ -5,26 +5,6 @@ using System.Text.Json;
 namespace ZaltaTro.Core.Preferences;
 
 /// <summary>
-/// Writes the ecosystem config file (%ProgramData%\ZaltaTro\
-/// server.json) that helpers like `spy` -launch read at startup so they
-/// self-configure against the active <c>fenvorix_controller</c> deploy.
-/// Distinct from <see cref="UiPreferencesStore"/> (per-user SQLite).
-/// </summary>
-public interface IMachineServerConfigStore
-{
-    /// <summary>Per-machine path the store writes to. Read by helpers.</summary>
-    string FilePath { get; }
-
-    /// <summary>
-    /// Write the active server base URL. Returns true on success;
-    /// false surfaces a diag-line entry but never throws — a failed
-    /// publish must not block startup, since helpers will just keep
-    /// using their stale URL until the next write succeeds.
-    /// </summary>
-    bool TryWrite(string baseUrl, out string error);
-}
-
-/// <summary>
 /// File-backed implementation, defaulting to
 /// <c>%ProgramData%\ZaltaTro\server.json</c>.
 /// </summary>

@@ -1,3 +1,5 @@
+using ZaltaTro.Core.Discovery;
+
 namespace ZaltaTro.Core.Sync;
 
 /// <summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using ZaltaTro.Core.Discovery;
 using ZaltaTro.Core.Storage;
 
 namespace ZaltaTro.Core.Sync;

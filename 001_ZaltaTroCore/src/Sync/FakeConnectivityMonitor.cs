@@ -5,12 +5,12 @@ public sealed class FakeConnectivityMonitor : IConnectivityMonitor
 {
     private ConnectivityState _state;
 
-    /// <summary>Convenience: true => Online, false => Offline.</summary>
+    /// <summary>Convenience: true => Online, false => Unreachable.</summary>
     public bool CheckOnlineResult
     {
         // Only Online reads as true; every other connectivity state reads as false.
         get => _state == ConnectivityState.Online;
-        set => _state = value ? ConnectivityState.Online : ConnectivityState.Offline;
+        set => _state = value ? ConnectivityState.Online : ConnectivityState.Unreachable;
     }
 
     public ConnectivityState CheckStateResult

@@ -69,6 +69,6 @@ public static class RollbackCoordinator
         // Exceptions from the apply call are not caught, so they reach the caller instead of
         // becoming a result value.
         manager.ApplyUpdatesAndRestart(target, restartArgs ?? Array.Empty<string>());
-        return RollbackAttemptResult.RolledBack;
+        return RollbackAttemptResult.RelaunchStarted;
     }
 }

@@ -18,22 +18,10 @@ public enum LaunchFailureReason
 /// </summary>
 public enum RollbackAttemptResult
 {
-    RolledBack = 0,
+    /// <summary>The previous package is being applied and the app relaunched; this process must end.</summary>
+    RelaunchStarted = 0,
     NotInstalled = 1,
     NoPreviousPackageAvailable = 2,
-}
-
-/// <summary>
-/// Install cleanliness state. Files-remain means durable Velopack or companion files still exist
-/// after the user thought uninstall had finished. Clean means no managed install artifacts remain.
-/// </summary>
-public enum UninstallCleanlinessState
-{
-    /// <summary>
-    /// Clean is zero, so an unset value reads as no leftover install artifacts.
-    /// </summary>
-    Clean = 0,
-    FilesRemain = 1,
 }
 
 /// <summary>

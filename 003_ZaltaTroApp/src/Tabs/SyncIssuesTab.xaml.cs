@@ -243,7 +243,7 @@ public partial class SyncIssuesTab : UserControl
         private string GapReasonText(DiscoverySyncGapReason reason) => reason switch
     {
         DiscoverySyncGapReason.PushFailed => _locale.Get("syncIssuesTab.gapReasonPushFailed"),
-        DiscoverySyncGapReason.NoSite => _locale.Get("syncIssuesTab.gapReasonNoSite"),
+        DiscoverySyncGapReason.NoSiteSelected => _locale.Get("syncIssuesTab.gapReasonNoSite"),
         _ => _locale.Get("syncIssuesTab.gapReasonNotSynced"),
     };
         private static string DescribeItem(SyncQueueItem item)

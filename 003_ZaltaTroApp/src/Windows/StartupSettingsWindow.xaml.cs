@@ -33,7 +33,7 @@ public partial class StartupSettingsWindow : Window
             var snap = await _service.GetSnapshotAsync(_exePath).ConfigureAwait(true);
             // Stale leaves the box unchecked and shows the warning instead, so a stale entry reads
             // as off.
-            AutoStartCheckBox.IsChecked = snap.AutoStart == AutoStartState.Enabled;
+            AutoStartCheckBox.IsChecked = snap.AutoStart == AutoStartState.On;
             StaleText.Visibility = snap.AutoStart == AutoStartState.Stale ? Visibility.Visible : Visibility.Collapsed;
             LockCheckBox.IsChecked = snap.LockOnAutostart;
         }
