@@ -1,3 +1,5 @@
+using ZaltaTro.Core.Sync;
+
 namespace ZaltaTro.Core.Discovery;
 
 /// <summary>

@@ -125,10 +125,10 @@ public class DiscoveryService
                     Ip: candidate.Ip,
                     Mac: candidate.Mac,
                     Model: "",
-                    Name: "",
-                    Serial: "",
-                    IsNvr: false,
-                    IsFromOuiHint: true));
+                    Hostname: "",
+                    Sn: "",
+                    ModelIsHostnameFallback: false,
+                    IdentifiedByOuiOnly: true));
             }
         }
         return results;
@@ -240,14 +240,14 @@ public class DiscoveryService
         // Result does not block here because WhenAll has already completed both tasks.
         results.AddRange(mdnsTask.Result.Select(d => new GenericDiscoveredDevice(
             Source: "mdns",
-            Classification: ClassifyMdnsServiceType(d.ServiceType),
-            Identifier: d.ServiceInstance,
+            DeviceType: ClassifyMdnsServiceType(d.ServiceType),
+            Name: d.ServiceInstance,
             Detail: d.ServiceType)));
 
         results.AddRange(ssdpTask.Result.Select(d => new GenericDiscoveredDevice(
             Source: "ssdp",
-            Classification: ClassifySsdpSearchTarget(d.SearchTarget),
-            Identifier: d.Location,
+            DeviceType: ClassifySsdpSearchTarget(d.SearchTarget),
+            Name: d.Location,
             Detail: d.Server)));
 
         return results;

@@ -33,7 +33,7 @@ public class HydraHeaderProbe : IDeviceCgiProbe
                 return null;
             }
 
-            return new ProbedDevice(ip, mac, GenericModel, Name: "", Serial: "", IsNvr: false, IsFromOuiHint: false);
+            return new ProbedDevice(ip, mac, GenericModel, Hostname: "", Sn: "", ModelIsHostnameFallback: false, IdentifiedByOuiOnly: false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {

@@ -3,7 +3,7 @@ namespace ZaltaTro.Core.Discovery;
 /// <summary>
 /// Returns null when the host does not answer as a known device; mac may be null.
 /// </summary>
-public interface IDeviceCgiProbe
+public partial interface IDeviceCgiProbe
 {
     Task<ProbedDevice?> ProbeAsync(string ip, string? mac);
 }

@@ -2,9 +2,8 @@ using System.Text.Json;
 
 namespace ZaltaTro.Core.Discovery;
 
-public interface IDeviceCgiProbe
+public partial interface IDeviceCgiProbe
 {
-    Task<ProbedDevice?> ProbeAsync(string ip, string mac);
 }
 
 /// <summary>
@@ -47,7 +46,7 @@ public class FunnameActionDeviceCgiProbe : IDeviceCgiProbe
             var name = root.TryGetProperty("NAME", out var deviceName) ? deviceName.GetString() ?? "" : "";
             var serial = root.TryGetProperty("SN", out var serialNumber) ? serialNumber.GetString() ?? "" : "";
 
-            return new ProbedDevice(ip, mac, model, name, serial, IsNvr: false, IsFromOuiHint: false);
+            return new ProbedDevice(ip, mac, model, name, serial, ModelIsHostnameFallback: false, IdentifiedByOuiOnly: false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {

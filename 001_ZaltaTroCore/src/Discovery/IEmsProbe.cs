@@ -2,9 +2,8 @@ namespace ZaltaTro.Core.Discovery;
 
 public record EmsDiscoveredDevice(string Host, int Port);
 
-public interface IEmsProbe
+public partial interface IEmsProbe
 {
-    Task<IReadOnlyList<string>> ScanAsync(int port, int timeoutMs, CancellationToken cancellationToken = default);
 }
 
 public sealed class DefaultEmsProbe : IEmsProbe

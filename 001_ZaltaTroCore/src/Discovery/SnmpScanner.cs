@@ -78,11 +78,11 @@ public static class SnmpScanner
         }
 
         return new SnmpScanResult(
-            IpsProbed: ips.Count,
-            DevicesFound: results.Count,
+            Scanned: ips.Count,
+            Found: results.Count,
             Devices: results,
-            SnmpAvailable: true,
-            Error: null);
+            Success: true,
+            ErrorMessage: null);
     }
 
     /// <summary>
