@@ -1,6 +1,5 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
-using ZaltaTro.Core.Http;
 
 namespace ZaltaTro.Core.Adoption;
 

@@ -68,7 +68,7 @@ public class UnifiedEventQueryService
                 {
                     // Alarms ignore the hours window and include resolved ones; only the since
                     // filter limits them by time.
-                    var alarms = await _alarmClient.GetAlertsAsync(limit: perSourceLimit, includeResolved: true);
+                    var alarms = await _alarmClient.GetAlertsAsync(limit: perSourceLimit, cleared: true);
                     events.AddRange(alarms.Select(FromAlarm));
                 }
                 catch (Exception ex) { errors.Add($"alarm: {ex.Message}"); }
@@ -109,7 +109,7 @@ public class UnifiedEventQueryService
             aiEvent.Detail ?? aiEvent.Label ?? string.Empty,
             ParseTimestampUtc(aiEvent.CreatedAt), aiEvent.CreatedAt ?? string.Empty);
 
-    public static UnifiedEvent FromAlarm(Alarm alarm) =>
+    public static UnifiedEvent FromAlarm(AlarmEntry alarm) =>
         new("alarm", alarm.DeviceId, alarm.DeviceName, alarm.DeviceIp, alarm.AlarmType,
             alarm.Message, ParseTimestampUtc(alarm.CreatedAt), alarm.CreatedAt);
 

@@ -235,7 +235,7 @@ public class DeviceListClient : IDeviceListClient
                     Model: d.TryGetProperty("model", out var m) ? m.GetString() : null,
                     PendingXadminApproval: d.TryGetProperty("pending_xadmin_approval", out var pending) && pending.ValueKind == JsonValueKind.True,
                     SkipReason: null,
-                    Unverified: plan.UnverifiedMacs.Contains(d.GetProperty("mac").GetString()!)));
+                    ReachabilityUnverified: plan.UnverifiedMacs.Contains(d.GetProperty("mac").GetString()!)));
             }
         }
 
@@ -251,7 +251,7 @@ public class DeviceListClient : IDeviceListClient
                     Name: null, DeviceType: null, Model: null,
                     PendingXadminApproval: false,
                     SkipReason: skip.TryGetProperty("reason", out var r) ? r.GetString() : "unknown",
-                    Unverified: false));
+                    ReachabilityUnverified: false));
             }
         }
 

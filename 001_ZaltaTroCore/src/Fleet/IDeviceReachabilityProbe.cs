@@ -11,16 +11,3 @@ public interface IDeviceReachabilityProbe
     /// </summary>
     Task<ReachabilityResult> ProbeAsync(string ip, CancellationToken cancellationToken);
 }
-
-/// <summary>
-/// Indeterminate must not be read as Unreachable, because a tunnel can hide a live device.
-/// </summary>
-public enum ReachabilityVerdict
-{
-    /// <summary>At least one successful attempt.</summary>
-    Reachable,
-    /// <summary>No attempt succeeded and every failure was a definite destination-side answer.</summary>
-    Unreachable,
-    /// <summary>The path could not be measured (often a VPN tunnel).</summary>
-    Indeterminate,
-}

@@ -1,5 +1,3 @@
-using ZaltaTro.Core.Api;
-
 namespace ZaltaTro.Core.Fleet;
 
 /// <summary>Dependency-free planning helpers for the NMS scan onboarding flow.</summary>

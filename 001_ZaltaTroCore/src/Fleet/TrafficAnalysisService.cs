@@ -1,8 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZaltaTro.Helpers;
-using ZaltaTro.Models;
 
 namespace ZaltaTro.Core.Fleet;
 

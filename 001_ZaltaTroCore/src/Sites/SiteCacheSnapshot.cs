@@ -20,6 +20,6 @@ public sealed record SiteCacheSnapshot(
     public bool IsCurrent => Freshness == SiteCacheFreshness.Live;
 
     /// <summary>True when <see cref="Freshness"/> is anything other than
-    /// <see cref="SiteCacheFreshness.Empty"/>.</summary>
-    public bool HasData => Freshness != SiteCacheFreshness.Empty;
+    /// <see cref="SiteCacheFreshness.NoData"/>.</summary>
+    public bool HasData => Freshness != SiteCacheFreshness.NoData;
 }

@@ -1,6 +1,6 @@
-using ZaltaTro.Core.Fleet;
+using ZaltaTro.Core.Discovery;
 
-namespace ZaltaTro.App.Tabs;
+namespace ZaltaTro.Core.Fleet;
 
 public class UnifiedDeviceRow
 {
@@ -25,6 +25,13 @@ public class UnifiedDeviceRow
     public int? Id { get; init; }
 
     public bool Pingable { get; init; }
+
+    /// <summary>
+    /// Set on scan rows: the MAC when one was resolved, and the protocols that found the device.
+    /// </summary>
+    public string? Mac { get; init; }
+
+    public DiscoverySourceProtocol Sources { get; init; }
 
     /// <summary>
     /// Builds a display row. An empty or null IP shows as "N/A", and the last-seen time is
