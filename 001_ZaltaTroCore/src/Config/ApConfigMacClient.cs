@@ -79,7 +79,7 @@ public class ApConfigMacClient : IApConfigMacClient
             MaxClients: b.TryGetProperty("max_clients", out var mc) && mc.ValueKind == JsonValueKind.Number
                 ? mc.GetInt32() : 0,
             Country: GetOptionalString(b, "country") ?? "",
-            Phymode: GetOptionalString(b, "phymode") ?? "");
+            PhyMode: GetOptionalString(b, "phymode") ?? "");
     }
 
     private static SsidState ParseSsidState(JsonElement ssid)

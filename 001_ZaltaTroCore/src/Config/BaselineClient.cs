@@ -271,8 +271,8 @@ public class BaselineClient : IBaselineClient
                 configChangesRaw = cc.GetRawText();
 
             return new BaselineDiff(
-                BaselineA:              TryGetInt(root, "from_id") ?? baselineIdA,
-                BaselineB:              TryGetInt(root, "to_id")   ?? baselineIdB,
+                FromId:                 TryGetInt(root, "from_id") ?? baselineIdA,
+                ToId:                   TryGetInt(root, "to_id")   ?? baselineIdB,
                 AddedDevices:           ParseDiffDevices(root, "added_devices"),
                 RemovedDevices:         ParseDiffDevices(root, "removed_devices"),
                 PoeDeltaW:              TryGetDouble(root, "poe_delta_w") ?? 0,
@@ -478,7 +478,7 @@ public class BaselineClient : IBaselineClient
                 DeviceType:     TryGetString(e, "device_type"),
                 Model:          TryGetString(e, "model"),
                 Ip:             TryGetString(e, "ip"),
-                FirmwareVer:    TryGetString(e, "firmware_version"),
+                FirmwareVersion: TryGetString(e, "firmware_version"),
                 StatusAtCapture: TryGetString(e, "status_at_capture"),
                 PoeWatts:       TryGetDouble(e, "poe_watts"),
                 VlanId:         TryGetInt(e, "vlan_id")));

@@ -13,4 +13,4 @@ public record ConfigBackupResult(
     string Message,
     int Version,
     string Source,
-    string? Warning);
+    string? Warning = null);

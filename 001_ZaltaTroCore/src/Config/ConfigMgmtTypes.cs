@@ -3,8 +3,8 @@ namespace ZaltaTro.Core.Config;
 /// <summary>Result of a configuration restore — the newly-versioned config.</summary>
 public record ConfigRestoreResult(
     string Message, int NewVersion, bool Applied,
-    string PushResultStatus, string PushResultRaw,
-    int? RollbackTaskId, string? RollbackVerification);
+    string? PushResultStatus, string? PushResultRaw = null,
+    int? RollbackTaskId = null, string? RollbackVerification = null);
 
 /// <summary>Optional request body for restore.</summary>
 public record ConfigRestoreRequest(bool ApplyToDevice = true);

@@ -1,28 +1,6 @@
 namespace ZaltaTro.Core.Fiber;
 
 /// <summary>
-/// Measurements are nullable so a failed or partial run can still be recorded; Error carries the
-/// reason and times stay as raw strings.
-/// </summary>
-public record PonSpeedTestResult(
-    int? Id,
-    int TargetId,
-    string TargetLabel,
-    string TargetIp,
-    string StartedAt,
-    string CompletedAt,
-    double? DownloadMbps,
-    double? UploadMbps,
-    double? PingMs,
-    double? JitterMs,
-    int? ServerId,
-    string ServerName,
-    string Source,
-    bool Fallback,
-    bool? DeviceOnline,
-    string? Error);
-
-/// <summary>
 /// Null TargetIds with RunAllEnabled false selects nothing here.
 /// </summary>
 public record PonSpeedTestRunRequest(

@@ -1,5 +1,3 @@
-using ZaltaTro.Core.Nas;
-
 namespace ZaltaTro.Core.Infra;
 
 // --- PoE 예산 ---

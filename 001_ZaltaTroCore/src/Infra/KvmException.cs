@@ -1,4 +1,3 @@
-using ZaltaTro.Core.Upstream;
 namespace ZaltaTro.Core.Infra;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ZaltaTro.Core.Upstream;
 namespace ZaltaTro.Core.Infra;
 
 /// <summary>

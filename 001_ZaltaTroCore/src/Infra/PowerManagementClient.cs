@@ -309,8 +309,8 @@ public class PowerManagementClient : IPowerManagementClient
                 LoadPercent: TryGetDouble(item, "load_percent") ?? 0.0,
                 BatteryPercent: TryGetInt(item, "battery_percent") ?? 0,
                 Runtime: TryGetString(item, "runtime"),
-                InputVoltage: TryGetDouble(item, "input_voltage") ?? 0.0,
-                OutputVoltage: TryGetDouble(item, "output_voltage") ?? 0.0,
+                VoltageInput: TryGetDouble(item, "input_voltage") ?? 0.0,
+                VoltageOutput: TryGetDouble(item, "output_voltage") ?? 0.0,
                 Status: TryGetString(item, "status") ?? string.Empty,
                 BatteryTempC: TryGetInt(item, "battery_temp_c"),
                 LastTestDate: TryGetString(item, "last_test_date"),
@@ -413,7 +413,7 @@ public class PowerManagementClient : IPowerManagementClient
             UpsBackupRemaining: TryGetString(root, "ups_backup_remaining"),
             Batteries: batteries,
             SolarArrays: arrays,
-            Generation: generation,
+            GenerationByHour: generation,
             IsDemo: TryGetBool(root, "is_demo")
         );
     }
@@ -642,7 +642,7 @@ public class PowerManagementClient : IPowerManagementClient
                 MemoryUsage: TryGetDouble(item, "memory_usage"),
                 DiskCount: TryGetInt(item, "disk_count"),
                 DiskHealth: TryGetString(item, "disk_health"),
-                Temperature: TryGetInt(item, "temperature"),
+                TemperatureC: TryGetInt(item, "temperature"),
                 UptimeHours: TryGetInt(item, "uptime_hours")
             ));
         }
