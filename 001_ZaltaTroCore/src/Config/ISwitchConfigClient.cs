@@ -10,6 +10,10 @@ public interface ISwitchConfigClient
     /// </summary>
     Task UpdateConfigAsync(int deviceId, SwitchConfigUpdate update);
     /// <summary>
+    /// Reads the stored switch record that UpdateConfigAsync writes.
+    /// </summary>
+    Task<SwitchConfig> GetConfigAsync(int deviceId);
+    /// <summary>
     /// Restarts the switch; changes not kept by SaveConfigAsync may be lost.
     /// </summary>
     Task RebootAsync(int deviceId);

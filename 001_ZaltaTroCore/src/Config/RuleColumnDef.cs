@@ -6,4 +6,4 @@ public sealed record RuleColumnDef(
     string HeaderLocKey,
     string FieldName,
     RuleFieldType FieldType,
-    bool Required);
+    bool IsRequired = false);

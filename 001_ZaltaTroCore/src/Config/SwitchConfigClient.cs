@@ -63,6 +63,45 @@ public class SwitchConfigClient : ISwitchConfigClient
         }
     }
 
+    /// <summary>
+    /// GET <c>/api/devices/{id}</c> — the stored record behind
+    /// <see cref="UpdateConfigAsync"/>. A success body that is not valid JSON throws
+    /// <see cref="SwitchConfigException"/> too, since there is nothing to show.
+    /// </summary>
+    public async Task<SwitchConfig> GetConfigAsync(int deviceId)
+    {
+        var req = new HttpRequestMessage(HttpMethod.Get, $"/api/devices/{deviceId}");
+        using var response = await _api.SendAsync(req);
+        var body = await response.Content.ReadAsStringAsync();
+        if (!response.IsSuccessStatusCode)
+        {
+            var msg = $"Failed to fetch device config ({(int)response.StatusCode})";
+            throw new SwitchConfigException((int)response.StatusCode, ExtractDetailMessage(body, msg));
+        }
+        try
+        {
+            var root = JsonDocument.Parse(body).RootElement;
+            string? Str(string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+            int? Int(string name) => root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var n) ? n : null;
+            return new SwitchConfig(
+                Id: Int("id") ?? deviceId,
+                Name: Str("name"),
+                Ip: Str("ip"),
+                Port: Int("port"),
+                Username: Str("username"),
+                InstallLocation: Str("install_location"),
+                MgmtVlanId: Int("mgmt_vlan"),
+                Model: Str("model"),
+                Vendor: Str("vendor"),
+                BackupSrc: Str("backup_src"),
+                Scheme: Str("scheme"));
+        }
+        catch (JsonException)
+        {
+            throw new SwitchConfigException((int)response.StatusCode, $"Device {deviceId} config response was not valid JSON.");
+        }
+    }
+
     /// <summary>POST <c>/api/switch-config/{id}/reboot</c>.</summary>
     public async Task RebootAsync(int deviceId)
     {

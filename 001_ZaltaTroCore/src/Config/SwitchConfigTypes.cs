@@ -15,6 +15,23 @@ public record SwitchConfigUpdate(
     int? MgmtVlan = null);
 
 /// <summary>
+/// The stored switch record (<c>GET /api/devices/{deviceId}</c>), the read side of
+/// <see cref="SwitchConfigUpdate"/>. The password is never returned.
+/// </summary>
+public record SwitchConfig(
+    int Id,
+    string? Name,
+    string? Ip,
+    int? Port,
+    string? Username,
+    string? InstallLocation,
+    int? MgmtVlanId,
+    string? Model,
+    string? Vendor,
+    string? BackupSrc,
+    string? Scheme);
+
+/// <summary>
 /// 通用设备信息更新（<c>PATCH /api/config/device/{deviceId}</c> body，适用于
 /// Computer / USB / AIU）。7 字段。
 /// 全部可选；null/缺失表示保留现值。

@@ -129,7 +129,7 @@ public partial class RuleListEditor : UserControl
                 Text = locale.Get(col.HeaderLocKey),
                 Margin = new Thickness(0, 0, 0, 2),
             });
-            Control input = col.FieldType == RuleFieldType.Protocol ? BuildProtocolCombo() : new TextBox { Width = 140 };
+            Control input = col.FieldType == RuleFieldType.ProtocolEnum ? BuildProtocolCombo() : new TextBox { Width = 140 };
             cell.Children.Add(input);
             AddRuleFieldsPanel.Children.Add(cell);
             _addRuleControls[col.FieldName] = input;
@@ -164,7 +164,7 @@ public partial class RuleListEditor : UserControl
             // every column needs a matching control.
             var value = ReadControlValue(_addRuleControls[col.FieldName]);
             // The first empty required field stops the add, so no partial row is stored.
-            if (col.Required && string.IsNullOrEmpty(value))
+            if (col.IsRequired && string.IsNullOrEmpty(value))
             {
                 ValidationText.Text = _locale!.Get("apConfigTab.security.fieldRequired");
                 return;

@@ -288,7 +288,7 @@ public partial class ApConfigTab : UserControl, IDisposable
             new("apConfigTab.security.colEndIp", "end_ip", RuleFieldType.Text),
             new("apConfigTab.security.colStartPort", "start_port", RuleFieldType.Number),
             new("apConfigTab.security.colEndPort", "end_port", RuleFieldType.Number),
-            new("apConfigTab.security.colProtocol", "protocol", RuleFieldType.Enum),
+            new("apConfigTab.security.colProtocol", "protocol", RuleFieldType.ProtocolEnum),
         };
         IpFilterEditor.Configure(_locale, enabled: true, ipFilterColumns);
 

@@ -30,12 +30,12 @@ public partial class ApConfigTab : UserControl, IDisposable
         // the push.
         int? meshRssiThreshold = int.TryParse(MacMeshRssiThresholdBox.Text.Trim(), out int parsedMeshRssi) ? parsedMeshRssi : null;
         var update = new Core.Config.MeshUpdate(
-            Mesh: SelectedTag(MacMeshEnabledBox) == "1",
+            Enabled: SelectedTag(MacMeshEnabledBox) == "1",
             BandSteering: SelectedTag(MacMeshBandSteeringBox) == "1",
             Roaming11r: SelectedTag(MacMeshRoaming11rBox) == "1",
             Roaming11k: SelectedTag(MacMeshRoaming11kBox) == "1",
             Roaming11v: SelectedTag(MacMeshRoaming11vBox) == "1",
-            MeshRssiConnectionThreshold: meshRssiThreshold);
+            RssiThreshold: meshRssiThreshold);
 
         await RunBusyAsync(async () =>
         {

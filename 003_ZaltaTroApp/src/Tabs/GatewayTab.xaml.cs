@@ -799,7 +799,7 @@ public partial class GatewayTab : UserControl
 
     private async void LoadVpnClientConfigButton_Click(object sender, RoutedEventArgs e)
     {
-        if (VpnClientsGrid.SelectedItem is not VpnClient client)
+        if (VpnClientsGrid.SelectedItem is not ZaltaTro.Core.Vpn.VpnClient client)
         {
             StatusText.Text = _locale.Get("gatewayTab.selectVpnClient");
             return;
@@ -822,7 +822,7 @@ public partial class GatewayTab : UserControl
 
     private async void DeleteVpnClientButton_Click(object sender, RoutedEventArgs e)
     {
-        if (VpnClientsGrid.SelectedItem is not VpnClient client)
+        if (VpnClientsGrid.SelectedItem is not ZaltaTro.Core.Vpn.VpnClient client)
         {
             StatusText.Text = _locale.Get("gatewayTab.selectVpnClient");
             return;

@@ -450,18 +450,13 @@ public partial class PowerManagementTab : UserControl
             Name: name,
             Type: type,
             Ip: string.IsNullOrEmpty(ip) ? null : ip,
-            Community: !isNas && !string.IsNullOrEmpty(SnmpCommunityBox.Text) ? SnmpCommunityBox.Text.Trim() : null,
-            Vendor: null,
-            Model: null,
-            FirmwareVersion: null,
-            Kva: null,
-            Location: null,
+            SnmpCommunity: !isNas && !string.IsNullOrEmpty(SnmpCommunityBox.Text) ? SnmpCommunityBox.Text.Trim() : null,
             NasVendor: isNas && !string.IsNullOrEmpty(NasVendorBox.Text) ? NasVendorBox.Text.Trim() : null,
             NasModel: isNas && !string.IsNullOrEmpty(NasModelBox.Text) ? NasModelBox.Text.Trim() : null,
             NasUsername: isNas && !string.IsNullOrEmpty(NasUsernameBox.Text) ? NasUsernameBox.Text.Trim() : null,
             NasPassword: isNas && !string.IsNullOrEmpty(NasPasswordBox.Password) ? NasPasswordBox.Password : null,
             NasPort: nasPort,
-            Enable: true);
+            Enabled: true);
 
         await RunBusyAsync(async () =>
         {
@@ -851,15 +846,15 @@ public partial class PowerManagementTab : UserControl
             return;
         }
         var upsert = new NasBackupJobUpsert(
-            PowerDeviceId: _selectedDevice.Id,
+            DeviceId: _selectedDevice.Id,
             JobName: jobName,
             JobType: jobType,
             Status: jobStatus,
-            LastRunAt: null,
-            NextRunAt: null,
-            Progress: null,
+            LastRun: null,
+            NextRun: null,
+            SizeBytes: null,
             DurationSeconds: null,
-            Notes: null);
+            ErrorMessage: null);
         await RunBusyAsync(async () =>
         {
             try

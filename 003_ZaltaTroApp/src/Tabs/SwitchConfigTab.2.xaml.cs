@@ -274,8 +274,7 @@ public partial class SwitchConfigTab : UserControl
         // port box sends Port = null.
         int? port = int.TryParse(PortBox.Text, out int parsedPort) ? parsedPort : null;
         int? mgmtVlan = int.TryParse(MgmtVlanBox.Text, out int parsedMgmt) ? parsedMgmt : null;
-        // Blank or whitespace-only boxes map to null. Scheme is always sent as null from this
-        // form.
+        // Blank or whitespace-only boxes map to null.
         var update = new SwitchConfigUpdate(
             Name: string.IsNullOrWhiteSpace(NameBox.Text) ? null : NameBox.Text,
             Ip: string.IsNullOrWhiteSpace(IpBox.Text) ? null : IpBox.Text,
@@ -283,8 +282,7 @@ public partial class SwitchConfigTab : UserControl
             Username: string.IsNullOrWhiteSpace(UsernameBox.Text) ? null : UsernameBox.Text,
             Password: string.IsNullOrEmpty(PasswordBox.Password) ? null : PasswordBox.Password,
             InstallLocation: string.IsNullOrWhiteSpace(InstallLocationBox.Text) ? null : InstallLocationBox.Text,
-            Scheme: null,
-            MgmtVlanId: mgmtVlan);
+            MgmtVlan: mgmtVlan);
 
         await RunBusyAsync(async () =>
         {

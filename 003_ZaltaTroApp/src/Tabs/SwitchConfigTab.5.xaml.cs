@@ -151,6 +151,8 @@ public partial class SwitchConfigTab : UserControl
                 // casting ItemsSource to IEnumerable<QosPortRow>.
                 var rows = result.Ports.Select(p =>
                 {
+                    // Rate limits come back in their own list, matched to the port by number.
+                    var rate = result.Rate.FirstOrDefault(r => r.Port == p.Port);
                     return new QosPortRow
                     {
                         Port = p.Port,
@@ -158,10 +160,10 @@ public partial class SwitchConfigTab : UserControl
                         State = p.State,
                         RemarkCos = p.RemarkCos,
                         RemarkDscp = p.RemarkDscp,
-                        IngressEnable = p.IngressEnable,
-                        IngressRate = p.IngressRate,
-                        EgressEnable = p.EgressEnable,
-                        EgressRate = p.EgressRate,
+                        IngressEnable = rate?.IngressEnable,
+                        IngressRate = rate?.IngressRate,
+                        EgressEnable = rate?.EgressEnable,
+                        EgressRate = rate?.EgressRate,
                     };
                 }).ToList();
                 QosPortsGrid.ItemsSource = rows;

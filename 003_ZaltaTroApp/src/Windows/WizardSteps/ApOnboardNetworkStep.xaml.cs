@@ -68,15 +68,14 @@ public partial class ApOnboardNetworkStep : UserControl
             // empty strings. Only Ip, Netmask and Gateway are ever set here.
             var update = new NetworkUpdate(
                 new WanUpdate(
-                    Proto: null,
-                    Username: null,
-                    Password: null,
-                    Ip: string.IsNullOrWhiteSpace(wanIp) ? null : wanIp,
-                    Netmask: string.IsNullOrWhiteSpace(wanNetmask) ? null : wanNetmask,
-                    Gateway: string.IsNullOrWhiteSpace(wanGateway) ? null : wanGateway,
-                    Dns: null,
-                    Dns2: null,
-                    DomainName: null),
+                    WanType: null,
+                    PppoeUser: null,
+                    PppoePass: null,
+                    StaticIp: string.IsNullOrWhiteSpace(wanIp) ? null : wanIp,
+                    StaticNetmask: string.IsNullOrWhiteSpace(wanNetmask) ? null : wanNetmask,
+                    StaticGateway: string.IsNullOrWhiteSpace(wanGateway) ? null : wanGateway,
+                    Dns1: null,
+                    Dns2: null),
                 null);
             await _apConfigMacClient.UpdateNetworkAsync(_mac, update);
             _pushed = true;

@@ -59,13 +59,9 @@ public partial class SwitchOnboardStep : UserControl
             // Ip is sent as typed and is always non-blank at this point; a blank install location
             // becomes null.
             var update = new SwitchConfigUpdate(
-                DeviceName: null,
+                Name: null,
                 Ip: ip,
-                Ipv6: null,
-                DefaultGateway: null,
-                DnsServer: null,
                 InstallLocation: string.IsNullOrWhiteSpace(InstallLocationBox.Text) ? null : InstallLocationBox.Text,
-                BfdMode: null,
                 MgmtVlan: mgmtVlan);
             await _switchConfigClient.UpdateConfigAsync(_deviceId, update);
             _pushed = true;
