@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ZaltaTro.Core.Http;
 
 namespace ZaltaTro.Core.Admin;
 

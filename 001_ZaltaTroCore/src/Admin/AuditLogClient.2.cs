@@ -3,18 +3,7 @@ using System.Collections.Generic;
 
 namespace ZaltaTro.Core.Admin;
 
-/// <summary>
-/// A single audit log row.
-/// </summary>
-public record AuditLogEntry(
-    int? Id,
-    DateTime? Timestamp,
-    string Action,
-    string? ResourceType,
-    string? ResourceId,
-    string? Details,
-    int? UserId,
-    string? IpAddress);
+// AuditLogEntry: single copy built in AuditLogEntry.cs.
 
 /// <summary>
 /// A paged slice of the audit log.

@@ -1,5 +1,5 @@
 using ZaltaTro.Core.Fleet;
-using ZaltaTro.Core.Fleet.WebParity;
+using static ZaltaTro.Core.Fleet.WebParity;
 
 namespace ZaltaTro.Core.Admin;
 

@@ -6,29 +6,7 @@ using System.Threading.Tasks;
 
 namespace ZaltaTro.Core.Admin;
 
-/// <summary>
-/// A single MQTT client row from the diagnostics endpoint.
-/// </summary>
-public record MqttClientStatus(
-    int DeviceId,
-    string DeviceName,
-    string? MqttClientId,
-    bool? Connected,
-    string? ConnectedSince,
-    string? SourceIp
-);
-
-/// <summary>
-/// An MQTT auth evaluation event from the diagnostics endpoint.
-/// </summary>
-public record MqttAuthEvent(
-    string Timestamp,
-    int DeviceId,
-    string DeviceName,
-    bool WouldAllow,
-    string Reason,
-    string DeviceType
-);
+// MqttClientStatus and MqttAuthEvent: single copy built in AdminModels.cs.
 
 /// <summary>
 /// Client for MQTT diagnostics endpoints.

@@ -45,7 +45,7 @@ public sealed record BulkConfigJobRequestPayload(
 
 /// <summary>
 /// A saved config template returned by
-/// <c>GET /api/bulk-config/templates</c>. <see cref="Template"/> uses
+/// <c>GET /api/bulk-config/templates</c>. <see cref="ConfigTemplateBody"/> uses
 /// <see cref="JsonElement"/> values so callers do not need to depend on the
 /// concrete shape of each template knob.
 /// </summary>
@@ -53,18 +53,18 @@ public sealed record ConfigTemplate(
     int Id,
     string Name,
     string DeviceType,
-    IReadOnlyDictionary<string, object?> Template,
+    IReadOnlyDictionary<string, object?> ConfigTemplateBody,
     int? CreatedBy,
     string? CreatedAt);
 
 /// <summary>
 /// Result of saving a template via
-/// <c>POST /api/bulk-config/templates</c>. <see cref="Id"/> is the server-
+/// <c>POST /api/bulk-config/templates</c>. <see cref="TemplateId"/> is the server-
 /// assigned template id and <see cref="Status"/> echoes the server's result
 /// code (typically "ok").
 /// </summary>
 public sealed record BulkConfigTemplateSaveResult(
-    int Id,
+    int TemplateId,
     string Status);
 
 /// <summary>
@@ -87,7 +87,7 @@ public sealed record BulkConfigDeviceResult(
 /// <see cref="Results"/>.
 /// </summary>
 public sealed record BulkConfigJobStatus(
-    int Id,
+    int JobId,
     string? Name,
     string DeviceType,
     string Status,
@@ -309,7 +309,7 @@ public class BulkConfigPushClient : IBulkConfigPushClient
         {
             var doc = JsonDocument.Parse(body).RootElement;
             return new BulkConfigTemplateSaveResult(
-                Id: TryGetInt(doc, "id") ?? 0,
+                TemplateId: TryGetInt(doc, "id") ?? 0,
                 Status: TryGetString(doc, "status") ?? "ok");
         }
         catch (JsonException)
@@ -513,7 +513,7 @@ public class BulkConfigPushClient : IBulkConfigPushClient
             Id: TryGetInt(item, "id") ?? 0,
             Name: TryGetString(item, "name") ?? string.Empty,
             DeviceType: TryGetString(item, "device_type") ?? string.Empty,
-            Template: tmpl,
+            ConfigTemplateBody: tmpl,
             CreatedBy: TryGetInt(item, "created_by"),
             CreatedAt: TryGetString(item, "created_at"));
     }
@@ -541,7 +541,7 @@ public class BulkConfigPushClient : IBulkConfigPushClient
             }
         }
         return new BulkConfigJobStatus(
-            Id: TryGetInt(doc, "id") ?? 0,
+            JobId: TryGetInt(doc, "id") ?? 0,
             Name: TryGetString(doc, "name"),
             DeviceType: TryGetString(doc, "device_type") ?? string.Empty,
             Status: TryGetString(doc, "status") ?? "unknown",

@@ -68,6 +68,8 @@ public sealed record BulkActionDeviceResult(
 
 public interface IBulkOpsClient
 {
+    BulkActionRequestPayload BuildRequest(string action, IReadOnlyList<int> deviceIds);
+
     /// <summary>
     /// Submits a bulk operator action over the supplied device list. The action
     /// is validated against the supported action set before any HTTP is

@@ -56,11 +56,4 @@ public class RemediationException(int statusCode, string message) : Exception(me
     public int StatusCode { get; } = statusCode;
 }
 
-/// <summary>
-/// CreatedBy falls back to "admin" when a caller omits it.
-/// </summary>
-public record BulkActionRequestPayload(
-    string Action,
-    IReadOnlyList<int> DeviceIds,
-    string CreatedBy = "admin"
-);
+// BulkActionRequestPayload: single copy built in BulkOpsClient.cs.

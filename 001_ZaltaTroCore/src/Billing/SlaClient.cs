@@ -1,6 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using ZaltaTro.Core.Fleet.WebParity;
+using static ZaltaTro.Core.Fleet.WebParity;
 
 namespace ZaltaTro.Core.Billing;
 

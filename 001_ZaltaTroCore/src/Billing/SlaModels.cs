@@ -1,5 +1,5 @@
 using System.Globalization;
-using ZaltaTro.Core.Fleet.WebParity;
+using static ZaltaTro.Core.Fleet.WebParity;
 
 namespace ZaltaTro.Core.Billing;
 

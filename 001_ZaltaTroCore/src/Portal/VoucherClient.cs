@@ -4,27 +4,7 @@ using System.Text.Json;
 
 namespace ZaltaTro.Core.Portal;
 
-public record VoucherBatchCreate(
-    int Count,
-    string? BatchName,
-    int? DurationMin,
-    double? DataLimitMb,
-    double? BandwidthMbps,
-    int? MaxDevices,
-    double? Price,
-    string? Currency);
-
-public record VoucherRevenueStatus(int Count, double Amount);
-
-public record VoucherRevenue(
-    int PortalId,
-    string? Currency,
-    double RevenueTotal,
-    VoucherRevenueStatus Unused,
-    VoucherRevenueStatus Active,
-    VoucherRevenueStatus Used,
-    VoucherRevenueStatus Expired,
-    VoucherRevenueStatus Revoked);
+// VoucherBatchCreate, VoucherRevenueStatus and VoucherRevenue: single copy built in PortalVoucherModels.cs.
 
 /// <summary>
 /// Carries the HTTP status of a failed voucher call alongside the message.

@@ -17,17 +17,7 @@ public record VendorApplication(
     string? VendorId,
     string? CreatedAt);
 
-public record VendorAdminDevice(
-    string MacAddress,
-    string? DeviceName,
-    string? DeviceModel,
-    string? MqttClientId,
-    string? TopicPrefix,
-    string? Status,
-    string? ExpiresAt,
-    string? CreatedAt,
-    string? PublicVendorName,
-    string? PublicModelName);
+// VendorAdminDevice: single copy built in VendorModels.cs.
 
 public interface IVendorAdminClient
 {
