@@ -21,8 +21,8 @@ public enum AlertCountBasis
 /// <summary>The bucket size of an alarm statistics series.</summary>
 public enum AlertStatsBucketGranularity
 {
-    Hourly,
-    Daily,
+    Hour,
+    Day,
 }
 
 /// <summary>
@@ -60,9 +60,9 @@ public enum AlertSlaState
 public interface IAlertInboxClient
 {
     /// <summary>
-    /// The cleared flag selects cleared alerts instead of active ones.
+    /// The includeAcknowledged flag selects cleared alerts instead of active ones.
     /// </summary>
-    Task<AlertInboxResult> GetAlertsAsync(int limit = 200, bool cleared = false);
+    Task<AlertInboxResult> GetAlertsAsync(int pageSize = 200, bool includeAcknowledged = false);
     Task<AlertInboxResult> GetHistoryAlertsAsync(int limit = 200);
     Task<AlertActionResult> AcknowledgeAlertAsync(int alertId);
     Task<AlertActionResult> AcknowledgeHistoryAlertAsync(int alertId);

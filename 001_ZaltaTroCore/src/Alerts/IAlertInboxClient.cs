@@ -40,10 +40,11 @@ public class AlertInboxClient : IAlertInboxClient
         }
     }
 
-    public async Task<AlertInboxResult> GetAlertsAsync(int limit = 200, bool cleared = false)
+    public async Task<AlertInboxResult> GetAlertsAsync(int pageSize = 200, bool includeAcknowledged = false)
     {
-        // The cleared flag is sent in lowercase, because bool.ToString would give "True".
-        var url = $"/api/fault/alerts?limit={limit}&cleared={(cleared ? "true" : "false")}";
+        // The flag is sent as the server's cleared filter, in lowercase, because bool.ToString
+        // would give "True".
+        var url = $"/api/fault/alerts?limit={pageSize}&cleared={(includeAcknowledged ? "true" : "false")}";
         var req = new HttpRequestMessage(HttpMethod.Get, url);
         var response = await _api.SendAsync(req);
         // The body is read before the status check so that error replies can carry the vendor's
@@ -352,9 +353,9 @@ public record AlertInboxItem(
     public string TriagePriority { get; init; } = "normal";
 
     /// <summary>
-    /// SLA bucket of the alert, None by default.
+    /// SLA bucket of the alert, Unknown until evaluated.
     /// </summary>
-    public AlertSlaState SlaState { get; init; } = AlertSlaState.None;
+    public AlertSlaState SlaState { get; init; } = AlertSlaState.Unknown;
 
     /// <summary>
     /// Display text for the SLA badge.

@@ -6,8 +6,9 @@ public record ReportDefinition(
     bool Enabled, string? LastRunAt, string? NextRunAt, string CreatedAt, string UpdatedAt);
 
 /// <summary>
-/// OutputFormat defaults to "pdf" and Enabled to true, so a create request naming only Name and
-/// FilterJson yields an active report; CronExpr left null means no schedule.
+/// OutputFormat defaults to "pdf" and IsActive to true, so a create request naming only Name and
+/// FilterJson yields an active report; CronExpr left null means no schedule. Recipients is a JSON
+/// array of addresses; FilterPresetId, when set, names a saved filter instead of FilterJson.
 /// </summary>
 public record ReportCreate(
     string Name,
@@ -15,8 +16,9 @@ public record ReportCreate(
     string? Description = null,
     string OutputFormat = "pdf",
     string? CronExpr = null,
-    string? RecipientsJson = null,
-    bool Enabled = true);
+    string? Recipients = null,
+    bool IsActive = true,
+    int? FilterPresetId = null);
 
 public record ReportRun(
     int Id,
