@@ -164,7 +164,7 @@ public class AssetInventoryClient : IAssetInventoryClient
         RackLocation: TryGetString(entry, "rack_location"),
         Latitude: TryGetDouble(entry, "latitude"),
         Longitude: TryGetDouble(entry, "longitude"),
-        RegisteredAt: TryGetString(entry, "created_at"),
+        CreatedAt: TryGetString(entry, "created_at"),
         LastSeen: TryGetString(entry, "last_seen"),
         WarrantyStatus: TryGetString(entry, "warranty_status"),
         WarrantyDaysLeft: TryGetInt(entry, "warranty_days_left"),

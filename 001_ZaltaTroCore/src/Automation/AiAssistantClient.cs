@@ -364,7 +364,7 @@ public class AiAssistantClient : IAiAssistantClient
             NoMatch: noMatch,
             Guardrail: TryGetString(doc, "guardrail"),
             Locale: TryGetString(doc, "locale"),
-            Actions: actions);
+            ProposedActions: actions);
     }
 
     private static ProposedAction ParseProposedAction(JsonElement item)

@@ -137,7 +137,7 @@ public class SelfHealingClient : ISelfHealingClient
                     DeviceId: GetInt(item, "device_id") ?? 0,
                     DeviceName: GetString(item, "device_name"),
                     ActionType: GetString(item, "action_type") ?? string.Empty,
-                    Payload: item.TryGetProperty("payload", out var payloadEl)
+                    PayloadJson: item.TryGetProperty("payload", out var payloadEl)
                         && payloadEl.ValueKind != JsonValueKind.Null
                             ? payloadEl.GetRawText()
                             : null,
@@ -402,7 +402,7 @@ public class SelfHealingClient : ISelfHealingClient
                     Enabled: item.TryGetProperty("enabled", out var enabledEl) && IsTruthy(enabledEl),
                     TriggerType: GetString(item, "trigger_type") ?? string.Empty,
                     ActionType: GetString(item, "action_type") ?? string.Empty,
-                    ActionParams: item.TryGetProperty("action_params", out var paramsEl)
+                    ActionParamsJson: item.TryGetProperty("action_params", out var paramsEl)
                         && paramsEl.ValueKind != JsonValueKind.Null
                             ? paramsEl.GetRawText()
                             : null,
