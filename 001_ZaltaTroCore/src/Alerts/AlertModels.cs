@@ -66,5 +66,5 @@ public interface IAlertInboxClient
     Task<AlertInboxResult> GetHistoryAlertsAsync(int limit = 200);
     Task<AlertActionResult> AcknowledgeAlertAsync(int alertId);
     Task<AlertActionResult> AcknowledgeHistoryAlertAsync(int alertId);
-    Task<AlarmStats> GetAlarmStatsAsync();
+    Task<AlarmStats?> GetAlarmStatsAsync();
 }
