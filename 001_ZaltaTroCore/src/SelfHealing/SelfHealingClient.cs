@@ -455,7 +455,7 @@ public class SelfHealingClient : ISelfHealingClient
             ["trigger_type"] = rule.TriggerType,
             ["action"] = rule.ActionType,
             ["target_type"] = rule.TargetType,
-            ["cooldown_sec"] = rule.CooldownSec,
+            ["cooldown_sec"] = rule.CooldownSeconds,
             ["max_retries"] = rule.MaxRetries,
             ["enabled"] = rule.Enabled
         };

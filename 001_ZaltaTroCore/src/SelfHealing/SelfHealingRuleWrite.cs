@@ -8,6 +8,6 @@ public record SelfHealingRuleWrite(
     string TriggerType,
     string ActionType,
     string TargetType,
-    int CooldownSec,
+    int CooldownSeconds,
     int MaxRetries,
     bool Enabled);

@@ -262,7 +262,7 @@ namespace ZaltaTro.App.Tabs
                     await _accessClient.CreatePersonAsync(new PersonCreate(
                         name,
                         EmptyToNull(PersonMacBox.Text),
-                        BadgeCode: EmptyToNull(PersonBadgeBox.Text),
+                        BadgeUid: EmptyToNull(PersonBadgeBox.Text),
                         Role: string.IsNullOrWhiteSpace(PersonRoleBox.Text) ? "guest" : PersonRoleBox.Text.Trim(),
                         SiteId: siteId));
                     PersonNameBox.Clear();

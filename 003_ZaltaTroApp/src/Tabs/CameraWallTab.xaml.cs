@@ -167,9 +167,9 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
             if (_disposed || !_liveWallActive) return;
 
             var settings = new WallSpotlightRule(
-                IsEnabled: true,
-                CameraId: null,
-                SoundKeyword: null,
+                Enabled: true,
+                DeviceId: null,
+                EventTypeContains: null,
                 SpotlightSeconds: _preferenceStore.LoadWallSpotlightSeconds());
 
             var outcome = WallSpotlightDecider.Decide(events, settings, _spotlightHighWaterMark);

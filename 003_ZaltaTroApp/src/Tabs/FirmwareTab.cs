@@ -228,7 +228,7 @@ public partial class FirmwareTab : UserControl, IDisposable
         {
             // Null filters and page 0 request the first unfiltered page. Devices past the first
             // 100 never appear, so they always get Unknown freshness in the upgrade gate.
-            var page = await _assetInventoryClient.GetAssetsAsync(null, null, pageSize: 100, page: 0);
+            var page = await _assetInventoryClient.GetAssetsAsync(null, null, limit: 100, offset: 0);
             if (token.IsCancellationRequested) return;
             DeviceStatusGrid.ItemsSource = page.Assets;
         }

@@ -91,7 +91,7 @@ public partial class NotificationsTab : UserControl
             try
             {
                 await _notificationsClient.CreateSubscriptionAsync(
-                    new NotificationSubscriptionRequest(channel, target, severity, CamerasFilter: null));
+                    new NotificationSubscriptionRequest(channel, target, severity, DeviceFilter: null));
                 StatusText.Text = $"Subscription added at {DateTime.Now:t}.";
                 TargetBox.Text = "";
             }

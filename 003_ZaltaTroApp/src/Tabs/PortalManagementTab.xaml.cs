@@ -1313,11 +1313,11 @@ public partial class PortalManagementTab : UserControl
 
         var options = new VoucherBatchCreate(
             Count: count,
-            DurationMinutes: durationMinutes,
+            DurationMin: durationMinutes,
             DataLimitMb: dataLimitMb,
-            BandwidthLimitMbps: bandwidthLimitMbps,
+            BandwidthMbps: bandwidthLimitMbps,
             MaxDevices: maxDevices,
-            PriceAmount: priceAmount,
+            Price: priceAmount,
             Currency: NormalizeOptionalText(VoucherCurrencyBox.Text));
 
         await RunBusyAsync(async () =>
