@@ -52,8 +52,8 @@ public class InboxStreamClient : IInboxStreamClient
     {
         lock (_gate)
         {
+            // Not disposed: the running loop may still be reading the cancelled token.
             _cts?.Cancel();
-            _cts?.Dispose();
             _cts = null;
         }
     }
