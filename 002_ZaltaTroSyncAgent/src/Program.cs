@@ -1,7 +1,43 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using ZaltaTro.Core.SyncAgentService;
+using ZaltaTro.SyncAgent.ServiceInstall;
+using ZaltaTro.SyncAgent.Services;
+
 namespace ZaltaTro.SyncAgent;
 
-// The agent's start; its modes (version query, install run, service run) come with the sync agent issue.
+/// <summary>
+/// The agent's start. Three modes: the version query (<c>--version</c>, read by the app's
+/// SyncAgentBundledVersionProbe), the install run (<c>--install</c>, started elevated by the
+/// app; its exit code is a <see cref="ServiceInstallExitCode"/>), and, with no argument, the
+/// service run under the Windows service manager (or in the console elsewhere).
+/// </summary>
 internal static class Program
 {
-    private static int Main(string[] args) => 0;
+    private static int Main(string[] args)
+    {
+        var mode = args.Length > 0 ? args[0] : string.Empty;
+
+        if (mode == SyncAgentBundledVersionProbe.VersionArgument)
+        {
+            Console.WriteLine(SyncAgentVersion.Current);
+            return 0;
+        }
+
+        if (mode == SyncAgentServiceLauncher.InstallArgument)
+        {
+            var plan = new ServiceInstallPlan(
+                AppContext.BaseDirectory,
+                Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData));
+            return (int)new ServiceInstaller(plan, SyncAgentVersion.Current).Run();
+        }
+
+        var builder = Host.CreateApplicationBuilder(args);
+        // Outside the service manager (a console run, or not Windows) this is a no-op and the
+        // host runs until Ctrl+C.
+        builder.Services.AddWindowsService(options => options.ServiceName = ServiceInstallPlan.ServiceName);
+        builder.Services.AddHostedService(_ => SyncAgentWorker.CreateDefault());
+        builder.Build().Run();
+        return 0;
+    }
 }

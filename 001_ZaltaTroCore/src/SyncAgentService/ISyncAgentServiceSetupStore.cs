@@ -37,6 +37,11 @@ public enum SyncAgentServiceSetupAction
     SkipPresenceUnknown = 5,
     SkipUnrecognisedState = 6,
     SkipNotWindows = 7,
+    /// <summary>
+    /// Nothing to do: the service is present, its version matches and the stored state already
+    /// says Installed.
+    /// </summary>
+    None = 8,
 }
 /// <summary>
 /// Persisted through ISyncAgentServiceSetupStore, so existing numeric values must keep their
