@@ -1,6 +1,11 @@
 using ZaltaTro.Core;
 using ZaltaTro.Core.Auth;
+using ZaltaTro.Core.Fleet;
+using ZaltaTro.Core.Surveillance;
+using ZaltaTro.SyncAgent.Credentials;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -15,6 +20,59 @@ namespace ZaltaTro.App;
 public static class SyncAgentProvisioning
 {
     internal const string ServiceTokenName = "FenvoRix SyncAgent Service";
+
+    /// <summary>
+    /// Writes the bundle the sync agent loads: the session's API token, the service token (the
+    /// stored one while it still validates, else a freshly minted one), the site, and the stored
+    /// credentials of the exportable devices (the site's devices and cameras with a local poll
+    /// plan whose type carries a credential).
+    /// </summary>
+    public static async Task ProvisionAsync(
+        string apiToken,
+        ICameraClient cameraClient,
+        IDeviceListClient deviceListClient,
+        ILocalDeviceCredentialStore localCredentialStore,
+        ISyncAgentCredentialStore agentCredentialStore,
+        int? siteId,
+        Func<string, CancellationToken, Task<bool>>? validateToken = null,
+        Func<CancellationToken, Task<string?>>? mintToken = null,
+        CancellationToken cancellationToken = default)
+    {
+        var existing = await agentCredentialStore.LoadAsync(cancellationToken);
+        var serviceToken = existing?.ServiceApiToken;
+        if (!string.IsNullOrWhiteSpace(serviceToken) && validateToken is not null
+            && !await validateToken(serviceToken, cancellationToken))
+        {
+            serviceToken = null;
+        }
+        if (string.IsNullOrWhiteSpace(serviceToken) && mintToken is not null)
+        {
+            serviceToken = await mintToken(cancellationToken);
+        }
+
+        // Cameras listed by the camera endpoint are devices too; the device list's row wins when
+        // both name the same id.
+        var inventory = new List<FleetDevice>(await deviceListClient.GetAllDevicesAsync(bypassCache: true));
+        inventory.AddRange((await cameraClient.GetCamerasAsync()).Select(c =>
+            new FleetDevice(c.Id, c.Name, "", c.Ip, c.Status, c.Model, c.DeviceType)));
+        if (siteId is int site)
+        {
+            inventory = inventory.Where(d => d.SiteId is null || d.SiteId == site).ToList();
+        }
+
+        var exportable = SyncAgentCredentialExport.SelectExportableDeviceIds(localCredentialStore.GetAllDeviceIds(), inventory);
+        var deviceTypeById = new Dictionary<int, string>();
+        foreach (var device in inventory)
+        {
+            if (device.DeviceType is not null)
+                deviceTypeById.TryAdd(device.Id, device.DeviceType);
+        }
+        var carried = SyncAgentCredentialSelector.Select(exportable, localCredentialStore.LoadCredential, deviceTypeById);
+
+        await agentCredentialStore.SaveAsync(
+            new SyncAgentCredentialBundle(apiToken, carried, siteId, string.IsNullOrWhiteSpace(serviceToken) ? null : serviceToken),
+            cancellationToken);
+    }
 
     /// <summary>
     /// Returns a validator that reports whether the candidate token is accepted by the
