@@ -15,6 +15,11 @@ public class MediaElement : Control
     public event RoutedEventHandler? MediaOpened;
     public event RoutedEventHandler? MediaEnded;
 
+    /// <summary>Raised once per rendered video frame; never raised here, as nothing is rendered.</summary>
+#pragma warning disable CS0067 // never raised: the stand-in renders nothing
+    public event EventHandler<RenderingVideoEventArgs>? RenderingVideo;
+#pragma warning restore CS0067
+
     public Uri? Source { get; private set; }
     public bool IsOpen { get; private set; }
     public bool IsPlaying { get; private set; }
@@ -23,6 +28,18 @@ public class MediaElement : Control
 
     /// <summary>Length of the open media; null while unknown (nothing is decoded here).</summary>
     public TimeSpan? NaturalDuration { get; private set; }
+
+    /// <summary>Name of the hardware decoder in use; null, as nothing is decoded here.</summary>
+    public string? VideoHardwareDecoder => null;
+
+    /// <summary>Bit rate of the stream being decoded; 0, as nothing is decoded here.</summary>
+    public long DecodingBitRate => 0;
+
+    /// <summary>Whether the player is waiting for data; never, as nothing is read here.</summary>
+    public bool IsBuffering => false;
+
+    /// <summary>Packets read but not yet decoded; none here.</summary>
+    public int PacketBufferCount => 0;
 
     public Task<bool> Open(Uri uri)
     {
