@@ -6,131 +6,155 @@ using System.Text;
 namespace ZaltaTro.Core.Surveillance;
 
 /// <summary>
-/// The device answered 401 without offering HTTP Digest, so the Digest exchange cannot go on.
-/// Carries status 401, so callers that treat an Unauthorized <see cref="HttpRequestException"/>
-/// as "credentials rejected" treat this the same way.
+/// Thrown when an XAI CGI device answers 401 without offering a Digest challenge, so there is
+/// nothing to answer with the stored credential. Carries status 401, so a caller that treats an
+/// Unauthorized <see cref="HttpRequestException"/> as "credential rejected" treats this alike.
 /// </summary>
 public class DigestChallengeMissingException : HttpRequestException
 {
-    public DigestChallengeMissingException(string deviceIp)
-        : base($"Device at {deviceIp} answered 401 without a Digest challenge.", null, HttpStatusCode.Unauthorized)
-    {
-    }
+    public DigestChallengeMissingException(string message) : base(message, null, HttpStatusCode.Unauthorized) { }
 }
 
 /// <summary>
-/// HTTP Digest (RFC 7616, MD5) for the camera/NVR LAN CGIs, shared by every CGI client. The
-/// request goes out once without credentials; a 401 carrying a Digest challenge is answered by
-/// sending it again with the computed Authorization header.
+/// HTTP Digest auth (RFC 7616 / RFC 2617, MD5 and MD5-sess) for the XAI device CGI. A request is
+/// first sent without credentials; a 401 carrying a Digest challenge is answered once with the
+/// computed response. The caller owns the returned response and checks its status: a second 401
+/// (wrong credential) comes back as is.
 /// </summary>
 public static class XaiCgiDigest
 {
-    /// <summary>GET <paramref name="pathAndQuery"/> on <c>http://deviceIp</c> with Digest auth.</summary>
-    public static Task<HttpResponseMessage> GetAsync(HttpClient httpClient, string deviceIp, string pathAndQuery,
-        string username, string password, CancellationToken cancellationToken = default) =>
+    public static Task<HttpResponseMessage> GetAsync(
+        HttpClient httpClient,
+        string deviceIp,
+        string pathAndQuery,
+        string username,
+        string password,
+        CancellationToken cancellationToken = default) =>
         SendAsync(httpClient, HttpMethod.Get, deviceIp, pathAndQuery, null, username, password, cancellationToken);
 
     /// <summary>
-    /// Sends one request with Digest auth. <paramref name="content"/> builds the body afresh for
-    /// each attempt, since a sent body cannot be sent twice. The caller owns the response; any
-    /// status other than the challenge is returned as it came.
+    /// The same exchange for any method; <paramref name="content"/> builds the body afresh for
+    /// each of the two sends, since a sent body cannot be sent again.
     /// </summary>
-    /// <exception cref="DigestChallengeMissingException">The device answered 401 with no Digest challenge.</exception>
-    public static async Task<HttpResponseMessage> SendAsync(HttpClient httpClient, HttpMethod method, string deviceIp,
-        string pathAndQuery, Func<HttpContent>? content, string username, string password,
+    public static async Task<HttpResponseMessage> SendAsync(
+        HttpClient httpClient,
+        HttpMethod method,
+        string deviceIp,
+        string pathAndQuery,
+        Func<HttpContent>? content,
+        string username,
+        string password,
         CancellationToken cancellationToken = default)
     {
         var uri = new Uri($"http://{deviceIp}{pathAndQuery}");
+        HttpResponseMessage first;
         using (var probe = new HttpRequestMessage(method, uri) { Content = content?.Invoke() })
-        {
-            var first = await httpClient.SendAsync(probe, cancellationToken);
-            if (first.StatusCode != HttpStatusCode.Unauthorized)
-            {
-                return first;
-            }
+            first = await httpClient.SendAsync(probe, cancellationToken);
+        if (first.StatusCode != HttpStatusCode.Unauthorized)
+            return first;
 
-            var challenge = first.Headers.WwwAuthenticate
-                .FirstOrDefault(h => string.Equals(h.Scheme, "Digest", StringComparison.OrdinalIgnoreCase));
-            first.Dispose();
-            if (string.IsNullOrEmpty(challenge?.Parameter))
-            {
-                throw new DigestChallengeMissingException(deviceIp);
-            }
+        var challenge = first.Headers.WwwAuthenticate
+            .FirstOrDefault(h => string.Equals(h.Scheme, "Digest", StringComparison.OrdinalIgnoreCase));
+        first.Dispose();
+        if (challenge?.Parameter is null)
+            throw new DigestChallengeMissingException($"{deviceIp} answered 401 without a Digest challenge.");
 
-            using var authed = new HttpRequestMessage(method, uri) { Content = content?.Invoke() };
-            authed.Headers.Authorization = new AuthenticationHeaderValue("Digest",
-                BuildAuthorization(challenge.Parameter, method.Method, uri.PathAndQuery, username, password));
-            return await httpClient.SendAsync(authed, cancellationToken);
-        }
+        var authorization = BuildAuthorization(
+            ParseChallenge(challenge.Parameter), method.Method, uri.PathAndQuery, username, password, NewClientNonce());
+        using var request = new HttpRequestMessage(method, uri) { Content = content?.Invoke() };
+        request.Headers.Authorization = new AuthenticationHeaderValue("Digest", authorization);
+        return await httpClient.SendAsync(request, cancellationToken);
     }
 
     /// <summary>
-    /// The Authorization parameters answering <paramref name="challenge"/> (the WWW-Authenticate
-    /// parameters after "Digest"). With <c>qop=auth</c> offered, a fresh client nonce is used and
-    /// the nonce count is 1, since every request starts its own exchange.
+    /// Builds the credentials part of the Authorization header (everything after "Digest ").
+    /// With a qop offering "auth" the response is MD5(HA1:nonce:nc:cnonce:qop:HA2); without qop
+    /// it is the RFC 2069 form MD5(HA1:nonce:HA2). MD5-sess folds nonce and cnonce into HA1.
     /// </summary>
-    public static string BuildAuthorization(string challenge, string method, string digestUri, string username,
-        string password, string? clientNonce = null)
+    internal static string BuildAuthorization(
+        IReadOnlyDictionary<string, string> challenge,
+        string method,
+        string digestUri,
+        string username,
+        string password,
+        string cnonce)
     {
-        var fields = ParseChallenge(challenge);
-        fields.TryGetValue("realm", out var realm);
-        fields.TryGetValue("nonce", out var nonce);
-        fields.TryGetValue("opaque", out var opaque);
-        fields.TryGetValue("algorithm", out var algorithm);
-        var qopOffered = fields.TryGetValue("qop", out var qopList)
-            && qopList.Split(',').Any(q => q.Trim().Equals("auth", StringComparison.OrdinalIgnoreCase));
+        var realm = challenge.GetValueOrDefault("realm") ?? string.Empty;
+        var nonce = challenge.GetValueOrDefault("nonce")
+            ?? throw new DigestChallengeMissingException("Digest challenge has no nonce.");
+        var algorithm = challenge.GetValueOrDefault("algorithm") ?? "MD5";
+        var sess = algorithm.Equals("MD5-sess", StringComparison.OrdinalIgnoreCase);
+        if (!sess && !algorithm.Equals("MD5", StringComparison.OrdinalIgnoreCase))
+            throw new DigestChallengeMissingException($"Digest algorithm '{algorithm}' is not supported.");
+
+        var qopOffered = challenge.GetValueOrDefault("qop");
+        var useQop = qopOffered is not null && qopOffered
+            .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+            .Any(q => q.Equals("auth", StringComparison.OrdinalIgnoreCase));
+        const string nc = "00000001";
 
         var ha1 = Md5Hex($"{username}:{realm}:{password}");
+        if (sess)
+            ha1 = Md5Hex($"{ha1}:{nonce}:{cnonce}");
         var ha2 = Md5Hex($"{method}:{digestUri}");
+        var response = useQop
+            ? Md5Hex($"{ha1}:{nonce}:{nc}:{cnonce}:auth:{ha2}")
+            : Md5Hex($"{ha1}:{nonce}:{ha2}");
+
         var sb = new StringBuilder();
-        sb.Append($"username=\"{username}\", realm=\"{realm}\", nonce=\"{nonce}\", uri=\"{digestUri}\"");
-        if (qopOffered)
-        {
-            var cnonce = clientNonce ?? Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
-            const string nc = "00000001";
-            sb.Append($", qop=auth, nc={nc}, cnonce=\"{cnonce}\", response=\"{Md5Hex($"{ha1}:{nonce}:{nc}:{cnonce}:auth:{ha2}")}\"");
-        }
-        else
-        {
-            sb.Append($", response=\"{Md5Hex($"{ha1}:{nonce}:{ha2}")}\"");
-        }
-        if (!string.IsNullOrEmpty(opaque)) sb.Append($", opaque=\"{opaque}\"");
-        if (!string.IsNullOrEmpty(algorithm)) sb.Append($", algorithm={algorithm}");
+        sb.Append($"username=\"{Quote(username)}\", realm=\"{Quote(realm)}\", nonce=\"{Quote(nonce)}\", uri=\"{Quote(digestUri)}\"");
+        sb.Append($", algorithm={algorithm}, response=\"{response}\"");
+        if (challenge.TryGetValue("opaque", out var opaque))
+            sb.Append($", opaque=\"{Quote(opaque)}\"");
+        if (useQop)
+            sb.Append($", qop=auth, nc={nc}, cnonce=\"{cnonce}\"");
         return sb.ToString();
     }
 
-    /// <summary>Splits <c>key="value", key=value</c> pairs; commas inside quotes stay in the value.</summary>
-    private static Dictionary<string, string> ParseChallenge(string challenge)
+    /// <summary>
+    /// Splits a challenge's auth-params (<c>realm="x", nonce="y", qop="auth,auth-int"</c>) into a
+    /// name → value map. Quoted values may hold commas and backslash-escaped characters; names
+    /// compare ignoring case.
+    /// </summary>
+    internal static Dictionary<string, string> ParseChallenge(string parameter)
     {
-        var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var i = 0;
-        while (i < challenge.Length)
+        while (i < parameter.Length)
         {
-            while (i < challenge.Length && (challenge[i] == ',' || char.IsWhiteSpace(challenge[i]))) i++;
-            var eq = challenge.IndexOf('=', i);
-            if (eq < 0) break;
-            var key = challenge[i..eq].Trim();
-            i = eq + 1;
-            string value;
-            if (i < challenge.Length && challenge[i] == '"')
+            while (i < parameter.Length && (parameter[i] == ',' || char.IsWhiteSpace(parameter[i]))) i++;
+            var nameStart = i;
+            while (i < parameter.Length && parameter[i] != '=' && parameter[i] != ',') i++;
+            var name = parameter[nameStart..i].Trim();
+            if (i >= parameter.Length || parameter[i] != '=')
+                continue;
+            i++;
+            while (i < parameter.Length && char.IsWhiteSpace(parameter[i])) i++;
+            var value = new StringBuilder();
+            if (i < parameter.Length && parameter[i] == '"')
             {
-                var close = challenge.IndexOf('"', i + 1);
-                if (close < 0) close = challenge.Length;
-                value = challenge[(i + 1)..close];
-                i = close + 1;
+                i++;
+                while (i < parameter.Length && parameter[i] != '"')
+                {
+                    if (parameter[i] == '\\' && i + 1 < parameter.Length) i++;
+                    value.Append(parameter[i++]);
+                }
+                i++;
             }
             else
             {
-                var comma = challenge.IndexOf(',', i);
-                if (comma < 0) comma = challenge.Length;
-                value = challenge[i..comma].Trim();
-                i = comma;
+                while (i < parameter.Length && parameter[i] != ',') value.Append(parameter[i++]);
             }
-            fields[key] = value;
+            if (name.Length > 0)
+                result[name] = value.ToString().Trim();
         }
-        return fields;
+        return result;
     }
+
+    private static string NewClientNonce() => Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
 
     private static string Md5Hex(string text) =>
         Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
+
+    private static string Quote(string value) => value.Replace("\\", "\\\\").Replace("\"", "\\\"");
 }
