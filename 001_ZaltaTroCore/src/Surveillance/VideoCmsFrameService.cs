@@ -4,7 +4,7 @@ namespace ZaltaTro.Core.Surveillance;
 /// One frame decoded to raw pixels by the platform's decoder: interleaved BGR(A) bytes,
 /// <paramref name="BytesPerPixel"/> per pixel, row by row.
 /// </summary>
-public sealed record DecodedFrame(int Width, int Height, byte[] Pixels, int BytesPerPixel);
+public sealed record DecodedFrame(byte[] Pixels, int Width, int Height, int BytesPerPixel);
 
 /// <summary>
 /// What one tile's snapshot came to: the JPEG when it shows real video, otherwise the status
