@@ -26,7 +26,7 @@ public class FfmpegProvisioningException : Exception
 }
 
 /// <summary>
-/// Accepts an optional <paramref name="downloader"/> delegate: when ffmpeg.exe is missing from the
+/// Accepts an optional <paramref name="runDownload"/> delegate: when ffmpeg.exe is missing from the
 /// bundled directories and the install directory, this downloads a build into the install
 /// directory and re-probes. The downloader is injected so tests never hit the network.
 /// </summary>
@@ -36,22 +36,22 @@ public class FfmpegLocator : IFfmpegLocator
     private readonly Func<string, CancellationToken, Task>? _downloader;
     private readonly IReadOnlyList<string> _bundledProbeDirectories;
 
-    public FfmpegLocator(string installDirectory, Func<string, CancellationToken, Task>? downloader)
-        : this(installDirectory, downloader, null)
+    public FfmpegLocator(string downloadDirectory, Func<string, CancellationToken, Task>? runDownload)
+        : this(downloadDirectory, runDownload, null)
     {
     }
 
-    /// <param name="bundledProbeDirectories">
+    /// <param name="extraDirectories">
     /// Directories probed for <c>ffmpeg.exe</c> BEFORE falling back to
-    /// <paramref name="installDirectory"/>. A bundled ffmpeg short-circuits before the
+    /// <paramref name="downloadDirectory"/>. A bundled ffmpeg short-circuits before the
     /// <see cref="InstallDirectoryGuard"/> check, which exists to stop runtime downloads
     /// from landing in the install directory, not to hide bundled binaries.
     /// </param>
-    public FfmpegLocator(string installDirectory, Func<string, CancellationToken, Task>? downloader, IReadOnlyList<string>? bundledProbeDirectories)
+    public FfmpegLocator(string downloadDirectory, Func<string, CancellationToken, Task>? runDownload, IReadOnlyList<string>? extraDirectories)
     {
-        _installDirectory = installDirectory;
-        _downloader = downloader;
-        _bundledProbeDirectories = bundledProbeDirectories ?? Array.Empty<string>();
+        _installDirectory = downloadDirectory;
+        _downloader = runDownload;
+        _bundledProbeDirectories = extraDirectories ?? Array.Empty<string>();
     }
 
     public async Task<string> GetFfmpegPathAsync(CancellationToken cancellationToken = default)

@@ -1881,11 +1881,11 @@ public class NvrClient : INvrClient
         Dictionary<string, object?> body = new()
         {
             ["camera_device_id"] = request.CameraDeviceId,
-            ["source_address"] = request.SourceAddress,
-            ["source_port"] = request.SourcePort,
-            ["access_protocol"] = request.AccessProtocol,
-            ["login_name"] = request.LoginName,
-            ["password"] = request.Password ?? "",
+            ["source_address"] = request.DeviceAddress,
+            ["source_port"] = request.DevicePort,
+            ["access_protocol"] = request.DeviceAccessProtocol,
+            ["login_name"] = request.DeviceLoginName,
+            ["password"] = request.DevicePasswordSecret ?? "",
         };
         HttpRequestMessage httpRequest = new(
             HttpMethod.Put,
@@ -1918,16 +1918,16 @@ public class NvrClient : INvrClient
         Dictionary<string, object?> body = new()
         {
             ["camera_device_id"] = request.CameraDeviceId,
-            ["source_address"] = request.SourceAddress,
-            ["source_port"] = request.SourcePort,
-            ["access_protocol"] = request.AccessProtocol,
-            ["login_name"] = request.LoginName,
+            ["source_address"] = request.DeviceAddress,
+            ["source_port"] = request.DevicePort,
+            ["access_protocol"] = request.DeviceAccessProtocol,
+            ["login_name"] = request.DeviceLoginName,
         };
         // On PATCH the password key is present only when PasswordProvided is set. When it is not
         // set the key is absent, whereas a provided null password goes out as an empty string.
-        if (request.PasswordProvided)
+        if (request.DevicePasswordProvided)
         {
-            body["password"] = request.Password ?? "";
+            body["password"] = request.DevicePasswordSecret ?? "";
         }
         HttpRequestMessage httpRequest = new(
             HttpMethod.Patch,

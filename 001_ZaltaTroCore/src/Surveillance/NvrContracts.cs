@@ -42,12 +42,12 @@ public record NvrChannelOperationStatus(
 /// </summary>
 public record NvrChannelSourceWriteRequest(
     int? CameraDeviceId,
-    string? SourceAddress,
-    int? SourcePort,
-    int? AccessProtocol,
-    string? LoginName,
-    string? Password,
-    bool PasswordProvided);
+    string? DeviceAddress,
+    int? DevicePort,
+    int? DeviceAccessProtocol,
+    string? DeviceLoginName,
+    string? DevicePasswordSecret,
+    bool DevicePasswordProvided);
 
 /// <summary>
 /// One segment of an NVR week plan: begin/end time and arming type.
