@@ -19,7 +19,7 @@ public class DetectionEventStore
     /// Safe to call on every start, since both the table and the index are created only if missing;
     /// it must run before the first insert or query.
     /// </summary>
-    public async Task InitializeAsync()
+    public async Task EnsureInstalledAsync()
     {
         await using var connection = new SqliteConnection(_connectionString);
         await connection.OpenAsync();
@@ -119,6 +119,27 @@ public class DetectionEventStore
     }
 
     /// <summary>
+    /// When each of the camera's detections happened in its footage: the segment's start (from
+    /// its file name) plus the detection's offset, in ascending order. A row whose segment name
+    /// carries no start time (a live sample) falls back to when it was recorded. Event-first
+    /// retention keeps the footage around these instants.
+    /// </summary>
+    public async Task<IReadOnlyList<DateTime>> ListEventTimesAsync(string cameraId)
+    {
+        var events = await QueryByCameraAsync(cameraId);
+        return events
+            .Select(e => EventRetentionPlanner.TryParseSegmentStartUtc(e.SegmentPath, out var segmentStartUtc)
+                ? segmentStartUtc.AddSeconds(e.TimestampOffsetSeconds)
+                : e.RecordedAtUtc)
+            .Order()
+            .ToList();
+    }
+
+    /// <summary>The newest rows across all cameras, as <see cref="QueryRecentAsync"/> reads them.</summary>
+    public Task<IReadOnlyList<DetectionEvent>> QueryAsync(DetectionEventQuery query) =>
+        QueryRecentAsync(limit: query.Limit);
+
+    /// <summary>
     /// Returns the newest rows first, at most limit of them, across all cameras.
     /// </summary>
     public async Task<IReadOnlyList<DetectionEvent>> QueryRecentAsync(DateTime? since = null, int limit = 200)
@@ -157,4 +178,10 @@ public class DetectionEventStore
 
         return results;
     }
+}
+
+/// <summary>A query of the newest detection events: at most <see cref="Limit"/> rows.</summary>
+public sealed record DetectionEventQuery
+{
+    public int Limit { get; init; } = 200;
 }
