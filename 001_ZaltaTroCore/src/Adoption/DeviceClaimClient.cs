@@ -56,7 +56,7 @@ public class DeviceClaimClient : IDeviceClaimClient
             // string throws.
             var detail = root.TryGetProperty("detail", out var d) ? d.GetString() : "Claim failed";
             // The HTTP status is passed through so that callers can tell kinds of failure apart.
-            return new DeviceClaimResult(Success: false, DeviceId: null, Status: null, Detail: detail, HttpStatus: (int)response.StatusCode);
+            return new DeviceClaimResult(Success: false, DeviceId: null, ZtpStatus: null, ErrorMessage: detail, StatusCode: (int)response.StatusCode);
         }
 
         string? deviceId = null;
@@ -77,6 +77,6 @@ public class DeviceClaimClient : IDeviceClaimClient
             status = statusEl.GetString();
         }
 
-        return new DeviceClaimResult(Success: true, DeviceId: deviceId, Status: status, Detail: null, HttpStatus: (int)response.StatusCode);
+        return new DeviceClaimResult(Success: true, DeviceId: deviceId, ZtpStatus: status, ErrorMessage: null, StatusCode: (int)response.StatusCode);
     }
 }

@@ -17,7 +17,7 @@ public record AlarmTemplate(
 /// </summary>
 public record AlarmTemplatesResult(
     IReadOnlyList<AlarmTemplate> Templates,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

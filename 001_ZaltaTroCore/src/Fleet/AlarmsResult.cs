@@ -14,7 +14,7 @@ namespace ZaltaTro.Core.Fleet;
 public record AlarmsResult(
     IReadOnlyList<AlarmEntry> Alarms,
     int Total,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

@@ -154,12 +154,12 @@ public class DeviceListClient : IDeviceListClient
             UpdatedAt: item.TryGetProperty("updated_at", out var updatedAtProp) ? TryParseDateTime(updatedAtProp) : null,
             SiteId: item.TryGetProperty("site_id", out var siteIdProp) && siteIdProp.ValueKind == JsonValueKind.Number ? siteIdProp.GetInt32() : null,
             ProtocolVersion: item.TryGetProperty("protocol_version", out var protocolVersionProp) ? protocolVersionProp.GetString() : null,
-            OfflineReason: item.TryGetProperty("offline_reason", out var offlineReasonProp) && offlineReasonProp.ValueKind == JsonValueKind.String ? offlineReasonProp.GetString() : null,
+            OfflineReasonFromServer: item.TryGetProperty("offline_reason", out var offlineReasonProp) && offlineReasonProp.ValueKind == JsonValueKind.String ? offlineReasonProp.GetString() : null,
             OfflineReasonDetail: item.TryGetProperty("offline_reason_detail", out var offlineReasonDetailProp) && offlineReasonDetailProp.ValueKind == JsonValueKind.String ? offlineReasonDetailProp.GetString() : null,
             DriverType: item.TryGetProperty("driver_type", out var driverTypeProp) && driverTypeProp.ValueKind == JsonValueKind.String ? driverTypeProp.GetString() : null,
             CloudPrtId: item.TryGetProperty("cloud_prtid", out var cloudPrtIdProp) && cloudPrtIdProp.ValueKind == JsonValueKind.String ? cloudPrtIdProp.GetString() : null,
             CloudCltId: item.TryGetProperty("cloud_cltid", out var cloudCltIdProp) && cloudCltIdProp.ValueKind == JsonValueKind.String ? cloudCltIdProp.GetString() : null,
-            HasPassword: item.TryGetProperty("password", out var passwordProp) && passwordProp.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(passwordProp.GetString()),
+            HasStoredCredential: item.TryGetProperty("password", out var passwordProp) && passwordProp.ValueKind == JsonValueKind.String && !string.IsNullOrWhiteSpace(passwordProp.GetString()),
             IsCrossSubnet: item.TryGetProperty("is_cross_subnet", out var isCrossSubnetProp) && isCrossSubnetProp.ValueKind == JsonValueKind.True,
             LastSeen: item.TryGetProperty("last_seen", out var lastSeenProp) ? TryParseDateTime(lastSeenProp) : null,
             ControllerSn: item.TryGetProperty("controller_sn", out var controllerSnProp) && controllerSnProp.ValueKind == JsonValueKind.String ? controllerSnProp.GetString() : null);
@@ -889,8 +889,8 @@ public class DeviceListClient : IDeviceListClient
         // All four fields are required. A missing one or a wrong type throws instead of
         // defaulting.
         return new ThinApAutoOptimizeResult(
-            Channel2g: root.GetProperty("channel_2g").GetInt32(),
-            Channel5g: root.GetProperty("channel_5g").GetInt32(),
+            Channel2G: root.GetProperty("channel_2g").GetInt32(),
+            Channel5G: root.GetProperty("channel_5g").GetInt32(),
             TxPowerDbm: root.GetProperty("tx_power_dbm").GetInt32(),
             Pushed: root.GetProperty("pushed").GetBoolean());
     }

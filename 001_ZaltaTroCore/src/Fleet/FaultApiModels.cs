@@ -10,7 +10,7 @@ namespace ZaltaTro.Core.Fleet;
 public record TrapsResult(
     IReadOnlyList<TrapEntry> Traps,
     int Total,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>
@@ -28,7 +28,7 @@ public record TrapStats(
     int Critical,
     int Last24h,
     int Last7d,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     public static TrapStats Empty(string? errorMessage) =>
@@ -121,7 +121,7 @@ public record SyslogEntry(
 public record SyslogResult(
     IReadOnlyList<SyslogEntry> Entries,
     int Total,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

@@ -43,6 +43,16 @@ public partial record FleetDevice(
     public string ControllerDisplay =>
         string.IsNullOrWhiteSpace(ControllerSn) ? "—" : ControllerSn!;
 
+    /// <summary>The facts of this row that decide its offline reason.</summary>
+    private OfflineReason.Inputs OfflineReasonInputs => new(
+        Status,
+        Ip,
+        HasCloudIdentity: !string.IsNullOrWhiteSpace(CloudPrtId) || !string.IsNullOrWhiteSpace(CloudCltId),
+        IsCrossSubnet,
+        HasSiteBinding: SiteId is not null,
+        DriverType,
+        HasStoredCredential);
+
     /// <summary>Resolved offline reason code, or null.</summary>
     public string? OfflineReasonCode =>
         OfflineReason.ResolveWithServerAnswer(OfflineReasonFromServer, OfflineReasonInputs);

@@ -10,7 +10,7 @@ namespace ZaltaTro.Core.Fleet;
 /// <param name="ErrorMessage">Populated on failure.</param>
 public record HealingRulesResult(
     IReadOnlyList<HealingRule> Rules,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

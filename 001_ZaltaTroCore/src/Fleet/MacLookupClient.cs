@@ -46,7 +46,7 @@ public class MacLookupClient : IMacLookupClient
             ModelHint: root.TryGetProperty("model_hint", out var hint) ? hint.GetString() ?? "" : "",
             Supplier: root.TryGetProperty("supplier", out var supplier) ? supplier.GetString() ?? "" : "",
             Source: root.TryGetProperty("source", out var source) ? source.GetString() ?? "" : "",
-            IsAldaTec: root.TryGetProperty("is_aldatec", out var isAldaTec) && isAldaTec.GetBoolean());
+            IsAldatec: root.TryGetProperty("is_aldatec", out var isAldaTec) && isAldaTec.GetBoolean());
     }
 
     /// <summary>
@@ -62,10 +62,10 @@ public class MacLookupClient : IMacLookupClient
         var root = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         return new MacScanResult(
             TotalHosts: TryGetInt(root, "total_hosts") ?? 0,
-            AldaTecCount: TryGetInt(root, "aldatec_count") ?? 0,
+            AldatecCount: TryGetInt(root, "aldatec_count") ?? 0,
             Subnet: TryGetString(root, "subnet"),
             ScannedAt: TryGetString(root, "scanned_at"),
-            AldaTecDevices: ParseDevices(root, "aldatec_devices"),
+            AldatecDevices: ParseDevices(root, "aldatec_devices"),
             AllDevices: ParseDevices(root, "all_devices"));
     }
 
@@ -154,7 +154,7 @@ public class MacLookupClient : IMacLookupClient
                 Ip: TryGetString(device, "ip") ?? string.Empty,
                 Mac: TryGetString(device, "mac") ?? string.Empty,
                 Brand: TryGetString(device, "brand"),
-                IsAldaTec: device.TryGetProperty("is_aldatec", out var flag) && flag.ValueKind == JsonValueKind.True,
+                IsAldatec: device.TryGetProperty("is_aldatec", out var flag) && flag.ValueKind == JsonValueKind.True,
                 State: TryGetString(device, "state")));
         }
 

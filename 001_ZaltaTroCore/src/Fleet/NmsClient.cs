@@ -405,8 +405,8 @@ public class NmsClient : INmsClient
             Ip: root.TryGetProperty("ip", out var ip) ? ip.GetString() ?? string.Empty : string.Empty,
             Port: root.TryGetProperty("port", out var p) ? p.GetInt32() : 0,
             SnmpVersions: versions,
-            V2c: root.TryGetProperty("v2c", out var v2c) && v2c.ValueKind != JsonValueKind.Null ? v2c.GetRawText() : null,
-            V3: root.TryGetProperty("v3", out var v3) && v3.ValueKind != JsonValueKind.Null ? v3.GetRawText() : null,
+            V2cRaw: root.TryGetProperty("v2c", out var v2c) && v2c.ValueKind != JsonValueKind.Null ? v2c.GetRawText() : null,
+            V3Raw: root.TryGetProperty("v3", out var v3) && v3.ValueKind != JsonValueKind.Null ? v3.GetRawText() : null,
             Recommended: root.TryGetProperty("recommended", out var rec) && rec.ValueKind != JsonValueKind.Null ? rec.GetString() : null);
     }
 
@@ -462,7 +462,7 @@ public class NmsClient : INmsClient
             foreach (var item in hist.EnumerateArray())
                 history.Add(new TrafficHistoryEntry(
                     Ts: item.TryGetProperty("ts", out var t) ? t.GetString() ?? string.Empty : string.Empty,
-                    Ports: item.TryGetProperty("ports", out var p) ? p.GetRawText() : "{}"));
+                    PortsRaw: item.TryGetProperty("ports", out var p) ? p.GetRawText() : "{}"));
 
         return new TrafficHistoryResult(history);
     }
@@ -478,7 +478,7 @@ public class NmsClient : INmsClient
             foreach (var item in hist.EnumerateArray())
                 history.Add(new PortStatusHistoryEntry(
                     Ts: item.TryGetProperty("ts", out var t) ? t.GetString() ?? string.Empty : string.Empty,
-                    Ports: item.TryGetProperty("ports", out var p) ? p.GetRawText() : "{}"));
+                    PortsRaw: item.TryGetProperty("ports", out var p) ? p.GetRawText() : "{}"));
 
         return new PortStatusHistoryResult(history);
     }
@@ -679,9 +679,9 @@ public class NmsClient : INmsClient
                     Name: item.TryGetProperty("name", out var n) ? n.GetString() ?? string.Empty : string.Empty,
                     Enabled: item.TryGetProperty("enabled", out var e) && e.GetBoolean(),
                     TriggerType: item.TryGetProperty("trigger_type", out var tt) ? tt.GetString() ?? string.Empty : string.Empty,
-                    TriggerParams: item.TryGetProperty("trigger_params", out var tp) && tp.ValueKind != JsonValueKind.Null ? tp.GetRawText() : null,
+                    TriggerParamsJson: item.TryGetProperty("trigger_params", out var tp) && tp.ValueKind != JsonValueKind.Null ? tp.GetRawText() : null,
                     ActionType: item.TryGetProperty("action_type", out var at) ? at.GetString() ?? string.Empty : string.Empty,
-                    ActionParams: item.TryGetProperty("action_params", out var ap) && ap.ValueKind != JsonValueKind.Null ? ap.GetRawText() : null,
+                    ActionParamsJson: item.TryGetProperty("action_params", out var ap) && ap.ValueKind != JsonValueKind.Null ? ap.GetRawText() : null,
                     CooldownSeconds: item.TryGetProperty("cooldown_seconds", out var cs) ? cs.GetInt32() : 60,
                     LastTriggered: item.TryGetProperty("last_triggered", out var lt) && lt.ValueKind != JsonValueKind.Null ? lt.GetString() : null,
                     TriggerCount: item.TryGetProperty("trigger_count", out var tc) ? tc.GetInt32() : 0,
@@ -788,9 +788,9 @@ public class NmsClient : INmsClient
             templates.Add(new AlarmTemplate(
                 Name: item.TryGetProperty("name", out var n) ? n.GetString() ?? string.Empty : string.Empty,
                 TriggerType: item.TryGetProperty("trigger_type", out var tt) ? tt.GetString() ?? string.Empty : string.Empty,
-                TriggerParams: item.TryGetProperty("trigger_params", out var tp) && tp.ValueKind != JsonValueKind.Null ? tp.GetRawText() : null,
+                TriggerParamsJson: item.TryGetProperty("trigger_params", out var tp) && tp.ValueKind != JsonValueKind.Null ? tp.GetRawText() : null,
                 ActionType: item.TryGetProperty("action_type", out var at) ? at.GetString() ?? string.Empty : string.Empty,
-                ActionParams: item.TryGetProperty("action_params", out var ap) && ap.ValueKind != JsonValueKind.Null ? ap.GetRawText() : null,
+                ActionParamsJson: item.TryGetProperty("action_params", out var ap) && ap.ValueKind != JsonValueKind.Null ? ap.GetRawText() : null,
                 CooldownSeconds: item.TryGetProperty("cooldown_seconds", out var cs) ? cs.GetInt32() : 60));
         return new AlarmTemplatesResult(templates);
     }

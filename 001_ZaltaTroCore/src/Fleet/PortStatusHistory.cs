@@ -12,7 +12,7 @@ public record PortStatusHistoryEntry(string Ts, string PortsRaw);
 /// </summary>
 public record PortStatusHistoryResult(
     IReadOnlyList<PortStatusHistoryEntry> History,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

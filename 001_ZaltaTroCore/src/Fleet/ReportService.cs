@@ -23,7 +23,7 @@ public record SavedReport(
 
 public record SavedReportsResult(
     IReadOnlyList<SavedReport> Reports,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>
@@ -37,7 +37,7 @@ public record SavedReportsResult(
 public record PerformanceReportBlob(
     byte[]? Bytes,
     string? Filename,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

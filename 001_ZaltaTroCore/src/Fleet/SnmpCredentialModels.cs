@@ -31,7 +31,7 @@ public record SnmpCredential(
 public record SnmpCredentialsResult(
     IReadOnlyList<SnmpCredential> Credentials,
     int Total,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

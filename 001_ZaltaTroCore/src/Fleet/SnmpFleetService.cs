@@ -35,7 +35,7 @@ public record SnmpDiscoverResult(
     string? V2cRaw,
     string? V3Raw,
     string? Recommended,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>
@@ -60,7 +60,7 @@ public record SnmpScanResult(
     int Scanned,
     int Found,
     IReadOnlyList<SnmpScanDevice> Devices,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

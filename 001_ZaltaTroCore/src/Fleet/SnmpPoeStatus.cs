@@ -13,7 +13,7 @@ namespace ZaltaTro.Core.Fleet;
 public record SnmpPoeStatus(
     long TotalPowerMw,
     IReadOnlyList<SnmpPoePort> Ports,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

@@ -16,7 +16,7 @@ public record SnmpSystemInfo(
     string Name,
     string Contact,
     string Location,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

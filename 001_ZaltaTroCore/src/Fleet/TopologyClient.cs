@@ -109,8 +109,8 @@ public class TopologyClient : ITopologyClient
                     From: from,
                     To: to,
                     EdgeType: ReadString(e, "edge_type", "type"),
-                    LocalPort: ReadString(e, "src_port", "local_port"),
-                    RemotePort: ReadString(e, "dst_port", "remote_port")));
+                    SrcPort: ReadString(e, "src_port", "local_port"),
+                    DstPort: ReadString(e, "dst_port", "remote_port")));
             }
         }
         return new TopologyGraph(nodes, edges);

@@ -16,7 +16,7 @@ public record DashboardStatsResult(
     double? AvgMemoryPct,
     IReadOnlyList<DashboardTopPort> TopPorts,
     IReadOnlyList<DashboardDeviceSummary> DeviceSummary,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null
 )
 {
@@ -53,7 +53,7 @@ public record TopTalker(
 /// </summary>
 public record TopTalkersResult(
     IReadOnlyList<TopTalker> Talkers,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null
 )
 {
@@ -71,7 +71,7 @@ public record HistoryDataPoint(string Timestamp, double InMbps, double OutMbps);
 
 public record TrafficAnalysisHistoryResult(
     IReadOnlyList<HistoryDataPoint> History,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null
 )
 {

@@ -12,7 +12,7 @@ public record TrafficHistoryEntry(string Ts, string PortsRaw);
 /// </summary>
 public record TrafficHistoryResult(
     IReadOnlyList<TrafficHistoryEntry> History,
-    bool Success,
+    bool Success = true,
     string? ErrorMessage = null)
 {
     /// <summary>

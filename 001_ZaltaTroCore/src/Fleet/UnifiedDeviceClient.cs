@@ -151,7 +151,7 @@ public class UnifiedDeviceClient : IUnifiedDeviceClient
             Total: rawDevices.Count,
             Online: rawDevices.Count(d => d.Status == "online"),
             Offline: rawDevices.Count(d => d.Status == "offline"),
-            Other: rawDevices.Count(d => d.Status == "unknown"),
+            Unknown: rawDevices.Count(d => d.Status == "unknown"),
             Alerts: alertsCount);
     }
 
@@ -315,16 +315,16 @@ public class UnifiedDeviceClient : IUnifiedDeviceClient
             Id: id,
             Name: name,
             Ip: ip,
-            DeviceClass: deviceClass,
+            Type: deviceClass,
             Vendor: vendor,
             Status: status,
             SiteId: siteId,
-            SiteName: siteId is int knownSiteId && siteNames.TryGetValue(knownSiteId, out var sname)
+            SiteLabel: siteId is int knownSiteId && siteNames.TryGetValue(knownSiteId, out var sname)
                 ? sname
                 : siteId is int unknownSiteId ? $"Site #{unknownSiteId}" : "Unassigned",
             LastSeen: lastSeen,
             Model: model,
-            CanPing: source == "devices" && id.HasValue);
+            Pingable: source == "devices" && id.HasValue);
 
         // --- local helpers --------------- ---
 

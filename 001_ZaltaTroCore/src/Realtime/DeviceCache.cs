@@ -169,7 +169,7 @@ public sealed class DeviceCache : IDeviceCache
         IReadOnlyList<FleetDevice> fetched;
         try
         {
-            fetched = await _deviceListClient.GetAllDevicesAsync(defaultActiveOnly: true).ConfigureAwait(false);
+            fetched = await _deviceListClient.GetAllDevicesAsync(bypassCache: true).ConfigureAwait(false);
         }
         catch
         {

@@ -269,7 +269,7 @@ public class SiteManagementClient : ISiteManagementClient
                 }
             }
 
-            return new AdoptDiscoveredHostResult(Adopted: adopted, SkippedReasons: reasons);
+            return new AdoptDiscoveredHostResult(AdoptedCount: adopted, SkipReasons: reasons);
         }
         catch (JsonException)
         {

@@ -42,7 +42,7 @@ public sealed class ThroughputClient : IThroughputClient
             foreach (var d in root.GetProperty("devices").EnumerateArray())
             {
                 devices.Add(new DeviceThroughput(
-                    DeviceId: d.GetProperty("id").GetInt32(),
+                    Id: d.GetProperty("id").GetInt32(),
                     Name: d.GetProperty("name").GetString() ?? string.Empty,
                     RxMbps: d.GetProperty("rx_mbps").GetDouble(),
                     TxMbps: d.GetProperty("tx_mbps").GetDouble(),
@@ -51,7 +51,7 @@ public sealed class ThroughputClient : IThroughputClient
 
             return new ThroughputSnapshotResult(
                 new ThroughputSnapshot(system, devices),
-                IsSuccess: true,
+                Success: true,
                 ErrorMessage: null);
         }
         catch (JsonException)
@@ -69,7 +69,7 @@ public sealed class ThroughputClient : IThroughputClient
     }
 
     /// <summary>
-    /// Every failure path returns an empty result carrying a message, so callers can read Items
+    /// Every failure path returns an empty result carrying a message, so callers can read Events
     /// without null checks.
     /// </summary>
     public async Task<WatchdogEventsResult> GetWatchdogEventsAsync(int perPage = 50)
@@ -98,13 +98,13 @@ public sealed class ThroughputClient : IThroughputClient
                     EventType: i.GetProperty("event_type").GetString() ?? string.Empty,
                     DetectedAt: GetString(i, "detected_at"),
                     ActionTaken: GetString(i, "action_taken"),
-                    ResultJson: GetRawJson(i, "result")));
+                    Result: GetRawJson(i, "result")));
             }
 
             return new WatchdogEventsResult(
-                Items: items,
+                Events: items,
                 Total: root.GetProperty("total").GetInt32(),
-                IsSuccess: true,
+                Success: true,
                 ErrorMessage: null);
         }
         catch (JsonException)

@@ -1214,7 +1214,7 @@ public partial class DeviceListTab : UserControl, IDisposable
             string text = localSucceeded
                 ? string.Format(_locale.Get("deviceListTab.pollLocalStatusSuccess"), device.Name, detail)
                 : string.Format(_locale.Get("deviceListTab.pollLocalStatusFailed"), device.Name, localFailure!.Message);
-            if (pushResult == LocalPollCloudPushResult.Failed)
+            if (pushResult == LocalPollCloudPushResult.DeferredCloudUnreachable)
             {
                 text += _locale.Get("deviceListTab.pollLocalStatusCloudSyncPending");
             }
