@@ -1,20 +1,6 @@
-namespace ZaltaTro.Core.Fleet;
+using ZaltaTro.Core.Alerts;
 
-/// <summary>
-/// Alarm counters of the dashboard and the alert inbox. The collapsed counts group related alarms
-/// into one issue; a server that does not group sends none of them and they stay -1.
-/// </summary>
-public record AlarmStats(
-    int Active,
-    int Critical,
-    int Unacknowledged,
-    int CollapsedActive = -1,
-    int CollapsedCritical = -1,
-    int CollapsedUnacknowledged = -1)
-{
-    /// <summary>True when the server reported all three collapsed counts.</summary>
-    public bool HasCollapsed => CollapsedActive >= 0 && CollapsedCritical >= 0 && CollapsedUnacknowledged >= 0;
-}
+namespace ZaltaTro.Core.Fleet;
 
 /// <summary>
 /// The dashboard's headline counts. Success is false when the server answered with an error
