@@ -96,7 +96,9 @@ public class M2MClient : IM2MClient
     /// </summary>
     public async Task<M2MExecutionResult> ExecuteAsync(string sn, IReadOnlyList<string> commands)
     {
-        using var response = await SendAsync(HttpMethod.Post, DevicePath(sn) + "/execute", new { commands });
+        using var request = JsonRequest(HttpMethod.Post, DevicePath(sn) + "/execute", new { commands });
+        using var response = await _api.SendAsync(request);
+        response.EnsureSuccessStatusCode();
         using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
         var root = doc.RootElement;
         return new M2MExecutionResult(
@@ -146,19 +148,23 @@ public class M2MClient : IM2MClient
     }
 
     /// <summary>
-    /// Sends the body as JSON (nothing for a null body) and throws on a non-success status; the
-    /// caller owns the returned response.
+    /// Sends the body as JSON (nothing for a null body) and throws on a non-success status.
     /// </summary>
-    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body)
+    private async Task SendAsync(HttpMethod method, string path, object? body)
     {
-        using var request = new HttpRequestMessage(method, path);
+        using var request = JsonRequest(method, path, body);
+        using var response = await _api.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+    }
+
+    private static HttpRequestMessage JsonRequest(HttpMethod method, string path, object? body)
+    {
+        var request = new HttpRequestMessage(method, path);
         if (body is not null)
         {
             request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         }
-        var response = await _api.SendAsync(request);
-        response.EnsureSuccessStatusCode();
-        return response;
+        return request;
     }
 
     /// <summary>
