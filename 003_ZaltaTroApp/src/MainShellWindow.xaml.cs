@@ -227,7 +227,7 @@ public partial class MainShellWindow : Window
             _deviceCache,
             device => { },
             new ZaltaTro.App.AlarmSpotter.WindowsAlertSoundPlayer(),
-            () => GlobalAppSettings.Instance.Settings.AlarmSpotterActivateOnAlarm,
+            () => !GlobalAppSettings.Instance.Settings.AlarmSpotterActivateOnAlarm,
             () => GlobalAppSettings.Instance.Settings.AlarmSpotterChime,
             // Wall takeover hook: bring the camera wall to the front.
             async (device, durationSeconds) =>

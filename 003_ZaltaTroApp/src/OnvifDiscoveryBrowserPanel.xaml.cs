@@ -1,4 +1,3 @@
-using ZaltaTro.Core.Onvif;
 using System.Windows.Controls;
 
 namespace ZaltaTro.App;

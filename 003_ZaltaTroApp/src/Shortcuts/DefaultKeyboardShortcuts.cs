@@ -11,12 +11,12 @@ public static class DefaultKeyboardShortcuts
         // share modifier 3.
         return new KeyboardShortcutSet(new List<KeyboardShortcutBinding>
         {
-            new KeyboardShortcutBinding(35, 3, ShortcutCommand.RefreshActiveTab),
-            new KeyboardShortcutBinding(36, 3, ShortcutCommand.OpenContextMenu),
-            new KeyboardShortcutBinding(37, 3, ShortcutCommand.NavigateTabShortcut1),
-            new KeyboardShortcutBinding(38, 3, ShortcutCommand.NavigateTabShortcut2),
-            new KeyboardShortcutBinding(47, 3, ShortcutCommand.NavigateTabShortcut3),
-            new KeyboardShortcutBinding(55, 3, ShortcutCommand.NavigateTabShortcut4)
+            new KeyboardShortcutBinding(35, 3, ShortcutCommand.NavigateDashboard),
+            new KeyboardShortcutBinding(36, 3, ShortcutCommand.NavigateCameraWall),
+            new KeyboardShortcutBinding(37, 3, ShortcutCommand.NavigateNvr),
+            new KeyboardShortcutBinding(38, 3, ShortcutCommand.NavigateAlertInbox),
+            new KeyboardShortcutBinding(47, 3, ShortcutCommand.OpenDiscoveryWindow),
+            new KeyboardShortcutBinding(55, 3, ShortcutCommand.CameraWallCycleSplitMode)
         });
     }
 }

@@ -11,26 +11,16 @@ using System.Windows.Media.Animation;
 using ZaltaTro.App.Windows;
 using ZaltaTro.Core.Auth;
 using ZaltaTro.Core.Surveillance;
-using ZaltaTro.Core.Cloud;
-using ZaltaTro.Core.Configuration;
 using ZaltaTro.Core.Events;
 using ZaltaTro.Core.Fleet;
 using ZaltaTro.Core.Recording;
 using ZaltaTro.Core.Localization;
-using ZaltaTro.Core.Observability;
-using ZaltaTro.Core.Logging;
-using ZaltaTro.Core.Search;
-using ZaltaTro.Core.SmartSearch;
 using MQTTnet;
 using ZaltaTro.Core.Mqtt;
-using ZaltaTro.Core.Operations;
-using ZaltaTro.Core.Vision;
 
 namespace ZaltaTro.App.Tabs;
 
-using ZaltaTro.Core.AI;
 using ZaltaTro.Core.Recording;
-using ZaltaTro.Core.Rtsp;
 
 public partial class CameraWallTab : UserControl, IDisposable
 {

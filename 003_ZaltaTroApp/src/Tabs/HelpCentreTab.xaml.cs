@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using Microsoft.Win32;
 using ZaltaTro.App.Diagnostics;
-using ZaltaTro.Core.Api;
 using ZaltaTro.Core.Async;
 using ZaltaTro.Core.Content;
 using ZaltaTro.Core.Diagnostics;
