@@ -3,16 +3,19 @@ using ZaltaTro.Core.Vpn;
 namespace ZaltaTro.App.Vpn;
 
 /// <summary>
-/// What "reconnect" means for the WireGuard service tunnel: remove it and install it again from
-/// the same .conf, so WireGuard resolves the hub's endpoint hostname afresh.
+/// <see cref="IHubTunnelReconnector"/> for the WireGuard tunnel service: a reconnect removes the
+/// tunnel service and installs it again from the same config file, so the service resolves the
+/// hub's endpoint hostname afresh. The tunnel name and config path are read at reconnect time, so
+/// the pair the last install/restore used is the one brought back up.
 /// </summary>
 public sealed class WireGuardHubTunnelReconnector : IHubTunnelReconnector
 {
     private readonly IWireGuardTunnelManager _tunnelManager;
     private readonly Func<(string TunnelName, string ConfPath)> _activeTunnel;
 
-    /// <param name="activeTunnel">The tunnel to reconnect, read at reconnect time.</param>
-    public WireGuardHubTunnelReconnector(IWireGuardTunnelManager tunnelManager, Func<(string TunnelName, string ConfPath)> activeTunnel)
+    public WireGuardHubTunnelReconnector(
+        IWireGuardTunnelManager tunnelManager,
+        Func<(string TunnelName, string ConfPath)> activeTunnel)
     {
         _tunnelManager = tunnelManager;
         _activeTunnel = activeTunnel;
@@ -20,9 +23,11 @@ public sealed class WireGuardHubTunnelReconnector : IHubTunnelReconnector
 
     public async Task ReconnectAsync(CancellationToken ct = default)
     {
-        ct.ThrowIfCancellationRequested();
         var (tunnelName, confPath) = _activeTunnel();
-        // InstallAndStartAsync removes the running tunnel of that name before installing it again.
+        ct.ThrowIfCancellationRequested();
+        await _tunnelManager.UninstallAsync(tunnelName);
+        // Once the old service is gone the tunnel must come back even if the caller gave up
+        // meanwhile, so the token is not checked between the two steps.
         await _tunnelManager.InstallAndStartAsync(tunnelName, confPath);
     }
 }
