@@ -1,4 +1,5 @@
 using ZaltaTro.Core.Discovery;
+using ZaltaTro.Core.Fleet;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
