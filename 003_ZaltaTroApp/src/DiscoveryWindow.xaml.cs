@@ -345,7 +345,7 @@ public partial class DiscoveryWindow : Window
             Mac = e.Mac,
             Name = e.Ip,
             Vendor = _locale.Get("discovery.vendorUnknown"),
-            Sources = DiscoverySourceProtocol.Arp,
+            Sources = DiscoverySourceProtocol.RawArp,
             Status = _locale.Get("discovery.statusUnconfirmed"),
             Action = DeviceRowAction.None
         }).ToList();
@@ -403,8 +403,8 @@ public partial class DiscoveryWindow : Window
         // The address is left empty because the scanner sweeps each CIDR. Only v2c with the
         // "public" read community is tried in this sweep.
         var connectivity = new SnmpConnectivityParams(Ip: string.Empty, Port: 161, Version: "v2c",
-            CommunityRo: "public", CommunityRw: null, UserName: null, AuthProtocol: null, AuthPassword: null,
-            PrivProtocol: null, PrivPassword: null, SecurityLevel: null);
+            CommunityRo: "public", V3Username: null, V3AuthProtocol: null, V3AuthPassword: null,
+            V3PrivProtocol: null, V3PrivPassword: null, V3SecurityLevel: null, V3ContextEngineId: null);
         var rows = new List<UnifiedDeviceRow>();
         foreach (var cidr in subnets)
         {
@@ -506,7 +506,7 @@ public partial class DiscoveryWindow : Window
         if (_userPreferences.LoadAllowDefaultSnmpCommunityProbe())
         {
             profiles.Add(new AutoSnmpMonitorCredentialProfile(
-                "default-community-public", "v2c", "public", null, null, null, null, null, null, null, IsDefaultProbe: true));
+                "default-community-public", "v2c", "public", null, null, null, null, null, null, null, IsDefaultCommunityFallback: true));
         }
         return profiles;
     }
@@ -527,7 +527,7 @@ public partial class DiscoveryWindow : Window
         if ((sender as Button)?.Tag is not OnvifDiscoveredDeviceRow row)
             return;
 
-        var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, initialUsername: "admin") { Owner = this };
+        var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, defaultUsername: "admin", defaultPassword: "") { Owner = this };
         if (promptWindow.ShowDialog() != true)
             return;
 
@@ -566,7 +566,7 @@ public partial class DiscoveryWindow : Window
             }
             catch (OnvifAuthenticationRequiredException)
             {
-                var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, initialUsername: "admin") { Owner = this };
+                var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, defaultUsername: "admin", defaultPassword: "") { Owner = this };
                 if (promptWindow.ShowDialog() != true)
                     return;
                 streamResult = await _onvifMediaClient.GetStreamUriAsync(row.XAddr, promptWindow.ResultUsername, promptWindow.ResultPassword);
@@ -606,7 +606,7 @@ public partial class DiscoveryWindow : Window
             }
             catch (OnvifAuthenticationRequiredException)
             {
-                var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, initialUsername: "admin") { Owner = this };
+                var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, defaultUsername: "admin", defaultPassword: "") { Owner = this };
                 if (promptWindow.ShowDialog() != true)
                     return;
                 streamResult = await _onvifMediaClient.GetStreamUriAsync(row.XAddr, promptWindow.ResultUsername, promptWindow.ResultPassword);
@@ -614,7 +614,7 @@ public partial class DiscoveryWindow : Window
 
             var playerWindow = new RecordingPlayerWindow { Owner = this };
             playerWindow.Show();
-            await playerWindow.LoadAsync(new Uri(streamResult.Uri), new List<DetectionRowItem>(), selectedRowIndex: -1, timecodeOffset: TimeSpan.Zero, isLiveStream: true);
+            await playerWindow.LoadAsync(new Uri(streamResult.Uri), new List<DetectionRowItem>(), startIndex: -1, startPosition: TimeSpan.Zero, isLiveStream: true);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or XmlException or InvalidOperationException or UriFormatException)
         {
@@ -633,7 +633,7 @@ public partial class DiscoveryWindow : Window
         if ((sender as Button)?.Tag is not OnvifDiscoveredDeviceRow row)
             return;
 
-        var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, initialUsername: "admin") { Owner = this };
+        var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, defaultUsername: "admin", defaultPassword: "") { Owner = this };
         if (promptWindow.ShowDialog() != true)
             return;
 
@@ -655,7 +655,7 @@ public partial class DiscoveryWindow : Window
         if ((sender as Button)?.Tag is not OnvifDiscoveredDeviceRow row)
             return;
 
-        var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, initialUsername: "admin") { Owner = this };
+        var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, defaultUsername: "admin", defaultPassword: "") { Owner = this };
         if (promptWindow.ShowDialog() != true)
             return;
 
@@ -716,7 +716,7 @@ public partial class DiscoveryWindow : Window
                 }
                 catch (OnvifAuthenticationRequiredException)
                 {
-                    var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, initialUsername: "admin") { Owner = this };
+                    var promptWindow = new DeviceCredentialPromptWindow(_locale, row.DisplayName, defaultUsername: "admin", defaultPassword: "") { Owner = this };
                     if (promptWindow.ShowDialog() != true)
                         return;
                     streamResult = await _onvifMediaClient.GetStreamUriAsync(row.XAddr, promptWindow.ResultUsername, promptWindow.ResultPassword);
@@ -933,7 +933,7 @@ public partial class DiscoveryWindow : Window
             IReadOnlyList<ProbedDevice> found;
             try
             {
-                found = await _discoveryService.DiscoverAsync(cidr, sweep: true, cts.Token).WaitAsync(cts.Token);
+                found = await _discoveryService.DiscoverAsync(cidr, includeMacOuiFallback: true, cts.Token).WaitAsync(cts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -1067,7 +1067,7 @@ public partial class DiscoveryWindow : Window
                     : (string.IsNullOrEmpty(d.Hostname) ? d.Model : d.Hostname),
                 Vendor = d.IdentifiedByOuiOnly ? _locale.Get("discovery.vendorAldaTecViaMac") : _locale.Get("discovery.vendorAldaTec"),
                 Sources = d.IdentifiedByOuiOnly
-                    ? DiscoverySourceProtocol.Oui
+                    ? DiscoverySourceProtocol.MacOui
                     : DiscoverySourceProtocol.Ping,
                 Status = statusText,
                 Action = DeviceRowAction.Adopt,
@@ -1119,11 +1119,11 @@ public partial class DiscoveryWindow : Window
                 SourceText = string.Join("+", new[]
                 {
                     (r.Sources & DiscoverySourceProtocol.Ping) != 0 ? _locale.Get("discovery.sourcePing") : null,
-                    (r.Sources & DiscoverySourceProtocol.Oui) != 0 ? _locale.Get("discovery.sourceMac") : null,
+                    (r.Sources & DiscoverySourceProtocol.MacOui) != 0 ? _locale.Get("discovery.sourceMac") : null,
                     (r.Sources & DiscoverySourceProtocol.Onvif) != 0 ? _locale.Get("discovery.sourceOnvif") : null,
                     (r.Sources & DiscoverySourceProtocol.Mdns) != 0 ? _locale.Get("discovery.sourceMdns") : null,
                     (r.Sources & DiscoverySourceProtocol.Ssdp) != 0 ? _locale.Get("discovery.sourceSsdp") : null,
-                    (r.Sources & DiscoverySourceProtocol.Arp) != 0 ? _locale.Get("discovery.sourceArp") : null,
+                    (r.Sources & DiscoverySourceProtocol.RawArp) != 0 ? _locale.Get("discovery.sourceArp") : null,
                     (r.Sources & DiscoverySourceProtocol.Snmp) != 0 ? _locale.Get("discovery.sourceSnmp") : null
                 }.Where(s => s is not null))
             };
@@ -1358,7 +1358,7 @@ public partial class DiscoveryWindow : Window
             {
                 // This is a single CIDR sweep bounded by the same per-source ceiling. A timeout is
                 // reported as no host having answered.
-                var discovered = await _discoveryService.DiscoverAsync(cidr, sweep: true, cts.Token).WaitAsync(cts.Token);
+                var discovered = await _discoveryService.DiscoverAsync(cidr, includeMacOuiFallback: true, cts.Token).WaitAsync(cts.Token);
                 rows = discovered.Select(d => new UnifiedDeviceRow
                 {
                     Ip = d.Ip,
@@ -1368,7 +1368,7 @@ public partial class DiscoveryWindow : Window
                         : (string.IsNullOrEmpty(d.Hostname) ? d.Model : d.Hostname),
                     Vendor = d.IdentifiedByOuiOnly ? _locale.Get("discovery.vendorAldaTecViaMac") : _locale.Get("discovery.vendorAldaTec"),
                     Sources = d.IdentifiedByOuiOnly
-                        ? DiscoverySourceProtocol.Oui
+                        ? DiscoverySourceProtocol.MacOui
                         : DiscoverySourceProtocol.Ping,
                     Status = "Not adopted",
                     Action = DeviceRowAction.Adopt,
@@ -1596,7 +1596,7 @@ public partial class DiscoveryWindow : Window
         if (confirm != MessageBoxResult.Yes)
             return;
 
-        var prompt = new DeviceCredentialPromptWindow(_locale, string.Format(_locale.Get("discovery.syncTimeCredsFor"), onvifRows.Count), initialUsername: "admin") { Owner = this };
+        var prompt = new DeviceCredentialPromptWindow(_locale, string.Format(_locale.Get("discovery.syncTimeCredsFor"), onvifRows.Count), defaultUsername: "admin", defaultPassword: "") { Owner = this };
         if (prompt.ShowDialog() != true)
             return;
 
@@ -1807,11 +1807,11 @@ public partial class DiscoveryWindow : Window
             RenderConflictList(conflicts);
 
             var state = await CheckAuthLivenessAsync();
-            // An Unauthenticated state returns early and leaves every banner exactly as it was.
-            // Only Forbidden switches to the signed-out banner.
-            if (state == ConnectivityState.Unauthenticated)
+            // A Cancelled probe carries no verdict: it returns early and leaves every banner
+            // exactly as it was. Only a rejected token switches to the signed-out banner.
+            if (state == ConnectivityState.Cancelled)
                 return;
-            if (state == ConnectivityState.Forbidden)
+            if (state == ConnectivityState.Unauthorized)
             {
                 OfflineBanner.Visibility = Visibility.Collapsed;
                 SignedOutBannerText.Text = $"Signed out. Sign in again to sync {pendingCount} pending item{(pendingCount == 1 ? "" : "s")}.";

@@ -58,7 +58,7 @@ public partial class LoginWindow : Window
         // Any other classification, such as https, hides the warning and clears its text.
         switch (ServerUrlTransport.Classify(baseUrl))
         {
-            case ServerTransportRisk.Loopback:
+            case ServerTransportRisk.PlainHttpLoopback:
                 ServerUrlTransportWarningText.Foreground = (Brush)FindResource(BannerMutedKey);
                 ServerUrlTransportWarningText.Text = _locale.Get("loginWindow.serverUrlPlainHttpLoopbackNote");
                 ServerUrlTransportWarningText.Visibility = Visibility.Visible;
@@ -100,8 +100,8 @@ public partial class LoginWindow : Window
             ServerUrlStatusText.Foreground = (Brush)FindResource("DangerBrush");
             ServerUrlStatusText.Text = error switch
             {
-                ServerUrlError.InvalidScheme => _locale.Get("loginWindow.serverUrlErrorScheme"),
-                ServerUrlError.UnknownHost => _locale.Get("loginWindow.serverUrlErrorHost"),
+                ServerUrlError.UnsupportedScheme => _locale.Get("loginWindow.serverUrlErrorScheme"),
+                ServerUrlError.MissingHost => _locale.Get("loginWindow.serverUrlErrorHost"),
                 _ => _locale.Get("loginWindow.serverUrlErrorNotAUrl")
             };
             return;

@@ -299,7 +299,7 @@ public partial class MainShellWindow : Window
     private M2MTab BuildM2MTab() => new(_m2mClient, _deviceListClient, _switchConfigClient, () => OpenDiscoveryWindow(), _uiPreferencesStore);
 
     private AccessControlTab BuildAccessControlTab() =>
-        new(_accessControlClient, onAddDeviceFromDiscovery: OpenDiscoveryWindow);
+        new(_accessControlClient, openDiscoveryWindow: OpenDiscoveryWindow);
 
     private AiTrackingTab BuildAiTrackingTab() => new(_api);
 
@@ -313,6 +313,30 @@ public partial class MainShellWindow : Window
         new(_switchConfigClient, _vlanConfigClient, _deviceListClient, _nmsClient, _locale, () => OpenDiscoveryWindow(), _uiPreferencesStore, _switchListClient, _deviceCache, _siteContext);
 
     private SwitchesTab BuildSwitchesTab() => new(_switchListClient);
+
+    /// <summary>
+    /// Discovery runs in its own window; the Discover item shows a short page that opens it.
+    /// </summary>
+    private FrameworkElement BuildDiscoverTab()
+    {
+        var openButton = new Button
+        {
+            Content = "Open device discovery",
+            Padding = new Thickness(12, 4, 12, 4),
+            HorizontalAlignment = HorizontalAlignment.Left,
+        };
+        openButton.Click += (_, _) => OpenDiscoveryWindow();
+        var panel = new StackPanel { Margin = new Thickness(16) };
+        panel.Children.Add(new TextBlock
+        {
+            Text = "Scan the local network for cameras, NVRs, switches, access points and other devices, then adopt or register them.",
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 0, 0, 12),
+            Foreground = (System.Windows.Media.Brush)FindResource("TextPrimaryBrush"),
+        });
+        panel.Children.Add(openButton);
+        return panel;
+    }
 
     private VlanManagementTab BuildVlanManagementTab() =>
         new(_vlanConfigClient, _switchConfigClient, _locale);
@@ -331,6 +355,12 @@ public partial class MainShellWindow : Window
 
     private PonTab BuildPonTab() =>
         new(_ponClient, _ponSpeedTestClient, () => OpenDiscoveryWindow(), _locale, _uiPreferencesStore);
+
+    /// <summary>
+    /// ONU Profiles is a page of the PON tab: the one PON tab instance is shown, and the selection
+    /// handler turns it to its profiles page.
+    /// </summary>
+    private FrameworkElement BuildOnuProfilesTab() => GetOrBuildTab(PonTabItem.Name)!;
 
     private SpeedTestTab BuildSpeedTestTab() => new(_api);
 
@@ -428,6 +458,13 @@ public partial class MainShellWindow : Window
     private Tabs.CertifiedDevicesTab BuildCertifiedDevicesTab() => new(_certifiedDevicesClient, _locale);
 
     private Tabs.HelpCentreTab BuildHelpCentreTab() => new(_helpCentreClient, ServerEndpoint.BaseUrl, _apiToken, _locale);
+
+    private Tabs.ApiDocsTab BuildApiDocsTab() => new();
+
+    private Tabs.ProductCatalogTab BuildProductCatalogTab() => new(new ZaltaTro.Core.Content.ProductCatalogClient(_api!));
+
+    private Tabs.VideoCenterTab BuildVideoTutorialsTab() =>
+        new(new ZaltaTro.Core.Content.VideoCenterClient(_api!), ServerEndpoint.BaseUrl, _locale);
 
     private Tabs.AutopilotTab BuildAutopilotTab() => new(_autopilotClient, _locale);
 

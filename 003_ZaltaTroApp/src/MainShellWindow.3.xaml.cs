@@ -167,6 +167,14 @@ public partial class MainShellWindow : Window
         }
     }
 
+    /// <summary>
+    /// The switcher follows the site context, whichever code changed the current site.
+    /// </summary>
+    private void OnSiteContextChanged()
+    {
+        Dispatcher.Invoke(() => SiteSwitcherCombo.SelectedValue = _siteContext.CurrentSiteId);
+    }
+
     // ── Gated navigation visibility ─────────
 
     /// <summary>
@@ -605,22 +613,22 @@ public partial class MainShellWindow : Window
     {
         switch (command)
         {
-            case ShortcutCommand.OpenDashboard:
+            case ShortcutCommand.NavigateDashboard:
                 NavList.SelectedItem = DashboardTabItem;
                 break;
-            case ShortcutCommand.OpenCameraWall:
+            case ShortcutCommand.NavigateCameraWall:
                 NavList.SelectedItem = CameraWallTabItem;
                 break;
-            case ShortcutCommand.OpenNvrDvr:
+            case ShortcutCommand.NavigateNvr:
                 NavList.SelectedItem = NvrTabItem;
                 break;
-            case ShortcutCommand.OpenAlertInbox:
+            case ShortcutCommand.NavigateAlertInbox:
                 NavList.SelectedItem = AlertInboxTabItem;
                 break;
-            case ShortcutCommand.OpenDiscover:
+            case ShortcutCommand.OpenDiscoveryWindow:
                 OpenDiscoveryWindow();
                 break;
-            case ShortcutCommand.CycleCameraLayout:
+            case ShortcutCommand.CameraWallCycleSplitMode:
                 if (_tabContent.TryGetValue("CameraWallTabItem", out var wall) && wall is Tabs.CameraWallTab cameraWall)
                 {
                     cameraWall.CycleSplitMode();

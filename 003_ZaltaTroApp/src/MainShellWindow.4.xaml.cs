@@ -184,19 +184,23 @@ public partial class MainShellWindow : Window
         }, _recordingCoordinator);
     }
 
-    FrameworkElement BuildSwitchConfigTab()
-    {
-        // This goes through the shared GetOrBuildTab path rather than constructing a view
-        // directly.
-        return GetOrBuildTab(SwitchConfigTabItem.Name);
-    }
-
-    FrameworkElement BuildPonTab()
-    {
-        // This goes through the shared GetOrBuildTab path rather than constructing a view
-        // directly.
-        return GetOrBuildTab(PonTabItem.Name);
-    }
+    // repeated: BuildSwitchConfigTab and BuildPonTab are built from MainShellWindow.2.xaml.cs, which
+    // constructs the tabs; these copies asked GetOrBuildTab for their own key, whose factory is
+    // this very method, so they are left out.
+    //
+    // FrameworkElement BuildSwitchConfigTab()
+    // {
+    //     // This goes through the shared GetOrBuildTab path rather than constructing a view
+    //     // directly.
+    //     return GetOrBuildTab(SwitchConfigTabItem.Name);
+    // }
+    //
+    // FrameworkElement BuildPonTab()
+    // {
+    //     // This goes through the shared GetOrBuildTab path rather than constructing a view
+    //     // directly.
+    //     return GetOrBuildTab(PonTabItem.Name);
+    // }
 
     /// <summary>
     /// Dispatcher.Invoke blocks the continuation's thread until the collapse state is set up, so
@@ -204,7 +208,7 @@ public partial class MainShellWindow : Window
     /// </summary>
     void OnLocalizedUiInitialized(Task task)
     {
-        // Fires after InitializeLocalizedUiAsync completes.
+        // Fires after the sidebar's tier, device-type and vendor gating tasks complete.
         Dispatcher.Invoke(InitializeSidebarGroupCollapseState);
     }
 }

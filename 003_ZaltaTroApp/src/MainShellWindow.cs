@@ -226,6 +226,17 @@ public partial class MainShellWindow
         }
     }
 
+    /// <summary>
+    /// After a language switch the flow direction follows the new locale, markup resolved through
+    /// LocKey is looked up again, and the group sub-nav bar is rebuilt from the items' labels.
+    /// </summary>
+    private void RebuildSidebarLabels(ZaltaTro.Core.Localization.LocaleCatalog locale)
+    {
+        App.ApplyFlowDirection(locale.CurrentLocale);
+        ZaltaTro.App.Localization.LocKeyExtension.RefreshRegisteredValues();
+        UpdateGroupSubNavBar(NavList.SelectedItem as System.Windows.Controls.ListBoxItem);
+    }
+
     private void GlobalSearchBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
         GlobalSearchPlaceholderText.Visibility = GlobalSearchBox.Text.Length == 0

@@ -115,6 +115,7 @@ public partial class MainShellWindow : Window
         // §24 — Site context. Initialized here so it's available before any
         // tab loads; the per-site entries get appended once the sites list arrives.
         _siteContext = new SiteContext(credentialStore);
+        _siteContext.SiteChanged += OnSiteContextChanged;
         // The switcher starts with an empty site list and is repopulated once
         // LoadSiteContextSitesAsync returns; selecting the stored id now keeps the current site
         // shown meanwhile.
@@ -124,9 +125,9 @@ public partial class MainShellWindow : Window
         // cancellation token; the inbox stream client reuses it, and a finite timeout would cut a
         // long-lived stream.
         var httpClient = new System.Net.Http.HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
-        // The base URI is read through a delegate on each call, so a later change to
-        // ServerEndpoint.BaseUri takes effect without rebuilding the client.
-        _api = new FenvoRixApiClient(httpClient, () => ServerEndpoint.BaseUri);
+        // The base URL is read through a delegate on each call, so a later change to
+        // ServerEndpoint.BaseUrl takes effect without rebuilding the client.
+        _api = new FenvoRixApiClient(httpClient, () => ServerEndpoint.BaseUrl);
         // The token must be set before GetAccountIdentityClaim below, which reads the identity
         // from this client.
         _api.SetBearerToken(apiToken);
@@ -198,8 +199,8 @@ public partial class MainShellWindow : Window
         // Disconnected and Reconnected handlers are attached right after and can miss an event
         // raised before that.
         _ = _eventsClient.ConnectAsync(apiToken);
-        _eventsClient.Disconnected += OnEventsDisconnected;
-        _eventsClient.Reconnected += OnEventsReconnected;
+        _eventsClient.Disconnected += OnEventsClientDisconnectedBackground;
+        _eventsClient.Reconnected += OnEventsClientReconnectedBackground;
 
         _dashboardClient = new DashboardClient(_api);
         // §81 — DeviceListClient observes _eventsClient.
@@ -208,13 +209,9 @@ public partial class MainShellWindow : Window
         // The cache and the device-list client both observe the same WebSocket client, so live
         // events reach both without a second connection.
         _deviceCache = new DeviceCache(deviceListClient, _eventsClient);
-        // The callback marshals onto the UI thread because DeviceCache refresh is awaited there; a
-        // failed refresh is swallowed so a sync event can never fault the dispatcher. The delegate
-        // is kept in a field so the Closed handler can unsubscribe the same instance.
-        _onAdoptionsSynced = count => Dispatcher.Invoke(async () =>
-        {
-            try { await _deviceCache.RefreshAsync(); } catch { }
-        });
+        // OnDevicesSynced refreshes the cache in the background and logs a failed refresh. The
+        // delegate is kept in a field so the Closed handler can unsubscribe the same instance.
+        _onAdoptionsSynced = OnDevicesSynced;
         _syncEngine.AdoptionsSynced += _onAdoptionsSynced;
         _deviceSharesClient = new DeviceSharesClient(_api);
         _deviceTerminalClient = new DeviceTerminalClient(_api);
@@ -225,20 +222,12 @@ public partial class MainShellWindow : Window
         _alarmSpotterController = new ZaltaTro.App.AlarmSpotter.AlarmSpotterController(
             _eventsClient,
             _deviceCache,
-            device => { },
+            OnLiveViewRequested,
             new ZaltaTro.App.AlarmSpotter.WindowsAlertSoundPlayer(),
             () => !GlobalAppSettings.Instance.Settings.AlarmSpotterActivateOnAlarm,
             () => GlobalAppSettings.Instance.Settings.AlarmSpotterChime,
-            // Wall takeover hook: bring the camera wall to the front.
-            async (device, durationSeconds) =>
-            {
-                // Tab switching touches WPF controls, so it is posted to the dispatcher; the
-                // device and duration are not used by this hook.
-                await Dispatcher.InvokeAsync(() =>
-                {
-                    SwitchTab("CameraWallTabItem");
-                });
-            },
+            // Wall takeover hook: bring the camera wall to the front in the alarm's split preset.
+            OnAlarmLayoutPresetRequested,
             () => GlobalAppSettings.Instance.Settings.AlarmSpotterWallLayoutRule,
             null);
         _alarmSpotterController.Start();
@@ -287,6 +276,7 @@ public partial class MainShellWindow : Window
         _vlanConfigClient = new VlanConfigClient(_api, _eventsClient);
         _switchListClient = new SwitchListClient(_api);
         _tabContentFactories["SwitchConfigTabItem"] = () => BuildSwitchConfigTab();
+        _tabContentFactories["SwitchesTabItem"] = () => BuildSwitchesTab();
         _tabContentFactories["VlanManagementTabItem"] = () => BuildVlanManagementTab();
 
         // §3.212 ApConfig tab.
@@ -363,7 +353,8 @@ public partial class MainShellWindow : Window
 
         // 1_000_000_000L is passed as a byte count style limit to the coordinator; the 2-minute
         // span and the retention getters are read by the coordinator, the getters on each use so
-        // settings changes apply without restart.
+        // settings changes apply without restart. No NAS backup root is configured, so NAS backup
+        // stays off; cameras are keyed by their MAC, so no MAC lookup is needed.
         _recordingCoordinator = new CameraRecordingCoordinator(
             recordingDataDir,
             ffmpegLocator,
@@ -375,9 +366,9 @@ public partial class MainShellWindow : Window
             TimeSpan.FromMinutes(2),
             null,
             recordingMqttPublisher,
-            name => Environment.GetEnvironmentVariable(name),
             null,
-            () => GlobalAppSettings.Instance.Settings.EventRetentionEnabled,
+            null,
+            () => new UserPreferenceStore().LoadDeleteLocalAfterNasBackup(),
             () => GlobalAppSettings.Instance.Settings.EventRetention,
             cameraId => detectionEventStore.ListEventTimesAsync(cameraId),
             _syncStore);
@@ -407,7 +398,7 @@ public partial class MainShellWindow : Window
         var bookmarkStore = new ZaltaTro.Core.Recording.Bookmarks.BookmarkStore("Data Source=" + companionDbPath);
         // Singleton accessor for the BookmarkCameraOverlay UI surface.
         BookmarkServices.Store = bookmarkStore;
-        _ = System.Threading.Tasks.Task.Run(() => bookmarkStore.EnsureInstalledAsync());
+        _ = System.Threading.Tasks.Task.Run(() => bookmarkStore.InitializeAsync());
 
         var detectionPipeline = new DetectionPipeline(
             new SegmentWatcher(),
@@ -419,9 +410,9 @@ public partial class MainShellWindow : Window
         var detectionScheduler = new DetectionPipelineScheduler(
             _recordingCoordinator,
             detectionPipeline);
-        // First scheduler tick: 2 minutes after launch.
+        // First scheduler tick: 2 minutes after launch; each tick re-arms the timer when it ends.
         _detectionPipelineTimer = new System.Threading.Timer(
-            _ => Dispatcher.Invoke(() => _ = detectionScheduler.RunOnceAsync(outputFolder: null, maxFramesPerSegment: 60)),
+            _ => Dispatcher.Invoke(() => _ = RunDetectionPipelineTickAsync(detectionScheduler)),
             state: null,
             dueTime: TimeSpan.FromMinutes(2),
             period: System.Threading.Timeout.InfiniteTimeSpan);
@@ -435,7 +426,7 @@ public partial class MainShellWindow : Window
         UnifiedEventServices.Service = new UnifiedEventQueryService(
             _aiEventsClient,
             alarmClient,
-            localAnalyticsQueryAsync: () => detectionEventStore.QueryAsync(new DetectionEventQuery { Limit = 200 }));
+            localDetectionsProvider: () => detectionEventStore.QueryAsync(new DetectionEventQuery { Limit = 200 }));
 
         _tabContentFactories["CameraWallTabItem"] = () => BuildCameraWallTab();
         _tabContentFactories["NvrTabItem"] = () => BuildNvrTab();
@@ -600,7 +591,7 @@ public partial class MainShellWindow : Window
         // §3.312 Channel Partners tab — built on its own API client with an
         // InfiniteTimeSpan timeout.
         var sadminHttp = new System.Net.Http.HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
-        var sadminSession = new ZaltaTro.Core.FenvoRixApiClient(sadminHttp, () => ServerEndpoint.BaseUri);
+        var sadminSession = new ZaltaTro.Core.FenvoRixApiClient(sadminHttp, () => ServerEndpoint.BaseUrl);
         _sadminSessionClient = new ZaltaTro.Core.Channel.SadminSessionClient(_api, sadminSession);
         _channelPartnerClient = new ZaltaTro.Core.Channel.ChannelPartnerClient(sadminSession);
         _tabContentFactories["ChannelPartnersTabItem"] = () => BuildChannelPartnersTab();
@@ -654,6 +645,7 @@ public partial class MainShellWindow : Window
 
         // §3.318 Video Center bridge tab.
         _tabContentFactories["VideoCenterTabItem"] = () => BuildVideoCenterTab();
+        _tabContentFactories["VideoTutorialsTabItem"] = () => BuildVideoTutorialsTab();
 
         // §3.318 Device Support bridge tab.
         _deviceSupportClient = new ZaltaTro.Core.Admin.DeviceSupportClient(_api);
@@ -677,10 +669,10 @@ public partial class MainShellWindow : Window
         var tierTask = ApplyTierGatingAsync(tierClient);
         var vendorSidebarTask = ApplySidebarGroupVisibilityAsync();
         var vendorTask = ApplyVendorAdminVisibilityAsync();
-        // The continuation only posts an empty action to the dispatcher; failures of the three
-        // gating tasks are not observed here.
-        _ = System.Threading.Tasks.Task.WhenAll(tierTask, vendorSidebarTask, vendorTask).ContinueWith(_ =>
-            Dispatcher.Invoke(() => { }), System.Threading.Tasks.TaskScheduler.Default);
+        // Once the gates are applied, the continuation sets up the groups' collapse state on the
+        // dispatcher; failures of the three gating tasks are not observed here.
+        _ = System.Threading.Tasks.Task.WhenAll(tierTask, vendorSidebarTask, vendorTask).ContinueWith(
+            OnLocalizedUiInitialized, System.Threading.Tasks.TaskScheduler.Default);
 
         // §3.260 locale picker. On LocaleChanged the sidebar labels are rebuilt.
         var localePicker = new LocalePicker(locale, new ZaltaTro.App.Theming.ThemeCatalog(locale));
@@ -691,16 +683,16 @@ public partial class MainShellWindow : Window
         LocalePickerHost.Content = localePicker;
         Closed += (_, _) =>
         {
-            if (_siteSwitcherControl != null) _siteSwitcherControl.SelectionChanged -= OnSiteSwitcherSelectionChanged;
-            if (_alertBellControl != null) _alertBellControl.AlertClicked -= AlertBell_Clicked;
-            if (_siteContext != null) _siteContext.SelectedSiteChanged -= OnSiteContextChanged;
+            if (SiteSwitcherCombo != null) SiteSwitcherCombo.SelectionChanged -= SiteSwitcherCombo_SelectionChanged;
+            if (AlertBellList != null) AlertBellList.SelectionChanged -= AlertBellList_SelectionChanged;
+            if (_siteContext != null) _siteContext.SiteChanged -= OnSiteContextChanged;
             // Unsubscribing needs the exact delegate stored in _onAdoptionsSynced; a fresh lambda
             // would not match and the engine would keep this window alive.
             if (_syncEngine != null && _onAdoptionsSynced != null) _syncEngine.AdoptionsSynced -= _onAdoptionsSynced;
         };
         // Settings are saved on Closing, before Closed, while the window is still live.
         Closing += (_, _) => GlobalAppSettings.Instance.Save();
-        Closing += MainShellWindow_Closing;
+        Closing += SaveCameraWallArrangementOnClosing;
 
         // Selecting the dashboard is done last, after every factory is registered, so the
         // selection change can build the dashboard tab.

@@ -4,13 +4,13 @@ namespace ZaltaTro.Core.Fleet;
 
 public class UnifiedDeviceRow
 {
-    public required string Key { get; init; }
+    public string Key { get; init; } = "";
 
     public required string Name { get; init; }
 
     public string Ip { get; init; }
 
-    public required string Type { get; init; }
+    public string Type { get; init; } = "";
 
     public required string Vendor { get; init; }
 
@@ -18,9 +18,9 @@ public class UnifiedDeviceRow
 
     public int? SiteId { get; init; }
 
-    public required string SiteLabel { get; init; }
+    public string SiteLabel { get; init; } = "";
 
-    public required string LastSeenDisplay { get; init; }
+    public string LastSeenDisplay { get; init; } = "";
 
     public int? Id { get; init; }
 
@@ -32,6 +32,16 @@ public class UnifiedDeviceRow
     public string? Mac { get; init; }
 
     public DiscoverySourceProtocol Sources { get; init; }
+
+    /// <summary>
+    /// Set on scan rows: the action offered for the device, with what the adopt and register
+    /// actions work on (the discovery window's own row types).
+    /// </summary>
+    public DeviceRowAction Action { get; init; }
+
+    public object? AdoptPayload { get; init; }
+
+    public object? RegisterPayload { get; init; }
 
     /// <summary>
     /// Builds a display row. An empty or null IP shows as "N/A", and the last-seen time is
