@@ -54,8 +54,8 @@ public class DeviceListClient : IDeviceListClient
     private readonly TtlMemoryCache<(int Page, int PageSize, int? SiteId), IReadOnlyList<FleetDevice>> _devicesCache
         = new(DevicesCacheTtl);
 
-    public Task<IReadOnlyList<FleetDevice>> GetDevicesAsync(
-        int page = 1, int pageSize = 100, int? siteId = null, bool bypassCache = false)
+    public async Task<IReadOnlyList<FleetDevice>> GetDevicesAsync(
+        int page = 1, int pageSize = 100, int? siteId = null, bool bypassCache = false, bool onlyOnline = false)
     {
         // The cache key is the full query, so the same page with a different size or site is
         // cached on its own.
@@ -66,7 +66,11 @@ public class DeviceListClient : IDeviceListClient
             _devicesCache.Invalidate(key);
         }
         // Failures from the fetch propagate to the caller.
-        return _devicesCache.GetOrAddAsync(key, () => FetchDevicesAsync(page, pageSize, siteId));
+        var devices = await _devicesCache.GetOrAddAsync(key, () => FetchDevicesAsync(page, pageSize, siteId));
+        // The cached page stays whole; the online filter is applied to each read of it.
+        if (!onlyOnline) return devices;
+        var nowUtc = DateTime.UtcNow;
+        return devices.Where(d => DeviceOnline.IsOnline(d, OnlineWindow.AssumedDefault(), nowUtc)).ToList();
     }
 
     /// <summary>

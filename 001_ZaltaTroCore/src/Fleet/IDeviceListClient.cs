@@ -3,9 +3,10 @@ namespace ZaltaTro.Core.Fleet;
 public interface IDeviceListClient
 {
     /// <summary>
-    /// Pages are numbered from 1. Set bypassCache to skip any cached copy and force a fresh read.
+    /// Pages are numbered from 1. Set bypassCache to skip any cached copy and force a fresh read;
+    /// set onlyOnline to keep only the page's devices that are online now.
     /// </summary>
-    Task<IReadOnlyList<FleetDevice>> GetDevicesAsync(int page = 1, int pageSize = 100, int? siteId = null, bool bypassCache = false);
+    Task<IReadOnlyList<FleetDevice>> GetDevicesAsync(int page = 1, int pageSize = 100, int? siteId = null, bool bypassCache = false, bool onlyOnline = false);
     Task<IReadOnlyList<ReportDeviceResult>> ReportDevicesAsync(IReadOnlyList<ReportDeviceRequest> devices);
     Task<RegisterOnvifCameraResult> RegisterOnvifCameraAsync(string name, string ip, string rtspUrl);
     /// <summary>

@@ -109,9 +109,9 @@ public partial class ElectronicMapView : UserControl
         VideoCmsFrameService frameService = new VideoCmsFrameService(fetch, decode, null);
         _thumbnailCache = new PinThumbnailCache(
             frameService,
-            isCameraDevice: id => IsCamera(_devices.FirstOrDefault(d => d.Id == id)),
-            loadCooldown: null,
-            period: null,
+            isCamera: id => IsCamera(_devices.FirstOrDefault(d => d.Id == id)),
+            successTtl: null,
+            failureTtl: null,
             maxConcurrency: 4,
             now: null);
 
@@ -912,7 +912,7 @@ public partial class ElectronicMapView : UserControl
         {
             // Any error other than cancellation shows the placeholder rather than leaving the
             // hover empty.
-            result = new PinThumbnailResult(PinThumbnailStatus.NoSource, null, string.Empty);
+            result = new PinThumbnailResult(PinThumbnailStatus.NotACamera, null, string.Empty);
         }
 
         // The result is dropped when hover was cancelled or the pointer moved to another pin while
@@ -921,7 +921,7 @@ public partial class ElectronicMapView : UserControl
 
         // A failed load shows nothing at all. Any other non-success status shows the "unavailable"
         // placeholder.
-        if (result.Status == PinThumbnailStatus.LoadFailed) return;
+        if (result.Status == PinThumbnailStatus.Unavailable) return;
 
         ShowHoverPreview(anchor, result);
     }
@@ -930,7 +930,7 @@ public partial class ElectronicMapView : UserControl
     {
         HideHoverPreview();
 
-        FrameworkElement content = result.Status == PinThumbnailStatus.Success && result.Jpeg is not null
+        FrameworkElement content = result.Status == PinThumbnailStatus.Ok && result.Jpeg is not null
             ? BuildHoverThumbnailContent(result.Jpeg)
             : BuildHoverUnavailableContent();
 

@@ -42,7 +42,7 @@ public partial class CameraHealthTab : UserControl
         /// <summary>
         /// Falls back to the English text when no localization catalog is loaded.
         /// </summary>
-        public string StatusText => App.Localization.LocKeyExtension.Catalog?.Get(IsDegraded ? "cameraHealthTab.degraded" : "cameraHealthTab.healthy") ?? (IsDegraded ? "Degraded" : "Healthy");
+        public string StatusText => ZaltaTro.App.Localization.LocKeyExtension.Catalog?.Get(IsDegraded ? "cameraHealthTab.degraded" : "cameraHealthTab.healthy") ?? (IsDegraded ? "Degraded" : "Healthy");
         public string TooltipText => IsDegraded
             ? $"{Entry.Name}\n{StatusText}\n{Entry.LastAlertMessage}"
             : $"{Entry.Name}\n{StatusText}";
@@ -62,7 +62,7 @@ public partial class CameraHealthTab : UserControl
         {
             // Shown until the load ends; on success it is replaced by the update time, on a
             // handled failure by an error.
-            StatusText.Text = App.Localization.LocKeyExtension.Catalog?.Get("cameraHealthTab.loading") ?? "Loading...";
+            StatusText.Text = ZaltaTro.App.Localization.LocKeyExtension.Catalog?.Get("cameraHealthTab.loading") ?? "Loading...";
 
             var cameras = await _cameraHealthClient.GetHealthAsync();
             // GetHealthAsync never sees the token, so a load superseded during the await is
@@ -86,7 +86,7 @@ public partial class CameraHealthTab : UserControl
                 CloseDetail();
             }
 
-            StatusText.Text = $"{App.Localization.LocKeyExtension.Catalog?.Get("cameraHealthTab.lastUpdated") ?? "Last updated"}: {DateTime.Now:t}";
+            StatusText.Text = $"{ZaltaTro.App.Localization.LocKeyExtension.Catalog?.Get("cameraHealthTab.lastUpdated") ?? "Last updated"}: {DateTime.Now:t}";
         }
         catch (CameraHealthException ex)
         {
@@ -94,7 +94,7 @@ public partial class CameraHealthTab : UserControl
             // status of a newer load.
             if (token.IsCancellationRequested)
                 return;
-            StatusText.Text = $"{App.Localization.LocKeyExtension.Catalog?.Get("cameraHealthTab.loadFailed") ?? "Failed to load camera health"}: {ex.Message}";
+            StatusText.Text = $"{ZaltaTro.App.Localization.LocKeyExtension.Catalog?.Get("cameraHealthTab.loadFailed") ?? "Failed to load camera health"}: {ex.Message}";
         }
         catch (HttpRequestException)
         {
@@ -102,7 +102,7 @@ public partial class CameraHealthTab : UserControl
             // failure.
             if (token.IsCancellationRequested)
                 return;
-            StatusText.Text = $"{App.Localization.LocKeyExtension.Catalog?.Get("cameraHealthTab.offline") ?? "Offline"} ({DateTime.Now:t})";
+            StatusText.Text = $"{ZaltaTro.App.Localization.LocKeyExtension.Catalog?.Get("cameraHealthTab.offline") ?? "Offline"} ({DateTime.Now:t})";
         }
     }
 
@@ -125,7 +125,7 @@ public partial class CameraHealthTab : UserControl
         DetailNameText.Text = entry.Name;
         DetailIpText.Text = "IP: " + (entry.Ip ?? "N/A");
 
-        var catalog = App.Localization.LocKeyExtension.Catalog;
+        var catalog = ZaltaTro.App.Localization.LocKeyExtension.Catalog;
         if (entry.IsDegraded)
         {
             DetailBadge.Background = (Brush)Application.Current.Resources["DangerBrush"];

@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using ZaltaTro.Core.Automation;
-using ZaltaTro.Core.DataModel;
-using ZaltaTro.Core.Hik;
 
 namespace ZaltaTro.App.Tabs;
 

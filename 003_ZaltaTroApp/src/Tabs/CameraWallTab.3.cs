@@ -11,26 +11,16 @@ using System.Windows.Media.Animation;
 using ZaltaTro.App.Windows;
 using ZaltaTro.Core.Auth;
 using ZaltaTro.Core.Surveillance;
-using ZaltaTro.Core.Cloud;
-using ZaltaTro.Core.Configuration;
 using ZaltaTro.Core.Events;
 using ZaltaTro.Core.Fleet;
 using ZaltaTro.Core.Recording;
 using ZaltaTro.Core.Localization;
-using ZaltaTro.Core.Observability;
-using ZaltaTro.Core.Logging;
-using ZaltaTro.Core.Search;
-using ZaltaTro.Core.SmartSearch;
 using MQTTnet;
 using ZaltaTro.Core.Mqtt;
-using ZaltaTro.Core.Operations;
-using ZaltaTro.Core.Vision;
 
 namespace ZaltaTro.App.Tabs;
 
-using ZaltaTro.Core.AI;
 using ZaltaTro.Core.Recording;
-using ZaltaTro.Core.Rtsp;
 
 public partial class CameraWallTab : UserControl, IDisposable
 {
@@ -78,7 +68,7 @@ public partial class CameraWallTab : UserControl, IDisposable
                 await _instantReplayCoordinator.StartAsync(idKey, resolved.Url, CancellationToken.None).ConfigureAwait(true);
                 // Starting only begins buffering, so status reports that replay is not yet
                 // available; the masked URL is appended only for the demo placeholder tier.
-                StatusText.Text = resolved.Tier == NvrRecordingUrlTier.DemoPlaceholder
+                StatusText.Text = resolved.Tier == NvrRecordingUrlTier.FallbackStream1
                     ? _locale.Get("cameraWallTab.instantReplayNotEnoughBuffer") + " (" + resolved.MaskedUrl + ")"
                     : _locale.Get("cameraWallTab.instantReplayNotEnoughBuffer");
             }
@@ -105,8 +95,8 @@ public partial class CameraWallTab : UserControl, IDisposable
         await playerWindow.LoadAsync(
             new Uri(target.FilePath),
             new List<DetectionRowItem>(),
-            clipBookmarkSeconds: -1d,
-            playbackStartOffsetSeconds: target.OffsetWithinFile,
+            startIndex: -1,
+            startPosition: target.OffsetWithinFile,
             autoPlay: false);
     }
 

@@ -7,8 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using ZaltaTro.App.Dialogs;
-using ZaltaTro.SyncAgent.Onvif;
 
 namespace ZaltaTro.App.Tabs;
 

@@ -18,6 +18,9 @@ using System.Threading;
 using System.Globalization;
 using System.ComponentModel;
 using System.Windows.Threading;
+using WpfRoutedEventArgs = System.Windows.RoutedEventArgs;
+using WpfWindow = System.Windows.Window;
+using WpfSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 
 public partial class CameraWallTab : System.Windows.Controls.UserControl, IDisposable
 {

@@ -285,8 +285,8 @@ public partial class NvrTab : UserControl
                 var resolved = await NvrRecordingRtspResolver.ResolveAsync(_onvifMediaClient, row.Device.RtspUrl, row.Device.Ip, credential.Username, credential.Password);
                 StatusText.Text = resolved.Tier switch
                 {
-                    NvrRecordingUrlTier.ConfiguredRtspUrl => $"Local recording: using backend rtsp_url {resolved.MaskedUrl}",
-                    NvrRecordingUrlTier.OnvifResolved => $"Local recording: backend rtsp_url is empty -- using ONVIF-resolved stream {resolved.MaskedUrl}",
+                    NvrRecordingUrlTier.Backend => $"Local recording: using backend rtsp_url {resolved.MaskedUrl}",
+                    NvrRecordingUrlTier.Onvif => $"Local recording: backend rtsp_url is empty -- using ONVIF-resolved stream {resolved.MaskedUrl}",
                     _ => $"Local recording: backend rtsp_url is empty and ONVIF resolution failed -- falling back to legacy {resolved.MaskedUrl} (may not work on NVR channels)",
                 };
                 // The resolved URL is passed on, while only the masked form is shown in
@@ -420,8 +420,8 @@ public partial class NvrTab : UserControl
         var since = ResolveSinceFilter();
         try
         {
-            var clips = await _recordingClient.GetClipsAsync(selected?.Mac, sinceUtc: since, limit: ClipsPageSize, offset: _clipsOffset);
-            var detections = await _recordingClient.GetDetectionsAsync(selected?.Mac, sinceUtc: since, limit: 200);
+            var clips = await _recordingClient.GetClipsAsync(selected?.Mac, deviceId: null, since: since, limit: ClipsPageSize, offset: _clipsOffset);
+            var detections = await _recordingClient.GetDetectionsAsync(selected?.Mac, deviceId: null, since: since, className: null, limit: 200, offset: 0);
             if (token.IsCancellationRequested) return;
             // Detections with no clip id are skipped. The count for each clip is the number of
             // matching detections among the at most 200 returned for this filter, so a clip beyond
@@ -482,7 +482,7 @@ public partial class NvrTab : UserControl
         try
         {
             // Detections are fetched for the clip's camera and narrowed to this clip client-side.
-            var all = await _recordingClient.GetDetectionsAsync(row.Clip.CameraMac, null, null, limit: 200);
+            var all = await _recordingClient.GetDetectionsAsync(row.Clip.CameraMac, null, null, className: null, limit: 200, offset: 0);
             // Detections are sorted by offset, so the prev/next buttons step through them in
             // playback order.
             _currentDetections = all
@@ -1056,7 +1056,7 @@ public partial class NvrTab : UserControl
             return;
         }
 
-        var window = new NvrPtzListWindow(_nvrClient, _locale, nvrId, channelId, channelLabel, isPatrolList: false) { Owner = Window.GetWindow(this) };
+        var window = new NvrPtzListWindow(_nvrClient, _locale, nvrId, channelId, channelLabel, isPatrols: false) { Owner = Window.GetWindow(this) };
         window.ShowDialog();
     }
 
@@ -1067,7 +1067,7 @@ public partial class NvrTab : UserControl
             return;
         }
 
-        var window = new NvrPtzListWindow(_nvrClient, _locale, nvrId, channelId, channelLabel, isPatrolList: true) { Owner = Window.GetWindow(this) };
+        var window = new NvrPtzListWindow(_nvrClient, _locale, nvrId, channelId, channelLabel, isPatrols: true) { Owner = Window.GetWindow(this) };
         window.ShowDialog();
     }
 

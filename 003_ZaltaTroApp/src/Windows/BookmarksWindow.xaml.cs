@@ -112,9 +112,9 @@ public partial class BookmarksWindow : Window
             await player.LoadAsync(
                 uri,
                 new List<Tabs.DetectionRowItem>(),
-                selectedIndex: -1,
+                startIndex: -1,
                 TimeSpan.FromSeconds(row.Bookmark.OffsetSeconds),
-                fromCurrentRun: false,
+                isLiveStream: false,
                 cameraId: row.Bookmark.CameraId);
         }
         catch (UriFormatException ex)

@@ -157,13 +157,16 @@ public partial class CameraClipsWindow : Window
         try
         {
             var clips = await _recordingClient.GetClipsAsync(
+                cameraMac: null,
                 since: since,
                 deviceId: _deviceId,
                 limit: PageSize,
                 offset: _offset);
 
             var detections = await _recordingClient.GetDetectionsAsync(
+                cameraMac: null,
                 since: since,
+                className: null,
                 deviceId: _deviceId,
                 limit: 200,
                 offset: 0);
@@ -258,13 +261,13 @@ public partial class CameraClipsWindow : Window
 
         ExportStatusText.Text = result.Outcome switch
         {
-            ClipExportOutcome.Success => string.Format(
+            ClipExportOutcome.Written => string.Format(
                 _locale.Get("cameraWallTab.clipsExportSaved"), result.BytesWritten),
-            ClipExportOutcome.LocalFileMissing => _locale.Get("cameraWallTab.clipsExportNoUrl"),
+            ClipExportOutcome.NoUrl => _locale.Get("cameraWallTab.clipsExportNoUrl"),
             ClipExportOutcome.Truncated => string.Format(
                 _locale.Get("cameraWallTab.clipsExportTruncated"),
                 result.BytesWritten, result.ExpectedBytes),
-            ClipExportOutcome.SizeUnverifiable => string.Format(
+            ClipExportOutcome.Unverifiable => string.Format(
                 _locale.Get("cameraWallTab.clipsExportUnverifiable"), result.BytesWritten),
             ClipExportOutcome.DestinationExists => _locale.Get("cameraWallTab.clipsExportExists"),
             _ => _locale.Get("cameraWallTab.clipsExportFailed") +
@@ -291,7 +294,9 @@ public partial class CameraClipsWindow : Window
         try
         {
             var detections = await _recordingClient.GetDetectionsAsync(
+                cameraMac: null,
                 since: null,
+                className: null,
                 deviceId: _deviceId,
                 limit: 200,
                 offset: 0);
@@ -317,9 +322,9 @@ public partial class CameraClipsWindow : Window
             await player.LoadAsync(
                 localPath,
                 triggerRows,
-                replayEventId: -1,
-                replayOffset: TimeSpan.Zero,
-                isLiveRecording: false);
+                startIndex: -1,
+                startPosition: TimeSpan.Zero,
+                isLiveStream: false);
         }
         catch (RecordingException ex)
         {

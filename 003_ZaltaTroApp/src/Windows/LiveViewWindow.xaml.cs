@@ -199,7 +199,7 @@ function attachDigitalZoom(host, video) {
 
             // Same start request as the fallback; on failure the status panel stays up with the
             // server message.
-            var result = await _client.StartAsync(_device.Id, LiveStreamKind.Native);
+            var result = await _client.StartAsync(_device.Id, LiveStreamPolicy.FullView);
             if (!result.Success || string.IsNullOrWhiteSpace(result.HlsUrl))
             {
                 StatusText.Text = result.Message ?? _locale.Get("deviceListTab.liveViewFailed");
@@ -329,7 +329,7 @@ function attachDigitalZoom(host, video) {
         {
             // Starts a fresh server-side HLS session; _usedHls is set only on success, so Closing
             // skips StopAsync when none exists.
-            var result = await _client.StartAsync(_device.Id, LiveStreamKind.Native);
+            var result = await _client.StartAsync(_device.Id, LiveStreamPolicy.FullView);
             if (!result.Success || string.IsNullOrWhiteSpace(result.HlsUrl))
             {
                 StatusPanel.Visibility = Visibility.Visible;

@@ -162,7 +162,7 @@ public partial class LocalRecordingsWindow : Window
                 progress));
 
             // Any strategy other than Concat is reported as a re-encoded merge.
-            var doneKey = result.Strategy == LocalSegmentMergeStrategy.Concat
+            var doneKey = result.Strategy == LocalSegmentMergeStrategy.ConcatDemuxerCopy
                 ? "discovery.recordingsMergeDone"
                 : "discovery.recordingsMergeDoneReencoded";
             StatusText.Text = string.Format(

@@ -1,6 +1,5 @@
 using ZaltaTro.App.Controls;
 using ZaltaTro.App.Tabs;
-using ZaltaTro.App.Views;
 using ZaltaTro.Core.Auth;
 using ZaltaTro.Core.Localization;
 using ZaltaTro.Core.Preferences;

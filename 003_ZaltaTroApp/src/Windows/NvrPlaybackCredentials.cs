@@ -55,7 +55,7 @@ internal sealed class NvrPlaybackCredentials
         }
 
         var promptWindow = new DeviceCredentialPromptWindow(_locale, _nvrName,
-            suggestedUsername: "admin", suggestedPassword: "DEFAULT_PASSWORD_PLACEHOLDER")
+            defaultUsername: "admin", defaultPassword: "DEFAULT_PASSWORD_PLACEHOLDER")
         {
             Owner = owner,
         };

@@ -180,6 +180,23 @@ public partial class NvrSmartRuleWindow : Window
         public double TimeThreshold { get; set; }
 
         /// <summary>
+        /// One editable row per zone, numbered from 1 in the order the NVR lists them; a field the
+        /// rule lacks is hidden and starts at 0.
+        /// </summary>
+        public static SmartRuleAreaEdit FromArea(NvrSmartRuleArea area, int index, LocaleCatalog locale) => new()
+        {
+            Id = area.Id,
+            ZoneLabel = $"{locale.Get("nvrTab.smartRuleZone")} {index + 1}",
+            Enabled = area.Enabled,
+            HasSensitivity = area.Sensitivity.HasValue,
+            Sensitivity = area.Sensitivity ?? 0,
+            HasPercentage = area.Percentage.HasValue,
+            Percentage = area.Percentage ?? 0,
+            HasTimeThreshold = area.TimeThreshold.HasValue,
+            TimeThreshold = area.TimeThreshold ?? 0,
+        };
+
+        /// <summary>
         /// Fields the rule lacks go out as null rather than 0. Sliders snap to whole steps, so the
         /// int cast only drops a fractional part that is normally zero, e.g. 42.0 becomes 42.
         /// </summary>

@@ -127,11 +127,11 @@ public partial class RecordingPlayerWindow : Window
             var result = await exporter.ExportAsync(_exportClipUri.ToString(), dialog.FileName);
             ExportStatusText.Text = result.Outcome switch
             {
-                ClipExportOutcome.Success => string.Format(L("nvrTab.clipsExportSaved"), result.BytesWritten),
+                ClipExportOutcome.Written => string.Format(L("nvrTab.clipsExportSaved"), result.BytesWritten),
                 ClipExportOutcome.Truncated => string.Format(L("nvrTab.clipsExportTruncated"), result.BytesWritten, result.ExpectedBytes),
                 ClipExportOutcome.Unverifiable => string.Format(L("nvrTab.clipsExportUnverifiable"), result.BytesWritten),
                 ClipExportOutcome.DestinationExists => L("nvrTab.clipsExportExists"),
-                ClipExportOutcome.InvalidSource => L("nvrTab.clipsExportNoUrl"),
+                ClipExportOutcome.NoUrl => L("nvrTab.clipsExportNoUrl"),
                 _ => L("nvrTab.clipsExportFailed") + (string.IsNullOrWhiteSpace(result.Detail) ? "" : " (" + result.Detail + ")"),
             };
         }
@@ -141,7 +141,7 @@ public partial class RecordingPlayerWindow : Window
         }
     }
 
-    public async Task LoadAsync(Uri clipUri, List<DetectionRowItem> detections, int startIndex, TimeSpan startPosition, bool isLiveStream = false, string cameraId = null)
+    public async Task LoadAsync(Uri clipUri, List<DetectionRowItem> detections, int startIndex, TimeSpan startPosition, bool isLiveStream = false, string cameraId = null, bool autoPlay = true)
     {
         _detections = detections;
         _detectionIndex = startIndex;
@@ -186,8 +186,16 @@ public partial class RecordingPlayerWindow : Window
 
         await PopOutPlayer.Open(clipUri);
         ApplySpeed(1.0);
-        await PopOutPlayer.Play();
-        PlayPauseButton.Content = L("nvrTab.clipsPause");
+        // A caller may ask to open paused (instant replay); the play button then resumes.
+        if (autoPlay)
+        {
+            await PopOutPlayer.Play();
+            PlayPauseButton.Content = L("nvrTab.clipsPause");
+        }
+        else
+        {
+            PlayPauseButton.Content = L("nvrTab.clipsResume");
+        }
         // Position is set after Play so the seek applies to the opened media; ApplySpeed runs
         // first so every clip starts at 1x regardless of the previous one.
         PopOutPlayer.Position = startPosition;

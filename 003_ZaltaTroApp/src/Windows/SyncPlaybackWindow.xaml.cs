@@ -281,7 +281,7 @@ public partial class SyncPlaybackWindow : Window
                 case SyncFollowerAction.Seek:
                     _players[i].Position = decision.Target;
                     break;
-                case SyncFollowerAction.HoldOutOfFile:
+                case SyncFollowerAction.OutOfFile:
                     _statuses[i].Text = string.Format(L("nvrSync.statusOutOfFile"), plan.Channel.Channel);
                     break;
                 default: // InSync: nothing to pull
