@@ -49,7 +49,7 @@ public partial class BookmarksWindow : Window
             var query = SearchBox.Text.Trim();
             var rows = await store.SearchAsync(
                 query.Length == 0 ? null : query,
-                cameraId: null,
+                clipPath: null,
                 limit: 500);
             BookmarksGrid.ItemsSource = rows.Select(b => new BookmarkRow(b)).ToList();
             StatusText.Text = string.Format(L("bookmarks.countStatus"), rows.Count);
@@ -156,7 +156,7 @@ public partial class BookmarksWindow : Window
             // what a refresh would show, not whatever the grid currently holds.
             var rows = await store.SearchAsync(
                 query.Length == 0 ? null : query,
-                cameraId: null,
+                clipPath: null,
                 limit: 500);
 
             var dialog = new SaveFileDialog
