@@ -37,7 +37,7 @@ public sealed class ConfigCommandRunner
         var request = new WriteRequest(command.TabOrAction, command.CommandId, Parameters: ReadParameters(command.ConfigPayload));
         var result = await adapter.WriteAsync(device, request, cancellationToken).ConfigureAwait(false);
         if (result.Outcome == WriteOutcome.UnsupportedOperation)
-            throw new UnsupportedConfigCommandException(deviceType, command.TabOrAction, result.Message);
+            throw new UnsupportedConfigCommandException(deviceType, command.TabOrAction, result.Message ?? result.Outcome.ToString());
         if (result.Outcome != WriteOutcome.Success)
             throw new InvalidOperationException($"{result.Outcome}: {result.Message}");
         return $"{command.TabOrAction} applied to device {command.DeviceId}";
