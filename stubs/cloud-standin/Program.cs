@@ -1,4 +1,4 @@
-// Stand-in for the cloud server: starts CloudStandIn on 127.0.0.1 with the tokens, devices,
+// Stand-in for the cloud server: starts CloudStandInServer on 127.0.0.1 with the tokens, devices,
 // commands and relay requests given on the command line / in a JSON state file.
 using System.Text.Json;
 using ZaltaTro.CloudStandIn;
@@ -25,7 +25,7 @@ if (tokens.Count == 0)
     return 2;
 }
 
-using var server = new CloudStandIn(tokens) { RequestLogged = Console.WriteLine };
+using var server = new CloudStandInServer(tokens) { RequestLogged = Console.WriteLine };
 if (statePath is not null)
 {
     // {"devices":[{"id":1,"name":"cam","mac":"..","ip":"127.0.0.1:8081","device_type":"camera_xai","site_id":1}],

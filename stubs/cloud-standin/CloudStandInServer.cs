@@ -19,7 +19,7 @@ public sealed record StandInRelayRequest(string ClipId, string SegmentPath, stri
 
 public sealed record StandInCommandResult(string CommandId, bool Success, string? Message, string? AttemptToken);
 
-public sealed class CloudStandIn : IDisposable
+public sealed class CloudStandInServer : IDisposable
 {
     private readonly object _gate = new();
     private readonly HashSet<string> _tokens;
@@ -34,7 +34,7 @@ public sealed class CloudStandIn : IDisposable
     private Task? _loop;
 
     /// <param name="acceptedTokens">Bearer tokens the stand-in accepts; any other gets 401.</param>
-    public CloudStandIn(IEnumerable<string> acceptedTokens)
+    public CloudStandInServer(IEnumerable<string> acceptedTokens)
     {
         _tokens = new HashSet<string>(acceptedTokens, StringComparer.Ordinal);
     }
