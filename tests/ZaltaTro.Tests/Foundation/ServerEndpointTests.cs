@@ -2,6 +2,7 @@ using ZaltaTro.Core;
 
 namespace ZaltaTro.Tests.Foundation;
 
+[Collection("ServerEndpoint")]
 public class ServerEndpointTests
 {
     [Theory]
