@@ -33,7 +33,6 @@ using ZaltaTro.Core.Maintenance;
 using ZaltaTro.Core.Network;
 using ZaltaTro.Core.NMS;
 using ZaltaTro.Core.OLT;
-using ZaltaTro.Core.WorkOrders;
 using ZaltaTro.Core.Pricing;
 using ZaltaTro.Core.Rbac;
 using ZaltaTro.Core.Scanning;

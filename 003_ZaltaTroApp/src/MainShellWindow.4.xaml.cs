@@ -62,7 +62,6 @@ using ZaltaTro.Core.Technicians;
 using ZaltaTro.Core.UserManagement;
 using ZaltaTro.Core.Voip;
 using ZaltaTro.Core.VoyagerBi;
-using ZaltaTro.Core.WorkOrders;
 using ZaltaTro.Core.Workspaces;
 using ZaltaTro.Core.WhatsApp;
 using ZaltaTro.SyncAgent;

@@ -14,7 +14,7 @@ public record AlertCountSummary(
 
     public static AlertCountSummary From(
         AlarmStats? faultAlarmStats,
-        IEnumerable<AlertInboxItem> loadedAlerts)
+        IEnumerable<AlertInboxItem>? loadedAlerts = null)
     {
         // Resolve once, not per counted value: for a List or an array
         // this reads the in-memory collection instead of re-walking it,

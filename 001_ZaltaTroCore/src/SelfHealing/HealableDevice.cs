@@ -9,7 +9,7 @@ public record HealableDevice(
     string Ip,
     string DeviceType,
     string? Status,
-    int? UplinkSwitchId,
-    int? UplinkPort,
-    string? SwitchName,
-    string? SwitchIp);
+    int? UplinkSwitchId = null,
+    int? UplinkPort = null,
+    string? SwitchName = null,
+    string? SwitchIp = null);

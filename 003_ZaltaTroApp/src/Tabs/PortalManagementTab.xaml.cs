@@ -554,7 +554,9 @@ public partial class PortalManagementTab : UserControl
             DailyDataLimitMb: dailyDataLimitMb,
             RoamingEnabled: NewRoamingEnabledCheck.IsChecked ?? true,
             RoamingGroup: string.IsNullOrWhiteSpace(newRoamingGroup) ? null : newRoamingGroup,
-            RedirectUrl: string.IsNullOrWhiteSpace(newRedirectUrl) ? null : newRedirectUrl);
+            RedirectUrl: string.IsNullOrWhiteSpace(newRedirectUrl) ? null : newRedirectUrl,
+            // The create form has no slug, images, title, walled garden or devices; null leaves them out.
+            Slug: null, LogoUrl: null, BackgroundUrl: null, WelcomeTitle: null, WalledGarden: null, DeviceIds: null);
 
         await RunBusyAsync(async () =>
         {
