@@ -7,11 +7,12 @@ namespace ZaltaTro.Core.Surveillance;
 
 /// <summary>
 /// Thrown when an XAI CGI device answers 401 without offering a Digest challenge, so there is
-/// nothing to answer with the stored credential.
+/// nothing to answer with the stored credential. Carries status 401, so a caller that treats an
+/// Unauthorized <see cref="HttpRequestException"/> as "credential rejected" treats this alike.
 /// </summary>
-public class DigestChallengeMissingException : Exception
+public class DigestChallengeMissingException : HttpRequestException
 {
-    public DigestChallengeMissingException(string message) : base(message) { }
+    public DigestChallengeMissingException(string message) : base(message, null, HttpStatusCode.Unauthorized) { }
 }
 
 /// <summary>
@@ -22,16 +23,33 @@ public class DigestChallengeMissingException : Exception
 /// </summary>
 public static class XaiCgiDigest
 {
-    public static async Task<HttpResponseMessage> GetAsync(
+    public static Task<HttpResponseMessage> GetAsync(
         HttpClient httpClient,
         string deviceIp,
         string pathAndQuery,
         string username,
         string password,
+        CancellationToken cancellationToken = default) =>
+        SendAsync(httpClient, HttpMethod.Get, deviceIp, pathAndQuery, null, username, password, cancellationToken);
+
+    /// <summary>
+    /// The same exchange for any method; <paramref name="content"/> builds the body afresh for
+    /// each of the two sends, since a sent body cannot be sent again.
+    /// </summary>
+    public static async Task<HttpResponseMessage> SendAsync(
+        HttpClient httpClient,
+        HttpMethod method,
+        string deviceIp,
+        string pathAndQuery,
+        Func<HttpContent>? content,
+        string username,
+        string password,
         CancellationToken cancellationToken = default)
     {
         var uri = new Uri($"http://{deviceIp}{pathAndQuery}");
-        var first = await httpClient.GetAsync(uri, cancellationToken);
+        HttpResponseMessage first;
+        using (var probe = new HttpRequestMessage(method, uri) { Content = content?.Invoke() })
+            first = await httpClient.SendAsync(probe, cancellationToken);
         if (first.StatusCode != HttpStatusCode.Unauthorized)
             return first;
 
@@ -42,8 +60,8 @@ public static class XaiCgiDigest
             throw new DigestChallengeMissingException($"{deviceIp} answered 401 without a Digest challenge.");
 
         var authorization = BuildAuthorization(
-            ParseChallenge(challenge.Parameter), "GET", uri.PathAndQuery, username, password, NewClientNonce());
-        using var request = new HttpRequestMessage(HttpMethod.Get, uri);
+            ParseChallenge(challenge.Parameter), method.Method, uri.PathAndQuery, username, password, NewClientNonce());
+        using var request = new HttpRequestMessage(method, uri) { Content = content?.Invoke() };
         request.Headers.Authorization = new AuthenticationHeaderValue("Digest", authorization);
         return await httpClient.SendAsync(request, cancellationToken);
     }
