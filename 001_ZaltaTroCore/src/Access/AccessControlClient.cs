@@ -13,6 +13,8 @@ namespace ZaltaTro.Core.Access;
 /// </summary>
 public class AccessControlClient : IAccessControlClient
 {
+    private static readonly JsonSerializerOptions SnakeCase = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
+
     private readonly FenvoRixApiClient _api;
 
     public AccessControlClient(FenvoRixApiClient api)
@@ -120,8 +122,8 @@ public class AccessControlClient : IAccessControlClient
 
     public async Task<DoorActionResult> BindDoorCameraAsync(int doorId, int? cameraDeviceId)
     {
-        // A null camera id is still serialized as CameraDeviceId: null, which lets this call clear
-        // the door's camera binding.
+        // A null camera id is still serialized as camera_device_id: null, which lets this call
+        // clear the door's camera binding.
         return ParseDoorAction(await SendForJsonAsync(HttpMethod.Patch, $"/api/access/doors/{doorId}/camera", new
         {
             CameraDeviceId = cameraDeviceId,
@@ -182,9 +184,9 @@ public class AccessControlClient : IAccessControlClient
         var request = new HttpRequestMessage(method, path);
         if (body != null)
         {
-            // Anonymous objects serialize with their C# property names as given, for example
-            // DeviceId rather than device_id, because no naming policy is passed.
-            var json = JsonSerializer.Serialize(body);
+            // The bodies' C# property names go out in the snake_case the server reads and replies
+            // with, for example DeviceId as device_id.
+            var json = JsonSerializer.Serialize(body, SnakeCase);
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
         }
 
