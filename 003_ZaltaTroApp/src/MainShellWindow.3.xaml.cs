@@ -110,6 +110,22 @@ public partial class MainShellWindow : Window
         portalWindow.Show();
     }
 
+    /// <summary>
+    /// The web live camera wall, on this session's API client and token.
+    /// </summary>
+    private void LiveCameraWallButton_Click(object sender, RoutedEventArgs e)
+    {
+        new Windows.LiveCameraWallWindow(_api!) { Owner = this }.Show();
+    }
+
+    /// <summary>
+    /// Recordings of every NVR's channels side by side over the last day, with the 14-day calendar.
+    /// </summary>
+    private void CrossChannelTimelineButton_Click(object sender, RoutedEventArgs e)
+    {
+        new Windows.CrossChannelTimelineWindow(_nvrClient!, _locale) { Owner = this }.Show();
+    }
+
     private async Task LoadSiteContextSitesAsync()
     {
         const int maxAttempts = 3;
