@@ -1,7 +1,7 @@
 namespace ZaltaTro.Core.Fleet;
 
 /// <summary>
-/// Why <see cref="DeviceCsvCodec.ReadFile"/> rejected the file before any per-row work.
+/// Why <see cref="DeviceCsvImportParser.Parse"/> rejected the file before any per-row work.
 /// Zero = no file-level problem.
 /// </summary>
 public enum DeviceCsvImportFileError

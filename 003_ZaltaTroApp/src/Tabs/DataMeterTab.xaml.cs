@@ -88,7 +88,7 @@ public partial class DataMeterTab : UserControl
                     device.Name,
                     device.RxMbps,
                     device.TxMbps,
-                    DateTimeOffset.FromUnixTimeSeconds(device.SampleAt).ToLocalTime().ToString("g")))
+                    DateTimeOffset.FromUnixTimeSeconds((long)device.SampleAt).ToLocalTime().ToString("g")))
                 .ToList();
 
             StatusText.Text = $"Updated {snapshotResult.Snapshot.Devices.Count} device(s) at {DateTime.Now:t}.";
@@ -100,7 +100,7 @@ public partial class DataMeterTab : UserControl
                 return;
             }
 
-            var eventsResult = await _throughputClient.GetWatchdogEventsAsync(limit: 50);
+            var eventsResult = await _throughputClient.GetWatchdogEventsAsync(perPage: 50);
             if (token.IsCancellationRequested)
             {
                 return;

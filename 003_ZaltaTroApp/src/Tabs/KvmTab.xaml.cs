@@ -2,6 +2,7 @@ using ZaltaTro.App.Controls;
 using ZaltaTro.App.Localization;
 using ZaltaTro.Core.Async;
 using ZaltaTro.Core.Infra;
+using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 

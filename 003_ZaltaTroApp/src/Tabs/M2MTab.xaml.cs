@@ -391,8 +391,8 @@ namespace ZaltaTro.App.Tabs
                     // A custom command carries its text both as Command and as the single-entry
                     // Cmd array. Preset commands send only Command.
                     var request = isCustom
-                        ? new M2MCommandRequest(Command: commandToSend, Type: 2, Cmd: new[] { commandToSend })
-                        : new M2MCommandRequest(Command: commandToSend, Type: 1);
+                        ? new M2MCommandRequest(Command: commandToSend, CmdType: 2, Commands: new[] { commandToSend })
+                        : new M2MCommandRequest(Command: commandToSend, CmdType: 1);
                     await _m2mClient.SendCommandAsync(sn, request);
                     StatusText.Text = $"Command \"{commandToSend}\" sent to {sn}.";
                 }

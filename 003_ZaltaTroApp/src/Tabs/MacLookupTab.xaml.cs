@@ -241,8 +241,28 @@ public partial class MacLookupTab : UserControl
             BindDiscoveryGrids(scan);
             var scanSource = sweep ? "Fresh sweep" : "Fresh quick scan";
             StatusText.Text =
-                $"{scanSource}: {scan.TotalHosts} hosts found in {FormatTimestamp(scan.CompletedAtUtc)}.";
+                $"{scanSource}: {scan.TotalHosts} hosts found in {FormatTimestamp(scan.ScannedAt)}.";
         });
+    }
+
+    /// <summary>
+    /// Runs one scan on the server and waits for its result. Null when the server could not be
+    /// reached or a newer load took over, so the caller shows the scan as unavailable.
+    /// </summary>
+    private async Task<MacScanResult?> WaitForFreshScanAsync(bool sweep, CancellationToken token)
+    {
+        try
+        {
+            return await _client.ScanAsync(sweep).WaitAsync(token);
+        }
+        catch (HttpRequestException)
+        {
+            return null;
+        }
+        catch (OperationCanceledException)
+        {
+            return null;
+        }
     }
 
     private async Task AddDeviceAsync(MacDiscoveryDisplay device, CancellationToken token)
@@ -299,7 +319,7 @@ public partial class MacLookupTab : UserControl
 
     private async Task LoadKnownMacsAsync()
     {
-        var devices = await _deviceListClient.GetAllDevicesAsync(includeRetired: false);
+        var devices = await _deviceListClient.GetAllDevicesAsync();
         // The set is rebuilt, not merged, so it drops MACs added locally since the last load.
         // Entries without a MAC are left out.
         _knownMacs = devices

@@ -7,4 +7,4 @@ namespace ZaltaTro.App.Tabs;
 /// <summary>
 /// Positional record, so equality compares all seven values, including CanClaim.
 /// </summary>
-internal sealed record NmsDiscoveredHostItem(string Summary, string Detail, string Mac, string Ip, string Name, string ActionLabel, bool CanClaim);
+internal sealed record NmsDiscoveredHostItem(string Title, string Subtitle, string Mac, string Ip, string Name, string ClaimLabel, bool CanClaim);

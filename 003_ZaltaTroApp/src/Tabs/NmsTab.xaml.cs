@@ -709,8 +709,10 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
             V3AuthPassword: string.IsNullOrEmpty(CredV3AuthPasswordBox.Password) ? null : CredV3AuthPasswordBox.Password,
             V3PrivProtocol: string.IsNullOrEmpty(CredV3PrivProtocolBox.Text) ? null : CredV3PrivProtocolBox.Text,
             V3PrivPassword: string.IsNullOrEmpty(CredV3PrivPasswordBox.Password) ? null : CredV3PrivPasswordBox.Password,
+            V3SecurityLevel: null,
+            V3ContextEngineId: null,
             Port: port,
-            TimeoutMs: 300,
+            PollInterval: 300,
             Enabled: CredEnabledCheck.IsChecked ?? true
         );
         return true;
@@ -798,7 +800,9 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
             V3AuthProtocol: string.IsNullOrEmpty(CredV3AuthProtocolBox.Text) ? null : CredV3AuthProtocolBox.Text,
             V3AuthPassword: string.IsNullOrEmpty(CredV3AuthPasswordBox.Password) ? null : CredV3AuthPasswordBox.Password,
             V3PrivProtocol: string.IsNullOrEmpty(CredV3PrivProtocolBox.Text) ? null : CredV3PrivProtocolBox.Text,
-            V3PrivPassword: string.IsNullOrEmpty(CredV3PrivPasswordBox.Password) ? null : CredV3PrivPasswordBox.Password
+            V3PrivPassword: string.IsNullOrEmpty(CredV3PrivPasswordBox.Password) ? null : CredV3PrivPasswordBox.Password,
+            V3SecurityLevel: null,
+            V3ContextEngineId: null
         );
         return true;
     }
@@ -965,7 +969,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
     }
 
     // Reads the local auto-monitor store (AutoSnmpMonitorService) and renders a per-device status
-    // grid (SNMP ok / SNMP failed-retrying / maintenance-only-by-design / no SNMP endpoint) so a
+    // grid (SNMP active / verification failed / needs a credential / not responding) so a
     // tech can tell "ping says online but SNMP is not polling" apart from genuine end-to-end
     // monitoring.
     private async Task RefreshAutoMonitorListAsync()
@@ -990,11 +994,11 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
             AutoMonitorSummaryText.Text = _locale.Get("nmsTab.autoMonitorNoneYet");
             return;
         }
-        int monitoring = rows.Count(r => r.Device.Status == SnmpMonitoringStatus.OkMonitoring);
-        int retrying = rows.Count(r => r.Device.Status == SnmpMonitoringStatus.RetryingFailed);
-        int maintenance = rows.Count(r => r.Device.Status == SnmpMonitoringStatus.MaintenanceOnlyByDesign);
-        // Both "no endpoint" and "open monitor missing" are counted in one bucket.
-        int noSnmp = rows.Count(r => r.Device.Status is SnmpMonitoringStatus.NoSnmpEndpointDetected or SnmpMonitoringStatus.OpenMonitorMissing);
+        int monitoring = rows.Count(r => r.Device.Status == SnmpMonitoringStatus.Active);
+        int retrying = rows.Count(r => r.Device.Status == SnmpMonitoringStatus.VerificationFailed);
+        int maintenance = rows.Count(r => r.Device.Status == SnmpMonitoringStatus.NeedsCredential);
+        // Devices still verifying are in the total only.
+        int noSnmp = rows.Count(r => r.Device.Status == SnmpMonitoringStatus.NotResponding);
         // The summary template takes {0}=total, {1}=ok, {2}=retrying, {3}=maintenance and {4}=no
         // SNMP.
         AutoMonitorSummaryText.Text = string.Format(_locale.Get("nmsTab.autoMonitorSummary"),
@@ -1020,7 +1024,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
         // The retry uses whatever credentials are currently in the form, as a one-off profile that
         // is not marked as the subnet default.
         var profile = new AutoSnmpMonitorCredentialProfile(
-            Name: "manual-retry-credential-form",
+            Label: "manual-retry-credential-form",
             Version: connectivity!.Version,
             CommunityRo: connectivity.CommunityRo,
             V3Username: connectivity.V3Username,
@@ -1028,9 +1032,8 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
             V3AuthPassword: connectivity.V3AuthPassword,
             V3PrivProtocol: connectivity.V3PrivProtocol,
             V3PrivPassword: connectivity.V3PrivPassword,
-            V3ContextName: null,
             V3ContextEngineId: null,
-            DefaultForSubnet: false);
+            IsDefaultCommunityFallback: false);
 
         await RunBusyAsync(async () =>
         {
@@ -1042,7 +1045,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
                     // Each row is retried on its own. A failure or exception on one row is counted
                     // as not succeeded and does not stop the others.
                     AutoMonitoredSnmpDevice result = await _autoSnmpMonitor.RetryAsync(row.DedupeKey, new[] { profile });
-                    if (result.Status == SnmpMonitoringStatus.OkMonitoring) succeeded++;
+                    if (result?.Status == SnmpMonitoringStatus.Active) succeeded++;
                 }
                 catch (Exception)
                 {
@@ -1156,9 +1159,9 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
         }
 
         _latestDiscoveryResult = new NetworkDiscoveryResult(
-            Scanned: devices.Count,
-            Claimed: devices.Count(d => !d.Claimed),
-            Skipped: 0,
+            Total: devices.Count,
+            Unclaimed: devices.Count(d => !d.Claimed),
+            CloudOnlyCount: 0,
             Devices: devices);
         // This rewrites the summary text, so the timeout notes are appended after it rather than
         // before.

@@ -43,7 +43,7 @@ public partial class OltTab : UserControl
         try
         {
             StatusText.Text = "Loading...";
-            var devices = await _client.GetAllDevicesAsync(includeFault: true);
+            var devices = await _client.GetAllDevicesAsync();
 
             // A newer refresh may have started while this one was awaiting, so a stale result must
             // not overwrite the grid.

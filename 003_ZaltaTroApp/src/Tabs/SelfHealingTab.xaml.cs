@@ -485,7 +485,7 @@ public partial class SelfHealingTab : UserControl
 
         // Wraps the switch as a device so the same typed-confirmation path applies to switch
         // ports.
-        var switchAsDevice = new HealableDevice(sw.Id, sw.Name, sw.Ip, "switch", "unknown");
+        var switchAsDevice = new HealableDevice(sw.Id, sw.Name, sw.Ip, "switch", "unknown", null, null, null, null);
         if (!ConfirmManualAction($"PoE-restart port {port} on switch \"{sw.Name}\"", switchAsDevice))
         {
             return;

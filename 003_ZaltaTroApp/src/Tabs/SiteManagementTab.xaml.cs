@@ -144,9 +144,9 @@ public partial class SiteManagementTab : UserControl
 
             StatusText.Text = snapshot.Freshness switch
             {
-                SiteCacheFreshness.LiveSuccess =>
+                SiteCacheFreshness.Live =>
                     $"Last updated: {DateTime.Now:t}",
-                SiteCacheFreshness.StaleFallback =>
+                SiteCacheFreshness.LastKnown =>
                     $"Offline -- showing last known data from " +
                     $"{snapshot.LastSuccessfulRefreshUtc?.ToLocalTime().ToString("t") ?? "an earlier session"}. " +
                     $"{snapshot.FailureSummary}",
@@ -175,9 +175,9 @@ public partial class SiteManagementTab : UserControl
     {
         try
         {
-            // Null filters request templates of every status and site type.
+            // No category or search filter, so every template is listed.
             IReadOnlyList<SiteTemplateOut> templates =
-                await _templateClient.ListAsync(status: null, siteType: null);
+                await _templateClient.ListAsync();
             if (token.IsCancellationRequested) return;
             NewTemplateCombo.ItemsSource = templates;
         }
@@ -496,9 +496,9 @@ public partial class SiteManagementTab : UserControl
         // exist in the resource chain.
         HeroHealthPillBorder.Background = (Brush)FindResource(healthPlan.Tone switch
         {
-            SiteHealthPillTone.Green => "SuccessBrush",
-            SiteHealthPillTone.Amber => "WarningBrush",
-            SiteHealthPillTone.Red => "DangerBrush",
+            SiteHealthPillTone.Success => "SuccessBrush",
+            SiteHealthPillTone.Warning => "WarningBrush",
+            SiteHealthPillTone.Danger => "DangerBrush",
             _ => "BorderBrush"
         });
 
@@ -558,8 +558,7 @@ public partial class SiteManagementTab : UserControl
 
     /// <summary>
     /// Builds a fully-populated <see cref="SiteUpdate"/> from the Detail
-    /// panel's editable name/location-line/contact fields. The site type
-    /// and site phone have no editor here and are sent as null.
+    /// panel's editable name/location-line/contact fields.
     /// </summary>
     public static SiteUpdate BuildSiteUpdate(
         string name,
@@ -570,15 +569,12 @@ public partial class SiteManagementTab : UserControl
         string contactPhone,
         string contactEmail)
     {
-        // Every field is trimmed. Site type and site phone are always sent as null because this
-        // panel has no editors for them.
+        // Every field is trimmed.
         return new SiteUpdate(
             Name: name.Trim(),
-            SiteType: null,
             Address: address.Trim(),
             City: city.Trim(),
             Country: country.Trim(),
-            Phone: null,
             ContactName: contactName.Trim(),
             ContactPhone: contactPhone.Trim(),
             ContactEmail: contactEmail.Trim());
@@ -606,12 +602,9 @@ public partial class SiteManagementTab : UserControl
         {
             try
             {
-                // The site type and timezone are fixed values, because the Create form has no
-                // fields for them.
+                // The timezone is a fixed value, because the Create form has no field for it.
                 var create = new SiteCreate(
                     Name: name,
-                    SiteType: "office",
-                    Phone: null,
                     Address: address,
                     City: city,
                     Country: country,

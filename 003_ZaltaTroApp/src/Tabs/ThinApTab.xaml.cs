@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Controls;
@@ -129,7 +130,7 @@ namespace ZaltaTro.App.Tabs
             row.IsTogglingMode = true;
             try
             {
-                await _deviceListClient.UpdateDeviceAsync(row.DeviceId, new DeviceUpdateRequest(Mode: nextMode));
+                await _deviceListClient.UpdateDeviceAsync(row.DeviceId, new DeviceUpdateRequest(ApMode: nextMode));
                 StatusText.Text = string.Format(_locale.Get("thinApTab.modeToggled"), row.Name, nextMode);
                 // The reload starts a new load through the guard, so any refresh still in flight
                 // is superseded. The rows are rebuilt, and this row object leaves the grid, so the
