@@ -5,10 +5,8 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ZaltaTro.App.Infrastructure;
 using ZaltaTro.Core;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Transport;
 
 namespace ZaltaTro.App.Tabs
 {

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using ZaltaTro.App.Controls;
 using ZaltaTro.App.Services;
-using ZaltaTro.Core.Models;
 
 namespace ZaltaTro.App.Tabs;
 

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using ZaltaTro.App.Navigation;
 using ZaltaTro.Core.Config;
 using ZaltaTro.Core.Devices;
-using ZaltaTro.Core.Models;
 using Microsoft.Win32;
 
 namespace ZaltaTro.App.Tabs;

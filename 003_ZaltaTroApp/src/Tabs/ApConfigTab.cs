@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core.Config;
 using ZaltaTro.Core.Fleet;
-using ZaltaTro.Core.Telemetry;
 using Microsoft.Web.WebView2.Core;
 
 namespace ZaltaTro.App.Tabs;

@@ -32,7 +32,7 @@ public partial class BaselineReportsTab : UserControl
     /// Falls back to the raw key when no catalog is loaded, so a missing catalog shows
     /// "common.offlineError" rather than throwing.
     /// </summary>
-    private static string L(string key) => App.Localization.LocKeyExtension.Catalog?.Get(key) ?? key;
+    private static string L(string key) => Localization.LocKeyExtension.Catalog?.Get(key) ?? key;
     /// <summary>
     /// Each load takes a fresh token from this guard; a load whose token was cancelled by a newer
     /// load must not write to the grid or status.

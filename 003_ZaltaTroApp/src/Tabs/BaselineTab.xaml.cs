@@ -26,7 +26,7 @@ public partial class BaselineTab : UserControl
     /// </summary>
     private BaselineListItem? _selectedBaseline;
 
-    private static string L(string key) => App.Localization.LocKeyExtension.Catalog?.Get(key) ?? key;
+    private static string L(string key) => Localization.LocKeyExtension.Catalog?.Get(key) ?? key;
     private readonly TabLoadGuard _loadGuard = new();
 
     public BaselineTab(IBaselineClient baselineClient, ICredentialStore credentialStore)

@@ -10,7 +10,6 @@ using System.Windows.Media;
 using ZaltaTro.App.Controls;
 using ZaltaTro.App.Localization;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.CustomerMaintenance;
 using ZaltaTro.Core.Diagnostics;
 using ZaltaTro.Core.Fleet;
 

@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using ZaltaTro.Core.Localization;
 using ZaltaTro.Core.Config;
 using System.Windows.Media.Effects;
-using ZaltaTro.App.Helpers;
-using ZaltaTro.Core.Identity;
 
 namespace ZaltaTro.App.Tabs;
 

@@ -2,11 +2,8 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using ZaltaTro.App.Controls;
-using ZaltaTro.Core.Commands;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Inventory;
 using ZaltaTro.Core.Localization;
-using ZaltaTro.Core.Telemetry;
 using MQTTnet;
 
 namespace ZaltaTro.App.Tabs;

@@ -5,10 +5,8 @@ using System.Windows;
 using System.Windows.Controls;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core.Async;
-using ZaltaTro.Core.Branding;
 using ZaltaTro.Core.Config;
 using ZaltaTro.Core.Localization;
-using ZaltaTro.Core.Models;
 
 namespace ZaltaTro.App.Tabs
 {

@@ -12,16 +12,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using ZaltaTro.App;
 using ZaltaTro.App.Diagnostics;
-using ZaltaTro.App.Helpers;
-using ZaltaTro.Core.Devices;
-using ZaltaTro.Core.Metrics;
-using ZaltaTro.Core.Services;
-using ZaltaTro.Core.Switches;
-using ZaltaTro.Core.Switches.Commands;
-using ZaltaTro.Core.Switches.Discovery;
-using ZaltaTro.Core.Telemetry;
-using ZaltaTro.SyncAgent.Data;
-using ZaltaTro.SyncAgent.Services;
 namespace ZaltaTro.App.Tabs;
 
 public partial class SwitchConfigTab : UserControl, IDisposable

@@ -80,6 +80,41 @@ public partial class DeviceConfigWindow : Window
         DialogResult = false;
     }
 
+    /// <summary>편집한 UTC Date/Time을 장비에 기록 - 성공 시 창을 닫음.</summary>
+    private async void SaveButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (NewDatePicker.SelectedDate is not DateTime date
+            || !int.TryParse(NewHourBox.Text, out var hour) || hour is < 0 or > 23
+            || !int.TryParse(NewMinuteBox.Text, out var minute) || minute is < 0 or > 59
+            || !int.TryParse(NewSecondBox.Text, out var second) || second is < 0 or > 59)
+        {
+            MessageBox.Show(this, string.Format(_locale.Get("deviceConfig.invalidValue"), $"{NewHourBox.Text}:{NewMinuteBox.Text}:{NewSecondBox.Text}"), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
+        // 장비의 DST/TZ 설정은 그대로 두고, 직접 입력한 시각이므로 Manual로 기록.
+        var newDateTime = _lastLoadedDateTime with
+        {
+            DateTimeType = "Manual",
+            UtcDateTime = new DateTime(date.Year, date.Month, date.Day, hour, minute, second, DateTimeKind.Utc),
+        };
+
+        SaveButton.IsEnabled = false;
+        try
+        {
+            await _onvifDeviceClient.SetSystemDateAndTimeAsync(_deviceServiceUrl, _username, _password, newDateTime);
+            DialogResult = true;
+        }
+        catch (Exception ex) when (IsDeviceCallFailure(ex))
+        {
+            MessageBox.Show(this, string.Format(_locale.Get("deviceConfig.saveFailed"), ex.Message), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+        finally
+        {
+            SaveButton.IsEnabled = true;
+        }
+    }
+
     private async void ConfigTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         // 내부 ComboBox/ItemsControl 선택값 변경 이벤트가 버블링되어 탭의 데이터 로드 로직까지 건드는 것을 방지
