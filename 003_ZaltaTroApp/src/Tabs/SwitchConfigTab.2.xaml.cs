@@ -234,7 +234,6 @@ public partial class SwitchConfigTab : UserControl
                 // This is set only on a successful load. After a failure it still holds the
                 // previous device's config.
                 _lastLoadedConfig = config;
-                _portsPage.LoadPasswordDraft(config);
                 StatusText.Text = $"Config loaded for device {deviceId} at {DateTime.Now:t}.";
             }
             catch (SwitchConfigException error)
@@ -713,27 +712,31 @@ public partial class SwitchConfigTab : UserControl
         PortCardItem.SetLabels(_locale.Get("switchConfigTab.portStatusUp"), _locale.Get("switchConfigTab.portStatusDown"));
         IEnumerable<PortResult> filtered = _portFilter switch
         {
-            "up" => _allPorts.Where(port => string.Equals(port.Status, PortResult.StatusUp, StringComparison.OrdinalIgnoreCase)),
-            "down" => _allPorts.Where(port => !string.Equals(port.Status, PortResult.StatusUp, StringComparison.OrdinalIgnoreCase)),
+            "up" => _allPorts.Where(port => port.OperStatus == true),
+            "down" => _allPorts.Where(port => port.OperStatus != true),
             _ => _allPorts.AsEnumerable(),
         };
+        // Ports without a number are dropped, since a card carries its port number for the edit
+        // form.
         PortsGrid.ItemsSource = filtered
-            .Where(port => !_portsPage.IsFiberOpticPort(port))
+            .Where(port => port.Port is not null && !IsFiberOpticPort(port))
             .Select(port =>
             {
-                // Colouring uses the same rule as the filter. Any status other than up, ignoring
-                // case, is drawn in the danger brush.
-                bool isDown = !string.Equals(port.Status, PortResult.StatusUp, StringComparison.OrdinalIgnoreCase);
-                return new PortCardItem
-                {
-                    PortName = port.Port,
-                    StatusText = port.Status,
-                    StatusForeground = isDown ? dangerBrush : successBrush,
-                    BlockLabel = string.IsNullOrEmpty(port.Vlan) ? "-" : $"VLAN {port.Vlan}",
-                    PortalMac = port.PortalMac,
-                    PortToBind = port.Port,
-                };
+                // Colouring uses the same rule as the filter. Any link state other than up is
+                // drawn in the danger brush.
+                bool isDown = port.OperStatus != true;
+                return new PortCardItem(port.Port!.Value, port.OperStatus, port.Descp, isDown ? dangerBrush : successBrush);
             })
             .ToList();
     }
+
+    /// <summary>
+    /// Fiber (SFP) ports are left off the copper port cards; the device names them in the port's
+    /// media field.
+    /// </summary>
+    private static bool IsFiberOpticPort(PortResult port) =>
+        port.Media is { } media
+        && (media.Contains("fiber", StringComparison.OrdinalIgnoreCase)
+            || media.Contains("fibre", StringComparison.OrdinalIgnoreCase)
+            || media.Contains("sfp", StringComparison.OrdinalIgnoreCase));
 }

@@ -257,7 +257,7 @@ public partial class SwitchConfigTab : UserControl
         // by number, so such entries could not be selected anyway.
         PoeGrid.ItemsSource = filtered
             .Where(p => p.Port is not null)
-            .Select(p => new PoeGridRow(p))
+            .Select(p => new PoeGridRow(p.Port!.Value, p.PortEnable, p.PortType, p.PortPowerLimit, p.PortWatchDog))
             .ToList();
     }
 

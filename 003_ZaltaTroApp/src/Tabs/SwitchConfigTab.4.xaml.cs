@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core.Config;
 using ZaltaTro.Core.Localization;
-using MQTTnet;
 
 namespace ZaltaTro.App.Tabs;
 

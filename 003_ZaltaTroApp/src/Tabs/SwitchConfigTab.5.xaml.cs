@@ -153,18 +153,16 @@ public partial class SwitchConfigTab : UserControl
                 {
                     // Rate limits come back in their own list, matched to the port by number.
                     var rate = result.Rate.FirstOrDefault(r => r.Port == p.Port);
-                    return new QosPortRow
-                    {
-                        Port = p.Port,
-                        Cos = p.Cos,
-                        State = p.State,
-                        RemarkCos = p.RemarkCos,
-                        RemarkDscp = p.RemarkDscp,
-                        IngressEnable = rate?.IngressEnable,
-                        IngressRate = rate?.IngressRate,
-                        EgressEnable = rate?.EgressEnable,
-                        EgressRate = rate?.EgressRate,
-                    };
+                    return new QosPortRow(
+                        Port: p.Port,
+                        Cos: p.Cos,
+                        State: p.State,
+                        RemarkCos: p.RemarkCos,
+                        RemarkDscp: p.RemarkDscp,
+                        IngressEnable: rate?.IngressEnable,
+                        IngressRate: rate?.IngressRate,
+                        EgressEnable: rate?.EgressEnable,
+                        EgressRate: rate?.EgressRate);
                 }).ToList();
                 QosPortsGrid.ItemsSource = rows;
                 QosResultText.Text = string.Empty;

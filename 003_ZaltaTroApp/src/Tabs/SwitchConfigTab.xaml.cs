@@ -38,6 +38,7 @@ public partial class SwitchConfigTab : UserControl, IDisposable
     private IReadOnlyList<FleetDevice> _switchFleetDevices = Array.Empty<FleetDevice>();
     private readonly IReadOnlyList<SwitchConfigCategory> _categories = SwitchConfigCategory.BuildCategories();
     private Dictionary<string, FrameworkElement> _subTabPanels = new();
+    private SwitchConfig? _lastLoadedConfig;
     private IReadOnlyList<PortResult> _allPorts = Array.Empty<PortResult>();
     private string _portFilter = "all";
     private IReadOnlyList<PoePortResult> _allPoePorts = Array.Empty<PoePortResult>();
