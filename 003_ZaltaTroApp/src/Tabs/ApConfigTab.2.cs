@@ -4,19 +4,8 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using ZaltaTro.App.Controls;
-using ZaltaTro.App.Localization;
-using ZaltaTro.App.Services;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Mqtt;
-using ZaltaTro.SyncAgent;
-using Velopack;
-using Velopack.Exceptions;
-using Velopack.Sources;
-using MQTTnet;
-using MQTTnet.Exceptions;
-using Microsoft.Win32;
 
 namespace ZaltaTro.App.Tabs;
 
@@ -59,43 +48,8 @@ public partial class ApConfigTab : UserControl, IDisposable
         });
     }
 
-    private async void AddNatRuleButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (!int.TryParse(NetworkDeviceIdBox.Text, out var deviceId)) { StatusText.Text = _locale.Get("common.enterNumericDeviceId"); return; }
-        var name = NatNameBox.Text.Trim();
-        var ip = NatIpBox.Text.Trim();
-        var dport = NatDportBox.Text.Trim();
-        if (name.Length == 0 || ip.Length == 0 || dport.Length == 0)
-        {
-            StatusText.Text = "Enter a name, IP, and destination port for the NAT rule.";
-            return;
-        }
-        // The IP is checked locally before any network call. The name and destination port are
-        // only checked for being non-empty, and the protocol and source port are sent unchecked;
-        // the source port may be blank.
-        if (!IPAddress.TryParse(ip, out _))
-        {
-            StatusText.Text = "Enter a valid IP address for the NAT rule.";
-            return;
-        }
-
-        await RunBusyAsync(async () =>
-        {
-            try
-            {
-                await _apConfigClient.CreateNatRuleAsync(deviceId, name, NatProtoCombo.Text, NatSportBox.Text.Trim(), ip, dport);
-                StatusText.Text = $"Added NAT rule \"{name}\" at {DateTime.Now:t}.";
-                // The inputs are cleared only after the device accepts the rule, so a failed add
-                // keeps them for another try.
-                NatNameBox.Text = ""; NatSportBox.Text = ""; NatIpBox.Text = ""; NatDportBox.Text = "";
-                // Reloads from the device so the grid shows the rule list as stored there, not a
-                // locally edited copy.
-                LoadNatButton_Click(sender, e);
-            }
-            catch (ApConfigException ex) { StatusText.Text = "Failed to add NAT rule: " + ex.Message; }
-            catch (HttpRequestException) { StatusText.Text = _locale.Get("common.offlineError"); }
-        });
-    }
+    // AddNatRuleButton_Click: single copy built in ApConfigTab.9.xaml.cs (port range checks, confirmation, and the
+    // rule sent as the JSON object IApConfigClient.CreateNatRuleAsync takes).
 
     private async void DeleteNatRuleButton_Click(object sender, RoutedEventArgs e)
     {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -59,7 +58,7 @@ public partial class ApConfigTab : UserControl, IDisposable
 
     // D.8 category/subtab configuration UI
     private readonly IReadOnlyList<ApConfigCategory> _categories = ApConfigCategory.BuildCategories();
-    private string _selectedCategoryId;
+    // _selectedCategoryId: single copy declared (with its default) in ApConfigTab.xaml.cs.
     private Dictionary<string, FrameworkElement> _subTabPanels = [];
 
     private List<DhcpBindRow> _dhcpBindings = [];
@@ -290,21 +289,21 @@ public partial class ApConfigTab : UserControl, IDisposable
             new("apConfigTab.security.colEndPort", "end_port", RuleFieldType.Number),
             new("apConfigTab.security.colProtocol", "protocol", RuleFieldType.ProtocolEnum),
         };
-        IpFilterEditor.Configure(_locale, enabled: true, ipFilterColumns);
+        IpFilterEditor.Configure(_locale, showTypeSelector: true, ipFilterColumns);
 
         var macFilterColumns = new List<RuleColumnDef>
         {
             new("apConfigTab.security.colName", "name", RuleFieldType.Text, IsRequired: true),
             new("apConfigTab.security.colMac", "mac", RuleFieldType.Text, IsRequired: true),
         };
-        MacFilterEditor.Configure(_locale, enabled: true, macFilterColumns);
+        MacFilterEditor.Configure(_locale, showTypeSelector: true, macFilterColumns);
 
         var urlFilterColumns = new List<RuleColumnDef>
         {
             new("apConfigTab.security.colName", "name", RuleFieldType.Text, IsRequired: true),
             new("apConfigTab.security.colUrl", "url", RuleFieldType.Text, IsRequired: true),
         };
-        UrlFilterEditor.Configure(_locale, enabled: true, urlFilterColumns);
+        UrlFilterEditor.Configure(_locale, showTypeSelector: true, urlFilterColumns);
 
         var rateLimitColumns = new List<RuleColumnDef>
         {
@@ -314,8 +313,8 @@ public partial class ApConfigTab : UserControl, IDisposable
             new("apConfigTab.security.colBwUp", "bw_up", RuleFieldType.Number),
             new("apConfigTab.security.colBwDown", "bw_down", RuleFieldType.Number),
         };
-        // The rate-limit editor is the only one configured with enabled set to false.
-        RateLimitEditor.Configure(_locale, enabled: false, rateLimitColumns);
+        // The rate-limit editor is the only one configured with the type selector off.
+        RateLimitEditor.Configure(_locale, showTypeSelector: false, rateLimitColumns);
     }
 
     // --- Security section (D.5) ---
@@ -545,34 +544,9 @@ public partial class ApConfigTab : UserControl, IDisposable
             return;
         }
 
-        await RunBusyAsync(async () =>
-        {
-            // Values are sent as strings, flags included ("1" or "0"), mirroring the format read
-            // back in LoadMeshButton_Click.
-            var values = new Dictionary<string, object>
-            {
-                ["mesh_enable"] = MeshEnableCheck.IsChecked == true ? "1" : "0",
-                ["mesh_device_role"] = ComboTag(MeshRoleCombo) ?? "master",
-                ["mesh_steering"] = MeshSteeringCheck.IsChecked == true ? "1" : "0",
-                ["meshid"] = MeshIdBox.Text
-            };
-            // The document is created outside the try, so a serialization error is not turned into
-            // a status message.
-            using var document = JsonDocument.Parse(JsonSerializer.Serialize(values));
-            try
-            {
-                await _apConfigClient.PushConfigAsync(deviceId, "mesh", document.RootElement).ConfigureAwait(true);
-                StatusText.Text = $"Pushed mesh config to device {deviceId} at {DateTime.Now:t}.";
-            }
-            catch (ApConfigException ex)
-            {
-                StatusText.Text = "Failed to push mesh config: " + ex.Message;
-            }
-            catch (HttpRequestException)
-            {
-                StatusText.Text = _locale.Get("common.offlineError");
-            }
-        });
+        // The push (flags as "1"/"0" strings, as LoadMeshButton_Click reads them back, plus the mesh password) is
+        // PushMeshAsync in ApConfigTab.3.cs.
+        await RunBusyAsync(() => PushMeshAsync(deviceId));
     }
 
     private async void LoadQosButton_Click(object sender, RoutedEventArgs e)
@@ -650,31 +624,8 @@ public partial class ApConfigTab : UserControl, IDisposable
             return;
         }
 
-        await RunBusyAsync(async () =>
-        {
-            try
-            {
-                // Two separate reads are made: "vpn" supplies the menu-level enable flag and
-                // "vpn-pptp" supplies the entry list. If the second read fails, the first result
-                // is never applied.
-                var menu = await _apConfigClient.GetConfigAsync(deviceId, "vpn").ConfigureAwait(true);
-                var pptp = await _apConfigClient.GetConfigAsync(deviceId, "vpn-pptp").ConfigureAwait(true);
-                VpnMenuEnableCheck.IsChecked = TryGetString(menu, "enable") == "1";
-                // If the PPTP payload is not a JSON array, the list is shown as empty instead of
-                // failing.
-                var entries = pptp.ValueKind == JsonValueKind.Array ? pptp.EnumerateArray().Select(VpnEntryModel.FromJson).ToList() : new List<VpnEntryModel>();
-                VpnListView.ItemsSource = entries;
-                StatusText.Text = $"Loaded VPN section for device {deviceId} at {DateTime.Now:t}.";
-            }
-            catch (ApConfigException ex)
-            {
-                StatusText.Text = "Failed to load VPN section: " + ex.Message;
-            }
-            catch (HttpRequestException)
-            {
-                StatusText.Text = _locale.Get("common.offlineError");
-            }
-        });
+        // The entry list is read and shown by LoadVpnEntriesAsync in ApConfigTab.3.cs.
+        await RunBusyAsync(() => LoadVpnEntriesAsync(deviceId));
     }
 
     private async void AddVpnButton_Click(object sender, RoutedEventArgs e)
@@ -701,33 +652,8 @@ public partial class ApConfigTab : UserControl, IDisposable
             return;
         }
 
-        await RunBusyAsync(async () =>
-        {
-            // Adding an entry is a push to "vpn-pptp" with "act" set to "select". The list view is
-            // not reloaded afterwards, so the new entry appears only after the next load.
-            var values = new Dictionary<string, object>
-            {
-                ["act"] = "select",
-                ["enable"] = VpnEntryEnableCheck.IsChecked == true ? "1" : "0",
-                ["name"] = VpnNameBox.Text,
-                ["server"] = VpnServerBox.Text,
-                ["username"] = VpnUsernameBox.Text,
-                ["remote_support"] = VpnRemoteSupportCheck.IsChecked == true ? "1" : "0"
-            };
-            using var document = JsonDocument.Parse(JsonSerializer.Serialize(values));
-            try
-            {
-                await _apConfigClient.PushConfigAsync(deviceId, "vpn-pptp", document.RootElement).ConfigureAwait(true);
-                StatusText.Text = $"Added VPN entry to device {deviceId} at {DateTime.Now:t}.";
-            }
-            catch (ApConfigException ex)
-            {
-                StatusText.Text = "Failed to add VPN entry: " + ex.Message;
-            }
-            catch (HttpRequestException)
-            {
-                StatusText.Text = _locale.Get("common.offlineError");
-            }
-        });
+        // The entry (name, protocol, server and credentials from the form) is created by AddVpnEntryAsync in
+        // ApConfigTab.3.cs. The list is not reloaded afterwards, so the new entry appears after the next load.
+        await RunBusyAsync(() => AddVpnEntryAsync(deviceId));
     }
 }

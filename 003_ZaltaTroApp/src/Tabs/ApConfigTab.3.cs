@@ -5,77 +5,14 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using ZaltaTro.Core;
 using ZaltaTro.Core.Config;
 
 namespace ZaltaTro.App.Tabs
 {
     public partial class ApConfigTab : UserControl, IDisposable
     {
-        private async Task PushWifiAdvancedAsync(int deviceId)
-        {
-            try
-            {
-                // With no combo selection, or an item without a string Tag, each setting is sent
-                // as "0" rather than left out.
-                var payload = new Dictionary<string, object>
-                {
-                    ["isolate"] = (WifiAdvIsolateCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "0",
-                    ["stbc"] = (WifiAdvStbcCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "0",
-                    ["h80211"] = (WifiAdv80211hCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "0",
-                    ["wmm"] = (WifiAdvWmmCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "0"
-                };
-                // Serializing the dictionary and parsing it back gives the client a JsonElement.
-                // The `using` keeps the document alive until the try block ends, so the element
-                // stays valid across the awaited push.
-                using var doc = JsonDocument.Parse(JsonSerializer.Serialize(payload));
-                // Nothing is read back from this call. Success is reported whenever it completes
-                // without throwing.
-                await _apConfigClient.PushConfigAsync(deviceId, "wifi-adv", doc.RootElement);
-                StatusText.Text = $"Pushed WiFi Advanced config to device {deviceId} at {DateTime.Now:t}.";
-            }
-            catch (ApConfigException ex)
-            {
-                StatusText.Text = $"Failed to push WiFi Advanced config: {ex.Message}";
-            }
-            catch (HttpRequestException)
-            {
-                // ApConfigException is caught first. Any HttpRequestException that reaches here
-                // shows the shared localized offline text instead of its own message.
-                StatusText.Text = _locale.Get("common.offlineError");
-            }
-        }
-
-        private async Task PushWpsAsync(int deviceId)
-        {
-            try
-            {
-                var payload = new Dictionary<string, object>
-                {
-                    ["wps_enable"] = (WpsEnableCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "0"
-                };
-                using var doc = JsonDocument.Parse(JsonSerializer.Serialize(payload));
-                var response = await _apConfigClient.PushConfigAndGetResponseAsync(deviceId, "wps", doc.RootElement);
-
-                // Only a JSON literal true counts as success. A string "true", the number 1, or a
-                // missing field is all shown as failure.
-                var success = response.TryGetProperty("success", out var s) && s.ValueKind == JsonValueKind.True;
-                // A message that is not a JSON string is ignored, and the fallback text is shown
-                // instead.
-                var message = response.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
-                StatusText.Text = success
-                    ? $"Pushed WPS config to device {deviceId} at {DateTime.Now:t}."
-                    : $"WPS push reported failure: {message ?? "device did not confirm the change"}";
-            }
-            catch (ApConfigException ex)
-            {
-                StatusText.Text = $"Failed to push WPS config: {ex.Message}";
-            }
-            catch (HttpRequestException)
-            {
-                StatusText.Text = _locale.Get("common.offlineError");
-            }
-        }
+        // PushWifiAdvancedAsync, PushWpsAsync: single copy built in ApConfigTab.2.cs (SaveWifiAdvButton_Click,
+        // SaveWpsButton_Click, which also read the device's reply).
 
         private async Task PushRoamingAsync(int deviceId)
         {

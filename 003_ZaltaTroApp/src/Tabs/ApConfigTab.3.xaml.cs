@@ -101,36 +101,9 @@ public partial class ApConfigTab : UserControl, IDisposable
             return;
         }
 
-        await RunBusyAsync(async () =>
-        {
-            try
-            {
-                // Every value is sent as text or as the combo's tag string; the RSSI threshold and
-                // mobility domain stay strings exactly as typed.
-                var payload = new Dictionary<string, object?>
-                {
-                    ["ft_enabled"] = SelectedTag(RoamingFtEnableCombo),
-                    ["ft_over_ds"] = SelectedTag(RoamingFtOverDsCombo),
-                    ["mobility_domain"] = RoamingMobilityDomainBox.Text,
-                    ["ieee80211k"] = SelectedTag(Roaming80211kCombo),
-                    ["ieee80211v"] = SelectedTag(Roaming80211vCombo),
-                    ["rssi_threshold"] = RoamingRssiThresholdBox.Text
-                };
-                // Serialised and parsed again to get the JsonElement the client expects. The
-                // document is disposed at the end of this lambda, after the push has been awaited.
-                using var doc = JsonDocument.Parse(JsonSerializer.Serialize(payload));
-                await _apConfigClient.PushConfigAsync(deviceId, "roaming", doc.RootElement);
-                StatusText.Text = $"Pushed roaming config to device {deviceId} at {DateTime.Now:t}.";
-            }
-            catch (ApConfigException ex)
-            {
-                StatusText.Text = $"Failed to push roaming config: {ex.Message}";
-            }
-            catch (HttpRequestException)
-            {
-                StatusText.Text = _locale.Get("common.offlineError");
-            }
-        });
+        // The push, and the check of the device's reply (a driver without roaming support reports it there), is
+        // PushRoamingAsync in ApConfigTab.3.cs.
+        await RunBusyAsync(() => PushRoamingAsync(deviceId));
     }
 
     private static string? TryGetString(JsonElement obj, string propertyName)

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using ZaltaTro.Core.Config;
 
 namespace ZaltaTro.App.Tabs;

@@ -1,9 +1,7 @@
-using ZaltaTro.Core.Config;
 using System;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 
 namespace ZaltaTro.App.Tabs;
 

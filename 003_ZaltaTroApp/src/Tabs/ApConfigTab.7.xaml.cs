@@ -500,6 +500,115 @@ public partial class ApConfigTab : UserControl, IDisposable
         BuildWirelessSections();
         BuildServicesSections();
         Add(SubTabContentHost, EmptyCategoryPlaceholderText);
+        FillOptions();
+        BuildRowActions();
+    }
+
+    /// <summary>
+    /// The choices of every fixed combo. Each item's Tag is the value the load and save handlers
+    /// select by and send (SelectByTag / SetComboByTag and the SelectedItem Tag reads), so the tags
+    /// here are the device's own values; the combos filled from data (portals, templates, devices,
+    /// PHY modes) are left to their loaders.
+    /// </summary>
+    private void FillOptions()
+    {
+        string[] onOff = { "Off", "0", "On", "1" };
+        foreach (var box in new[] { Ssid2gEnabledBox, Ssid5gEnabledBox, Ssid6gEnabledBox, MacRadio2gEnabledBox, MacRadio5gEnabledBox,
+                     MacRadio6gEnabledBox, MacLanDhcpEnableBox, MacMeshEnabledBox, MacMeshBandSteeringBox, MacMeshRoaming11rBox,
+                     MacMeshRoaming11kBox, MacMeshRoaming11vBox, VapEnableBox, VapSsidHideBox, RadioUserIsolateBox, RadioShortGiBox,
+                     TplVapEnableBox, TplVapSsidHideBox, Ct2gHiddenBox, Ct5gHiddenBox, WifiAdvIsolateCombo, WifiAdvStbcCombo,
+                     WifiAdv80211hCombo, WifiAdvWmmCombo, WpsEnableCombo, RoamingFtEnableCombo, RoamingFtOverDsCombo,
+                     Roaming80211kCombo, Roaming80211vCombo })
+        {
+            Options(box, onOff);
+        }
+
+        string[] encryption = { "Open", "none", "WPA-PSK", "psk", "WPA2-PSK", "psk2", "WPA/WPA2-PSK", "psk-mixed", "WPA3-SAE", "sae", "WPA2/WPA3", "sae-mixed" };
+        foreach (var box in new[] { Security2gEncryptionBox, Security5gEncryptionBox, Security6gEncryptionBox, Ct2gEncryptionBox, Ct5gEncryptionBox })
+        {
+            Options(box, encryption);
+        }
+
+        // The Wi-Fi basic save takes no password for open and WEP modes.
+        string[] wifiEncryption = { "Open", "none", "WEP open", "wep-open", "WEP shared", "wep-shared", "WPA-PSK", "psk", "WPA2-PSK", "psk2", "WPA/WPA2-PSK", "psk-mixed" };
+        foreach (var box in new[] { Wifi2gEncryptionCombo, Wifi5gEncryptionCombo, Guest2gEncryptionCombo, Guest5gEncryptionCombo })
+        {
+            Options(box, wifiEncryption);
+        }
+
+        string[] vapEncode = { "Open", "OPEN", "WPA-PSK", "WPAPSK", "WPA2-PSK", "WPA2PSK", "WPA/WPA2-PSK", "WPAPSKWPA2PSK" };
+        Options(VapEncodeBox, vapEncode);
+        Options(TplVapEncodeBox, vapEncode);
+        // VAP slots are vap0..vap3; the tag is the slot index.
+        string[] vapSlots = { "VAP 0", "0", "VAP 1", "1", "VAP 2", "2", "VAP 3", "3" };
+        Options(VapSelectBox, vapSlots);
+        Options(TplVapSelectBox, vapSlots);
+
+        Options(RadioBandwidthBox, "20 MHz", "20", "40 MHz", "40", "80 MHz", "80", "160 MHz", "160");
+        Options(RadioTxPowerPercentBox, "100%", "100", "75%", "75", "50%", "50", "25%", "25");
+        Options(Wifi2gBandwidthCombo, "20 MHz", "20", "40 MHz", "40");
+        Options(Wifi5gBandwidthCombo, "20 MHz", "20", "40 MHz", "40", "80 MHz", "80", "160 MHz", "160");
+        Options(CtLoginProtocolBox, "HTTP", "http", "HTTPS", "https", "SSH", "ssh", "Telnet", "telnet");
+        Options(WanTypeCombo, "PPPoE", "pppoe", "Static IP", "static", "DHCP", "dhcp");
+        Options(MacCloneTypeCombo, "Default MAC", "0", "Custom MAC", "1");
+        Options(NatProtoCombo, "TCP", "tcp", "UDP", "udp", "TCP+UDP", "tcp+udp");
+        Options(MeshRoleCombo, "Master", "master", "Slave", "slave");
+        Options(VpnProtoCombo, "PPTP", "pptp", "L2TP", "l2tp");
+
+        // Auto apply is stored as the item index (0 off, 1 on).
+        DgAutoApplyCombo.Items.Add("Off");
+        DgAutoApplyCombo.Items.Add("On");
+        DgTemplateCombo.DisplayMemberPath = nameof(TemplatePickerOption.DisplayName);
+        DgTemplateCombo.SelectedValuePath = nameof(TemplatePickerOption.Id);
+        DgAddMemberDeviceCombo.DisplayMemberPath = nameof(DevicePickerOption.DisplayName);
+    }
+
+    /// <summary>
+    /// Adds one item per text/tag pair, e.g. Options(box, "On", "1", "Off", "0").
+    /// </summary>
+    private static void Options(ComboBox box, params string[] textAndTag)
+    {
+        for (var i = 0; i + 1 < textAndTag.Length; i += 2)
+        {
+            box.Items.Add(new ComboBoxItem { Content = textAndTag[i], Tag = textAndTag[i + 1] });
+        }
+    }
+
+    /// <summary>
+    /// The per-row delete buttons of the NAT and DHCP binding grids, and the member chips of the
+    /// device group editor. Each button carries its row (or the member MAC) in Tag, which is what
+    /// the delete and remove handlers read.
+    /// </summary>
+    private void BuildRowActions()
+    {
+        NatRulesGrid.Columns.Add(RowButtonColumn("Delete", DeleteNatRuleButton_Click));
+        DhcpBindGrid.Columns.Add(RowButtonColumn("Delete", DeleteDhcpBindButton_Click));
+
+        var chip = new FrameworkElementFactory(typeof(StackPanel));
+        chip.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var mac = new FrameworkElementFactory(typeof(TextBlock));
+        mac.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(DeviceGroupMemberRow.DeviceMac)));
+        chip.AppendChild(mac);
+        var remove = new FrameworkElementFactory(typeof(Button));
+        remove.SetValue(ContentControl.ContentProperty, "Remove");
+        remove.SetBinding(TagProperty, new System.Windows.Data.Binding(nameof(DeviceGroupMemberRow.DeviceMac)));
+        // Only operators allowed to change membership see the remove button.
+        remove.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(DeviceGroupMemberRow.CanRemove))
+        {
+            Converter = new BooleanToVisibilityConverter(),
+        });
+        remove.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(RemoveDeviceGroupMemberButton_Click));
+        chip.AppendChild(remove);
+        DeviceGroupMembersList.ItemTemplate = new DataTemplate { VisualTree = chip };
+    }
+
+    private static DataGridTemplateColumn RowButtonColumn(string text, RoutedEventHandler click)
+    {
+        var button = new FrameworkElementFactory(typeof(Button));
+        button.SetValue(ContentControl.ContentProperty, text);
+        button.SetBinding(TagProperty, new System.Windows.Data.Binding());
+        button.AddHandler(ButtonBase.ClickEvent, click);
+        return new DataGridTemplateColumn { CellTemplate = new DataTemplate { VisualTree = button } };
     }
 
     /// <summary>

@@ -224,7 +224,7 @@ public partial class ApConfigTab : UserControl, IDisposable
         }
     }
 
-    private async void PushMacCloneButton_Click(object sender, RoutedEventArgs e)
+    private async void SaveMacCloneButton_Click(object sender, RoutedEventArgs e)
     {
         if (!int.TryParse(NetworkDeviceIdBox.Text, out var deviceId))
         {
@@ -273,7 +273,7 @@ public partial class ApConfigTab : UserControl, IDisposable
         });
     }
 
-    private async void PushWanButton_Click(object sender, RoutedEventArgs e)
+    private async void SaveWanButton_Click(object sender, RoutedEventArgs e)
     {
         if (!int.TryParse(NetworkDeviceIdBox.Text, out var deviceId))
         {

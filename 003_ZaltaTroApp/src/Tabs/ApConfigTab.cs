@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core.Config;
 using ZaltaTro.Core.Fleet;
-using Microsoft.Web.WebView2.Core;
 
 namespace ZaltaTro.App.Tabs;
 
@@ -78,35 +77,9 @@ public partial class ApConfigTab : System.Windows.Controls.UserControl
             return;
         }
 
-        await RunBusyAsync(async () =>
-        {
-            try
-            {
-                // When nothing is selected, portalId is null and is sent as an empty string.
-                var portalId = (PortalSelectCombo.SelectedItem as ComboBoxItem)?.Tag as string;
-                var payload = new System.Collections.Generic.Dictionary<string, object?>
-                {
-                    ["enabled"] = PortalConfigEnableCheck.IsChecked == true ? "1" : "0",
-                    ["portal_id"] = portalId ?? "",
-                    ["redirect_url"] = PortalRedirectUrlBox.Text,
-                    ["session_timeout_minutes"] = PortalSessionTimeoutBox.Text,
-                    ["idle_timeout_minutes"] = PortalIdleTimeoutBox.Text,
-                    ["bandwidth_limit_up_kbps"] = PortalBandwidthUpBox.Text,
-                    ["bandwidth_limit_down_kbps"] = PortalBandwidthDownBox.Text
-                };
-                // Serializing and then parsing back gives the client a JsonElement. Every value is
-                // sent as a string, including the numeric fields and the "1"/"0" enabled flag,
-                // even though the load side reads those fields as JSON numbers and booleans.
-                var json = JsonSerializer.Serialize(payload);
-                // The document is disposed when this lambda ends, so PushConfigAsync must finish
-                // using the element before it returns.
-                using var doc = JsonDocument.Parse(json);
-                await _apConfigClient.PushConfigAsync(deviceId, "portal-config", doc.RootElement);
-                StatusText.Text = $"Pushed portal config to device {deviceId} at {DateTime.Now:t}.";
-            }
-            catch (ApConfigException ex) { StatusText.Text = "Failed to push portal config: " + ex.Message; }
-            catch (HttpRequestException) { StatusText.Text = _locale.Get("common.offlineError"); }
-        });
+        // The payload carries the types the load reads back (a JSON boolean, numbers, a numeric portal_id); it is
+        // built and pushed by PushPortalConfigAsync in ApConfigTab.9.xaml.cs.
+        await PushPortalConfigAsync(deviceId);
     }
 
     // -------------------------------------------------------------------------
@@ -315,50 +288,9 @@ public partial class ApConfigTab : System.Windows.Controls.UserControl
             return;
         }
 
-        await RunBusyAsync(async () =>
-        {
-            try
-            {
-                string mac = MacBox.Text.Trim();
-                // The MAC route is used only when its radio is checked and the MAC box is not
-                // blank. Otherwise the device-id route is used even with the MAC radio checked,
-                // which is why deviceId must parse first in every case.
-                JsonElement config = MacRouteRadio.IsChecked == true && !string.IsNullOrWhiteSpace(mac)
-                    ? await _apConfigClient.GetAllConfigsByMacAsync(mac)
-                    : await _apConfigClient.GetAllConfigsAsync(deviceId);
-
-                BasicWifiEditor.LoadFromConfigs(config);
-                WanEditor.LoadFromConfigs(config);
-                NatEditor.LoadFromConfigs(config);
-                SecurityEditor.LoadEntriesFromConfigs(config);
-
-                // This branch tests only the radio, so a blank MAC with the MAC radio checked
-                // loads by device id but still shows the MAC-required note instead of the raw
-                // JSON.
-                if (MacRouteRadio.IsChecked == true)
-                {
-                    RawConfigText.Text = string.IsNullOrWhiteSpace(mac)
-                        ? "A MAC is required for the MAC route."
-                        : "Loaded via MAC route. WAN/NAT/Security forms need the LuCI route.";
-                }
-                else
-                {
-                    RawConfigText.Text = FormatJson(config);
-                }
-                // The title uses the raw box text, which is the same value deviceId was parsed
-                // from.
-                CurrentDeviceTitleText.Text = $"AP Configuration — {DeviceIdBox.Text}";
-                StatusText.Text = $"Loaded AP config for device {DeviceIdBox.Text} at {DateTime.Now:t}.";
-            }
-            catch (ApConfigException ex)
-            {
-                StatusText.Text = "Failed to fetch AP config: " + ex.Message;
-            }
-            catch (HttpRequestException)
-            {
-                StatusText.Text = _locale.Get("common.offlineError");
-            }
-        });
+        // Looks the device up, prefills its MAC and picks the MAC or device-id route (DetectDeviceRouteAsync in
+        // ApConfigTab.9.xaml.cs); each sub-tab then loads its own section.
+        await RunBusyAsync(() => DetectDeviceRouteAsync(deviceId));
     }
 
     // -------------------------------------------------------------------------

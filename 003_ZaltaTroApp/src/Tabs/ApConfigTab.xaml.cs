@@ -1,10 +1,5 @@
 using System.Windows.Controls;
-using ZaltaTro.Core;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Fleet;
-using ZaltaTro.Core.Localization;
-using ZaltaTro.Core.Preferences;
-using ZaltaTro.Core.Realtime;
 
 namespace ZaltaTro.App.Tabs;
 
@@ -24,17 +19,8 @@ namespace ZaltaTro.App.Tabs;
 /// </summary>
 public partial class ApConfigTab : UserControl, IDisposable
 {
-    private readonly IApConfigClient _apConfigClient;
-    private readonly IApConfigMacClient _apConfigMacClient;
-    private readonly ISubApConfigClient _subApConfigClient;
-    private readonly IWifiTemplateClient _wifiTemplateClient;
-    private readonly IConfigTemplateClient _configTemplateClient;
-    private readonly IDeviceListClient _deviceListClient;
-    private readonly IDeviceGroupsClient _deviceGroupsClient;
-    private readonly FenvoRixApiClient _apiClient;
-    private readonly IDeviceCache _deviceCache;
-    private readonly SiteContext _siteContext;
-    private readonly LocaleCatalog _locale;
+    // The clients, _deviceCache, _siteContext, _locale, _openDiscoveryWindow and _uiPreferencesStore:
+    // single copy declared in ApConfigTab.2.xaml.cs beside the constructor that sets them.
     /// <summary>
     /// Kept as a field so the same delegate can be detached from the site context on dispose.
     /// </summary>
@@ -46,7 +32,6 @@ public partial class ApConfigTab : UserControl, IDisposable
     private bool _radio6gAvailable;
     private bool _ssid6gAvailable;
     private bool _security6gAvailable;
-    private readonly Action _openDiscoveryWindow;
     private SubApInfo? _selectedSubAp;
     private WifiTemplateInfo? _selectedTemplate;
     /// <summary>
@@ -57,13 +42,11 @@ public partial class ApConfigTab : UserControl, IDisposable
     private ConfigTemplate? _selectedConfigTemplate;
     private DeviceGroup? _selectedDeviceGroup;
     private int _currentVapIndex = 1;
-    private string _selectedCategoryId = HubCatalog.Network.Id;
+    private string _selectedCategoryId = "network";
 
     /// <summary>
     /// The default sub-tab is the first Network tab id, which keeps it consistent with the default
     /// category above; changing one without the other leaves a sub-tab outside its category.
     /// </summary>
-    private string _selectedSubTabId = HubCatalog.NetworkTabIds.First();
-
-    private readonly UiPreferencesStore _uiPreferencesStore;
+    private string? _selectedSubTabId = "networkWan";
 }

@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using ZaltaTro.Core;
 using ZaltaTro.Core.Async;
 using ZaltaTro.Core.Automation;
 using ZaltaTro.Core.Fleet;

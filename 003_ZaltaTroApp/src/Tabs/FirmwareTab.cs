@@ -1,9 +1,6 @@
-using System.Collections;
-using System.CodeDom.Compiler;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Threading;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core.Admin;

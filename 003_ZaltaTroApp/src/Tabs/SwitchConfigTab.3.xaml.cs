@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using ZaltaTro.Core.Localization;
 using ZaltaTro.Core.Config;
-using System.Windows.Media.Effects;
 
 namespace ZaltaTro.App.Tabs;
 

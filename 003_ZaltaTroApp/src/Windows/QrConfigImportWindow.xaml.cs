@@ -1,6 +1,5 @@
 using System.Net.Http;
 using System.Windows;
-using ZaltaTro.Core;
 using ZaltaTro.Core.Config;
 using ZaltaTro.Core.Localization;
 
