@@ -8,9 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using ZaltaTro.App.Controls;
-using ZaltaTro.App.Localization;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Diagnostics;
 using ZaltaTro.Core.Fleet;
 
 namespace ZaltaTro.App.Tabs;

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Localization;
 
 namespace ZaltaTro.App.Tabs;
 

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Localization;
 
 namespace ZaltaTro.App.Tabs
 {

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core.Async;
 using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Localization;
 
 namespace ZaltaTro.App.Tabs
 {

@@ -1,13 +1,7 @@
 using System;
-using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using ZaltaTro.App.Services;
-using ZaltaTro.Core.Config;
-using ZaltaTro.Core.Fleet;
-using System.Text.Json;
-using Microsoft.Win32;
 
 namespace ZaltaTro.App.Tabs;
 

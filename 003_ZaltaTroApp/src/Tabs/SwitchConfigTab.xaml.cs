@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ZaltaTro.App.Controls;
 using ZaltaTro.Core;
 using ZaltaTro.Core.Config;
 using ZaltaTro.Core.Fleet;
