@@ -38,4 +38,4 @@ public record DiscoveryScanSnapshot(
     DiscoverySyncOutcome Outcome,
     string? FailureReason);
 
-public record DiscoverySyncGapItem(ScannedDeviceRef Device, DiscoverySyncGapReason Reason);
+// repeated: DiscoverySyncGapItem is built from Sync/DiscoverySyncGap.cs, the copy its users take.
