@@ -73,7 +73,7 @@ public class DiscoveryTests
         using var mdns = new LoopbackUdp(query => QuestionName(query) switch
         {
             "_services._dns-sd._udp.local" => new[] { PtrAnswer("_services._dns-sd._udp.local", "_ipp._tcp.local"), PtrAnswer("_services._dns-sd._udp.local", "_smb._tcp.local") },
-            "_ipp._tcp.local" => new[] { PtrAnswer("_ipp._tcp.local", "Office Printer._ipp._tcp.local") },
+            "_ipp._tcp.local" => new[] { CompressedPtrAnswer("_ipp._tcp.local", "Office Printer") },
             "_smb._tcp.local" => new[] { PtrAnswer("_smb._tcp.local", "store._smb._tcp.local"), new byte[] { 0, 0, 0x84 } },
             _ => Array.Empty<byte[]>(),
         });
@@ -185,6 +185,15 @@ public class DiscoveryTests
         header[7] = 1;
         var data = DnsName(target);
         return header.Concat(DnsName(name)).Concat(new byte[] { 0, 12, 0, 1, 0, 0, 0, 120, 0, (byte)data.Length }).Concat(data).ToArray();
+    }
+
+    /// <summary>As responders send it: the instance name ends in a pointer to the answer's own name.</summary>
+    private static byte[] CompressedPtrAnswer(string serviceType, string instance)
+    {
+        var answer = PtrAnswer(serviceType, "x");
+        var label = Encoding.UTF8.GetBytes(instance);
+        var data = new[] { (byte)label.Length }.Concat(label).Concat(new byte[] { 0xC0, 12 }).ToArray();
+        return answer[..^5].Concat(new byte[] { 0, (byte)data.Length }).Concat(data).ToArray();
     }
 
     private static string QuestionName(byte[] query)

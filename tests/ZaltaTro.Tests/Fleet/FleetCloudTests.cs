@@ -192,4 +192,25 @@ public class FleetCloudTests
         var offline = await Assert.ThrowsAsync<HttpRequestException>(() => client.RemoveDeviceAsync("GW2"));
         Assert.Equal(HttpStatusCode.ServiceUnavailable, offline.StatusCode);
     }
+
+    [Fact]
+    public async Task Offline_devices_of_the_list_get_the_reason_their_facts_point_to()
+    {
+        var cloud = new FakeCloud().OnJson("GET", "/api/devices", """
+            [{"id":1,"status":"offline","ip":""},
+             {"id":2,"status":"offline","ip":"10.1.0.2","is_cross_subnet":true,"driver_type":"switch"},
+             {"id":3,"status":"offline","ip":"10.1.0.2","is_cross_subnet":true,"site_id":4,"driver_type":"switch","password":"x"},
+             {"id":4,"status":"offline","ip":"10.0.0.4","driver_type":"switch","password":" "},
+             {"id":5,"status":"offline","cloud_prtid":"P5","driver_type":"camera_xai","password":"x"},
+             {"id":6,"status":"offline","ip":"10.0.0.6"},
+             {"id":7,"status":"online"},
+             {"id":8,"status":"offline","ip":"10.0.0.8","offline_reason":" NO_DRIVER ","offline_reason_detail":"model unknown"}]
+            """);
+
+        var devices = await new DeviceListClient(cloud.Client()).GetDevicesAsync();
+
+        Assert.Equal(new[] { "NO_ROUTE", "NO_ROUTE", "NOT_RESPONDING", "NO_CREDENTIAL", "NOT_RESPONDING", null, null, "NO_DRIVER" },
+            devices.Select(d => d.OfflineReasonCode));
+        Assert.Equal(("Offline - no password saved", "model unknown"), (devices[3].OfflineReasonDisplay, devices[7].OfflineNextStep));
+    }
 }

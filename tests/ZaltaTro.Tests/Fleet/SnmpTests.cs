@@ -61,15 +61,28 @@ public class SnmpTests : IClassFixture<Snmpd>
             Row("127.0.0.9", null, DiscoverySourceProtocol.Ping),
             Row("::1", null, DiscoverySourceProtocol.Snmp),
         };
-        var service = new AutoSnmpMonitorService(new InMemoryAutoSnmpMonitorStore(), _agent.Port);
+        var dbPath = Path.Combine(Path.GetTempPath(), $"zt-snmp-{Guid.NewGuid():N}.db");
+        try
+        {
+            var service = new AutoSnmpMonitorService(new SqliteAutoSnmpMonitorStore(dbPath), _agent.Port);
 
-        var batch = await service.ProcessScanResultsAsync(rows, "10.0.0.0/24", profiles);
+            var batch = await service.ProcessScanResultsAsync(rows, "10.0.0.0/24", profiles);
 
-        Assert.Equal((1, 1), (batch.CandidatesConsidered, batch.NewlyActive));
-        var device = Assert.Single(await service.GetSnapshotAsync());
-        Assert.Equal("10.0.0.0/24|AA:BB:CC:00:00:01", device.DedupeKey);
-        Assert.Equal((SnmpMonitoringStatus.Active, Snmpd.SysName, Snmpd.SysDescr, "tenant-credential-device-2"),
-            (device.Status, device.SysName, device.SysDescr, device.CredentialProfileLabel));
+            Assert.Equal((1, 1), (batch.CandidatesConsidered, batch.NewlyActive));
+            var device = Assert.Single(await new AutoSnmpMonitorService(new SqliteAutoSnmpMonitorStore(dbPath)).GetSnapshotAsync());
+            Assert.Equal(("10.0.0.0/24|AA:BB:CC:00:00:01", "AA:BB:CC:00:00:01"), (device.DedupeKey, device.Mac));
+            Assert.Equal((SnmpMonitoringStatus.Active, Snmpd.SysName, Snmpd.SysDescr, "tenant-credential-device-2", 1),
+                (device.Status, device.SysName, device.SysDescr, device.CredentialProfileLabel, device.ConsecutiveSuccessfulPolls));
+            Assert.StartsWith("1.3.6.1.4.1.8072.", device.SysObjectId);
+            Assert.True(TimeSpan.TryParse(device.SysUpTime, out _));
+            Assert.NotNull(device.LastSuccessfulSampleAtUtc);
+        }
+        finally
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            foreach (var path in new[] { dbPath, dbPath + "-wal", dbPath + "-shm" })
+                File.Delete(path);
+        }
     }
 
     [Fact]

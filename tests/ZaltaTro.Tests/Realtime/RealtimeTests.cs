@@ -67,7 +67,8 @@ public class RealtimeTests
         var cloud = new FakeCloud().On("GET", "/api/devices", (_, _) => FakeCloud.Json("[" + string.Join(",", fleet) + "]"));
         using var server = new EventsServer();
         await using var events = new EventsWebSocketClient(new Uri($"ws://127.0.0.1:{server.Http.Port}/"));
-        var cache = new DeviceCache(new DeviceListClient(cloud.Client(), events), events);
+        var deviceList = new DeviceListClient(cloud.Client(), events);
+        var cache = new DeviceCache(deviceList, events);
         var reconnected = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
         events.Reconnected += attempts => reconnected.TrySetResult(attempts);
 
@@ -77,26 +78,29 @@ public class RealtimeTests
 
         Assert.Equal(new[] { 7, 8 }, (await cache.GetDevicesAsync()).Select(d => d.Id).Order());
         await cache.GetDevicesAsync();
+        await deviceList.GetAllDevicesAsync();
         Assert.Single(cloud.Requests);
 
-        // A presence event patches the one cached device without a fetch.
+        // A presence event patches the one cached device without a fetch, and drops the list client's pages.
         var patch = await NextChangeAsync(cache, () => server.SendAsync("""{"event":"DeviceOffline","device_id":7}"""));
         Assert.Equal(new[] { 7 }, patch.ChangedDeviceIds);
         Assert.Equal("offline", (await cache.GetDevicesAsync()).Single(d => d.Id == 7).Status);
         Assert.Single(cloud.Requests);
+        await deviceList.GetAllDevicesAsync();
+        Assert.Equal(2, cloud.Requests.Count);
 
         // Any other device event refetches the list.
         fleet.Add(FleetCloudTests.DeviceJson(9, "online", type: "camera"));
         var added = await NextChangeAsync(cache, () => server.SendAsync("""{"event":"device_added","device_id":9,"device":"new-cam"}"""));
         Assert.Contains(9, added.ChangedDeviceIds);
-        Assert.Equal(2, cloud.Requests.Count);
+        Assert.Equal(3, cloud.Requests.Count);
 
         // After the server drops the socket the client reconnects and the cache catches up.
         fleet.RemoveAt(1);
         var caughtUp = await NextChangeAsync(cache, () => { server.Drop(); return Task.CompletedTask; });
         Assert.Equal(0, await reconnected.Task.WaitAsync(Wait));
         Assert.Equal(new[] { 8 }, caughtUp.ChangedDeviceIds);
-        Assert.Equal(3, cloud.Requests.Count);
+        Assert.Equal(4, cloud.Requests.Count);
     }
 
     [Fact]
