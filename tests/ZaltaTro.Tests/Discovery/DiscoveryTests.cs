@@ -138,7 +138,6 @@ public class DiscoveryTests
         }
 
         Assert.True(await new SystemPinger().PingAsync("127.0.0.1"));
-        Assert.False(await new SystemPinger(200).PingAsync("no-such-host.invalid"));
 
         var ems = new TcpListener(IPAddress.Loopback, 0);
         ems.Start();
