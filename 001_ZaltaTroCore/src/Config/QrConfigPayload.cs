@@ -38,6 +38,7 @@ public static class QrConfigPayloadParser
             // empty.
             if (root.ValueKind != JsonValueKind.Object
                 || !root.TryGetProperty("device_id", out var deviceIdElement)
+                || deviceIdElement.ValueKind != JsonValueKind.Number
                 || !deviceIdElement.TryGetInt32(out var deviceId)
                 || deviceId <= 0
                 || !root.TryGetProperty("config_text", out var configElement)

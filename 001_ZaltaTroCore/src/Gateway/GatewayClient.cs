@@ -77,7 +77,7 @@ public sealed class GatewayClient : IGatewayClient
                 // JsonException rather than a gateway error; conflicts may sit under "detail" or
                 // at the root.
                 using var doc = JsonDocument.Parse(text);
-                var detail = doc.RootElement.TryGetProperty("detail", out var d) ? d : doc.RootElement;
+                var detail = doc.RootElement.TryGetProperty("detail", out var d) && d.ValueKind == JsonValueKind.Object ? d : doc.RootElement;
                 throw new IntersiteConflictException(NullableString(detail, "message") ?? msg, Conflicts(detail));
             }
             throw new GatewayException((int)response.StatusCode, msg);

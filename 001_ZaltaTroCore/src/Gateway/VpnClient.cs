@@ -142,7 +142,7 @@ public sealed class VpnClient : IVpnClient
     /// A missing or non-integer value maps to 0 rather than failing, so an id of 0 may mean absent.
     /// </summary>
     private static int Int(JsonElement j, string key) =>
-        j.TryGetProperty(key, out var v) && v.TryGetInt32(out int n) ? n : 0;
+        j.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : 0;
 
     /// <summary>
     /// Only a literal JSON true counts; "true" as a string, 1 or a missing key all read as false.

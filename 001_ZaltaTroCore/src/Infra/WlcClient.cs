@@ -91,7 +91,7 @@ public class WlcClient : IWlcClient
     {
         // Only these fields are sent, so any other WlcCreate members never reach the host.
         var jsonContent = new StringContent(
-            JsonSerializer.Serialize(new { wlc.Name, wlc.Ip, wlc.Vendor, wlc.Username, wlc.Password, wlc.ApiToken, wlc.SiteId }),
+            JsonSerializer.Serialize(new { name = wlc.Name, ip = wlc.Ip, vendor = wlc.Vendor, username = wlc.Username, password = wlc.Password, api_token = wlc.ApiToken, site_id = wlc.SiteId }),
             Encoding.UTF8,
             "application/json");
 

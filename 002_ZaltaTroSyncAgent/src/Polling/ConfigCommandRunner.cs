@@ -14,11 +14,11 @@ namespace ZaltaTro.SyncAgent.Polling;
 /// </summary>
 public sealed class ConfigCommandRunner
 {
-    private readonly Dictionary<string, IDeviceAdapter> _adapters;
+    private readonly IDeviceAdapterResolver _adapters;
 
     public ConfigCommandRunner(IEnumerable<IDeviceAdapter> adapters)
     {
-        _adapters = adapters.ToDictionary(a => a.DriverType, StringComparer.OrdinalIgnoreCase);
+        _adapters = new DeviceAdapterResolver(adapters);
     }
 
     /// <param name="device">The device as this cycle polled it, or null when it is not in the
@@ -29,7 +29,7 @@ public sealed class ConfigCommandRunner
         // The agent knows the device types it can poll locally.
         if (LocalPollPlanner.For(deviceType) is null)
             throw new InvalidOperationException($"unknown device_type: {command.DeviceType}");
-        if (!_adapters.TryGetValue(deviceType, out var adapter))
+        if (_adapters.Resolve(deviceType) is not { } adapter)
             throw new UnsupportedConfigCommandException(deviceType, command.TabOrAction);
         if (device is null)
             throw new InvalidOperationException($"device {command.DeviceId} is not in this site's device list");

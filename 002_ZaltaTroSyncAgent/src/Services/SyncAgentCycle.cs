@@ -43,7 +43,7 @@ public sealed class SyncAgentCycle
     public async Task RunAsync(CancellationToken cancellationToken = default)
     {
         var polled = await PollDevicesAsync(cancellationToken).ConfigureAwait(false);
-        await RunConfigCommandsAsync(polled, cancellationToken).ConfigureAwait(false);
+        await RunConfigCommandsAsync(new KnownDeviceRegistry(polled.Values), cancellationToken).ConfigureAwait(false);
         await UploadRelayClipsAsync(cancellationToken).ConfigureAwait(false);
     }
 
@@ -119,7 +119,7 @@ public sealed class SyncAgentCycle
         }
     }
 
-    private async Task RunConfigCommandsAsync(IReadOnlyDictionary<int, DeviceContext> polled, CancellationToken cancellationToken)
+    private async Task RunConfigCommandsAsync(IKnownDeviceRegistry polled, CancellationToken cancellationToken)
     {
         var claim = await _api.ClaimConfigCommandsAsync(cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!claim.Supported)
@@ -131,7 +131,7 @@ public sealed class SyncAgentCycle
             string message;
             try
             {
-                message = await _commandRunner.RunAsync(command, polled.GetValueOrDefault(command.DeviceId), cancellationToken).ConfigureAwait(false);
+                message = await _commandRunner.RunAsync(command, polled.TryGet(command.DeviceId), cancellationToken).ConfigureAwait(false);
                 success = true;
             }
             catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
