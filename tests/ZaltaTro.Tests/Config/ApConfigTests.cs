@@ -113,4 +113,39 @@ public class ApConfigTests
         Assert.False(wifi.TryGetProperty("system", out _));
         Assert.Equal("guest", wifi.GetProperty("radios")[0].GetProperty("vap")[0].GetProperty("ssid").GetString());
     }
+
+    [Fact]
+    public void Rule_list_config_read_into_rows_builds_back_to_the_same_rules()
+    {
+        RuleColumnDef[] columns = [new("nat.name", "name", RuleFieldType.Text), new("nat.port", "port", RuleFieldType.Number), new("nat.proto", "proto", RuleFieldType.ProtocolEnum)];
+        var config = Json("""{"enable":true,"type":2,"rules":[{"name":"web","port":8080,"proto":"udp","enable":false},{"name":"ssh","port":"22"}]}""");
+
+        var (enable, type, rows) = RuleListJsonSerializer.ParseConfig(config, columns, hasType: true);
+        rows.Add(new() { ["name"] = "bad", ["port"] = "12a" });
+        var rebuilt = RuleListJsonSerializer.BuildConfig(enable, type, columns, rows);
+
+        Assert.Equal(
+            """{"enable":true,"type":2,"rules":[{"name":"web","port":8080,"proto":"udp","enable":false},{"name":"ssh","port":22,"proto":"tcp","enable":true},{"name":"bad","port":0,"proto":"tcp","enable":true}]}""",
+            rebuilt.ToJsonString());
+    }
+
+    [Fact]
+    public void Sub_ap_vap_edits_merge_by_id_in_slot_order_and_a_blank_ssid_blocks_the_push()
+    {
+        VapConfig Vap(string id, string ssid) => new(id, ssid, "psk2", "pw", "0", "1", "0");
+        IReadOnlyList<VapConfig> existing = [Vap("vap10", "iot"), Vap("vap0", "main"), Vap("vap2", "old")];
+
+        var edited = SubApWifiWorkingCopy.MergeVapIntoRadio(existing, "vap2", Vap("vap2", "guest"));
+        var removed = SubApWifiWorkingCopy.MergeVapIntoRadio(edited, "vap10", Vap("vap10", " "));
+        var blocked = SubApWifiWorkingCopy.ValidateAllVaps(new Dictionary<string, RadioConfig>
+        {
+            ["radio1"] = new("1", "36", "100", [Vap("vap0", "ok")]),
+            ["radio0"] = new("0", "auto", "20", [Vap("vap1", ""), Vap("vap0", "main")]),
+        });
+
+        Assert.Equal([("vap0", "main"), ("vap2", "guest"), ("vap10", "iot")], edited.Select(v => (v.Id, v.Ssid)));
+        Assert.Equal(["vap0", "vap2"], removed.Select(v => v.Id));
+        Assert.StartsWith("radio0/vap1 has a blank SSID", blocked);
+        Assert.Null(SubApWifiWorkingCopy.ValidateAllVaps(new Dictionary<string, RadioConfig> { ["radio0"] = new("0", "auto", "20", edited) }));
+    }
 }

@@ -73,6 +73,10 @@ public class GatewayTests
                 beats.Add(await vpn.HeartbeatAsync(siteId));
 
         Assert.Equal(new VpnConnectResult(true, 0, "s-1", "branch"), connect);
+        var graph = GatewayTopology.Build(
+            [new GatewaySite(1, "hq", null, true, null, null, null, null, null, null, null, null, null),
+             new GatewaySite(2, "branch", null, true, null, null, null, null, null, null, null, null, null)], connections, selectedSiteId: 1);
+        Assert.Equal([new GatewayTopologyLink(1, 2, "connected"), new GatewayTopologyLink(1, 3, "Connected")], graph.Links);
         Assert.Equal([new VpnHeartbeatResult(true, false)], beats);
         Assert.False(schedule.ShouldHeartbeat(isTabOpen: false, connections));
     }

@@ -108,17 +108,21 @@ public class InfraTests
         var cloud = new FakeCloud()
             .OnJson("POST", "/api/power/devices", """{"id":8}""")
             .OnJson("GET", "/api/power/devices", """[{"id":8,"name":"ups-1","type":"ups","ip":"10.0.0.40","modbus_address":1,"enabled":true},7]""")
-            .OnJson("GET", "/api/power/ups-list", """[{"name":"ups-1","load_percent":"37.5","battery_percent":96,"status":"OL","alarms":["LB",3],"input_voltage":230}]""");
+            .OnJson("GET", "/api/power/ups-list", """[{"name":"ups-1","load_percent":"37.5","battery_percent":96,"status":"OL","alarms":["LB",3],"input_voltage":230}]""")
+            .OnJson("GET", "/api/power/power-alerts", """[{"id":"a1","device":"ups-1","severity":"critical","message":"on battery"},{"id":"demo-2"},{"message":"no id"}]""");
         var client = new PowerManagementClient(cloud.Client());
 
         var id = await client.AddDeviceAsync(new PowerDeviceCreate("ups-1", "ups", Ip: "10.0.0.40", SnmpCommunity: "public"));
         var device = Assert.Single(await client.GetDevicesAsync());
         var ups = Assert.Single(await client.GetUpsListAsync());
+        var alerts = await client.GetAlertsAsync();
 
         Assert.Equal(8, id);
         Assert.Equal((8, "ups", 1, true), (device.Id, device.Type, device.ModbusAddress, device.Enabled));
         Assert.Equal((37.5, 96, "OL", 230.0, 0.0), (ups.LoadPercent, ups.BatteryPercent, ups.Status, ups.VoltageInput, ups.VoltageOutput));
         Assert.Equal(["LB"], ups.Alarms);
+        Assert.Equal(["critical", "warning", "warning"], alerts.Select(a => a.Severity));
+        Assert.Equal(new PowerAlertFeed.Split(3, 2, 1), PowerAlertFeed.Partition(alerts));
         using var sent = JsonDocument.Parse(cloud.Requests[0].Body);
         Assert.Equal(1, sent.RootElement.GetProperty("modbus_address").GetInt32());
         Assert.True(sent.RootElement.GetProperty("enabled").GetBoolean());
@@ -171,6 +175,8 @@ public class InfraTests
 
         Assert.Equal([("online", 4.2), ("unknown", null)], list.Select(d => (d.Status, d.TotalLoadAmps)));
         Assert.Equal("alarm", list[1].RawStatus);
+        // The tab's KPI cards over the list: absent readings are left out, not counted as zero.
+        Assert.Equal(("4.2", "--"), (InfraAggregate.Sum(list.Select(d => d.TotalLoadAmps)), InfraAggregate.Sum(list.Select(d => d.TotalPowerWatts))));
         Assert.Equal((2, "offline", 0.0), (polled.Id, polled.Status, polled.TotalPowerWatts));
         Assert.Equal((3, 4), (pduId, bmcId));
         Assert.Equal("""{"name":"pdu-c","ip":"10.0.0.61","vendor":"apc"}""", cloud.Requests[2].Body);

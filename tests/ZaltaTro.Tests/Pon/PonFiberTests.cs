@@ -20,7 +20,7 @@ public class PonFiberTests
             "/emsWebServer/device/olt/list" when authorized && request.QueryString["projectId"] == "p-9" =>
                 (200, """{"code":200,"rows":[{"sysMac":"AA:BB:CC:00:00:01","sysHostName":"olt-1","ip":"10.0.5.2","state":"online","model":"X8"}]}"""),
             "/emsWebServer/onuAuthList/getOnuAuthListInfos" when authorized && request.QueryString["oltMac"] == "AA:BB:CC:00:00:01" =>
-                (200, """{"code":200,"data":[{"id":4,"phaseStatus":"working","adminStatus":"enable","authFrame":0,"authSlot":1,"authPonType":1,"authPon":2,"authOnu":4,"onuModel":"F601"}]}"""),
+                (200, """{"code":200,"data":[{"id":4,"phaseStatus":"Working","adminStatus":"enable","authFrame":0,"authSlot":1,"authPonType":1,"authPon":2,"authOnu":4,"onuModel":"F601"}]}"""),
             _ => (403, """{"message":"forbidden"}"""),
         };
     });
@@ -128,5 +128,22 @@ public class PonFiberTests
 
         Assert.Equal(new FiberHealthEntry(3, "m3", "10.0.6.3", null, -26.5, "dirty connector"), Assert.Single(health));
         Assert.Equal((200, "OLT poller not running"), (failed.StatusCode, failed.Message));
+    }
+
+    [Fact]
+    public async Task Pon_speed_test_runs_on_the_chosen_targets_and_history_limit_is_clamped()
+    {
+        var cloud = new FakeCloud()
+            .OnJson("POST", "/api/xadmin/speedtest/run", """{"results":[{"id":31,"target_id":2,"download_mbps":"940.5","upload_mbps":410,"device_online":null,"fallback":true}]}""")
+            .OnJson("GET", "/api/xadmin/speedtest/results", """[{"target_id":2,"error":"timeout","device_online":false}]""");
+        var client = new PonSpeedTestClient(cloud.Client());
+
+        var run = Assert.Single(await client.RunAsync(new PonSpeedTestRunRequest([2, 5], ServerId: 7)));
+        var history = Assert.Single(await client.GetResultsAsync(limit: 5000, targetId: 2));
+
+        Assert.Equal((31, 2, 940.5, 410.0, true, (bool?)null), (run.Id, run.TargetId, run.DownloadMbps, run.UploadMbps, run.Fallback, run.DeviceOnline));
+        Assert.Equal(("timeout", (bool?)false), (history.Error, history.DeviceOnline));
+        Assert.Equal("""{"target_ids":[2,5],"server_id":7,"run_all_enabled":false}""", cloud.Requests[0].Body);
+        Assert.Equal("/api/xadmin/speedtest/results?limit=500&target_id=2", cloud.Requests[1].PathAndQuery);
     }
 }
