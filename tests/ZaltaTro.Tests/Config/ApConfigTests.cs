@@ -44,15 +44,16 @@ public class ApConfigTests
         var all = await client.GetAllAsync("aa-bb");
         await client.UpdateRadioAsync("aa-bb", new RadioUpdate(Band5g: new RadioBandUpdate(Channel: "36", MaxClients: 64)));
 
+        var (radio, ssid, network, mesh) = (all.Radio!, all.Ssid!, all.Network!, all.Mesh!);
         Assert.Equal(("aa-bb", "AP-1"), (all.Mac, all.Model));
-        Assert.True(all.Radio.Band2g!.Enabled);
-        Assert.Equal(("6", 32), (all.Radio.Band2g.Channel, all.Radio.Band2g.MaxClients));
-        Assert.Null(all.Radio.Band5g);
-        Assert.Null(all.Radio.Band6g);
-        Assert.Equal(("office", true, 20), (all.Ssid.Band5g!.Ssid, all.Ssid.Band5g.Hidden, all.Ssid.Band5g.VlanId));
-        Assert.Equal("10.0.0.2", all.Network.Lan!.Ip);
-        Assert.Null(all.Network.Wan);
-        Assert.Equal((false, (bool?)null, -70), (all.Mesh.Enabled, all.Mesh.BandSteering, all.Mesh.RssiThreshold));
+        Assert.True(radio.Band2g!.Enabled);
+        Assert.Equal(("6", 32), (radio.Band2g.Channel, radio.Band2g.MaxClients));
+        Assert.Null(radio.Band5g);
+        Assert.Null(radio.Band6g);
+        Assert.Equal(("office", true, 20), (ssid.Band5g!.Ssid, ssid.Band5g.Hidden, ssid.Band5g.VlanId));
+        Assert.Equal("10.0.0.2", network.Lan!.Ip);
+        Assert.Null(network.Wan);
+        Assert.Equal((false, (bool?)null, -70), (mesh.Enabled, mesh.BandSteering, mesh.RssiThreshold));
         Assert.Equal("""{"band_5g":{"channel":"36","max_clients":64}}""", cloud.Requests.Last().Body);
     }
 

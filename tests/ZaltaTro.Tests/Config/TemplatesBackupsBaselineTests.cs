@@ -45,7 +45,7 @@ public class TemplatesBackupsBaselineTests
         var restored = await client.RestoreAsync(5, history[1].Version);
 
         Assert.Equal(new ConfigBackupResult(41, "saved", 7, "manual", "device unreachable, text kept"), backup);
-        Assert.Equal([(41, 5, 7, "before upgrade"), (40, 5, 6, null)], history.Select(h => (h.Id, h.DeviceId, h.Version, h.VersionLabel)));
+        Assert.Equal([(41, 5, 7, "before upgrade"), (40, 5, 6, null)], history.Select(h => (h.Id, h.DeviceId, h.Version, (string?)h.VersionLabel)));
         Assert.Equal(("restored", 8, true, "ok", (int?)null), (restored.Message, restored.NewVersion, restored.Applied, restored.PushResultStatus, restored.RollbackTaskId));
         Assert.Equal("""{"status":"ok","lines":12}""", restored.PushResultRaw);
         Assert.Equal("""{"config_text":"hostname sw1","version_label":"before upgrade","source":"manual"}""", cloud.Requests[0].Body);
