@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using ZaltaTro.Core.Localization;
 using ZaltaTro.Core.Config;
-using System.Windows.Media.Effects;
 
 namespace ZaltaTro.App.Tabs;
 
@@ -257,7 +256,7 @@ public partial class SwitchConfigTab : UserControl
         // by number, so such entries could not be selected anyway.
         PoeGrid.ItemsSource = filtered
             .Where(p => p.Port is not null)
-            .Select(p => new PoeGridRow(p))
+            .Select(p => new PoeGridRow(p.Port!.Value, p.PortEnable, p.PortType, p.PortPowerLimit, p.PortWatchDog))
             .ToList();
     }
 
