@@ -45,7 +45,7 @@ public sealed class LiveViewClient : ILiveViewClient
         var success = root.TryGetProperty("success", out var successEl) && successEl.ValueKind == JsonValueKind.True;
         // The echoed device id is preferred. A missing or non-integer echo falls back to the id
         // that was requested.
-        var deviceIdParsed = root.TryGetProperty("device_id", out var idEl) && idEl.TryGetInt32(out var echoedDeviceId)
+        var deviceIdParsed = root.TryGetProperty("device_id", out var idEl) && idEl.ValueKind == JsonValueKind.Number && idEl.TryGetInt32(out var echoedDeviceId)
             ? echoedDeviceId
             : deviceId;
         var hlsPath = root.TryGetProperty("hls_url", out var hlsEl) ? hlsEl.GetString() ?? string.Empty : string.Empty;
