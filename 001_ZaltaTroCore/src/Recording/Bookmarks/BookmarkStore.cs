@@ -16,7 +16,7 @@ public class BookmarkStore
         _connectionString = connectionString;
     }
 
-    public async Task InitializeAsync()
+    public async Task EnsureInstalledAsync()
     {
         await using var connection = new SqliteConnection(_connectionString);
         await connection.OpenAsync();
