@@ -182,4 +182,64 @@ public class LocalRecordingTests
         Assert.False(coordinator.GetStatus(Mac).IsRecording);
         Assert.Empty(coordinator.GetActiveCameraIds());
     }
+
+    [Fact]
+    public async Task Instant_replay_buffers_the_live_stream_resolves_a_rewind_and_prunes_outside_its_window()
+    {
+        using var dir = new TempDir();
+        using var camera = new LoopbackRtspCamera("admin", "pw");
+        var replay = new InstantReplayCoordinator(dir["replay"], TestFfmpeg.Locator(dir), () => new ProcessRunner(), 8);
+        var folder = Directory.CreateDirectory(Path.Combine(dir["replay"], Folder)).FullName;
+        var old = new[] { "20240101_100000", "20240101_100008" }.Select(t => Path.Combine(folder, $"{Folder}_{t}.mp4")).ToArray();
+        foreach (var path in old) File.WriteAllText(path, "old");
+
+        await replay.StartAsync(Mac, camera.Url.Replace("rtsp://", "rtsp://admin:pw@"));
+        await replay.StartAsync(Mac, "rtsp://ignored");
+        try
+        {
+            Assert.True(replay.IsActive(Mac));
+            Assert.True(await Net.WaitUntilAsync(() => replay.GetSegmentFilePaths(Mac).Count == 3, TimeSpan.FromSeconds(20)));
+            await Task.Delay(1200);
+            await replay.RunMaintenanceOnceAsync(Mac);
+
+            var live = replay.GetSegmentFilePaths(Mac).Single(p => !old.Contains(p));
+            Assert.Equal(new[] { old[1], live }, replay.GetSegmentFilePaths(Mac).Order());
+            Assert.True(replay.TryResolvePlaybackTarget(Mac, TimeSpan.FromSeconds(1), out var target));
+            Assert.Equal(live, target!.FilePath);
+            Assert.InRange(target.OffsetWithinFile, TimeSpan.Zero, TimeSpan.FromSeconds(10));
+        }
+        finally
+        {
+            await replay.StopAsync(Mac);
+        }
+
+        Assert.False(replay.IsActive(Mac));
+        Assert.Equal(1, camera.Logins);
+    }
+
+    [Fact]
+    public async Task Local_segments_merge_by_copy_when_alike_and_are_re_encoded_when_their_sizes_differ()
+    {
+        using var dir = new TempDir();
+        var a = TestFfmpeg.MakeClip(dir[$"{Folder}_20240101_100500.mp4"], 1);
+        var b = TestFfmpeg.MakeClip(dir[$"{Folder}_20240101_100000.mp4"], 1);
+        var small = TestFfmpeg.MakeClip(dir[$"{Folder}_20240101_101000.mp4"], 1, "testsrc=size=96x64:rate=10");
+        var locator = TestFfmpeg.Locator(dir);
+        var runner = new ClipFfmpegProcessRunner();
+
+        var ordered = LocalSegmentMerger.OrderSegments([a, b, a, dir["missing.mp4"]]);
+        var progress = new List<(int, int)>();
+        var copied = await LocalSegmentMerger.MergeAsync(ordered, dir[LocalSegmentMerger.SuggestOutputFileName(ordered)], locator, runner,
+            new Progress<(int, int)>(p => { lock (progress) progress.Add(p); }));
+        var reencoded = await LocalSegmentMerger.MergeAsync([b, small], dir["mixed.mp4"], locator, runner);
+
+        Assert.Equal(new[] { b, a }, ordered);
+        Assert.Equal(new LocalSegmentMergeResult(dir[$"{Folder}_20240101_100000_merged.mp4"], LocalSegmentMergeStrategy.ConcatDemuxerCopy, 2), copied);
+        Assert.Equal(LocalSegmentMergeStrategy.FilterComplexReencode, reencoded.Strategy);
+        Assert.True(new FileInfo(reencoded.OutputPath).Length > 0);
+        Assert.True(await Net.WaitUntilAsync(() => { lock (progress) return progress.Contains((3, 3)); }, TimeSpan.FromSeconds(2)));
+        File.WriteAllText(dir["text.mp4"], "no video here");
+        await Assert.ThrowsAsync<LocalSegmentMergeException>(() => LocalSegmentMerger.MergeAsync([b, dir["text.mp4"]], dir["x.mp4"], locator, runner));
+        await Assert.ThrowsAsync<LocalSegmentMergeException>(() => LocalSegmentMerger.MergeAsync([b], dir["x.mp4"], locator, runner));
+    }
 }
