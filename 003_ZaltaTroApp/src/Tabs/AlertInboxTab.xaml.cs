@@ -306,7 +306,7 @@ public partial class AlertInboxTab : UserControl
     {
         switch (state)
         {
-            case TableEmptyState.Hidden:
+            case TableEmptyState.None:
                 EmptyStatePanel.Visibility = Visibility.Collapsed;
                 break;
             case TableEmptyState.NoMatch:

@@ -549,9 +549,9 @@ public partial class DashboardTab : UserControl, IDisposable
 
             if (baselineSite is not null)
             {
-                // take: 1 asks for the newest snapshot only; the report and deviation are both
+                // limit: 1 asks for the newest snapshot only; the report and deviation are both
                 // fetched for that single snapshot.
-                IReadOnlyList<BaselineListItem> baselines = await _baselineClient.ListAsync(baselineSite.Id, take: 1);
+                IReadOnlyList<BaselineListItem> baselines = await _baselineClient.ListAsync(baselineSite.Id, limit: 1);
                 BaselineListItem? latest = baselines.FirstOrDefault();
                 if (latest is not null)
                 {
@@ -608,7 +608,7 @@ public partial class DashboardTab : UserControl, IDisposable
             DeviceStatsText.Text = string.Format(_locale.Get("dashboardTab.devicesOnlineOfTotal"), dashboardResult.Devices.Online, dashboardResult.Devices.Total);
             DeviceUnassignedText.Text =
                 string.Format(_locale.Get("dashboardTab.devicesUnassigned"), DeviceSiteScope.CountUnassigned(devices));
-            AlertCountSummary alertCounts = AlertCountSummary.From(dashboardResult.Alarms);
+            AlertCountSummary alertCounts = AlertCountSummary.From(dashboardResult.Alarms, Array.Empty<AlertInboxItem>());
             string deviationText = insights.BaselineDeviationCount?.ToString(CultureInfo.InvariantCulture) ?? "-";
             AlarmStatsText.Text = dashboardResult.Alarms.HasCollapsed
                 ? $"{alertCounts.Total} issues ({dashboardResult.Alarms.Active} events), {alertCounts.Critical} critical, {alertCounts.Unacknowledged} unacknowledged, {deviationText} drifted"
@@ -1456,11 +1456,12 @@ public partial class DashboardTab : UserControl, IDisposable
                 true)));
         }
 
-        // Failed is always 0 here, and Total counts the merged local and ONVIF devices.
+        // A local scan sees no cloud-only devices, so that count is 0 here, and Total counts the
+        // merged local and ONVIF devices.
         _latestDiscoveryResult = new NetworkDiscoveryResult(
             Total: devices.Count,
             Unclaimed: devices.Count(d => !d.Claimed),
-            Failed: 0,
+            CloudOnlyCount: 0,
             Devices: devices,
             TotalHostsOnLan: totalHostsOnLan);
 
@@ -1489,7 +1490,7 @@ public partial class DashboardTab : UserControl, IDisposable
                     targetSiteId,
                     devices,
                     reportDevices.Take(pushedCount),
-                    pushResult.Ok ? DiscoverySyncOutcome.Pushed : DiscoverySyncOutcome.PushFailed,
+                    pushResult.Ok ? DiscoverySyncOutcome.Synced : DiscoverySyncOutcome.PushFailed,
                     pushResult.Ok ? null : "backend rejected the discovery report");
                 AppLog.Log.Info("Discovery", $"scan pushed to site {targetSiteId}: scanned={devices.Count} stored={pushResult.DeviceCount} ok={pushResult.Ok}");
             }
@@ -1506,7 +1507,7 @@ public partial class DashboardTab : UserControl, IDisposable
         }
         else if (devices.Count > 0)
         {
-            SaveDiscoverySyncSnapshot(null, devices, Array.Empty<DiscoveryReportDeviceToPush>(), DiscoverySyncOutcome.NotSynced, "no site selected");
+            SaveDiscoverySyncSnapshot(null, devices, Array.Empty<DiscoveryReportDeviceToPush>(), DiscoverySyncOutcome.SkippedNoSite, "no site selected");
             AppLog.Log.Info("Discovery", $"scan found {devices.Count} device(s) but no site is selected -- not synced");
         }
     }
@@ -1528,7 +1529,7 @@ public partial class DashboardTab : UserControl, IDisposable
                 .ToList();
 
             var snapshot = new DiscoveryScanSnapshot(
-                LastScanAt: DateTimeOffset.Now,
+                ScannedAt: DateTimeOffset.Now,
                 SiteId: siteId,
                 Scanned: scannedRefs,
                 Synced: syncedRefs,

@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using Microsoft.Win32;
 using ZaltaTro.App.Diagnostics;
-using ZaltaTro.Core.Api;
 using ZaltaTro.Core.Async;
 using ZaltaTro.Core.Content;
 using ZaltaTro.Core.Diagnostics;
@@ -252,7 +251,7 @@ public partial class HelpCentreTab : UserControl, IDisposable
         {
             try
             {
-                var downloads = await _client.GetDownloadsAsync(category, productSlug: null);
+                var downloads = await _client.GetDownloadsAsync(category, product: null);
                 if (token.IsCancellationRequested)
                 {
                     return;

@@ -526,13 +526,19 @@ public partial class PortalManagementTab : UserControl
         var newFooterText = NewFooterTextBox.Text.Trim();
 
         // Blank colours and texts become null. The Enabled and Roaming checkboxes default to true
-        // if they ever report an indeterminate state.
+        // if they ever report an indeterminate state. The form has no slug, logo, background
+        // image, welcome title, walled garden or device fields: those go as null, so the request
+        // leaves them out.
         var create = new PortalConfigCreate(
             Name: name,
+            Slug: null,
             SiteId: siteId,
             Enabled: NewEnabledCheck.IsChecked ?? true,
+            LogoUrl: null,
+            BackgroundUrl: null,
             BackgroundColor: string.IsNullOrEmpty(backgroundColor) ? null : backgroundColor,
             AccentColor: string.IsNullOrEmpty(accentColor) ? null : accentColor,
+            WelcomeTitle: null,
             WelcomeText: string.IsNullOrEmpty(newWelcomeText) ? null : newWelcomeText,
             TermsText: string.IsNullOrEmpty(newTermsText) ? null : newTermsText,
             FooterText: string.IsNullOrEmpty(newFooterText) ? null : newFooterText,
@@ -554,7 +560,9 @@ public partial class PortalManagementTab : UserControl
             DailyDataLimitMb: dailyDataLimitMb,
             RoamingEnabled: NewRoamingEnabledCheck.IsChecked ?? true,
             RoamingGroup: string.IsNullOrWhiteSpace(newRoamingGroup) ? null : newRoamingGroup,
-            RedirectUrl: string.IsNullOrWhiteSpace(newRedirectUrl) ? null : newRedirectUrl);
+            RedirectUrl: string.IsNullOrWhiteSpace(newRedirectUrl) ? null : newRedirectUrl,
+            WalledGarden: null,
+            DeviceIds: null);
 
         await RunBusyAsync(async () =>
         {

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using ZaltaTro.App.Localization;
 using ZaltaTro.Core.Async;
 using ZaltaTro.Core.Billing;
-using ZaltaTro.Core.Fleet.WebParity;
+using static ZaltaTro.Core.Fleet.WebParity;
 
 namespace ZaltaTro.App.Tabs;
 

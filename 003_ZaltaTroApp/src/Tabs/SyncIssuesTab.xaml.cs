@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZaltaTro.App.Diagnostics;
 using ZaltaTro.Core.Adoption;
+using ZaltaTro.Core.Discovery;
 using ZaltaTro.Core.Localization;
 using ZaltaTro.Core.Sync;
 
@@ -131,7 +132,7 @@ public partial class SyncIssuesTab : UserControl
             string error = null;
             // Removal comes last so the record is only dropped after the adoption_intent is in the
             // queue.
-            _trustConflictStore.TryRemove(conflict.Id, ref error);
+            _trustConflictStore.TryRemove(conflict.Id, out error);
             // The grid is rebuilt before the badge refresh, so both reflect the same store state
             // after the action.
             await LoadAsync();
@@ -150,14 +151,14 @@ public partial class SyncIssuesTab : UserControl
 
         if (row.IsDiscoveryGap)
         {
-            // Saving an empty snapshot with an Unknown outcome clears the scanned and synced
-            // lists. The next LoadAsync then finds no gaps until a new scan records devices.
+            // Saving an empty snapshot clears the scanned and synced lists (with nothing scanned,
+            // the outcome names no gap). The next LoadAsync then finds no gaps until a new scan records devices.
             _discoveryState.Save(new DiscoveryScanSnapshot(
                 DateTimeOffset.Now,
                 null,
                 Array.Empty<ScannedDeviceRef>(),
                 Array.Empty<ScannedDeviceRef>(),
-                DiscoverySyncOutcome.Unknown,
+                DiscoverySyncOutcome.Synced,
                 null));
             await LoadAsync();
             _refreshBadge();
@@ -177,7 +178,7 @@ public partial class SyncIssuesTab : UserControl
                 Synced = false,
             });
             string error = null;
-            _trustConflictStore.TryRemove(conflict.Id, ref error);
+            _trustConflictStore.TryRemove(conflict.Id, out error);
             await LoadAsync();
             _refreshBadge();
             return;
@@ -208,7 +209,7 @@ public partial class SyncIssuesTab : UserControl
             null);
     }
 
-    private SyncIssueRow ToRow(DiscoverySyncGapItem gap)
+    private SyncIssueRow ToRow(ZaltaTro.Core.Sync.DiscoverySyncGapItem gap)
     {
         var device = gap.Device;
         // The description falls back from name to MAC to IP, and then to the unknown-reason text

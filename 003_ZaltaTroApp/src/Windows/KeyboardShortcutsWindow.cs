@@ -19,12 +19,12 @@ public partial class KeyboardShortcutsWindow : Window
     /// </summary>
     private static readonly ShortcutCommand[] Commands =
     {
-        ShortcutCommand.PreviousCamera,
-        ShortcutCommand.NextCamera,
-        ShortcutCommand.FastbackSweep,
-        ShortcutCommand.ToggleMute,
-        ShortcutCommand.ToggleSecondaryDisplay,
-        ShortcutCommand.EmergencyCloseTileRecorder,
+        ShortcutCommand.NavigateDashboard,
+        ShortcutCommand.NavigateCameraWall,
+        ShortcutCommand.NavigateNvr,
+        ShortcutCommand.NavigateAlertInbox,
+        ShortcutCommand.OpenDiscoveryWindow,
+        ShortcutCommand.CameraWallCycleSplitMode,
     };
 
     private readonly KeyboardShortcutStore _store;

@@ -342,7 +342,7 @@ public partial class WorkOrderDetailWindow : Window
                 // not be decoded. A preview that is only unverified stays muted.
                 SetStatus(
                     $"Previewing {attachment.Kind} (id #{attachment.Id}){suffix}",
-                    gate.Verdict == SnapshotContentVerdict.Invalid || image is null);
+                    gate.Verdict == SnapshotContentVerdict.NoContent || image is null);
             }
             catch (WorkOrderException ex)
             {
