@@ -68,7 +68,7 @@ public partial class CameraWallTab : UserControl, IDisposable
                 await _instantReplayCoordinator.StartAsync(idKey, resolved.Url, CancellationToken.None).ConfigureAwait(true);
                 // Starting only begins buffering, so status reports that replay is not yet
                 // available; the masked URL is appended only for the demo placeholder tier.
-                StatusText.Text = resolved.Tier == NvrRecordingUrlTier.DemoPlaceholder
+                StatusText.Text = resolved.Tier == NvrRecordingUrlTier.FallbackStream1
                     ? _locale.Get("cameraWallTab.instantReplayNotEnoughBuffer") + " (" + resolved.MaskedUrl + ")"
                     : _locale.Get("cameraWallTab.instantReplayNotEnoughBuffer");
             }
@@ -95,8 +95,8 @@ public partial class CameraWallTab : UserControl, IDisposable
         await playerWindow.LoadAsync(
             new Uri(target.FilePath),
             new List<DetectionRowItem>(),
-            clipBookmarkSeconds: -1d,
-            playbackStartOffsetSeconds: target.OffsetWithinFile,
+            startIndex: -1,
+            startPosition: target.OffsetWithinFile,
             autoPlay: false);
     }
 

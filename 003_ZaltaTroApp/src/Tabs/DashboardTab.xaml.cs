@@ -608,7 +608,7 @@ public partial class DashboardTab : UserControl, IDisposable
             DeviceStatsText.Text = string.Format(_locale.Get("dashboardTab.devicesOnlineOfTotal"), dashboardResult.Devices.Online, dashboardResult.Devices.Total);
             DeviceUnassignedText.Text =
                 string.Format(_locale.Get("dashboardTab.devicesUnassigned"), DeviceSiteScope.CountUnassigned(devices));
-            AlertCountSummary alertCounts = AlertCountSummary.From(dashboardResult.Alarms, Array.Empty<AlertInboxItem>());
+            AlertCountSummary alertCounts = AlertCountSummary.From(dashboardResult.Alarms);
             string deviationText = insights.BaselineDeviationCount?.ToString(CultureInfo.InvariantCulture) ?? "-";
             AlarmStatsText.Text = dashboardResult.Alarms.HasCollapsed
                 ? $"{alertCounts.Total} issues ({dashboardResult.Alarms.Active} events), {alertCounts.Critical} critical, {alertCounts.Unacknowledged} unacknowledged, {deviationText} drifted"

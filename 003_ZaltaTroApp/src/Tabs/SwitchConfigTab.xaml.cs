@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using ZaltaTro.App.Controls;
 using ZaltaTro.Core;
 using ZaltaTro.Core.Config;
 using ZaltaTro.Core.Fleet;
@@ -38,6 +37,7 @@ public partial class SwitchConfigTab : UserControl, IDisposable
     private IReadOnlyList<FleetDevice> _switchFleetDevices = Array.Empty<FleetDevice>();
     private readonly IReadOnlyList<SwitchConfigCategory> _categories = SwitchConfigCategory.BuildCategories();
     private Dictionary<string, FrameworkElement> _subTabPanels = new();
+    private SwitchConfig? _lastLoadedConfig;
     private IReadOnlyList<PortResult> _allPorts = Array.Empty<PortResult>();
     private string _portFilter = "all";
     private IReadOnlyList<PoePortResult> _allPoePorts = Array.Empty<PoePortResult>();
