@@ -251,7 +251,7 @@ public partial class HelpCentreTab : UserControl, IDisposable
         {
             try
             {
-                var downloads = await _client.GetDownloadsAsync(category, productSlug: null);
+                var downloads = await _client.GetDownloadsAsync(category, product: null);
                 if (token.IsCancellationRequested)
                 {
                     return;
