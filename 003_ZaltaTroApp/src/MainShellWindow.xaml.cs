@@ -398,7 +398,7 @@ public partial class MainShellWindow : Window
         var bookmarkStore = new ZaltaTro.Core.Recording.Bookmarks.BookmarkStore("Data Source=" + companionDbPath);
         // Singleton accessor for the BookmarkCameraOverlay UI surface.
         BookmarkServices.Store = bookmarkStore;
-        _ = System.Threading.Tasks.Task.Run(() => bookmarkStore.InitializeAsync());
+        _ = System.Threading.Tasks.Task.Run(() => bookmarkStore.EnsureInstalledAsync());
 
         var detectionPipeline = new DetectionPipeline(
             new SegmentWatcher(),
