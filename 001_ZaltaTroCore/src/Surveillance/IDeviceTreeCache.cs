@@ -39,7 +39,7 @@ public interface IDeviceTreeCache
     /// <summary>
     /// Reads NVRs, children and standalone devices back in a single tree.
     /// </summary>
-    CachedNvrTree LoadTree();
+    CachedNvrTree? LoadTree();
     /// <summary>
     /// Removes all cached rows; tokens are not stored here.
     /// </summary>

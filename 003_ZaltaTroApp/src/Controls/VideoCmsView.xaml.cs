@@ -76,7 +76,8 @@ public partial class VideoCmsView : UserControl
         // The cached tree shows at once; the backend refresh replaces it when it answers.
         Loaded += async (_, _) =>
         {
-            ShowTree(_treeCache.LoadTree());
+            // No cache yet (first run) reads as null: the tree waits for the backend.
+            if (_treeCache.LoadTree() is { } cachedTree) ShowTree(cachedTree);
             await RefreshTreeAsync(_loadGuard.BeginLoad());
         };
         Unloaded += (_, _) => _framesCts.Cancel();
@@ -101,7 +102,8 @@ public partial class VideoCmsView : UserControl
             if (token.IsCancellationRequested) return;
             _treeCache.SaveNvrList(nvrs);
 
-            var cached = _treeCache.LoadTree().ChannelsByNvrId;
+            // The NVR list was just saved, so the cache holds a tree.
+            var cached = _treeCache.LoadTree()!.ChannelsByNvrId;
             var channelsByNvr = new Dictionary<int, IReadOnlyList<FleetDevice>>();
             var failed = 0;
             foreach (var nvr in nvrs)
