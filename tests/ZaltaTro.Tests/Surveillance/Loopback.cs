@@ -29,19 +29,24 @@ internal sealed record Reply(int Status, string Body, string ContentType = "appl
 /// </summary>
 internal sealed class LoopbackHttp : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private HttpListener _listener = new();
     private readonly Func<HttpListenerRequest, string, Reply> _answer;
 
     public LoopbackHttp(Func<HttpListenerRequest, string, Reply> answer)
     {
         _answer = answer;
-        Port = Net.FreeTcpPort();
-        _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-        _listener.Start();
+        // The probed port can be taken by a parallel test before the listener binds it: probe again.
+        for (var attempt = 0; ; attempt++)
+        {
+            Port = Net.FreeTcpPort();
+            _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+            try { _listener.Start(); break; }
+            catch (HttpListenerException) when (attempt < 5) { _listener = new HttpListener(); }
+        }
         _ = Task.Run(LoopAsync);
     }
 
-    public int Port { get; }
+    public int Port { get; private set; }
 
     /// <summary>host:port, as a device row's ip.</summary>
     public string Address => "127.0.0.1:" + Port;
