@@ -1702,11 +1702,11 @@ public partial class DiscoveryWindow : Window
             ItemType = "discovered_device",
             PayloadJson = JsonSerializer.Serialize(new
             {
-                device.Mac,
-                device.Ip,
-                device.Model,
-                device.Hostname,
-                RecordedAt = now.ToString("O")
+                mac = device.Mac,
+                ip = device.Ip,
+                model = device.Model,
+                hostname = device.Hostname,
+                recorded_at = now.ToString("O")
             }),
             Status = "pending",
             CreatedAt = now,

@@ -386,7 +386,7 @@ public class SiteManagementClient : ISiteManagementClient
     /// <inheritdoc />
     public async Task BindTemplateAsync(int id, string templateId)
     {
-        var json = JsonSerializer.Serialize(new { templateId });
+        var json = JsonSerializer.Serialize(new { template_id = templateId });
         var request = new HttpRequestMessage(
             HttpMethod.Post,
             $"/api/sites/{id}/bind-template")
