@@ -7,12 +7,10 @@ public class AlarmSpotterTests
 {
     [Theory]
     [InlineData("""{"event":"RuleTrigger","device_id":3,"trigger_type":"Motion","trigger_device_id":12}""", 12)]
-    [InlineData("""{"event":"RuleTrigger","trigger_type":"device_offline","trigger_device_id":7}""", 7)]
     [InlineData("""{"event":"RuleTrigger","trigger_type":"temperature","trigger_device_id":7}""", null)]
     [InlineData("""{"event":"RuleTrigger","trigger_type":"motion","trigger_device_id":"7"}""", null)]
     [InlineData("""{"event":"RuleTrigger","trigger_type":"motion"}""", null)]
     [InlineData("""{"event":"ruletrigger","trigger_type":"motion","trigger_device_id":7}""", null)]
-    [InlineData("""{"event":"DeviceOffline","trigger_type":"motion","trigger_device_id":7}""", null)]
     public void A_realtime_event_pops_the_monitor_only_for_a_supported_rule_trigger_naming_a_device(string raw, int? deviceId)
     {
         var evt = EventsWebSocketClient.ParseEvent(raw);

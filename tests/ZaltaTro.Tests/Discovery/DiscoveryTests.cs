@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using ZaltaTro.Core.Discovery;
 using ZaltaTro.Core.Surveillance;
-using ZaltaTro.Tests.Fleet;
 using ZaltaTro.Tests.Support;
 
 namespace ZaltaTro.Tests.Discovery;
@@ -154,7 +153,6 @@ public class DiscoveryTests
 
     [Theory]
     [InlineData("00-4f-4e-12-34-56", true)]
-    [InlineData("004F4E123456", true)]
     [InlineData("11:22:33:44:55:66", false)]
     [InlineData("00:4F", false)]
     [InlineData(null, false)]

@@ -12,12 +12,12 @@ namespace ZaltaTro.Tests.Events;
 /// <summary>The unified event search over AI events, fleet alarms and local detections.</summary>
 public class EventSearchTests : IDisposable
 {
-    private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"zt-events-{Guid.NewGuid():N}.db");
+    private readonly TempDir _dir = new("zt-events-");
 
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
-        File.Delete(_dbPath);
+        _dir.Dispose();
     }
 
     private static FakeCloud Cloud(HttpStatusCode aiStatus = HttpStatusCode.OK) => new FakeCloud()
@@ -33,7 +33,7 @@ public class EventSearchTests : IDisposable
     /// <summary>The service as the shell builds it, with the local detections read from a SQLite store.</summary>
     private async Task<UnifiedEventQueryService> ServiceAsync(FakeCloud cloud)
     {
-        var store = new DetectionEventStore($"Data Source={_dbPath}");
+        var store = new DetectionEventStore($"Data Source={_dir["events.db"]}");
         await store.EnsureInstalledAsync();
         await store.InsertAsync(new DetectionEvent(0, "cam3", "/rec/cam3_20250301_093000.mp4", 7.5, "car", 0.91f, 0, 0, 1, 1,
             new DateTime(2025, 3, 1, 9, 30, 8, DateTimeKind.Utc)));

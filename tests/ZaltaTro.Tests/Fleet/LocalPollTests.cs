@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using ZaltaTro.Core;
 using ZaltaTro.Core.Discovery;
@@ -20,7 +19,7 @@ public class LocalPollTests
     /// <summary>A managed switch (sys_sysinfo, basic auth admin/admin) and an older camera (getuid / getinfo XML).</summary>
     private static (int, string) Device(LoopbackHttp.Request r) => r.Target switch
     {
-        "/cgi/get.cgi?cmd=sys_sysinfo" when r.Headers.GetValueOrDefault("Authorization") == AdminBasic => (200, """{"data":{"sysName":"core-sw"}}"""),
+        "/cgi/get.cgi?cmd=sys_sysinfo" when r.Headers["Authorization"] == AdminBasic => (200, """{"data":{"sysName":"core-sw"}}"""),
         "/cgi/get.cgi?cmd=sys_sysinfo" => (401, "{}"),
         "/cgi-bin/getuid?username=admin&password=123456" => (200, "<uid>u-77</uid>"),
         "/cgi-bin/getinfo?uid=u-77" => (200, """<info oem="OldCam" mac_address="00:4F:4E:00:00:07" sn="C7"/>"""),
@@ -77,13 +76,7 @@ public class LocalPollTests
     {
         using var device = new LoopbackHttp(Device);
         using var http = new HttpClient();
-        int closedPort;
-        using (var probe = new TcpListener(IPAddress.Loopback, 0))
-        {
-            probe.Start();
-            closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        }
-        var unreachableCloud = new DeviceListClient(new FenvoRixApiClient(new HttpClient(), $"http://127.0.0.1:{closedPort}"));
+        var unreachableCloud = new DeviceListClient(new FenvoRixApiClient(new HttpClient(), $"http://127.0.0.1:{Net.FreeTcpPort()}"));
 
         var (_, failure, push) = await PollAndPushAsync(LocalPollPlanner.For("cgi_switch")!, Drivers(device.Address, "admin", "wrong", http), unreachableCloud, 5);
 

@@ -61,7 +61,8 @@ public class SnmpTests : IClassFixture<Snmpd>
             Row("127.0.0.9", null, DiscoverySourceProtocol.Ping),
             Row("::1", null, DiscoverySourceProtocol.Snmp),
         };
-        var dbPath = Path.Combine(Path.GetTempPath(), $"zt-snmp-{Guid.NewGuid():N}.db");
+        using var dir = new TempDir("zt-snmp-");
+        var dbPath = dir["monitor.db"];
         try
         {
             var service = new AutoSnmpMonitorService(new SqliteAutoSnmpMonitorStore(dbPath), _agent.Port);
@@ -80,8 +81,6 @@ public class SnmpTests : IClassFixture<Snmpd>
         finally
         {
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            foreach (var path in new[] { dbPath, dbPath + "-wal", dbPath + "-shm" })
-                File.Delete(path);
         }
     }
 

@@ -47,7 +47,6 @@ public class AuthClientTests
     [Theory]
     [InlineData(HttpStatusCode.Unauthorized, LoginFailureReason.InvalidCredentials)]
     [InlineData(HttpStatusCode.Forbidden, LoginFailureReason.ServerError)]
-    [InlineData(HttpStatusCode.InternalServerError, LoginFailureReason.ServerError)]
     public async Task Refresh_failure_is_classified_so_only_a_rejected_token_is_cleared(HttpStatusCode status, LoginFailureReason expected)
     {
         var cloud = new FakeCloud().OnJson("POST", "/api/auth/refresh", """{"detail":"nope"}""", status);

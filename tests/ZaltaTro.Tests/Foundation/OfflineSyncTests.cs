@@ -9,18 +9,17 @@ namespace ZaltaTro.Tests.Foundation;
 
 public class OfflineSyncTests : IDisposable
 {
-    private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"zt-sync-{Guid.NewGuid():N}.db");
+    private readonly TempDir _dir = new("zt-sync-");
     private readonly SqliteSyncStore _store;
     private readonly FakeConnectivityMonitor _connectivity = new() { CheckOnlineResult = true };
     private DateTime _now = new(2025, 3, 1, 12, 0, 0, DateTimeKind.Utc);
 
-    public OfflineSyncTests() => _store = new SqliteSyncStore(_dbPath);
+    public OfflineSyncTests() => _store = new SqliteSyncStore(_dir["sync.db"]);
 
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();
-        foreach (var path in new[] { _dbPath, _dbPath + "-wal", _dbPath + "-shm" })
-            File.Delete(path);
+        _dir.Dispose();
     }
 
     private static SyncQueueItem Item(string type, string payload, int minutesAgo = 0) => new()
@@ -80,7 +79,7 @@ public class OfflineSyncTests : IDisposable
 
         await _store.DismissAsync(older.ClientItemId);
         Assert.Empty(await _store.GetPendingAsync("discovered_device"));
-        Assert.Empty(await new SqliteSyncStore(_dbPath).GetPendingItemTypesAsync());
+        Assert.Empty(await new SqliteSyncStore(_dir["sync.db"]).GetPendingItemTypesAsync());
     }
 
     [Fact]

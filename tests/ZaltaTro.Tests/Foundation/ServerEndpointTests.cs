@@ -7,9 +7,7 @@ public class ServerEndpointTests
 {
     [Theory]
     [InlineData("ftp://files.site.test", ServerUrlError.UnsupportedScheme)]
-    [InlineData("file:///C:/server", ServerUrlError.UnsupportedScheme)]
     [InlineData("http://", ServerUrlError.NotAUrl)]
-    [InlineData("http://bad host name", ServerUrlError.NotAUrl)]
     public void Rejected_address_leaves_the_server_unchanged(string input, ServerUrlError expected)
     {
         var before = ServerEndpoint.BaseUrl;

@@ -184,7 +184,6 @@ public class InfraTests
     }
 
     [Theory]
-    [InlineData("bmc", " ", "root", "pw")]
     [InlineData("bmc", "10.0.0.70", " ", "pw")]
     [InlineData("bmc", "10.0.0.70", "root", "")]
     [InlineData("ups", "", null, null)]

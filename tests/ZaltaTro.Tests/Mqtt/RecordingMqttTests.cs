@@ -7,6 +7,7 @@ using ZaltaTro.Core.Mqtt;
 using ZaltaTro.Core.Recording;
 using ZaltaTro.Core.Recording.Detection;
 using ZaltaTro.Tests.Recording;
+using ZaltaTro.Tests.Support;
 using ZaltaTro.Tests.Surveillance;
 
 namespace ZaltaTro.Tests.Mqtt;
@@ -15,28 +16,38 @@ namespace ZaltaTro.Tests.Mqtt;
 internal sealed class Mosquitto : IDisposable
 {
     private readonly TempDir _dir = new();
-    private readonly Process _process;
+    private Process _process = null!;
 
     public Mosquitto(int? port = null)
     {
-        Port = port ?? Net.FreeTcpPort();
-        File.WriteAllText(_dir["mosquitto.conf"], $"listener {Port} 127.0.0.1\nallow_anonymous true\npersistence false\n");
-        _process = Process.Start(new ProcessStartInfo("/usr/sbin/mosquitto", $"-c \"{_dir["mosquitto.conf"]}\"")
+        // mosquitto takes its port from its config, so the port is probed first; when another
+        // socket takes it in between, mosquitto exits and, unless the test named the port,
+        // starts again on another one.
+        for (var attempt = 1; ; attempt++)
         {
-            RedirectStandardError = true,
-            RedirectStandardOutput = true,
-            UseShellExecute = false,
-        })!;
-        var watch = Stopwatch.StartNew();
-        while (!Accepts(Port))
-        {
-            if (watch.Elapsed > TimeSpan.FromSeconds(10) || _process.HasExited)
+            Port = port ?? Net.FreeTcpPort();
+            File.WriteAllText(_dir["mosquitto.conf"], $"listener {Port} 127.0.0.1\nallow_anonymous true\npersistence false\n");
+            _process = Process.Start(new ProcessStartInfo("/usr/sbin/mosquitto", $"-c \"{_dir["mosquitto.conf"]}\"")
+            {
+                RedirectStandardError = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+            })!;
+            var watch = Stopwatch.StartNew();
+            while (!Accepts(Port) && !_process.HasExited)
+            {
+                if (watch.Elapsed > TimeSpan.FromSeconds(10))
+                    throw new InvalidOperationException("mosquitto did not start");
+                Thread.Sleep(50);
+            }
+            if (!_process.HasExited) return;
+            if (port is not null || attempt == 5)
                 throw new InvalidOperationException("mosquitto did not start: " + _process.StandardError.ReadToEnd());
-            Thread.Sleep(50);
+            _process.Dispose();
         }
     }
 
-    public int Port { get; }
+    public int Port { get; private set; }
 
     private static bool Accepts(int port)
     {

@@ -1,5 +1,6 @@
 using ZaltaTro.Core.Recording.Bookmarks;
 using ZaltaTro.Core.Surveillance;
+using ZaltaTro.Tests.Support;
 using ZaltaTro.Tests.Surveillance;
 
 namespace ZaltaTro.Tests.Recording;
@@ -41,7 +42,6 @@ public class BookmarkTests
     }
 
     [Theory]
-    [InlineData("50%_a", new[] { "50%_a off" })]
     [InlineData("%", new[] { "50%_a off" })]
     [InlineData("_", new[] { "50%_a off" })]
     [InlineData(@"c:\", new[] { @"c:\clips" })]

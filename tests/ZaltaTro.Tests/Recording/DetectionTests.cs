@@ -2,6 +2,7 @@ using System.Text.Json;
 using ZaltaTro.Core.Recording;
 using ZaltaTro.Core.Recording.Detection;
 using ZaltaTro.Core.Sync;
+using ZaltaTro.Tests.Support;
 using ZaltaTro.Tests.Surveillance;
 
 namespace ZaltaTro.Tests.Recording;

@@ -3,6 +3,7 @@ using ZaltaTro.Core.Recording;
 using ZaltaTro.Core.Recording.Detection;
 using ZaltaTro.Core.Surveillance;
 using ZaltaTro.Core.Sync;
+using ZaltaTro.Tests.Support;
 using ZaltaTro.Tests.Surveillance;
 
 namespace ZaltaTro.Tests.Recording;

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -15,26 +13,27 @@ public sealed class LoopbackHttpDevice : IDisposable
 {
     private const string Realm = "device";
     private const string Nonce = "9a3c1e77";
-    private readonly HttpListener _listener = new();
-    private readonly Func<HttpListenerRequest, string, (int Status, string Body)> _answer;
-    private readonly (string User, string Password)? _account;
+    private const string Opaque = "op1";
+    private readonly LoopbackHttp _http;
     private readonly List<(string Method, string PathAndQuery, string Body)> _requests = new();
 
-    public LoopbackHttpDevice(Func<HttpListenerRequest, string, (int Status, string Body)> answer, (string User, string Password)? digestAccount = null)
+    public LoopbackHttpDevice(Func<LoopbackHttp.Request, string, (int Status, string Body)> answer, (string User, string Password)? digestAccount = null)
     {
-        _answer = answer;
-        _account = digestAccount;
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Address = "127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener.Prefixes.Add($"http://{Address}/");
-        _listener.Start();
-        _ = Task.Run(LoopAsync);
+        _http = new LoopbackHttp((request, body) =>
+        {
+            if (digestAccount is { } account
+                && !DigestCheck.Verify(request, Realm, Nonce, user => user == account.User ? account.Password : null, Opaque, qop: true))
+            {
+                return new Reply(401, "", "text/plain", new() { ["WWW-Authenticate"] = $"Digest realm=\"{Realm}\", qop=\"auth\", nonce=\"{Nonce}\", opaque=\"{Opaque}\"" });
+            }
+            lock (_requests) _requests.Add((request.Method, request.PathAndQuery, body));
+            var (status, text) = answer(request, body);
+            return new Reply(status, text, "text/plain");
+        });
     }
 
     /// <summary>host:port, as a device's address.</summary>
-    public string Address { get; }
+    public string Address => _http.Address;
 
     /// <summary>The requests answered by the test's function (authorized ones only).</summary>
     public IReadOnlyList<(string Method, string PathAndQuery, string Body)> Requests
@@ -42,51 +41,33 @@ public sealed class LoopbackHttpDevice : IDisposable
         get { lock (_requests) return _requests.ToList(); }
     }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _http.Dispose();
+}
 
-    private async Task LoopAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-
-            var request = context.Request;
-            using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
-            var body = await reader.ReadToEndAsync();
-            var response = context.Response;
-            var (status, text) = (401, "");
-            if (_account is null || Authorized(request))
-            {
-                lock (_requests) _requests.Add((request.HttpMethod, request.Url!.PathAndQuery, body));
-                (status, text) = _answer(request, body);
-            }
-            else
-            {
-                response.AddHeader("WWW-Authenticate", $"Digest realm=\"{Realm}\", qop=\"auth\", nonce=\"{Nonce}\", opaque=\"op1\"");
-            }
-            var bytes = Encoding.UTF8.GetBytes(text);
-            response.StatusCode = status;
-            response.ContentLength64 = bytes.Length;
-            response.OutputStream.Write(bytes);
-            response.Close();
-        }
-    }
-
-    private bool Authorized(HttpListenerRequest request)
+/// <summary>The server's side of HTTP Digest (RFC 2617 with qop=auth, or RFC 2069 without), as the loopback devices check it.</summary>
+public static class DigestCheck
+{
+    /// <summary>
+    /// True when the request's Digest answer is right for the account <paramref name="passwordOf"/>
+    /// knows (null: no such user). With qop the uri must be the request's and the nc/cnonce form
+    /// is used; with an opaque it must come back unchanged.
+    /// </summary>
+    public static bool Verify(LoopbackHttp.Request request, string realm, string nonce, Func<string, string?> passwordOf, string? opaque, bool qop)
     {
         var header = request.Headers["Authorization"];
         if (header is null || !header.StartsWith("Digest ", StringComparison.Ordinal))
             return false;
         var f = Regex.Matches(header, "(\\w+)=(?:\"([^\"]*)\"|([^,\\s]+))")
             .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
-        var ha1 = Md5($"{_account!.Value.User}:{Realm}:{_account.Value.Password}");
+        if (qop && f.GetValueOrDefault("uri") != request.RawUrl) return false;
+        if (opaque is not null && f.GetValueOrDefault("opaque") != opaque) return false;
+        if (passwordOf(f.GetValueOrDefault("username") ?? "") is not { } password) return false;
+        var ha1 = Md5($"{f["username"]}:{realm}:{password}");
         var ha2 = Md5($"{request.HttpMethod}:{f.GetValueOrDefault("uri")}");
-        return f.GetValueOrDefault("username") == _account.Value.User
-               && f.GetValueOrDefault("uri") == request.RawUrl
-               && f.GetValueOrDefault("opaque") == "op1"
-               && f.GetValueOrDefault("response") == Md5($"{ha1}:{Nonce}:{f.GetValueOrDefault("nc")}:{f.GetValueOrDefault("cnonce")}:auth:{ha2}");
+        var expected = qop
+            ? Md5($"{ha1}:{nonce}:{f.GetValueOrDefault("nc")}:{f.GetValueOrDefault("cnonce")}:auth:{ha2}")
+            : Md5($"{ha1}:{nonce}:{ha2}");
+        return f.GetValueOrDefault("response") == expected;
     }
 
     private static string Md5(string text) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));

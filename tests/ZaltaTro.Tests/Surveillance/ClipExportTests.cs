@@ -127,33 +127,15 @@ public class ClipExportTests
 /// <summary>Serves one file over HTTP on 127.0.0.1, as an NVR's download URL would.</summary>
 internal sealed class HttpFileServer : IDisposable
 {
-    private readonly System.Net.HttpListener _listener = new();
+    private readonly LoopbackHttp _http;
 
     public HttpFileServer(string file)
     {
-        var port = Net.FreeTcpPort();
-        Url = $"http://127.0.0.1:{port}/{Path.GetFileName(file)}";
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                try
-                {
-                    var context = await _listener.GetContextAsync();
-                    var bytes = await File.ReadAllBytesAsync(file);
-                    context.Response.ContentType = "video/mp4";
-                    context.Response.ContentLength64 = bytes.Length;
-                    await context.Response.OutputStream.WriteAsync(bytes);
-                    context.Response.Close();
-                }
-                catch (Exception ex) when (ex is System.Net.HttpListenerException or ObjectDisposedException or InvalidOperationException) { }
-            }
-        });
+        _http = new LoopbackHttp((_, _) => new Reply(200, "", "video/mp4", Bytes: File.ReadAllBytes(file)));
+        Url = $"http://{_http.Address}/{Path.GetFileName(file)}";
     }
 
     public string Url { get; }
 
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _http.Dispose();
 }

@@ -1,10 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ZaltaTro.Core.Surveillance;
+using ZaltaTro.Tests.Support;
 
 namespace ZaltaTro.Tests.Surveillance;
 
@@ -44,7 +42,7 @@ internal sealed class LoopbackNvrCgi : IDisposable
     }
 
     public string Address => _http.Address;
-    public List<(string Method, string PathAndQuery, string Body, string? Authorization)> Requests => _http.Requests;
+    public IReadOnlyList<LoopbackHttp.Request> Requests => _http.Requests;
 
     public void Dispose() => _http.Dispose();
 
@@ -64,20 +62,8 @@ internal sealed class LoopbackNvrCgi : IDisposable
         return new Reply(200, "<root><rsp_code>0</rsp_code></root>");
     }
 
-    private bool Authorized(HttpListenerRequest request)
-    {
-        var header = request.Headers["Authorization"];
-        if (header is null || !header.StartsWith("Digest ", StringComparison.Ordinal)) return false;
-        var f = Regex.Matches(header, "(\\w+)=(?:\"([^\"]*)\"|([^,\\s]+))")
-            .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value);
-        if (f.GetValueOrDefault("uri") != request.RawUrl || f.GetValueOrDefault("opaque") != "op"
-            || !Passwords.TryGetValue(f.GetValueOrDefault("username") ?? "", out var password)) return false;
-        var ha1 = Md5($"{f["username"]}:nvr:{password}");
-        var ha2 = Md5($"{request.HttpMethod}:{f["uri"]}");
-        return f.GetValueOrDefault("response") == Md5($"{ha1}:{Nonce}:{f.GetValueOrDefault("nc")}:{f.GetValueOrDefault("cnonce")}:auth:{ha2}");
-    }
-
-    private static string Md5(string text) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
+    private bool Authorized(LoopbackHttp.Request request) =>
+        DigestCheck.Verify(request, "nvr", Nonce, user => Passwords.GetValueOrDefault(user), "op", qop: true);
 }
 
 public class NvrCgiTests

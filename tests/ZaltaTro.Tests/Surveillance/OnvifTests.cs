@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using ZaltaTro.Core.Surveillance;
+using ZaltaTro.Tests.Support;
 
 namespace ZaltaTro.Tests.Surveillance;
 
@@ -30,7 +31,7 @@ internal sealed class LoopbackOnvifCamera : IDisposable
     }
 
     public string ServiceUrl => $"http://{_http.Address}/onvif/device_service";
-    public List<(string Method, string PathAndQuery, string Body, string? Authorization)> Requests => _http.Requests;
+    public IReadOnlyList<LoopbackHttp.Request> Requests => _http.Requests;
 
     public void Dispose() => _http.Dispose();
 
@@ -130,29 +131,22 @@ public class OnvifTests
     [Fact]
     public async Task Ws_discovery_collects_each_device_once_and_tells_recorders_from_cameras()
     {
-        using var responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var probes = new List<string>();
-        _ = Task.Run(async () =>
+        using var responder = new LoopbackUdp(probe =>
         {
-            while (true)
+            var doc = XDocument.Parse(Encoding.UTF8.GetString(probe));
+            var id = doc.Descendants().First(e => e.Name.LocalName == "MessageID").Value;
+            lock (probes) probes.Add(doc.Descendants().First(e => e.Name.LocalName == "Types").Value);
+            return new[]
             {
-                UdpReceiveResult probe;
-                try { probe = await responder.ReceiveAsync(); } catch (ObjectDisposedException) { return; }
-                var doc = XDocument.Parse(Encoding.UTF8.GetString(probe.Buffer));
-                var id = doc.Descendants().First(e => e.Name.LocalName == "MessageID").Value;
-                lock (probes) probes.Add(doc.Descendants().First(e => e.Name.LocalName == "Types").Value);
-                foreach (var reply in new[]
-                {
-                    Matches(id, ("dn:NetworkVideoTransmitter", "onvif://www.onvif.org/type/video_encoder", "http://127.0.0.1:8001/onvif/device_service http://[fe80::1]/onvif/device_service")),
-                    Matches(id, ("tds:Device", "onvif://www.onvif.org/type/NVR onvif://www.onvif.org/name/Rec", "http://127.0.0.1:8002/onvif/device_service"),
-                                ("tds:Device", "", "urn:uuid:no-http-address")),
-                    Matches("uuid:someone-else", ("dn:NetworkVideoTransmitter", "", "http://127.0.0.1:8003/onvif/device_service")),
-                    "not xml at all",
-                })
-                    await responder.SendAsync(Encoding.UTF8.GetBytes(reply), probe.RemoteEndPoint);
-            }
+                Matches(id, ("dn:NetworkVideoTransmitter", "onvif://www.onvif.org/type/video_encoder", "http://127.0.0.1:8001/onvif/device_service http://[fe80::1]/onvif/device_service")),
+                Matches(id, ("tds:Device", "onvif://www.onvif.org/type/NVR onvif://www.onvif.org/name/Rec", "http://127.0.0.1:8002/onvif/device_service"),
+                            ("tds:Device", "", "urn:uuid:no-http-address")),
+                Matches("uuid:someone-else", ("dn:NetworkVideoTransmitter", "", "http://127.0.0.1:8003/onvif/device_service")),
+                "not xml at all",
+            }.Select(Encoding.UTF8.GetBytes);
         });
-        var client = new OnvifWsDiscoveryClient((IPEndPoint)responder.Client.LocalEndPoint!);
+        var client = new OnvifWsDiscoveryClient(responder.Endpoint);
 
         var found = await client.DiscoverAsync(TimeSpan.FromSeconds(1));
 

@@ -3,25 +3,26 @@ using ZaltaTro.Core;
 using ZaltaTro.Core.Preferences;
 using ZaltaTro.SyncAgent.Credentials;
 using ZaltaTro.SyncAgent.Services;
+using ZaltaTro.Tests.Support;
 
 namespace ZaltaTro.Tests.SyncAgent;
 
 [Collection("ServerEndpoint")]
 public class SyncAgentCycleTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("sync-agent-").FullName;
+    private readonly TempDir _dir = new("sync-agent-");
 
     public void Dispose()
     {
         ServerEndpoint.ResetForTests();
-        Directory.Delete(_dir, recursive: true);
+        _dir.Dispose();
     }
 
     [Fact]
     public async Task One_cycle_polls_pushes_runs_reports_and_relays()
     {
         using var camera = new LoopbackXaiCamera("admin", "cam-secret");
-        var unreachable = "127.0.0.1:" + LoopbackXaiCamera.FreePort();
+        var unreachable = "127.0.0.1:" + Net.FreeTcpPort();
         using var cloud = new CloudStandInServer(["service-token"]);
         cloud.AddDevice(new StandInDevice(1, "cam-1", "00:11:22:33:44:55", camera.Address, "camera_xai", SiteId: 7));
         cloud.AddDevice(new StandInDevice(2, "cam-2", "00:11:22:33:44:56", unreachable, "camera_xai", SiteId: 7));
@@ -30,15 +31,15 @@ public class SyncAgentCycleTests : IDisposable
         cloud.QueueCommand(new StandInCommand("c-reboot", 1, "camera_xai", "reboot"));
         cloud.QueueCommand(new StandInCommand("c-unknown-action", 1, "camera_xai", "set_frobnicate"));
         cloud.QueueCommand(new StandInCommand("c-nvr", 3, "nvr", "reboot"));
-        var segment = Path.Combine(_dir, "cam-1_20261213_101500.mp4");
+        var segment = _dir["cam-1_20261213_101500.mp4"];
         await File.WriteAllBytesAsync(segment, [0, 0, 0, 24, 0x66, 0x74, 0x79, 0x70]);
         cloud.QueueRelayRequest(new StandInRelayRequest("clip-1", segment, "00:11:22:33:44:55"));
         cloud.Start();
 
-        var bundleStore = new SyncAgentCredentialStore(new MaskingProtector(), Path.Combine(_dir, "bundle.bin"));
+        var bundleStore = new SyncAgentCredentialStore(new MaskingProtector(), _dir["bundle.bin"]);
         await bundleStore.SaveAsync(new SyncAgentCredentialBundle(
             "session-token", [new SyncAgentDeviceCredential(1, "admin", "cam-secret")], SiteId: 7, ServiceApiToken: "service-token"));
-        var serverConfig = new MachineServerConfigStore(Path.Combine(_dir, "server.json"));
+        var serverConfig = new MachineServerConfigStore(_dir["server.json"]);
         Assert.True(serverConfig.TryWrite(cloud.BaseUrl, out _));
 
         var ran = await SyncAgentWorker.Create(bundleStore, serverConfig, log: null).RunCycleAsync();
@@ -59,10 +60,10 @@ public class SyncAgentCycleTests : IDisposable
     public async Task Cycle_waits_while_the_cloud_refuses_the_bundle_token()
     {
         using var cloud = new CloudStandInServer(["service-token"]);
-        cloud.AddDevice(new StandInDevice(1, "cam-1", "00:11:22:33:44:55", "127.0.0.1:" + LoopbackXaiCamera.FreePort(), "camera_xai"));
+        cloud.AddDevice(new StandInDevice(1, "cam-1", "00:11:22:33:44:55", "127.0.0.1:" + Net.FreeTcpPort(), "camera_xai"));
         cloud.Start();
-        var bundleStore = new SyncAgentCredentialStore(new MaskingProtector(), Path.Combine(_dir, "bundle.bin"));
-        var serverConfig = new MachineServerConfigStore(Path.Combine(_dir, "server.json"));
+        var bundleStore = new SyncAgentCredentialStore(new MaskingProtector(), _dir["bundle.bin"]);
+        var serverConfig = new MachineServerConfigStore(_dir["server.json"]);
         serverConfig.TryWrite(cloud.BaseUrl, out _);
         var worker = SyncAgentWorker.Create(bundleStore, serverConfig, log: null);
 

@@ -9,9 +9,9 @@ namespace ZaltaTro.Tests.SyncAgent;
 
 public class SyncAgentProvisioningTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("provision-").FullName;
+    private readonly TempDir _dir = new("provision-");
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => _dir.Dispose();
 
     [Fact]
     public async Task Provisioning_writes_the_bundle_the_agent_loads()
@@ -27,7 +27,7 @@ public class SyncAgentProvisioningTests : IDisposable
         var local = new InMemoryLocalDeviceCredentialStore();
         foreach (var id in new[] { 1, 2, 4, 5, 6 })
             local.SaveCredential(id, "admin", $"pw{id}");
-        var agentStore = new SyncAgentCredentialStore(new MaskingProtector(), Path.Combine(_dir, "bundle.bin"));
+        var agentStore = new SyncAgentCredentialStore(new MaskingProtector(), _dir["bundle.bin"]);
         await agentStore.SaveAsync(new SyncAgentCredentialBundle("old-session", [], 7, ServiceApiToken: "revoked"));
         var validated = new List<string>();
 
@@ -36,7 +36,7 @@ public class SyncAgentProvisioningTests : IDisposable
             validateToken: (token, _) => { validated.Add(token); return Task.FromResult(false); },
             mintToken: _ => Task.FromResult<string?>("minted-service-token"));
 
-        var bundle = await new SyncAgentCredentialStore(new MaskingProtector(), Path.Combine(_dir, "bundle.bin")).LoadAsync();
+        var bundle = await new SyncAgentCredentialStore(new MaskingProtector(), _dir["bundle.bin"]).LoadAsync();
         Assert.NotNull(bundle);
         Assert.Equal(["revoked"], validated);
         Assert.Equal("session-jwt", bundle.ApiToken);

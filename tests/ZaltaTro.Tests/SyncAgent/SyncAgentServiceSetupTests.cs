@@ -5,14 +5,15 @@ using Presence = ZaltaTro.Core.SyncAgentService.SyncAgentServicePresence;
 using State = ZaltaTro.Core.SyncAgentService.SyncAgentServiceSetupState;
 using Version = ZaltaTro.Core.SyncAgentService.SyncAgentServiceVersionStatus;
 using Outcome = ZaltaTro.Core.SyncAgentService.SyncAgentServiceInstallOutcome;
+using ZaltaTro.Tests.Support;
 
 namespace ZaltaTro.Tests.SyncAgent;
 
 public class SyncAgentServiceSetupTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("setup-").FullName;
+    private readonly TempDir _dir = new("setup-");
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => _dir.Dispose();
 
     [Theory]
     // startup: install when absent, skip or stay quiet when present, reinstall a stale version
@@ -32,7 +33,7 @@ public class SyncAgentServiceSetupTests : IDisposable
         bool userRequested, bool isWindows, State stored, Presence presence, Version version, Outcome? installOutcome,
         SyncAgentServiceSetupAction expectedAction, State expectedState, bool expectedRetryEntry)
     {
-        var store = new UserPreferenceStore(Path.Combine(_dir, "prefs.json"));
+        var store = new UserPreferenceStore(_dir["prefs.json"]);
         store.SaveSyncAgentServiceSetupState(stored);
         var installs = 0;
         Func<CancellationToken, Task<(Outcome, int?)>> install = _ =>

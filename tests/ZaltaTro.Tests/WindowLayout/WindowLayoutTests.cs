@@ -1,5 +1,6 @@
 using ZaltaTro.Core.Surveillance;
 using ZaltaTro.Core.WindowLayout;
+using ZaltaTro.Tests.Support;
 using ZaltaTro.Tests.Surveillance;
 
 namespace ZaltaTro.Tests.WindowLayout;
