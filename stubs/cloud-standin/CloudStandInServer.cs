@@ -30,7 +30,7 @@ public sealed class CloudStandInServer : IDisposable
     private readonly List<(int DeviceId, string Status)> _heartbeats = new();
     private readonly List<StandInCommandResult> _results = new();
     private readonly Dictionary<string, byte[]> _uploads = new();
-    private readonly HttpListener _listener = new();
+    private HttpListener _listener = new();
     private Task? _loop;
 
     /// <param name="acceptedTokens">Bearer tokens the stand-in accepts; any other gets 401.</param>
@@ -47,16 +47,30 @@ public sealed class CloudStandInServer : IDisposable
     /// <summary>Listens on 127.0.0.1 only; port 0 picks a free one.</summary>
     public void Start(int port = 0)
     {
-        if (port == 0)
+        // A picked port can be taken by another socket before the listener binds it: pick again.
+        for (var attempt = 1; ; attempt++)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var chosen = port;
+            if (chosen == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                chosen = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            BaseUrl = $"http://127.0.0.1:{chosen}";
+            _listener.Prefixes.Add(BaseUrl + "/");
+            try
+            {
+                _listener.Start();
+                break;
+            }
+            catch (HttpListenerException) when (port == 0 && attempt < 5)
+            {
+                // Not closed: closing a listener whose bind failed tries to bind that port again.
+                _listener = new HttpListener();
+            }
         }
-        BaseUrl = $"http://127.0.0.1:{port}";
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
         _loop = Task.Run(AcceptLoopAsync);
     }
 

@@ -35,13 +35,10 @@ internal static class TestFfmpeg
     /// <summary>One JPEG frame of the given lavfi source.</summary>
     public static byte[] MakeJpeg(string source)
     {
-        var path = System.IO.Path.GetTempFileName() + ".jpg";
-        try
-        {
-            Run($"-f lavfi -i {source} -frames:v 1 -y \"{path}\"");
-            return File.ReadAllBytes(path);
-        }
-        finally { File.Delete(path); }
+        using var dir = new TempDir();
+        var path = dir["frame.jpg"];
+        Run($"-f lavfi -i {source} -frames:v 1 -y \"{path}\"");
+        return File.ReadAllBytes(path);
     }
 
     /// <summary>The decode delegate the view hands the frame service, done by ffmpeg instead of WPF: JPEG to BGR24 pixels.</summary>
