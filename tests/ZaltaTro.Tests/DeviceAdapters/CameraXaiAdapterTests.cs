@@ -74,8 +74,7 @@ public class CameraXaiAdapterTests
     [Fact]
     public async Task Unreachable_camera_is_a_transport_error_for_reads()
     {
-        string address;
-        using (var closed = StartCamera()) address = closed.Address;
+        var address = "127.0.0.1:" + Net.FreeTcpPort();
 
         var read = await NewAdapter().ReadAsync(new DeviceContext(5, "camera_xai", address, "admin", "cam-pw"), new ReadRequest("device_info", "r-2"));
 
