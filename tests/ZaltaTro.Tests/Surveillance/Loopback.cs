@@ -4,113 +4,9 @@ using System.Net.Sockets;
 using System.Text;
 using ZaltaTro.Core.Recording;
 using ZaltaTro.Core.Surveillance;
+using ZaltaTro.Tests.Support;
 
 namespace ZaltaTro.Tests.Surveillance;
-
-/// <summary>A folder under the temp directory, removed with everything in it.</summary>
-internal sealed class TempDir : IDisposable
-{
-    public string Path { get; } = Directory.CreateTempSubdirectory("zt-video-").FullName;
-
-    public string this[string relative] => System.IO.Path.Combine(Path, relative);
-
-    public void Dispose()
-    {
-        try { Directory.Delete(Path, recursive: true); } catch (IOException) { }
-    }
-}
-
-/// <summary>One HTTP answer of a loopback device.</summary>
-internal sealed record Reply(int Status, string Body, string ContentType = "application/xml", Dictionary<string, string>? Headers = null);
-
-/// <summary>
-/// A device's HTTP side on 127.0.0.1 (CGI, SOAP, a gateway, a file server): every request is
-/// recorded with its body and answered by the test's function.
-/// </summary>
-internal sealed class LoopbackHttp : IDisposable
-{
-    private HttpListener _listener = new();
-    private readonly Func<HttpListenerRequest, string, Reply> _answer;
-
-    public LoopbackHttp(Func<HttpListenerRequest, string, Reply> answer)
-    {
-        _answer = answer;
-        // The probed port can be taken by a parallel test before the listener binds it: probe again.
-        for (var attempt = 0; ; attempt++)
-        {
-            Port = Net.FreeTcpPort();
-            _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
-            try { _listener.Start(); break; }
-            catch (HttpListenerException) when (attempt < 5) { _listener = new HttpListener(); }
-        }
-        _ = Task.Run(LoopAsync);
-    }
-
-    public int Port { get; private set; }
-
-    /// <summary>host:port, as a device row's ip.</summary>
-    public string Address => "127.0.0.1:" + Port;
-
-    public List<(string Method, string PathAndQuery, string Body, string? Authorization)> Requests { get; } = new();
-
-    public void Dispose() => _listener.Close();
-
-    private async Task LoopAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-
-            var request = context.Request;
-            string body;
-            using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
-                body = await reader.ReadToEndAsync();
-            lock (Requests)
-                Requests.Add((request.HttpMethod, request.Url!.PathAndQuery, body, request.Headers["Authorization"]));
-
-            var reply = _answer(request, body);
-            var response = context.Response;
-            response.StatusCode = reply.Status;
-            foreach (var (name, value) in reply.Headers ?? new())
-                response.AddHeader(name, value);
-            var bytes = Encoding.UTF8.GetBytes(reply.Body);
-            response.ContentType = reply.ContentType;
-            response.ContentLength64 = bytes.Length;
-            try
-            {
-                await response.OutputStream.WriteAsync(bytes);
-                response.Close();
-            }
-            catch (HttpListenerException) { }
-        }
-    }
-}
-
-internal static class Net
-{
-    public static int FreeTcpPort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
-    /// <summary>Polls <paramref name="condition"/> until it holds or the time is up.</summary>
-    public static async Task<bool> WaitUntilAsync(Func<bool> condition, TimeSpan timeout)
-    {
-        var watch = Stopwatch.StartNew();
-        while (!condition())
-        {
-            if (watch.Elapsed > timeout) return false;
-            await Task.Delay(100);
-        }
-        return true;
-    }
-}
 
 /// <summary>Debian's ffmpeg, as the program finds and runs it.</summary>
 internal static class TestFfmpeg
@@ -139,13 +35,10 @@ internal static class TestFfmpeg
     /// <summary>One JPEG frame of the given lavfi source.</summary>
     public static byte[] MakeJpeg(string source)
     {
-        var path = System.IO.Path.GetTempFileName() + ".jpg";
-        try
-        {
-            Run($"-f lavfi -i {source} -frames:v 1 -y \"{path}\"");
-            return File.ReadAllBytes(path);
-        }
-        finally { File.Delete(path); }
+        using var dir = new TempDir();
+        var path = dir["frame.jpg"];
+        Run($"-f lavfi -i {source} -frames:v 1 -y \"{path}\"");
+        return File.ReadAllBytes(path);
     }
 
     /// <summary>The decode delegate the view hands the frame service, done by ffmpeg instead of WPF: JPEG to BGR24 pixels.</summary>
