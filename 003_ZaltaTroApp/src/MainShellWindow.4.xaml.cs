@@ -15,7 +15,6 @@ using System.Threading.Tasks;
 using ZaltaTro.App.Controls;
 using ZaltaTro.App.Diagnostics;
 using ZaltaTro.App.Localization;
-using ZaltaTro.App.Navigation;
 using ZaltaTro.App.Tabs;
 using Microsoft.Data.Sqlite;
 using Velopack;
