@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using ZaltaTro.App.Imaging;
 using Microsoft.Win32;
 using ZaltaTro.App.Controls;
 using ZaltaTro.Core.Config;
@@ -283,19 +284,11 @@ public partial class ConfigMgmtTab : UserControl
         });
     }
 
-    private static BitmapImage DecodePng(string base64)
+    private static BitmapSource? DecodePng(string base64)
     {
         // A data-URI prefix, when present, is dropped before decoding.
         var comma = base64.IndexOf(',');
-        var bytes = Convert.FromBase64String(comma >= 0 ? base64[(comma + 1)..] : base64);
-        var image = new BitmapImage();
-        using var stream = new MemoryStream(bytes);
-        image.BeginInit();
-        image.CacheOption = BitmapCacheOption.OnLoad;
-        image.StreamSource = stream;
-        image.EndInit();
-        image.Freeze();
-        return image;
+        return WpfFrameDecoder.TryCreateDisplayImage(Convert.FromBase64String(comma >= 0 ? base64[(comma + 1)..] : base64));
     }
 
     private async void ImportJsonButton_Click(object sender, RoutedEventArgs e)
