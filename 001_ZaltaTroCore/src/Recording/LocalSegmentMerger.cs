@@ -114,9 +114,11 @@ public static class LocalSegmentMerger
                     $"[{i}:v]scale={first.Width}:{first.Height},setsar=1[v{i}]"));
                 var joined = string.Concat(probes.Select((_, i) => withAudio ? $"[v{i}][{i}:a]" : $"[v{i}]"));
                 var filter = $"{scaled};{joined}concat=n={probes.Count}:v=1:a={(withAudio ? 1 : 0)}[v]{(withAudio ? "[a]" : "")}";
+                // H.264 by codec name, so ffmpeg takes whichever H.264 encoder its build has
+                // (libopenh264 in the LGPL build that FfmpegDownloader fetches).
                 arguments = $"-y -hide_banner {inputs} -filter_complex \"{filter}\" -map \"[v]\"" +
                             (withAudio ? " -map \"[a]\" -c:a aac" : "") +
-                            $" -c:v libx264 -preset veryfast {Quote(outputPath)}";
+                            $" -c:v h264 {Quote(outputPath)}";
             }
 
             var result = await runner.RunAsync(ffmpegPath, arguments, cancellationToken);
