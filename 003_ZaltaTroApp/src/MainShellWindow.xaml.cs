@@ -81,8 +81,13 @@ public partial class MainShellWindow : Window
         ICredentialStore credentialStore,
         LocaleCatalog locale)
     {
+        // After sign-in the login window is still the main window; the shell takes that role on
+        // every path, so it gets the release notes, update progress and bring-to-front.
+        Application.Current.MainWindow = this;
         InitializeComponent();
-        // The update status text is filled before anything else, independent of sign-in.
+        // The update status text is filled before anything else, independent of sign-in; the
+        // locale it is formatted with is assigned first.
+        _locale = locale;
         PopulateUpdateStatusText();
 
         // The ContentHost lives inside an inner ScrollViewer, so mouse-wheel
@@ -103,7 +108,6 @@ public partial class MainShellWindow : Window
         ZaltaTro.App.WindowLayout.WindowLayoutController.RestoreMainWindowLayout(this);
         _apiToken = apiToken;
         _credentialStore = credentialStore;
-        _locale = locale;
         // Search runs 300 ms after the last keystroke rather than on every key.
         _globalSearchDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         _globalSearchDebounceTimer.Tick += GlobalSearchDebounceTimer_Tick;
