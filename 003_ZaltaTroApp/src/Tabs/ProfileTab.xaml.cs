@@ -58,12 +58,12 @@ public partial class ProfileTab : UserControl
                 // A load superseded by a newer one leaves the fields to the newer load.
                 if (token.IsCancellationRequested) return;
                 ShowProfile(profile, config);
-                StatusText.Text = $"Profile loaded at {DateTime.Now:t}.";
+                StatusText.Text = string.Format(_locale.Get("profileTab.loadedAt"), DateTime.Now);
             }
             catch (ProfileException ex)
             {
                 if (token.IsCancellationRequested) return;
-                StatusText.Text = $"Failed to load profile: {ex.Message}";
+                StatusText.Text = string.Format(_locale.Get("profileTab.loadFailed"), ex.Message);
             }
             catch (HttpRequestException)
             {
@@ -78,13 +78,13 @@ public partial class ProfileTab : UserControl
     private void ShowProfile(UserProfile profile, ProfileAuthConfig config)
     {
         EmailText.Text = profile.Email ?? "-";
-        RoleText.Text = profile.IsSystemRoot ? $"{profile.Role} (system root)" : profile.Role;
+        RoleText.Text = profile.IsSystemRoot ? string.Format(_locale.Get("profileTab.systemRoot"), profile.Role) : profile.Role;
         PhoneText.Text = string.IsNullOrWhiteSpace(profile.Phone)
-            ? "Not bound"
+            ? _locale.Get("profileTab.phoneNotBound")
             : $"{profile.CountryCode} {profile.Phone}".Trim();
-        GoogleText.Text = profile.HasGoogle ? "Linked" : "Not linked";
-        TotpText.Text = profile.HasTotp ? "Enabled" : "Not enabled";
-        AvatarText.Text = string.IsNullOrWhiteSpace(profile.AvatarUrl) ? "No avatar" : profile.AvatarUrl;
+        GoogleText.Text = profile.HasGoogle ? _locale.Get("profileTab.googleLinked") : _locale.Get("profileTab.googleNotLinked");
+        TotpText.Text = profile.HasTotp ? _locale.Get("profileTab.totpEnabled") : _locale.Get("profileTab.totpNotEnabled");
+        AvatarText.Text = string.IsNullOrWhiteSpace(profile.AvatarUrl) ? _locale.Get("profileTab.noAvatar") : profile.AvatarUrl;
         CreatedText.Text = profile.CreatedAt ?? "-";
         EmailBox.Text = profile.Email ?? string.Empty;
 
@@ -100,15 +100,15 @@ public partial class ProfileTab : UserControl
         var email = EmailBox.Text.Trim();
         if (string.IsNullOrEmpty(email))
         {
-            StatusText.Text = "Enter an e-mail address.";
+            StatusText.Text = _locale.Get("profileTab.enterEmail");
             return;
         }
 
         var currentPassword = EmailPasswordBox.Password;
         await RunProfileActionAsync(
             () => _profileClient.UpdateProfileAsync(new ProfileUpdate(email, string.IsNullOrEmpty(currentPassword) ? null : currentPassword)),
-            "E-mail updated",
-            "Failed to update e-mail");
+            _locale.Get("profileTab.emailUpdated"),
+            _locale.Get("profileTab.emailUpdateFailed"));
         EmailPasswordBox.Clear();
     }
 
@@ -116,13 +116,13 @@ public partial class ProfileTab : UserControl
     {
         if (string.IsNullOrEmpty(CurrentPasswordBox.Password) || string.IsNullOrEmpty(NewPasswordBox.Password))
         {
-            StatusText.Text = "Enter the current and the new password.";
+            StatusText.Text = _locale.Get("profileTab.enterPasswords");
             return;
         }
 
         if (NewPasswordBox.Password != ConfirmPasswordBox.Password)
         {
-            StatusText.Text = "The new password and its confirmation differ.";
+            StatusText.Text = _locale.Get("profileTab.passwordMismatch");
             return;
         }
 
@@ -130,8 +130,8 @@ public partial class ProfileTab : UserControl
         var next = NewPasswordBox.Password;
         await RunProfileActionAsync(
             () => _profileClient.ChangePasswordAsync(current, next),
-            "Password changed",
-            "Failed to change password");
+            _locale.Get("profileTab.passwordChanged"),
+            _locale.Get("profileTab.passwordChangeFailed"));
         CurrentPasswordBox.Clear();
         NewPasswordBox.Clear();
         ConfirmPasswordBox.Clear();
@@ -142,14 +142,14 @@ public partial class ProfileTab : UserControl
         var phone = PhoneBox.Text.Trim();
         if (string.IsNullOrEmpty(phone))
         {
-            StatusText.Text = "Enter a phone number.";
+            StatusText.Text = _locale.Get("profileTab.enterPhone");
             return;
         }
 
         await RunProfileActionAsync(
             () => _profileClient.SendPhoneOtpAsync(CountryCodeOrNull(), phone),
-            "Verification code sent",
-            "Failed to send verification code",
+            _locale.Get("profileTab.otpSent"),
+            _locale.Get("profileTab.otpSendFailed"),
             reload: false);
     }
 
@@ -159,25 +159,25 @@ public partial class ProfileTab : UserControl
         var code = OtpCodeBox.Text.Trim();
         if (string.IsNullOrEmpty(phone) || string.IsNullOrEmpty(code))
         {
-            StatusText.Text = "Enter the phone number and the verification code.";
+            StatusText.Text = _locale.Get("profileTab.enterPhoneAndCode");
             return;
         }
 
         await RunProfileActionAsync(
             () => _profileClient.VerifyPhoneAsync(CountryCodeOrNull(), phone, code),
-            "Phone bound",
-            "Failed to verify phone");
+            _locale.Get("profileTab.phoneBound"),
+            _locale.Get("profileTab.phoneVerifyFailed"));
         OtpCodeBox.Text = string.Empty;
     }
 
     private async void UnbindPhoneButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!ConfirmationDialog.Ask(Window.GetWindow(this), "Unbind phone", "Remove the phone number from your account?"))
+        if (!ConfirmationDialog.Ask(Window.GetWindow(this), _locale.Get("profileTab.unbindPhoneTitle"), _locale.Get("profileTab.unbindPhoneConfirm")))
         {
             return;
         }
 
-        await RunProfileActionAsync(_profileClient.UnbindPhoneAsync, "Phone unbound", "Failed to unbind phone");
+        await RunProfileActionAsync(_profileClient.UnbindPhoneAsync, _locale.Get("profileTab.phoneUnbound"), _locale.Get("profileTab.phoneUnbindFailed"));
     }
 
     private async void UploadAvatarButton_Click(object sender, RoutedEventArgs e)
@@ -198,14 +198,14 @@ public partial class ProfileTab : UserControl
         }
         catch (IOException ex)
         {
-            StatusText.Text = $"Could not read {dialog.FileName}: {ex.Message}";
+            StatusText.Text = string.Format(_locale.Get("profileTab.readFileFailed"), dialog.FileName, ex.Message);
             return;
         }
 
         await RunProfileActionAsync(
             () => _profileClient.UploadAvatarAsync(bytes, Path.GetFileName(dialog.FileName)),
-            "Avatar uploaded",
-            "Failed to upload avatar");
+            _locale.Get("profileTab.avatarUploaded"),
+            _locale.Get("profileTab.avatarUploadFailed"));
     }
 
     private async void LinkGoogleButton_Click(object sender, RoutedEventArgs e)
@@ -213,7 +213,7 @@ public partial class ProfileTab : UserControl
         var currentPassword = GooglePasswordBox.Password;
         if (string.IsNullOrEmpty(currentPassword))
         {
-            StatusText.Text = "Enter your current password to link Google.";
+            StatusText.Text = _locale.Get("profileTab.enterPasswordToLinkGoogle");
             return;
         }
 
@@ -236,14 +236,14 @@ public partial class ProfileTab : UserControl
 
         if (!oauthResult.Success || string.IsNullOrEmpty(oauthResult.IdToken))
         {
-            StatusText.Text = oauthResult.ErrorMessage ?? "Google sign-in did not complete.";
+            StatusText.Text = oauthResult.ErrorMessage ?? _locale.Get("profileTab.googleSignInIncomplete");
             return;
         }
 
         await RunProfileActionAsync(
             () => _profileClient.LinkGoogleAsync(oauthResult.IdToken, currentPassword),
-            "Google account linked",
-            "Failed to link Google");
+            _locale.Get("profileTab.googleLinkedAt"),
+            _locale.Get("profileTab.googleLinkFailed"));
         GooglePasswordBox.Clear();
     }
 
@@ -252,19 +252,19 @@ public partial class ProfileTab : UserControl
         var currentPassword = GooglePasswordBox.Password;
         if (string.IsNullOrEmpty(currentPassword))
         {
-            StatusText.Text = "Enter your current password to unlink Google.";
+            StatusText.Text = _locale.Get("profileTab.enterPasswordToUnlinkGoogle");
             return;
         }
 
-        if (!ConfirmationDialog.Ask(Window.GetWindow(this), "Unlink Google", "Stop signing in with your Google account?"))
+        if (!ConfirmationDialog.Ask(Window.GetWindow(this), _locale.Get("profileTab.unlinkGoogleTitle"), _locale.Get("profileTab.unlinkGoogleConfirm")))
         {
             return;
         }
 
         await RunProfileActionAsync(
             () => _profileClient.UnlinkGoogleAsync(currentPassword),
-            "Google account unlinked",
-            "Failed to unlink Google");
+            _locale.Get("profileTab.googleUnlinkedAt"),
+            _locale.Get("profileTab.googleUnlinkFailed"));
         GooglePasswordBox.Clear();
     }
 
@@ -273,14 +273,14 @@ public partial class ProfileTab : UserControl
         var sessionId = QrSessionIdBox.Text.Trim();
         if (string.IsNullOrEmpty(sessionId))
         {
-            StatusText.Text = "Enter the session id shown under the QR code.";
+            StatusText.Text = _locale.Get("profileTab.enterQrSessionId");
             return;
         }
 
         await RunProfileActionAsync(
             () => _profileClient.ApproveQrLoginAsync(sessionId),
-            "QR sign-in approved",
-            "Failed to approve QR sign-in",
+            _locale.Get("profileTab.qrLoginApproved"),
+            _locale.Get("profileTab.qrLoginApproveFailed"),
             reload: false);
         QrSessionIdBox.Text = string.Empty;
     }
@@ -293,14 +293,14 @@ public partial class ProfileTab : UserControl
             {
                 var token = await _whatsAppLinkClient.CreateTokenAsync();
                 WhatsAppLinkBox.Text = token.WaLink;
-                WhatsAppMessageText.Text = $"{token.Message} (expires {token.ExpiresAt.ToLocalTime():g})";
+                WhatsAppMessageText.Text = string.Format(_locale.Get("profileTab.whatsAppExpires"), token.Message, token.ExpiresAt.ToLocalTime());
                 WhatsAppQrImage.Source = DecodeQr(token.QrBase64);
                 WhatsAppLinkPanel.Visibility = Visibility.Visible;
-                StatusText.Text = "Open the link or scan the code with WhatsApp, then refresh the status.";
+                StatusText.Text = _locale.Get("profileTab.whatsAppLinkHint");
             }
             catch (WhatsAppLinkException ex)
             {
-                StatusText.Text = $"Failed to create WhatsApp link: {ex.Message}";
+                StatusText.Text = string.Format(_locale.Get("profileTab.whatsAppLinkFailed"), ex.Message);
             }
             catch (HttpRequestException)
             {
@@ -324,7 +324,7 @@ public partial class ProfileTab : UserControl
 
     private async void UnlinkWhatsAppButton_Click(object sender, RoutedEventArgs e)
     {
-        if (!ConfirmationDialog.Ask(Window.GetWindow(this), "Unlink WhatsApp", "Stop receiving notifications on WhatsApp?"))
+        if (!ConfirmationDialog.Ask(Window.GetWindow(this), _locale.Get("profileTab.unlinkWhatsAppTitle"), _locale.Get("profileTab.unlinkWhatsAppConfirm")))
         {
             return;
         }
@@ -335,11 +335,11 @@ public partial class ProfileTab : UserControl
             {
                 await _whatsAppLinkClient.UnlinkAsync();
                 WhatsAppLinkPanel.Visibility = Visibility.Collapsed;
-                StatusText.Text = $"WhatsApp unlinked at {DateTime.Now:t}.";
+                StatusText.Text = string.Format(_locale.Get("profileTab.whatsAppUnlinkedAt"), DateTime.Now);
             }
             catch (WhatsAppLinkException ex)
             {
-                StatusText.Text = $"Failed to unlink WhatsApp: {ex.Message}";
+                StatusText.Text = string.Format(_locale.Get("profileTab.whatsAppUnlinkFailed"), ex.Message);
                 return;
             }
             catch (HttpRequestException)
@@ -366,7 +366,7 @@ public partial class ProfileTab : UserControl
         catch (WhatsAppLinkException ex)
         {
             if (token.IsCancellationRequested) return;
-            WhatsAppStatusText.Text = $"Unknown ({ex.Message})";
+            WhatsAppStatusText.Text = string.Format(_locale.Get("profileTab.whatsAppStatusUnknown"), ex.Message);
         }
         catch (HttpRequestException)
         {
@@ -382,7 +382,8 @@ public partial class ProfileTab : UserControl
 
     /// <summary>
     /// Runs one profile call, reports it in the status line and, unless told otherwise, reloads
-    /// the profile so the shown fields follow the change.
+    /// the profile so the shown fields follow the change. The texts are formats: doneText gets the
+    /// time, failText the error message.
     /// </summary>
     private async Task RunProfileActionAsync(Func<Task> action, string doneText, string failText, bool reload = true)
     {
@@ -393,11 +394,11 @@ public partial class ProfileTab : UserControl
             {
                 await action();
                 succeeded = true;
-                StatusText.Text = $"{doneText} at {DateTime.Now:t}.";
+                StatusText.Text = string.Format(doneText, DateTime.Now);
             }
             catch (ProfileException ex)
             {
-                StatusText.Text = $"{failText}: {ex.Message}";
+                StatusText.Text = string.Format(failText, ex.Message);
             }
             catch (HttpRequestException)
             {
@@ -411,7 +412,7 @@ public partial class ProfileTab : UserControl
             await LoadAsync(token);
             // The reload writes its own status; the action's result is kept in front of it.
             if (!token.IsCancellationRequested)
-                StatusText.Text = $"{doneText} at {DateTime.Now:t}.";
+                StatusText.Text = string.Format(doneText, DateTime.Now);
         }
     }
 
