@@ -121,5 +121,18 @@ namespace ZaltaTro.Core.Localization
         }
 
         public string Get(string key) => Get(CurrentLocale, key);
+
+        /// <summary>
+        /// True when the current locale's table or the English table holds the key, so that a
+        /// caller can tell a real translation from the label that <see cref="Get(string)"/>
+        /// derives on a miss.
+        /// </summary>
+        public bool HasTranslation(string key)
+        {
+            EnsureLocaleLoaded(CurrentLocale);
+            EnsureLocaleLoaded("en");
+            return (_byLocale.TryGetValue(CurrentLocale, out var table) && table.ContainsKey(key))
+                   || (_byLocale.TryGetValue("en", out var english) && english.ContainsKey(key));
+        }
     }
 }

@@ -110,17 +110,13 @@ public partial class SiteTemplatesTab : UserControl
 
         var nameKey = $"siteTemplates.presets.{template.Slug}.name";
         var descriptionKey = $"siteTemplates.presets.{template.Slug}.description";
-        var localizedName = _locale.Get(nameKey);
-        var localizedDescription = _locale.Get(descriptionKey);
 
-        // LocaleCatalog.Get is treated as returning the key itself when no translation exists.
-        // That is why each result is compared with its key before replacing the backend value. If
-        // Get started returning an empty string instead, every untranslated system template would
-        // show a blank name.
+        // LocaleCatalog.Get shows a label derived from the key on a miss (e.g. "Name"), so
+        // HasTranslation decides whether the backend value is replaced.
         return template with
         {
-            Name = localizedName != nameKey ? localizedName : template.Name,
-            Description = localizedDescription != descriptionKey ? localizedDescription : template.Description,
+            Name = _locale.HasTranslation(nameKey) ? _locale.Get(nameKey) : template.Name,
+            Description = _locale.HasTranslation(descriptionKey) ? _locale.Get(descriptionKey) : template.Description,
         };
     }
 
