@@ -84,16 +84,18 @@ public class AdoptWizardClient : IAdoptWizardClient
         var response = await _api.SendAsync(req);
         var responseBody = await response.Content.ReadAsStringAsync();
 
-        // The body is parsed before the status check, so a non-JSON error body throws here instead
-        // of yielding a failed result.
-        var doc = JsonDocument.Parse(responseBody);
-        var root = doc.RootElement;
+        // The body is parsed before the status check; a non-JSON error body still yields a
+        // failed result.
+        JsonDocument? doc = null;
+        try { doc = JsonDocument.Parse(responseBody); }
+        catch (JsonException) when (!response.IsSuccessStatusCode) { }
+        var root = doc?.RootElement ?? default;
 
         if (!response.IsSuccessStatusCode)
         {
             // A "detail" property that is present but null gives a null ErrorMessage; only a
             // missing property falls back to "Adoption failed".
-            var detail = root.TryGetProperty("detail", out var detailProp)
+            var detail = doc is not null && root.TryGetProperty("detail", out var detailProp)
                 ? detailProp.GetString()
                 : "Adoption failed";
 
