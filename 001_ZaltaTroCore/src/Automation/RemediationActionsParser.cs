@@ -36,7 +36,9 @@ public static class RemediationActionsParser
         {
             // Any element lacking a string type fails the whole parse; no partial list is
             // returned.
-            if (!element.TryGetProperty("type", out var typeEl)
+            JsonElement typeEl = default;
+            if (element.ValueKind != JsonValueKind.Object
+                || !element.TryGetProperty("type", out typeEl)
                 || typeEl.ValueKind != JsonValueKind.String)
             {
                 throw new FormatException("Each action requires a string 'type'.");
