@@ -96,7 +96,8 @@ public static class HelpCategoryTreeBuilder
         => tree.Sum(n => n.Count);
 
     /// <summary>Filters the loaded product list to one node. When
-    /// <paramref name="categoryLabel"/> is set, products are filtered by category;
+    /// <paramref name="categoryLabel"/> is set, products are filtered by category
+    /// (within <paramref name="groupLabel"/> when that is also set);
     /// otherwise, when <paramref name="groupLabel"/> is set, by group. Passing
     /// null or empty for both returns every product.</summary>
     public static IReadOnlyList<HelpProduct> Filter(
@@ -105,14 +106,15 @@ public static class HelpCategoryTreeBuilder
         string? categoryLabel)
     {
         if (products is null) return Array.Empty<HelpProduct>();
-        // Category takes precedence, so a group label passed alongside a category is ignored.
-        // Matching is by category alone, across every group.
+        // Category takes precedence; a group label passed alongside a category narrows the match
+        // to that group. Without a group label, matching is by category across every group.
         if (!string.IsNullOrEmpty(categoryLabel))
         {
             // Leaf: a doc with a missing category counts as "Uncategorized"
             // rather than under any populated category.
             return products
-                .Where(p => CategoryMatches(p, categoryLabel))
+                .Where(p => CategoryMatches(p, categoryLabel)
+                    && (string.IsNullOrEmpty(groupLabel) || GroupMatches(p, groupLabel)))
                 .ToList();
         }
         if (!string.IsNullOrEmpty(groupLabel))
