@@ -17,8 +17,9 @@ public static class SensitiveTextRedactor
     public const string RedactedPlaceholder = "<redacted>";
 
     /// <summary>
-    /// Field names treated as credentials. The pattern anchors a word boundary before the
-    /// name, so e.g. <c>client_secret</c> is matched as a whole name rather than only its
+    /// Field names treated as credentials. The pattern requires that no word character other
+    /// than an underscore precede the name, so e.g. <c>client_secret</c> is matched as a
+    /// whole name rather than only its
     /// <c>secret</c> suffix.
     /// </summary>
     private static readonly string[] CredentialKeys =
@@ -40,13 +41,13 @@ public static class SensitiveTextRedactor
 
     /// <summary>
     /// Matches a credential field of the form <c>name=VALUE</c> or <c>name: VALUE</c>, where
-    /// <c>name</c> is any of <see cref="CredentialKeys"/> (case-insensitive, starting at a word
-    /// boundary) and <c>VALUE</c> is the rest of the token (e.g. <c>examplePass1</c> in
+    /// <c>name</c> is any of <see cref="CredentialKeys"/> (case-insensitive, not preceded by a
+    /// letter or digit) and <c>VALUE</c> is the rest of the token (e.g. <c>examplePass1</c> in
     /// <c>password=examplePass1</c>, <c>sk-example</c> in <c>api_key: sk-example</c>,
     /// <c>xyz</c> in <c>secret=xyz</c>).
     /// </summary>
     private static readonly Regex KeyValuePattern = new(
-        @"\b(?<key>" + string.Join('|', CredentialKeys) + @")\s*[=:]\s*(?<value>[^&\s""'#]+)",
+        @"(?<![^\W_])(?<key>" + string.Join('|', CredentialKeys) + @")\s*[=:]\s*(?<value>[^&\s""'#]+)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
@@ -72,7 +73,7 @@ public static class SensitiveTextRedactor
         }
 
         // Only the value is replaced, and the separator is normalized to "=": "api_key: sk-x"
-        // becomes "api_key=<redacted>". The value stops at &, whitespace, quotes or #. The \b
+        // becomes "api_key=<redacted>". The value stops at &, whitespace, quotes or #. The leading
         // anchor also matches a key at the start of a longer word, e.g. "author=x" becomes
         // "auth=<redacted>".
         string result = KeyValuePattern.Replace(text, m => m.Groups["key"].Value + "=" + RedactedPlaceholder);
