@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace ZaltaTro.Core.Fiber;
@@ -87,12 +88,12 @@ public class FiberHealthClient : IFiberHealthClient
         null;
 
     /// <summary>
-    /// double.TryParse uses the current culture, so a string like "-21.5" may fail to parse where
-    /// the decimal separator is a comma.
+    /// Numeric strings are parsed with the invariant culture, so a string like "-21.5" parses the
+    /// same regardless of the host's decimal separator.
     /// </summary>
     private static double? TryGetDouble(JsonElement obj, string propertyName) =>
         obj.TryGetProperty(propertyName, out var p) && p.ValueKind == JsonValueKind.Number && p.TryGetDouble(out var v) ? v :
-        obj.TryGetProperty(propertyName, out var p2) && p2.ValueKind == JsonValueKind.String && double.TryParse(p2.GetString(), out var v2) ? v2 :
+        obj.TryGetProperty(propertyName, out var p2) && p2.ValueKind == JsonValueKind.String && double.TryParse(p2.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var v2) ? v2 :
         null;
 
     private static string? TryGetString(JsonElement obj, string propertyName) =>
