@@ -923,8 +923,11 @@ public class NmsClient : INmsClient
             try
             {
                 var errDoc = JsonDocument.Parse(json);
-                if (errDoc.RootElement.TryGetProperty("detail", out var d))
-                    serverError = d.GetString();
+                if (errDoc.RootElement.ValueKind == JsonValueKind.Object
+                    && errDoc.RootElement.TryGetProperty("detail", out var d))
+                    serverError = d.ValueKind == JsonValueKind.String || d.ValueKind == JsonValueKind.Null
+                        ? d.GetString()
+                        : d.GetRawText();
             }
             catch (JsonException) { /* parse failure handled by fallback below */ }
 
