@@ -330,7 +330,11 @@ public class InfraDeviceClient : IInfraDeviceClient
         return el.ValueKind switch
         {
             JsonValueKind.Number when el.TryGetDouble(out var n) => n,
-            JsonValueKind.String when double.TryParse(el.GetString(), out var n) => n,
+            JsonValueKind.String when double.TryParse(
+                el.GetString(),
+                System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.CultureInfo.InvariantCulture,
+                out var n) => n,
             _ => null,
         };
     }
