@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -244,9 +245,9 @@ public class PortalVoucherClient : IPortalVoucherClient
             return null;
         switch (el.ValueKind)
         {
-            // double.TryParse uses the current culture, so under a comma-decimal culture "1.5" may
-            // not parse as 1.5.
-            case JsonValueKind.String when double.TryParse(el.GetString(), out var s):
+            // double.TryParse uses the invariant culture, so "1.5" parses as 1.5 under any
+            // current culture.
+            case JsonValueKind.String when double.TryParse(el.GetString(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var s):
                 return s;
             case JsonValueKind.Number when el.TryGetDouble(out var n):
                 return n;
