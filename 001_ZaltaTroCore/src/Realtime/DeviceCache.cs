@@ -77,6 +77,10 @@ public sealed class DeviceCache : IDeviceCache
             if (existing.Status == targetStatus)
                 return true;
 
+            // A running fetch may carry an older status, so one follow-up fetch is queued behind it.
+            if (_inFlight is not null && !_inFlight.IsCompleted)
+                _refetchQueued = true;
+
             // Going offline keeps the previous LastSeen. Only going online stamps the current
             // time.
             DateTime? lastSeen = targetStatus == "online" ? DateTime.UtcNow : existing.LastSeen;
@@ -190,8 +194,8 @@ public sealed class DeviceCache : IDeviceCache
         lock (_gate)
         {
             previous = _current;
-            // The whole dictionary is replaced, so statuses patched into the previous one do not
-            // carry over.
+            // The whole dictionary is replaced; a status patched into the previous one meanwhile
+            // queued a follow-up fetch that picks it up.
             _current = nextById;
             _stale = false;
         }

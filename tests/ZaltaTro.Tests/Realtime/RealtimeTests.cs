@@ -103,6 +103,44 @@ public class RealtimeTests
         Assert.Equal(4, cloud.Requests.Count);
     }
 
+    private sealed class RaisedEvents : IEventsWebSocketClient
+    {
+        public event Action<DeviceEvent>? EventReceived;
+        public event Action<int>? Reconnected { add { } remove { } }
+        public event Action<int>? Disconnected { add { } remove { } }
+        public void Raise(string type, string id) => EventReceived?.Invoke(new DeviceEvent(type, id, null, default));
+        public Task ConnectAsync(string apiToken, CancellationToken ct = default) => Task.CompletedTask;
+        public ValueTask DisposeAsync() => default;
+    }
+
+    [Fact]
+    public async Task A_presence_patch_during_a_fetch_is_not_lost_to_that_fetch_s_older_list()
+    {
+        var status = "online";
+        var fetching = new SemaphoreSlim(0);
+        var release = new ManualResetEventSlim(true);
+        var cloud = new FakeCloud().On("GET", "/api/devices", (_, _) =>
+        {
+            var json = "[" + FleetCloudTests.DeviceJson(7, status) + "]";
+            fetching.Release();
+            release.Wait(Wait);
+            return FakeCloud.Json(json);
+        });
+        var events = new RaisedEvents();
+        var cache = new DeviceCache(new DeviceListClient(cloud.Client()), events);
+        await cache.GetDevicesAsync();
+
+        release.Reset();
+        var refresh = cache.RefreshAsync();
+        Assert.True(await fetching.WaitAsync(Wait) && await fetching.WaitAsync(Wait));
+        status = "offline";
+        events.Raise("DeviceOffline", "7");
+        release.Set();
+        await refresh;
+
+        Assert.True(await Net.WaitUntilAsync(() => cache.GetDevicesAsync().Result.Single().Status == "offline", TimeSpan.FromSeconds(5)));
+    }
+
     [Fact]
     public async Task A_failed_refresh_serves_the_last_known_list_marked_stale_and_blocks_fleet_actions()
     {
