@@ -267,6 +267,7 @@ public class EventsWebSocketClient : IEventsWebSocketClient, IAsyncDisposable
 
             try
             {
+                _socket?.Dispose();
                 _socket = await _connect(_apiToken!, _wsBaseUri, ct);
                 return failedAttempts;
             }
