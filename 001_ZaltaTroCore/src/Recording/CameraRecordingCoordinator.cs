@@ -115,9 +115,9 @@ public partial class CameraRecordingCoordinator : IActiveCameraSource
 
         if (string.IsNullOrEmpty(probe))
         {
-            // This applies only when no ancestor exists, such as a relative or unmounted path. If
-            // there is no root either, the raw path is handed to DriveInfo.
-            probe = Path.GetPathRoot(rootDirectory) ?? rootDirectory;
+            // This applies only when no ancestor exists, such as a relative or unmounted path. A
+            // relative path is made full first, so it still yields a root for DriveInfo.
+            probe = Path.GetPathRoot(Path.GetFullPath(rootDirectory)) ?? rootDirectory;
         }
 
         return new System.IO.DriveInfo(probe).AvailableFreeSpace;

@@ -171,6 +171,19 @@ public class LocalRecordingTests
     }
 
     [Fact]
+    public void Startup_disk_check_reads_the_drive_of_a_relative_recordings_root_that_does_not_exist_yet()
+    {
+        var coordinator = new CameraRecordingCoordinator(Path.Combine("no-such-root", "rec"), new FfmpegLocator("/dl", null), () => new ProcessRunner(),
+            new RecordingStorageManager(null), new NasBackupWriter(), 1, null!, TimeSpan.FromMinutes(2));
+        RecordingDiskSpaceWarning? warning = null;
+        coordinator.DiskSpaceWarning += (_, w) => warning = w;
+
+        coordinator.CheckDiskSpaceAtStartup();
+
+        Assert.Null(warning);
+    }
+
+    [Fact]
     public async Task Ffmpeg_missing_everywhere_stops_the_start_before_the_camera_counts_as_recording()
     {
         using var dir = new TempDir();
