@@ -19,6 +19,7 @@ public class DetectionPipelineScheduler
     public async Task RunOnceAsync(CancellationToken cancellationToken = default)
     {
         var cameraIds = _cameraSource.GetActiveCameraIds();
+        var failures = new List<Exception>();
 
         foreach (var cameraId in cameraIds)
         {
@@ -38,9 +39,18 @@ public class DetectionPipelineScheduler
 
                 await _pipeline.RunOnceForCameraAsync(cameraId, status.SegmentDirectory, cancellationToken);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                if (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+                {
+                    failures.Add(ex);
+                }
             }
+        }
+
+        if (failures.Count > 0)
+        {
+            throw new AggregateException("Detection pass failed for one or more cameras.", failures);
         }
     }
 }
