@@ -80,7 +80,7 @@ public class FrameExtractor : IFrameExtractorForPipeline
         {
             "-y",
             $"-i \"{segmentFilePath}\"",
-            $"-vf fps={framesPerSecond}",
+            $"-vf fps={framesPerSecond.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
             $"\"{outputPattern}\""
         });
     }
@@ -97,7 +97,7 @@ public class FrameExtractor : IFrameExtractorForPipeline
             "-y",
             $"-i \"{rtspUrl?.Replace("\"", "%22")}\"",
             $"-t {seconds}",
-            $"-vf fps={framesPerSecond}",
+            $"-vf fps={framesPerSecond.ToString(System.Globalization.CultureInfo.InvariantCulture)}",
             $"\"{outputPattern}\""
         });
     }
