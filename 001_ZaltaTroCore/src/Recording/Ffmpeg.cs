@@ -84,9 +84,12 @@ public class FfmpegLocator : IFfmpegLocator
         // The directory is created before the download, so the downloader can write into it
         // directly.
         Directory.CreateDirectory(_installDirectory);
-        // Constructed with a null downloader, this throws NullReferenceException instead of
-        // FfmpegProvisioningException.
-        await _downloader!(_installDirectory, cancellationToken);
+        // Constructed with a null downloader, there is nothing to provision with.
+        if (_downloader is null)
+        {
+            throw new FfmpegProvisioningException($"ffmpeg.exe was not present at {expectedPath} and no downloader is configured.");
+        }
+        await _downloader(_installDirectory, cancellationToken);
 
         // A download that completes without error is not trusted. The file must actually exist
         // afterwards.
