@@ -53,6 +53,10 @@ public partial class InstantReplayCoordinator
     private readonly Dictionary<string, RtspSegmentRecorder> _recorders = new();
     private readonly HashSet<string> _active = new();
     private readonly Dictionary<string, CancellationTokenSource> _maintenanceLoops = new();
+    /// <summary>
+    /// Cameras whose StartAsync is in progress, guarded by _lock.
+    /// </summary>
+    private readonly HashSet<string> _starting = new();
 
     /// <param name="ffmpegLocator">
     /// Passed to each camera's <see cref="RtspSegmentRecorder"/> to locate ffmpeg.
@@ -85,11 +89,11 @@ public partial class InstantReplayCoordinator
     public async Task StartAsync(string cameraId, string rtspUrl, CancellationToken cancellationToken = default)
     {
         bool alreadyActive;
-        // The check is released before the awaited recorder start, so two concurrent StartAsync
-        // calls for one camera can both pass it; idempotency holds only for sequential calls.
+        // A start in progress reserves the camera under the lock, so a concurrent StartAsync for the
+        // same camera is also a no-op.
         lock (_lock)
         {
-            alreadyActive = _active.Contains(cameraId);
+            alreadyActive = _active.Contains(cameraId) || !_starting.Add(cameraId);
         }
 
         if (alreadyActive)
@@ -97,32 +101,42 @@ public partial class InstantReplayCoordinator
             return;
         }
 
-        var segmentDirectory = SegmentDirectoryFor(cameraId);
-        var recorder = new RtspSegmentRecorder(
-            cameraId,
-            rtspUrl,
-            segmentDirectory,
-            _ffmpegLocator,
-            _processRunnerFactory(),
-            _segmentSeconds);
-
-        // The recorder is registered only after it has started, so a failed start leaves no entry
-        // and no maintenance loop behind.
-        await recorder.StartAsync(cancellationToken);
-
-        var maintenanceCancellation = new CancellationTokenSource();
-        lock (_lock)
+        try
         {
-            _recorders[cameraId] = recorder;
-            _active.Add(cameraId);
-            _maintenanceLoops[cameraId] = maintenanceCancellation;
-        }
+            var segmentDirectory = SegmentDirectoryFor(cameraId);
+            var recorder = new RtspSegmentRecorder(
+                cameraId,
+                rtspUrl,
+                segmentDirectory,
+                _ffmpegLocator,
+                _processRunnerFactory(),
+                _segmentSeconds);
 
-        // Fire-and-forget caller-supplied cancellationToken is deliberately NOT plumbed into the loop's
-        // token: the loop is detached, and only StopAsync (called on intentional recording stop) is
-        // allowed to cancel retention pruning — a transient caller cancellation (e.g. a UI navigation)
-        // must not silently freeze pruning while the recorder keeps writing new segments underneath it.
-        _ = RunMaintenanceLoopAsync(cameraId, maintenanceCancellation.Token);
+            // The recorder is registered only after it has started, so a failed start leaves no entry
+            // and no maintenance loop behind.
+            await recorder.StartAsync(cancellationToken);
+
+            var maintenanceCancellation = new CancellationTokenSource();
+            lock (_lock)
+            {
+                _recorders[cameraId] = recorder;
+                _active.Add(cameraId);
+                _maintenanceLoops[cameraId] = maintenanceCancellation;
+            }
+
+            // Fire-and-forget caller-supplied cancellationToken is deliberately NOT plumbed into the loop's
+            // token: the loop is detached, and only StopAsync (called on intentional recording stop) is
+            // allowed to cancel retention pruning — a transient caller cancellation (e.g. a UI navigation)
+            // must not silently freeze pruning while the recorder keeps writing new segments underneath it.
+            _ = RunMaintenanceLoopAsync(cameraId, maintenanceCancellation.Token);
+        }
+        finally
+        {
+            lock (_lock)
+            {
+                _starting.Remove(cameraId);
+            }
+        }
     }
 
     public async Task StopAllAsync()
