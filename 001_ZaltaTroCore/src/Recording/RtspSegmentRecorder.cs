@@ -98,6 +98,9 @@ public class RtspSegmentRecorder
     /// </summary>
     private volatile bool _stopRequested;
 
+    /// <summary>Serialises a delayed restart's process start with <see cref="StopAsync"/>.</summary>
+    private readonly object _sync = new();
+
     public RtspSegmentRecorder(
         string cameraId,
         string rtspUrl,
@@ -149,8 +152,11 @@ public class RtspSegmentRecorder
     {
         // Set before killing so the exit callback raised by the kill sees the flag and does not
         // schedule a restart.
-        _stopRequested = true;
-        _processRunner.Stop();
+        lock (_sync)
+        {
+            _stopRequested = true;
+            _processRunner.Stop();
+        }
         return Task.CompletedTask;
     }
 
@@ -168,8 +174,18 @@ public class RtspSegmentRecorder
             await Task.Delay(_restartDelay);
             // Checked again after the delay so a stop requested during the wait wins over the
             // restart.
-            if (!_stopRequested)
-                await StartAsync();
+            if (_stopRequested)
+                return;
+
+            Directory.CreateDirectory(_outputDirectory);
+            var ffmpegPath = await _ffmpegLocator.GetFfmpegPathAsync();
+            var arguments = BuildFfmpegArguments(_rtspUrl, _outputDirectory, _cameraId, _segmentSeconds);
+            lock (_sync)
+            {
+                // Checked under the lock so a stop requested before the new process starts wins.
+                if (!_stopRequested)
+                    _processRunner.Start(ffmpegPath, arguments, OnProcessExited);
+            }
         });
     }
 
