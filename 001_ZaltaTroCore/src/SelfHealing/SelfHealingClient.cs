@@ -621,17 +621,15 @@ public class SelfHealingClient : ISelfHealingClient
             // catch and return null. Callers then fall back to "HTTP <code>".
             var root = JsonDocument.Parse(body).RootElement;
             // Only an object root can be searched by TryGetProperty. An array or scalar root
-            // throws InvalidOperationException, which this catch does not handle.
-            if (!root.TryGetProperty("detail", out var detail))
+            // has no detail and returns null.
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("detail", out var detail))
                 return null;
 
             switch (detail.ValueKind)
             {
-                // A "message" that is present but not a JSON string makes GetString throw
-                // InvalidOperationException. Only JsonException is caught below, so that error
-                // escapes to the caller.
+                // A "message" that is present but not a JSON string yields null.
                 case JsonValueKind.Object:  // {"status":"conflict","message":"..."}
-                    return detail.TryGetProperty("message", out var m) ? m.GetString() : null;
+                    return detail.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
 
                 case JsonValueKind.String:  // plain detail string
                     return detail.GetString();

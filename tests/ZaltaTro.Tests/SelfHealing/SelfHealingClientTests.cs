@@ -42,6 +42,18 @@ public class SelfHealingClientTests
         Assert.Equal((false, "rule is built in"), (deleted.Success, deleted.ErrorMessage));
     }
 
+    [Theory]
+    [InlineData("[]")]
+    [InlineData("""{"detail":{"message":7}}""")]
+    public async Task A_refusal_without_a_detail_text_reads_as_its_http_status(string body)
+    {
+        var cloud = new FakeCloud().OnJson("DELETE", "/api/healing/rules/2", body, HttpStatusCode.Forbidden);
+
+        var deleted = await new SelfHealingClient(cloud.Client()).DeleteRuleAsync(2);
+
+        Assert.Equal((false, "HTTP 403"), (deleted.Success, deleted.ErrorMessage));
+    }
+
     [Fact]
     public async Task Failed_reads_are_results_not_exceptions()
     {
