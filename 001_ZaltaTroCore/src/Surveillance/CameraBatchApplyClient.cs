@@ -110,6 +110,9 @@ public class CameraBatchApplyClient
         // mismatch.
         if (want.Attributes().Any(a => (string?)got.Attribute(a.Name) != a.Value))
             return false;
+        // Leaf text the client asked for must read back exactly; empty wanted text asks for nothing.
+        if (!want.HasElements && !string.IsNullOrEmpty(want.Value) && got.Value != want.Value)
+            return false;
         // Each wanted child needs some got sibling of that name that matches, so repeated siblings
         // are not paired by position here.
         return want.Elements().All(w => got.Elements(w.Name).Any(g => IsSubset(w, g)));
