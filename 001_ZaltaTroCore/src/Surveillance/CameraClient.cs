@@ -582,14 +582,14 @@ public class CameraClient : ICameraClient
         try
         {
             JsonElement root = JsonDocument.Parse(body).RootElement;
-            if (root.TryGetProperty("detail", out JsonElement detail))
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("detail", out JsonElement detail))
             {
                 // An array detail joins every string msg with "; ". For example,
                 // [{"msg":"a"},{"msg":"b"}] gives "a; b". Entries without a string msg are
                 // dropped, and if none remain the joined text is empty.
                 string? message = detail.ValueKind switch
                 {
-                    JsonValueKind.Object => detail.TryGetProperty("message", out JsonElement inner) ? inner.GetString() : null,
+                    JsonValueKind.Object => detail.TryGetProperty("message", out JsonElement inner) && inner.ValueKind == JsonValueKind.String ? inner.GetString() : null,
                     JsonValueKind.String => detail.GetString(),
                     JsonValueKind.Array => string.Join("; ", detail.EnumerateArray()
                         .Select(item => item.ValueKind == JsonValueKind.Object &&
