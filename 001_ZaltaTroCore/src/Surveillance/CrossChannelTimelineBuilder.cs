@@ -94,7 +94,7 @@ public static class CrossChannelTimelineBuilder
                 // still counts toward its start day.
                 var end = f.End < f.Begin ? f.Begin : f.End;
                 var d = DateOnly.FromDateTime(begin);
-                var lastFileDay = DateOnly.FromDateTime(end);
+                var lastFileDay = DateOnly.FromDateTime(end > begin ? end.AddTicks(-1) : end);
 
                 // This walks every day the file touches, even days outside the requested range, so
                 // a file that starts before firstDay still counts toward the first day it
