@@ -279,7 +279,7 @@ public static class NvrWeekPlanCodec
 
             // Overlaps are checked among well-formed segments in time order.
             var accepted = day.Segments
-                .Where(s => s.EndMinutes > s.BeginMinutes)
+                .Where(s => s.EndMinutes > s.BeginMinutes && s.BeginMinutes >= 0 && s.EndMinutes <= EndOfDayMinutes)
                 .OrderBy(s => s.BeginMinutes)
                 .ToList();
             for (int i = 1; i < accepted.Count; i++)
