@@ -154,7 +154,7 @@ public class OnvifDeviceClient : IOnvifDeviceClient
         var nonce = nonceOverride ?? RandomNumberGenerator.GetBytes(16);
         // Created is whole-second UTC with a literal Z, e.g. 2024-03-05T14:07:09Z; the same string
         // is hashed and sent, so both must come from this one value.
-        var created = createdOverride ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        var created = createdOverride ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
         // Digest input is nonce bytes, then the UTF-8 Created text, then the UTF-8 password, in
         // that order; the device rebuilds the same concatenation, so reordering or re-encoding any
@@ -286,8 +286,8 @@ public class OnvifDeviceClient : IOnvifDeviceClient
             $"<soap:Body><tds:SetSystemDateAndTime><tds:DateTimeType>{dateTimeType}</tds:DateTimeType>" +
             $"<tds:DaylightSavings>{(dateTime.DaylightSavings ? "true" : "false")}</tds:DaylightSavings>" +
             tzSection +
-            $"<tds:UTCDateTime><tt:Time><tt:Hour>{dateTime.UtcDateTime.Hour}</tt:Hour><tt:Minute>{dateTime.UtcDateTime.Minute}</tt:Minute><tt:Second>{dateTime.UtcDateTime.Second}</tt:Second></tt:Time>" +
-            $"<tt:Date><tt:Year>{dateTime.UtcDateTime.Year}</tt:Year><tt:Month>{dateTime.UtcDateTime.Month}</tt:Month><tt:Day>{dateTime.UtcDateTime.Day}</tt:Day></tt:Date></tds:UTCDateTime>" +
+            $"<tds:UTCDateTime><tt:Date><tt:Year>{dateTime.UtcDateTime.Year}</tt:Year><tt:Month>{dateTime.UtcDateTime.Month}</tt:Month><tt:Day>{dateTime.UtcDateTime.Day}</tt:Day></tt:Date>" +
+            $"<tt:Time><tt:Hour>{dateTime.UtcDateTime.Hour}</tt:Hour><tt:Minute>{dateTime.UtcDateTime.Minute}</tt:Minute><tt:Second>{dateTime.UtcDateTime.Second}</tt:Second></tt:Time></tds:UTCDateTime>" +
             "</tds:SetSystemDateAndTime></soap:Body>";
 
         return SoapEnvelopeOpen + header + body + "</soap:Envelope>";
