@@ -87,7 +87,7 @@ public class OnvifMediaClient : IOnvifMediaClient
         }
 
         var nonce = nonceOverride ?? RandomNumberGenerator.GetBytes(16);
-        var created = createdOverride ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        var created = createdOverride ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
 
         // Same nonce + created + password layout as the device client's header; both must stay in
         // step for one device to accept both clients.
