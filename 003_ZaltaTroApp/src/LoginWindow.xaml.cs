@@ -32,6 +32,7 @@ public partial class LoginWindow : Window
     private DispatcherTimer? _qrCountdownTimer;
     private string? _qrSessionId;
     private int _qrSecondsRemaining;
+    private int _qrGeneration;
 
     public LoginWindow(AuthClient authClient, ICredentialStore credentialStore, LocaleCatalog locale, IGoogleOAuthClient googleOAuthClient)
     {
@@ -177,7 +178,12 @@ public partial class LoginWindow : Window
         QrRegenerateButton.Visibility = Visibility.Collapsed;
         QrCountdownText.Text = "";
 
+        var generation = ++_qrGeneration;
         var result = await _authClient.GenerateQrLoginAsync(true);
+        if (generation != _qrGeneration)
+        {
+            return;
+        }
         if (!result.Success)
         {
             ErrorText.Text = result.ErrorMessage;
@@ -254,6 +260,7 @@ public partial class LoginWindow : Window
 
     private void StopQrPolling()
     {
+        _qrGeneration++;
         _qrPollTimer?.Stop();
         _qrPollTimer = null;
         _qrCountdownTimer?.Stop();
