@@ -694,7 +694,7 @@ public partial class MainShellWindow : Window
         }
 
         // A new event is raised on the outer viewer so it scrolls the page even when an inner
-        // element would take the wheel. The original event is left unhandled.
+        // element would take the wheel. The original event is marked handled.
         var forwarded = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
         {
             RoutedEvent = MouseWheelEvent,
@@ -702,6 +702,7 @@ public partial class MainShellWindow : Window
         };
 
         OuterContentScrollViewer.RaiseEvent(forwarded);
+        e.Handled = true;
     }
 
     /// <summary>
