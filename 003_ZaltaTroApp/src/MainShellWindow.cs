@@ -290,8 +290,9 @@ public partial class MainShellWindow
                 : System.Windows.Visibility.Collapsed;
             GlobalSearchPopup.IsOpen = true;
         }
-        catch (System.Net.Http.HttpRequestException) when (!cancellation.IsCancellationRequested)
+        catch (System.Net.Http.HttpRequestException)
         {
+            if (cancellation.IsCancellationRequested) return;
             GlobalSearchResults.ItemsSource = null;
             GlobalSearchNoResultsText.Visibility = System.Windows.Visibility.Visible;
             GlobalSearchPopup.IsOpen = true;
