@@ -72,7 +72,7 @@ namespace ZaltaTro.App.Tabs
                     UpdateSummaryCards(doorsTask.Result, alertsTask.Result, personsTask.Result, logsTask.Result);
                     StatusText.Text = $"Loaded {doorsTask.Result.Count} door(s), {personsTask.Result.Count} person(s), {logsTask.Result.Count} log(s), and {alertsTask.Result.Count} alert(s).";
                 }
-                catch (HttpRequestException ex)
+                catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
                 {
                     // A refresh that has been superseded keeps quiet about its own failure, so it
                     // cannot hide the status set by the newer load.
