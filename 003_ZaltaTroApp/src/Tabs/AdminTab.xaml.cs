@@ -154,7 +154,14 @@ namespace ZaltaTro.App.Tabs
                 if (token.IsCancellationRequested) return;
                 // Shareable devices must be loaded before all shares. BuildSharedByDisplay uses
                 // them to decide whether a row reads "You".
-                await EnsureShareDevicesLoadedAsync(token);
+                try
+                {
+                    await EnsureShareDevicesLoadedAsync(token);
+                }
+                catch (HttpRequestException)
+                {
+                    if (!token.IsCancellationRequested) StatusText.Text = _locale.Get("common.offlineError");
+                }
                 if (token.IsCancellationRequested) return;
                 await LoadAllSharesAsync(token);
                 if (token.IsCancellationRequested) return;
@@ -1474,15 +1481,15 @@ namespace ZaltaTro.App.Tabs
             }
 
             var resellerId = _selectedReseller.Id;
+            var resellerCompanyName = _selectedReseller.CompanyName;
             await RunBusyAsync(async () =>
             {
                 try
                 {
                     // Only the device id is sent. Every other binding field is left null.
                     await _resellerClient.BindDeviceAsync(resellerId, new DeviceBindingCreate(deviceId, null, null, null, null, null, null, null, null, null));
-                    // _selectedReseller is read again after the await here, while the request
-                    // itself used the captured id.
-                    StatusText.Text = $"Device \"{deviceName}\" bound to \"{_selectedReseller.CompanyName}\" at {DateTime.Now:t}.";
+                    // The reseller name was captured with the id before the request.
+                    StatusText.Text = $"Device \"{deviceName}\" bound to \"{resellerCompanyName}\" at {DateTime.Now:t}.";
                 }
                 catch (ResellerException ex)
                 {
