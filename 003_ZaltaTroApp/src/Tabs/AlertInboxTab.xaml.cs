@@ -227,6 +227,13 @@ public partial class AlertInboxTab : UserControl
                     ? $"Offline -- showing last known data ({DateTime.Now:t})"
                     : L("common.offlineError");
             }
+            catch (Exception ex) when (ex is TaskCanceledException or JsonException)
+            {
+                if (token.IsCancellationRequested) return;
+                StatusText.Text = _allAlerts.Count > 0
+                    ? $"Offline -- showing last known data ({DateTime.Now:t}) -- {ex.Message}"
+                    : "Failed to load alerts: " + ex.Message;
+            }
         });
     }
 
