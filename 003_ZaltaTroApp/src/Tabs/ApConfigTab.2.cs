@@ -395,33 +395,48 @@ public partial class ApConfigTab : UserControl, IDisposable
             return;
         }
 
-        // The 2.4 GHz combo's tag is the only encryption value read. It is sent as both
-        // encryption_2g and encryption_5g below, and the password rules are checked against it.
+        // Each band's combo tag is read separately. They are sent as encryption_2g and
+        // encryption_5g below, and each band's password rules are checked against its own mode.
         var key = ((ComboBoxItem?)Wifi2gEncryptionCombo.SelectedItem)?.Tag as string;
-        // Open and WEP modes take no password here, so for them the password fields are neither
+        var key5g = ((ComboBoxItem?)Wifi5gEncryptionCombo.SelectedItem)?.Tag as string;
+        // Open and WEP modes take no password here, so for them the password field is neither
         // checked nor sent, and the device keeps whatever it has. A null key (no selection) also
         // counts as no password.
         var canEditPassword = key is not null and not "none" and not "wep-open" and not "wep-shared";
+        var canEditPassword5g = key5g is not null and not "none" and not "wep-open" and not "wep-shared";
         string? password2g = null;
         string? password5g = null;
         if (canEditPassword)
         {
             password2g = Wifi2gPasswordBox.Password;
-            password5g = Wifi5gPasswordBox.Password;
-            // Allows only characters 0x21 through 0x7E: printable ASCII without the space. Both
-            // bands are checked because both passwords are sent when one is.
-            if (Regex.IsMatch(password2g, "[^\x21-\x7e]") || Regex.IsMatch(password5g, "[^\x21-\x7e]"))
+            // Allows only characters 0x21 through 0x7E: printable ASCII without the space.
+            if (Regex.IsMatch(password2g, "[^\x21-\x7e]"))
             {
                 StatusText.Text = "Passwords may only contain printable ASCII characters (no spaces or non-ASCII).";
                 return;
             }
             // The minimum length is 5 for "psk" and 8 for every other mode that takes a password.
-            // Both passwords must meet it, for example a 7-character 5 GHz password blocks saving
-            // under "psk2" even when the 2.4 GHz one is valid.
             var minLength = key == "psk" ? 5 : 8;
-            if (password2g.Length < minLength || password5g.Length < minLength)
+            if (password2g.Length < minLength)
             {
                 StatusText.Text = key == "psk"
+                    ? "PSK encryption requires a password of at least 5 ASCII characters."
+                    : "This encryption mode requires a password of at least 8 ASCII characters.";
+                return;
+            }
+        }
+        if (canEditPassword5g)
+        {
+            password5g = Wifi5gPasswordBox.Password;
+            if (Regex.IsMatch(password5g, "[^\x21-\x7e]"))
+            {
+                StatusText.Text = "Passwords may only contain printable ASCII characters (no spaces or non-ASCII).";
+                return;
+            }
+            var minLength5g = key5g == "psk" ? 5 : 8;
+            if (password5g.Length < minLength5g)
+            {
+                StatusText.Text = key5g == "psk"
                     ? "PSK encryption requires a password of at least 5 ASCII characters."
                     : "This encryption mode requires a password of at least 8 ASCII characters.";
                 return;
@@ -445,7 +460,7 @@ public partial class ApConfigTab : UserControl, IDisposable
                     ["ssid_2g"] = Wifi2gSsidBox.Text.Trim(),
                     ["ssid_5g"] = Wifi5gSsidBox.Text.Trim(),
                     ["encryption_2g"] = key,
-                    ["encryption_5g"] = key,
+                    ["encryption_5g"] = key5g,
                     ["channel_2g"] = Wifi2gChannelBox.Text.Trim(),
                     ["channel_5g"] = Wifi5gChannelBox.Text.Trim(),
                     ["bandwidth_2g"] = ((ComboBoxItem?)Wifi2gBandwidthCombo.SelectedItem)?.Tag as string,
@@ -467,6 +482,9 @@ public partial class ApConfigTab : UserControl, IDisposable
                 if (canEditPassword)
                 {
                     updates["password_2g"] = password2g;
+                }
+                if (canEditPassword5g)
+                {
                     updates["password_5g"] = password5g;
                 }
                 // Round-trips the dictionary through JSON text because the client takes a
