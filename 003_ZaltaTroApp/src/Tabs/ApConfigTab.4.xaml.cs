@@ -85,6 +85,9 @@ public partial class ApConfigTab : UserControl, IDisposable
         };
     }
 
+    private bool _pushedPasswordCleared;
+    private string? _subApsAcSn;
+
     private bool TryGetAcSn(out string acSn)
     {
         acSn = AcSnBox.Text.Trim();
@@ -112,6 +115,7 @@ public partial class ApConfigTab : UserControl, IDisposable
                 // A copy of the list is kept. Batch reboot and the reboot schedule take their
                 // device count from it.
                 _subAps = list.Aps.ToList();
+                _subApsAcSn = acSn;
                 SubApsGrid.ItemsSource = _subAps;
                 try
                 {
@@ -242,7 +246,7 @@ public partial class ApConfigTab : UserControl, IDisposable
             Id: vapId,
             Ssid: ApSsidBox.Text.Trim(),
             Encode: SelectedTag(VapEncodeBox) ?? "WPA2PSK",
-            Password: ApSsidPasswordBox.Password,
+            Password: _pushedPasswordCleared && ApSsidPasswordBox.Password.Length == 0 ? GetOrCreateVap(radio, _currentVapIndex).Password : ApSsidPasswordBox.Password,
             VlanId: string.IsNullOrWhiteSpace(VapVlanIdBox.Text) ? "0" : VapVlanIdBox.Text.Trim(),
             Enable: SelectedTag(VapEnableBox) ?? "1",
             SsidHide: SelectedTag(VapSsidHideBox) ?? "0");
@@ -280,6 +284,7 @@ public partial class ApConfigTab : UserControl, IDisposable
 
         ApSsidBox.Text = vap.Ssid;
         ApSsidPasswordBox.Password = vap.Password;
+        _pushedPasswordCleared = false;
         SelectByTag(VapEncodeBox, vap.Encode);
         SelectByTag(VapEnableBox, vap.Enable);
         SelectByTag(VapSsidHideBox, vap.SsidHide);
@@ -368,6 +373,7 @@ public partial class ApConfigTab : UserControl, IDisposable
                 // After a successful push the password box is cleared, so the secret does not stay
                 // on screen. The working copy still holds the value.
                 ApSsidPasswordBox.Password = string.Empty;
+                _pushedPasswordCleared = true;
 
                 if (!string.IsNullOrEmpty(result.CommId)) await PollSubApCommandAsync(result.CommId);
             }
@@ -450,7 +456,7 @@ public partial class ApConfigTab : UserControl, IDisposable
         if (!TryGetAcSn(out string acSn)) return;
         // A typed-count confirmation needs a real device count. With no list loaded there is
         // nothing to type against, so the action is refused.
-        if (_subAps.Count == 0) { StatusText.Text = "Load the sub-AP list first (need a real device count to confirm)."; return; }
+        if (_subAps.Count == 0 || _subApsAcSn != acSn) { StatusText.Text = "Load the sub-AP list first (need a real device count to confirm)."; return; }
 
         int count = _subAps.Count;
         string expected = count.ToString();
