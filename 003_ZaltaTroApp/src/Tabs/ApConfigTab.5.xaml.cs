@@ -379,10 +379,15 @@ public partial class ApConfigTab : UserControl, IDisposable
         {
             var templates = await _wifiTemplateClient.ListTemplatesAsync();
             _templates = templates.ToList();
+            var selectedId = _selectedTemplate?.Id;
             // Clearing ItemsSource first makes the grid rebind even though the list instance may
             // look unchanged to the binding.
             TemplatesGrid.ItemsSource = null;
             TemplatesGrid.ItemsSource = _templates;
+            // Rebinding clears the selection, so the template that was being edited is selected
+            // again and a later save keeps updating it.
+            var reselected = selectedId is null ? null : _templates.FirstOrDefault(t => Equals(t.Id, selectedId));
+            if (reselected is not null) TemplatesGrid.SelectedItem = reselected;
         }
         catch (WifiTemplateException)
         {
