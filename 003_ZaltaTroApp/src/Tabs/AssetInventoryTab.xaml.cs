@@ -36,8 +36,15 @@ public partial class AssetInventoryTab : UserControl
     private async void RefreshButton_Click(object sender, RoutedEventArgs e)
     {
         SearchBox.Text = string.Empty;
-        WarrantyCombo.SelectedIndex = 0;
         _offset = 0;
+        // A changed filter already reloads through WarrantyCombo_SelectionChanged; a second load
+        // here would cancel that one and then be skipped as busy.
+        if (WarrantyCombo.SelectedIndex != 0)
+        {
+            WarrantyCombo.SelectedIndex = 0;
+            return;
+        }
+
         await RefreshAssetsAsync(_loadGuard.BeginLoad());
     }
 
@@ -362,6 +369,7 @@ public partial class AssetInventoryTab : UserControl
         PreviousPageButton.IsEnabled = false;
         NextPageButton.IsEnabled = false;
         PageSizeCombo.IsEnabled = false;
+        WarrantyCombo.IsEnabled = false;
 
         try
         {
@@ -382,6 +390,7 @@ public partial class AssetInventoryTab : UserControl
             PreviousPageButton.IsEnabled = _offset > 0;
             NextPageButton.IsEnabled = _offset + _pageSize < _totalAssets;
             PageSizeCombo.IsEnabled = true;
+            WarrantyCombo.IsEnabled = true;
         }
     }
 
