@@ -391,6 +391,7 @@ public partial class AutopilotTab : UserControl
 
         bool paused = IsSelectedSitePaused();
         SiteOverrideStatusPanel.Visibility = Visibility.Visible;
+        ToggleSitePauseButton.IsEnabled = BusyBar.Visibility != Visibility.Visible;
         SitePauseStateText.Text = string.Format(
             _locale.Get("autopilotTab.siteState"),
             paused
