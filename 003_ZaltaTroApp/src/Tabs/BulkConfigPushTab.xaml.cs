@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
@@ -352,7 +353,7 @@ public partial class BulkConfigPushTab : UserControl
             {
                 "true" => true,
                 "false" => false,
-                _ when double.TryParse(rawValue, out var number) => number,
+                _ when double.TryParse(rawValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) => number,
                 _ => rawValue,
             };
 
@@ -381,7 +382,7 @@ public partial class BulkConfigPushTab : UserControl
 
     /// <summary>
     /// Turns a nested template back into dotted key=value lines, the reverse of
-    /// ParseConfigTemplate. Values are written with their default ToString and no escaping, and
+    /// ParseConfigTemplate. Values are written with invariant-culture formatting and no escaping, and
     /// lines follow the dictionary's enumeration order.
     /// </summary>
     private static string FlattenTemplate(IReadOnlyDictionary<string, object?> template, string prefix = "")
@@ -395,7 +396,7 @@ public partial class BulkConfigPushTab : UserControl
             if (value is IReadOnlyDictionary<string, object?> nested)
                 output.Append(FlattenTemplate(nested, fullKey));
             else
-                output.AppendLine($"{fullKey}={value}");
+                output.AppendLine(FormattableString.Invariant($"{fullKey}={value}"));
         }
         return output.ToString();
     }
