@@ -67,6 +67,9 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
     private const int StickyNoteSummaryConcurrency = 6;
     private int _spotlightHighWaterMark = -1;
     private bool _disposed;
+    private readonly TabLoadGuard _initGuard = new();
+    private bool _suppressLiveWallRestart;
+    private int _snapshotRequestId;
 
     public CameraWallTab(
         ICameraClient cameraClient,
@@ -136,7 +139,7 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
 
         // Each load takes a fresh guard token, so showing the tab again cancels any initialisation
         // still in flight from an earlier show.
-        Loaded += async (_, _) => await InitializeAsync(_loadGuard.BeginLoad());
+        Loaded += async (_, _) => await InitializeAsync(_initGuard.BeginLoad());
         Unloaded += async (_, _) =>
         {
             await StopLiveWallAsync();
@@ -178,7 +181,8 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
     {
         UpdateLiveWallButton();
         StatusText.Text = "Loading...";
-        await RefreshAsync(token);
+        using var loadSource = CancellationTokenSource.CreateLinkedTokenSource(token, _loadGuard.BeginLoad());
+        await RefreshAsync(loadSource.Token);
         if (token.IsCancellationRequested) return;
         // Fire-and-forget so the note badges fill in without holding up
         // the live-wall start.
@@ -373,9 +377,9 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
             return row;
         }).ToList();
 
-        // A live wall restarts here whenever the camera list is rebuilt, which happens on refresh,
-        // on a filter change and on a badge update.
-        if (_liveWallActive)
+        // A live wall restarts here whenever the camera list is rebuilt, which happens on refresh
+        // and on a filter change, but not on a badge update.
+        if (_liveWallActive && !_suppressLiveWallRestart)
         {
             // Restart the wall so it reflects the new camera pool.
             _ = StartLiveWallAsync();
@@ -464,7 +468,15 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
 
             // Force a rerender of the camera list grid so the badges show
             // up without waiting for the next full RefreshAsync.
-            ApplyCameraFilter();
+            _suppressLiveWallRestart = true;
+            try
+            {
+                ApplyCameraFilter();
+            }
+            finally
+            {
+                _suppressLiveWallRestart = false;
+            }
         }
         finally
         {
@@ -600,12 +612,14 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
 
     private async Task LoadSnapshotAsync(int cameraId)
     {
+        var requestId = ++_snapshotRequestId;
         try
         {
             CaptureButton.IsEnabled = false;
             SnapshotImage.Source = null;
 
             var bytes = await CaptureSnapshotWithRetryAsync(cameraId);
+            if (requestId != _snapshotRequestId) return;
             // SnapshotContentGate decides whether the decoded frame is shown at all. An unverified
             // frame leaves the image empty and shows the gate's message instead.
             var decoded = WpfFrameDecoder.TryCreateDisplayImage(bytes);
@@ -639,7 +653,10 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
         }
         finally
         {
-            CaptureButton.IsEnabled = true;
+            if (requestId == _snapshotRequestId)
+            {
+                CaptureButton.IsEnabled = true;
+            }
         }
     }
 
