@@ -32,7 +32,7 @@ public partial class DataMeterTab : UserControl
     private async void DataMeterTab_Loaded(object sender, RoutedEventArgs e)
     {
         _refreshTimer.Start();
-        // BeginLoad is called on every refresh, so a newer load, tick or click requests
+        // BeginLoad is called on every refresh, so a newer load or click requests
         // cancellation on the token of a fetch still in flight, and its late results are dropped.
         await RefreshAsync(includeWatchdogEvents: true, token: _loadGuard.BeginLoad());
     }
@@ -45,6 +45,11 @@ public partial class DataMeterTab : UserControl
 
     private async void RefreshTimer_Tick(object? sender, EventArgs e)
     {
+        if (_refreshing)
+        {
+            return;
+        }
+
         await RefreshAsync(includeWatchdogEvents: false, token: _loadGuard.BeginLoad());
     }
 
@@ -55,13 +60,8 @@ public partial class DataMeterTab : UserControl
 
     private async Task RefreshAsync(bool includeWatchdogEvents, CancellationToken token)
     {
-        // Each refresh (timer tick, load or button) re-enters only after the previous await chain
-        // finishes, so a slow GetLiveAsync makes later ticks return here without queuing.
-        if (_refreshing)
-        {
-            return;
-        }
-
+        // Ticks skip while a refresh is pending, so a slow GetLiveAsync makes later ticks return
+        // without queuing; a load or button click supersedes the pending refresh instead.
         _refreshing = true;
         try
         {
@@ -126,9 +126,12 @@ public partial class DataMeterTab : UserControl
         }
         finally
         {
-            // Reset even on early returns and exceptions, otherwise every later refresh would be
-            // skipped.
-            _refreshing = false;
+            // Reset even on early returns and exceptions, otherwise every later tick would be
+            // skipped; a superseded refresh leaves the reset to the one that replaced it.
+            if (!token.IsCancellationRequested)
+            {
+                _refreshing = false;
+            }
         }
     }
 
