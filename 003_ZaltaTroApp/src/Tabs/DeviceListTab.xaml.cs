@@ -1426,6 +1426,19 @@ public partial class DeviceListTab : UserControl, IDisposable
             CameraBatchPasswordButton.IsEnabled = false;
             CameraCgiStatusText.Text = string.Format(_locale.Get("deviceListTab.cameraCgiWorking"), $"{requests.Count} camera(s)");
             var results = await _nvrCgiPollClient.SetUserPasswordBatchAsync(requests);
+            foreach (var ok in results.Where(x => x.Success))
+            {
+                var changed = xaiDevices.FirstOrDefault(d => d.Ip == ok.DeviceIp);
+                var old = changed is null ? null : _deviceCredentialStore.LoadCredential(changed.Id);
+                if (old is not null)
+                {
+                    _deviceCredentialStore.SaveCredential(changed!.Id, old.Username, prompt.ResultNewPassword);
+                }
+            }
+            if (results.Any(x => x.Success))
+            {
+                _reprovisionSyncAgent?.Invoke();
+            }
             // Each result line is the camera IP followed by "OK" or the failure detail. Skipped
             // names are appended on one extra line.
             var lines = results.Select(r => r.DeviceIp + ": " + (r.Success ? "OK" : r.Detail)).ToList();
