@@ -15,6 +15,7 @@ public partial class DeviceMapTab : UserControl, IDisposable
     private const int PageSize = 100;
     private readonly IAssetInventoryClient _client;
     private readonly TabLoadGuard _loadGuard = new();
+    private readonly TabLoadGuard _previewGuard = new();
     private IReadOnlyList<AssetInventoryItem> _mappedAssets = Array.Empty<AssetInventoryItem>();
     private bool _isBusy;
     private AssetInventoryItem? _selectedAsset;
@@ -76,8 +77,8 @@ private async Task RefreshAssetsAsync(CancellationToken token)
             // shows 10 unmapped.
             _mappedAssets = DeviceMap.FilterAssetsWithCoordinates(assets);
             AssetsGrid.ItemsSource = assets;
-            // Setting SelectedItem raises SelectionChanged, which begins a new load and cancels
-            // this token; that is harmless because all UI updates for this load follow.
+            // Setting SelectedItem raises SelectionChanged, which begins a new preview load on its
+            // own guard, so this token is not cancelled by it.
             AssetsGrid.SelectedItem = _mappedAssets.FirstOrDefault();
             SummaryTotalDevicesText.Text = assets.Count.ToString();
             SummaryMappedDevicesText.Text = _mappedAssets.Count.ToString();
@@ -132,7 +133,7 @@ private async Task RefreshAssetsAsync(CancellationToken token)
         PopulateCoordinateEditForm(_selectedAsset);
         // Each selection begins a new load, so a slower preview for an earlier row returns early
         // instead of painting its map over the newer one.
-        await UpdateSelectedAssetPreview(_loadGuard.BeginLoad());
+        await UpdateSelectedAssetPreview(_previewGuard.BeginLoad());
     }
 
     private void PopulateCoordinateEditForm(AssetInventoryItem? asset)
