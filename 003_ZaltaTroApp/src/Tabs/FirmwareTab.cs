@@ -32,6 +32,7 @@ public partial class FirmwareTab : UserControl, IDisposable
     private readonly IDeviceCache _deviceCache;
     private readonly IAssetInventoryClient _assetInventoryClient;
     private bool _previewRun;
+    private int? _deviceNameForId;
     private readonly FirmwareBatchUpgrader _batchUpgrader;
 
     // Periodic firmware update check. _updateChecker does the actual catalog
@@ -248,6 +249,7 @@ public partial class FirmwareTab : UserControl, IDisposable
             return;
         }
         DeviceIdBox.Text = item.Id.ToString();
+        _deviceNameForId = item.Id;
         // This format is what ExtractDeviceName parses back. Keep the " (" right after the name.
         DeviceNameText.Text = $"{item.Name} ({item.Mac}), model {item.Model ?? "unknown"}";
         TargetVersionBox.Focus();
@@ -326,6 +328,7 @@ public partial class FirmwareTab : UserControl, IDisposable
                 DeviceNameText.Text = device is not null
                     ? $"{device.Name} ({device.Mac}), model {device.Model ?? "unknown"}"
                     : $"Device {deviceId} is not in the {devices.Count} devices this account can see.";
+                _deviceNameForId = deviceId;
             }
             catch (HttpRequestException)
             {
@@ -349,9 +352,9 @@ public partial class FirmwareTab : UserControl, IDisposable
         }
 
         // The label is both shown in the dialogs and used as the text the operator must type to
-        // confirm. When no name can be read from DeviceNameText, the operator types the numeric id
-        // instead.
-        var deviceLabel = ExtractDeviceName(DeviceNameText.Text) ?? deviceId.ToString();
+        // confirm. When no name can be read from DeviceNameText, or it describes another device id,
+        // the operator types the numeric id instead.
+        var deviceLabel = (_deviceNameForId == deviceId ? ExtractDeviceName(DeviceNameText.Text) : null) ?? deviceId.ToString();
         var cacheReason = DeviceCacheStaleGate.BlockReason(_deviceCache, $"pushing firmware to device {deviceId} ({deviceLabel})");
         if (cacheReason is not null)
         {
