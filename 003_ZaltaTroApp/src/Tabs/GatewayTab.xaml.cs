@@ -434,12 +434,13 @@ public partial class GatewayTab : UserControl
         if (!ConfirmationDialog.Ask(Window.GetWindow(this), _locale.Get("gatewayTab.confirmRescanTitle"),
                 string.Format(_locale.Get("gatewayTab.confirmRescanMessage"), _selectedSite.Name))) return;
 
+        var site = _selectedSite;
         await RunBusyAsync(async () =>
         {
             try
             {
-                await _gateway.RequestRescanAsync(_selectedSite.Id);
-                StatusText.Text = string.Format(_locale.Get("gatewayTab.rescanRequested"), _selectedSite.Name);
+                await _gateway.RequestRescanAsync(site.Id);
+                StatusText.Text = string.Format(_locale.Get("gatewayTab.rescanRequested"), site.Name);
             }
             catch (GatewayException ex)
             {
