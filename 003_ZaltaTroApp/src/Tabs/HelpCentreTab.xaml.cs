@@ -539,6 +539,11 @@ public partial class HelpCentreTab : UserControl, IDisposable
                 StatusText.Text = $"Failed to download \"{title}\": {httpEx.Message}";
                 return;
             }
+            catch (TaskCanceledException timeoutEx)
+            {
+                StatusText.Text = $"Failed to download \"{title}\": {timeoutEx.Message}";
+                return;
+            }
 
             var suggestedFileName = Path.GetFileName(new Uri(fileUrl, UriKind.RelativeOrAbsolute).IsAbsoluteUri
                 ? new Uri(fileUrl).LocalPath
@@ -568,6 +573,10 @@ public partial class HelpCentreTab : UserControl, IDisposable
             catch (IOException ioEx)
             {
                 StatusText.Text = "Failed to save file: " + ioEx.Message;
+            }
+            catch (UnauthorizedAccessException accessEx)
+            {
+                StatusText.Text = "Failed to save file: " + accessEx.Message;
             }
         });
     }
@@ -637,9 +646,20 @@ public partial class HelpCentreTab : UserControl, IDisposable
         // reach the status text.
         foreach (var slug in BuildKnowledgeArticleSlugCandidates(title, products))
         {
-            if (await TryLoadArticleAsync(slug, token))
+            try
             {
-                return;
+                if (await TryLoadArticleAsync(slug, token))
+                {
+                    return;
+                }
+            }
+            catch (HelpCentreException)
+            {
+                // A failed candidate moves on; the final load reports the error.
+            }
+            catch (HttpRequestException)
+            {
+                // A failed candidate moves on; the final load reports the error.
             }
         }
 
