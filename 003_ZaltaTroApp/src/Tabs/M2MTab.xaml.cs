@@ -255,6 +255,7 @@ namespace ZaltaTro.App.Tabs
                 try
                 {
                     var parameters = await _m2mClient.GetParamsAsync(sn, new[] { category });
+                    if (SelectedSn != sn) return;
                     // The category is recorded only after its parameters have loaded. Apply then
                     // always targets the category whose JSON is in the editor, not one whose load
                     // failed.
@@ -289,6 +290,7 @@ namespace ZaltaTro.App.Tabs
                 try
                 {
                     var parameters = await _m2mClient.GetParamsAsync(sn);
+                    if (SelectedSn != sn) return;
                     RawParamsBox.Text = JsonSerializer.Serialize(parameters.Values, JsonOptions);
                     StatusText.Text = $"Loaded raw parameters for {sn}.";
                 }
