@@ -180,7 +180,14 @@ public partial class MacLookupTab : UserControl
             // succeeded.
             if (anyAdded)
             {
-                await _client.RefreshTopologyAsync();
+                try
+                {
+                    await _client.RefreshTopologyAsync();
+                }
+                catch (HttpRequestException)
+                {
+                    // The adds already succeeded, so the counts below still stand.
+                }
             }
         });
 
@@ -191,7 +198,19 @@ public partial class MacLookupTab : UserControl
         }
 
         // Reloads known MACs so skipped and conflicting rows also show as added.
-        await RefreshDiscoveryGridsAsync(token);
+        try
+        {
+            await RefreshDiscoveryGridsAsync(token);
+        }
+        catch (HttpRequestException)
+        {
+            if (!token.IsCancellationRequested)
+            {
+                StatusText.Text = _locale.Get("macLookupTab.offline");
+            }
+
+            return;
+        }
         if (token.IsCancellationRequested)
         {
             return;
@@ -232,7 +251,19 @@ public partial class MacLookupTab : UserControl
 
             // Known MACs are loaded before binding, so each new row's added state reflects the
             // current device list.
-            await LoadKnownMacsAsync();
+            try
+            {
+                await LoadKnownMacsAsync();
+            }
+            catch (HttpRequestException)
+            {
+                if (!token.IsCancellationRequested)
+                {
+                    StatusText.Text = _locale.Get("macLookupTab.offline");
+                }
+
+                return;
+            }
             if (token.IsCancellationRequested)
             {
                 return;
