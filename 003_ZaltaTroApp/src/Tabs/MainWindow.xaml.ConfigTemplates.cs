@@ -352,10 +352,11 @@ public partial class ApConfigTab
         }
         // Unlike the config template handlers, this delete does not go through RunBusyAsync, so
         // the UI stays interactive while the request runs.
+        var group = _selectedDeviceGroup;
         try
         {
-            await _deviceGroupsClient.DeleteGroupAsync(_selectedDeviceGroup.Id);
-            DeviceGroupResultText.Text = $"Group \"{_selectedDeviceGroup.Name}\" deleted.";
+            await _deviceGroupsClient.DeleteGroupAsync(group.Id);
+            DeviceGroupResultText.Text = $"Group \"{group.Name}\" deleted.";
             // The selection is cleared before the reload so that later edits cannot target the
             // deleted group's id.
             _selectedDeviceGroup = null;
@@ -407,6 +408,7 @@ public partial class ApConfigTab
 
     private async System.Threading.Tasks.Task AddDeviceGroupMemberAsync(string mac)
     {
+        var group = _selectedDeviceGroup!;
         // A simple Yes/No suffices for a recoverable, non-destructive action.
         if (!ConfirmationDialog.Ask(
                 Window.GetWindow(this),
@@ -417,12 +419,15 @@ public partial class ApConfigTab
         }
         try
         {
-            await _deviceGroupsClient.AddMembersAsync(_selectedDeviceGroup.Id, new[] { mac });
-            DeviceGroupResultText.Text = $"Added {mac} to \"{_selectedDeviceGroup.Name}\".";
+            await _deviceGroupsClient.AddMembersAsync(group.Id, new[] { mac });
+            DeviceGroupResultText.Text = $"Added {mac} to \"{group.Name}\".";
             // Refresh the selected group's member chips -- cheapest path without a full list reload.
-            var refreshed = await _deviceGroupsClient.GetGroupAsync(_selectedDeviceGroup.Id);
-            _selectedDeviceGroup = refreshed;
-            RenderDeviceGroupMembers(refreshed);
+            var refreshed = await _deviceGroupsClient.GetGroupAsync(group.Id);
+            if (_selectedDeviceGroup == group)
+            {
+                _selectedDeviceGroup = refreshed;
+                RenderDeviceGroupMembers(refreshed);
+            }
         }
         catch (DeviceGroupsException ex)
         {
