@@ -76,7 +76,7 @@ public partial class MaintenanceTab : UserControl
                     StartTime: StartTimeBox.Text.Trim(),
                     EndTime: EndTimeBox.Text.Trim(),
                     DeviceId: hasDeviceId ? deviceId : null,
-                    DeviceName: "All Devices",
+                    DeviceName: hasDeviceId ? null : "All Devices",
                     Recurrence: string.IsNullOrWhiteSpace(RecurrenceBox.Text) ? "none" : RecurrenceBox.Text.Trim(),
                     SuppressAlerts: SuppressAlertsCheckBox.IsChecked == true
                 );
