@@ -573,6 +573,9 @@ public partial class NvrTab : UserControl
         {
             // Each entry shows the window first, then moves it to the chosen screen.
             var menu = new ContextMenu();
+            var chosen = new TaskCompletionSource<bool>();
+            // Click is raised after the menu closes, so the dismissal check runs at a lower priority.
+            menu.Closed += (_, _) => Dispatcher.InvokeAsync(() => chosen.TrySetResult(false), DispatcherPriority.Background);
             for (var i = 0; i < screens.Length; i++)
             {
                 // The loop variable is copied into a local, so each menu item's handler moves the
@@ -581,6 +584,7 @@ public partial class NvrTab : UserControl
                 var item = new MenuItem { Header = string.Format(_locale.Get("nvrTab.clipsScreenLabel"), i + 1) };
                 item.Click += (_, _) =>
                 {
+                    chosen.TrySetResult(true);
                     window.Show();
                     window.MoveToScreen(index);
                 };
@@ -588,8 +592,14 @@ public partial class NvrTab : UserControl
             }
             PopOutButton.ContextMenu = menu;
             // The menu is opened straight away. The window is shown only when an entry is chosen,
-            // but loading below starts at once either way.
+            // and loading below starts only after that.
             PopOutButton.ContextMenu.IsOpen = true;
+            if (!await chosen.Task)
+            {
+                window.Close();
+                _popOutWindow = null;
+                return;
+            }
         }
         else
         {
