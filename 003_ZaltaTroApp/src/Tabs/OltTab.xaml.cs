@@ -106,6 +106,8 @@ public partial class OltTab : UserControl
             OnuStatusText.Text = "Discovering ONUs (live query to the OLT, may take a few seconds)...";
 
             var result = await _client.GetOltOnusAsync(oltId);
+            if (!Equals(_selectedOlt?.Id, oltId))
+                return;
             OnuList.ItemsSource = result.Onus;
             OnuEmptyText.Visibility = result.Onus.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             OnuStatusText.Text = $"{result.Total} ONU(s) discovered on {result.Ip} at {System.DateTime.Now:t}";
