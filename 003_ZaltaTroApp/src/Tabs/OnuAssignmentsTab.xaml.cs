@@ -55,7 +55,14 @@ public partial class OnuAssignmentsTab : UserControl
             var devicesTask = _deviceListClient.GetDevicesAsync(1, 100);
             var profilesTask = _onuAssignmentClient.GetProfilesAsync();
 
-            var devices = await devicesTask;
+            var devices = (await devicesTask).ToList();
+            var lastPageCount = devices.Count;
+            for (var page = 2; lastPageCount == 100 && !token.IsCancellationRequested; page++)
+            {
+                var nextPage = (await _deviceListClient.GetDevicesAsync(page, 100)).ToList();
+                devices.AddRange(nextPage);
+                lastPageCount = nextPage.Count;
+            }
             var profiles = await profilesTask;
             _availableProfiles = profiles.ToList();
 
