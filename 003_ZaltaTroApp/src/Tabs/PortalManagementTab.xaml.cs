@@ -330,27 +330,31 @@ public partial class PortalManagementTab : UserControl
 
         // Vouchers, revenue and sessions load one after another. Whatever loaded before a failure
         // stays visible, and the status line names the portal that failed.
+        var selected = _selectedConfig;
         await RunBusyAsync(async () =>
         {
             try
             {
-                // The lambda reads the field _selectedConfig, not a copy. The same value feeds the
-                // requests and the error messages.
-                var vouchers = await _voucherClient.GetVouchersAsync(_selectedConfig.Id);
+                // The lambda works on a copy of the selected portal. The same value feeds the
+                // requests and the error messages, and results are dropped once the selection moved on.
+                var vouchers = await _voucherClient.GetVouchersAsync(selected.Id);
+                if (!ReferenceEquals(_selectedConfig, selected)) return;
                 VouchersGrid.ItemsSource = vouchers;
-                var revenue = await _voucherClient.GetRevenueAsync(_selectedConfig.Id);
+                var revenue = await _voucherClient.GetRevenueAsync(selected.Id);
+                if (!ReferenceEquals(_selectedConfig, selected)) return;
                 UpdateVoucherRevenue(revenue);
-                var sessions = await _analyticsClient.GetSessionsAsync(_selectedConfig.Id);
+                var sessions = await _analyticsClient.GetSessionsAsync(selected.Id);
+                if (!ReferenceEquals(_selectedConfig, selected)) return;
                 SessionsGrid.ItemsSource = sessions;
                 UpdateSessionsSummary(sessions);
             }
             catch (PortalVoucherException exception)
             {
-                StatusText.Text = string.Format(_locale.Get("portalManagementTab.failedToLoadVouchers"), _selectedConfig.Id, exception.Message);
+                StatusText.Text = string.Format(_locale.Get("portalManagementTab.failedToLoadVouchers"), selected.Id, exception.Message);
             }
             catch (PortalAnalyticsException exception)
             {
-                StatusText.Text = string.Format(_locale.Get("portalManagementTab.failedToLoadSessions"), _selectedConfig.Id, exception.Message);
+                StatusText.Text = string.Format(_locale.Get("portalManagementTab.failedToLoadSessions"), selected.Id, exception.Message);
             }
             catch (HttpRequestException)
             {
@@ -564,9 +568,13 @@ public partial class PortalManagementTab : UserControl
             {
                 // The create request above has no LINE, WhatsApp, ad, RADIUS, redirect delay or
                 // MAC cache fields. When any of the LINE, WhatsApp, ad or RADIUS options is
-                // checked or filled in, the portal is first created and then updated with the full
-                // field set.
+                // checked or filled in, or the redirect delay, MAC cache days or ad duration differ
+                // from the form defaults, the portal is first created and then updated with the
+                // full field set.
                 if (create.AuthLine
+                    || redirectDelaySec != 3
+                    || macCacheDays != 0
+                    || adDurationSec != 15
                     || !string.IsNullOrWhiteSpace(newLineChannelId)
                     || !string.IsNullOrWhiteSpace(newLineChannelSecret)
                     || create.AuthWhatsapp
@@ -1370,11 +1378,14 @@ public partial class PortalManagementTab : UserControl
                 // The selection is dropped because the voucher grid is reloaded below. With no
                 // portal selected, only the revoke itself happens.
                 _selectedVoucher = null;
-                if (_selectedConfig is not null)
+                var portal = _selectedConfig;
+                if (portal is not null)
                 {
-                    var vouchers = await _voucherClient.GetVouchersAsync(_selectedConfig.Id);
+                    var vouchers = await _voucherClient.GetVouchersAsync(portal.Id);
+                    if (!ReferenceEquals(_selectedConfig, portal)) return;
                     VouchersGrid.ItemsSource = vouchers;
-                    var revenue = await _voucherClient.GetRevenueAsync(_selectedConfig.Id);
+                    var revenue = await _voucherClient.GetRevenueAsync(portal.Id);
+                    if (!ReferenceEquals(_selectedConfig, portal)) return;
                     UpdateVoucherRevenue(revenue);
                 }
             }
@@ -1482,12 +1493,16 @@ public partial class PortalManagementTab : UserControl
 
             try
             {
-                // Only IOException is handled here. Other file errors are not caught in this
-                // method.
+                // IOException and UnauthorizedAccessException are handled here. Other file errors
+                // are not caught in this method.
                 await File.WriteAllBytesAsync(dialog.FileName, bytes);
                 StatusText.Text = string.Format(_locale.Get("portalManagementTab.exportedSessionsAt"), portalId, dialog.FileName, DateTime.Now.ToShortTimeString());
             }
             catch (IOException exception)
+            {
+                StatusText.Text = string.Format(_locale.Get("portalManagementTab.failedToSaveExport"), exception.Message);
+            }
+            catch (UnauthorizedAccessException exception)
             {
                 StatusText.Text = string.Format(_locale.Get("portalManagementTab.failedToSaveExport"), exception.Message);
             }
