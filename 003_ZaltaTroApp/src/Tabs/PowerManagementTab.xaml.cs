@@ -18,6 +18,7 @@ public partial class PowerManagementTab : UserControl
     private readonly IDeviceListClient _deviceListClient;
     private readonly LocaleCatalog _locale;
     private readonly TabLoadGuard _loadGuard = new();
+    private readonly TabLoadGuard _switchLoadGuard = new();
     private readonly IReadOnlyList<PowerManagementCategory> _categories = PowerManagementCategory.BuildCategories();
     private PowerDevice? _selectedDevice;
     private FleetDevice? _selectedSwitchDevice;
@@ -41,8 +42,8 @@ public partial class PowerManagementTab : UserControl
         _locale = locale;
         _uiPreferencesStore = uiPreferencesStore;
         // The handler stops writing to the screen as soon as its token is cancelled, so a load
-        // that a newer one has replaced leaves the panels alone. The switch list is fetched only
-        // after the main refresh, and not at all if that refresh was cancelled.
+        // that a newer one has replaced leaves the panels alone. The switch list is fetched after
+        // the main refresh under its own guard, so a newer main refresh does not discard it.
         Loaded += async (_, _) =>
         {
             // The token from BeginLoad is checked after each await in RefreshAsync and
@@ -50,10 +51,7 @@ public partial class PowerManagementTab : UserControl
             // dropped.
             var loadToken = _loadGuard.BeginLoad();
             await RefreshAsync(loadToken);
-            if (!loadToken.IsCancellationRequested)
-            {
-                await LoadSwitchDevicesAsync(loadToken);
-            }
+            await LoadSwitchDevicesAsync(_switchLoadGuard.BeginLoad());
         };
         // The panel map must exist before SelectCategory runs, because ShowSubTab and
         // ShowEmptyPlaceholder only toggle the panels listed in _subTabPanels.
@@ -863,7 +861,7 @@ public partial class PowerManagementTab : UserControl
                 StatusText.Text = $"Backup job \"{jobName}\" saved at {DateTime.Now:t}.";
                 // Reloads only this device's jobs, so the grid shows this device even if it listed
                 // every device before.
-                var items = await _client.GetNasBackupJobsForDeviceAsync(_selectedDevice.Id);
+                var items = await _client.GetNasBackupJobsForDeviceAsync(upsert.DeviceId);
                 BackupJobsGrid.ItemsSource = items;
             }
             catch (PowerManagementException ex)
