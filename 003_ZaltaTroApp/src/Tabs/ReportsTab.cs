@@ -151,6 +151,8 @@ public partial class ReportsTab : UserControl
             return;
         }
 
+        int reportId = _selectedReport.Id;
+
         await RunBusyAsync(async () =>
         {
             try
@@ -162,7 +164,7 @@ public partial class ReportsTab : UserControl
             }
             catch (ReportsException ex)
             {
-                StatusText.Text = $"Failed to load run history for report {_selectedReport.Id}: {ex.Message}";
+                StatusText.Text = $"Failed to load run history for report {reportId}: {ex.Message}";
             }
             catch (HttpRequestException)
             {
@@ -402,12 +404,12 @@ public partial class ReportsTab : UserControl
 
             try
             {
-                // File here comes from the implicit usings. Only an IOException is reported; other
-                // exceptions (for example UnauthorizedAccessException) are not caught.
+                // File here comes from the implicit usings. IOException and
+                // UnauthorizedAccessException are reported; other exceptions are not caught.
                 await File.WriteAllBytesAsync(dialog.FileName, pdfBytes);
                 StatusText.Text = $"Run {runId} PDF saved to {dialog.FileName} at {DateTime.Now:t}.";
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 StatusText.Text = $"Failed to save PDF: {ex.Message}";
             }
@@ -596,7 +598,7 @@ public partial class ReportsTab : UserControl
                 dialog.FileName,
                 DateTime.Now.ToString("t"));
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             StatusText.Text = string.Format(_locale.Get("reportsTab.statsExportFailed"), ex.Message);
         }
