@@ -370,7 +370,12 @@ public partial class RulesTab : UserControl
         {
             // Parsing uses the invariant culture, so the digits are read the same regardless of
             // the user's locale settings.
-            triggerParamBuilder.SetOfflineTimeoutMinutes(int.Parse(TriggerOfflineMinutesBox.Text.Trim(), System.Globalization.CultureInfo.InvariantCulture));
+            if (!int.TryParse(TriggerOfflineMinutesBox.Text.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var offlineMinutes))
+            {
+                StatusText.Text = "Offline minutes must be a whole number.";
+                return;
+            }
+            triggerParamBuilder.SetOfflineTimeoutMinutes(offlineMinutes);
         }
 
         if (string.Equals(triggerType, "schedule", StringComparison.OrdinalIgnoreCase) &&
@@ -393,10 +398,24 @@ public partial class RulesTab : UserControl
             actionParamBuilder.SetSmsMessage(SmsMessageBox.Text.Trim());
 
         if (RuleActionParameters.IsPoePortAction(actionType) && !string.IsNullOrWhiteSpace(PoePortBox.Text))
-            actionParamBuilder.SetPoePort(int.Parse(PoePortBox.Text.Trim(), System.Globalization.CultureInfo.InvariantCulture));
+        {
+            if (!int.TryParse(PoePortBox.Text.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var poePort))
+            {
+                StatusText.Text = "PoE port must be a whole number.";
+                return;
+            }
+            actionParamBuilder.SetPoePort(poePort);
+        }
 
         if (RuleActionParameters.IsRecordNvrAction(actionType) && !string.IsNullOrWhiteSpace(RecordDurationBox.Text))
-            actionParamBuilder.SetRecordingDuration(int.Parse(RecordDurationBox.Text.Trim(), System.Globalization.CultureInfo.InvariantCulture));
+        {
+            if (!int.TryParse(RecordDurationBox.Text.Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var recordDuration))
+            {
+                StatusText.Text = "Recording duration must be a whole number.";
+                return;
+            }
+            actionParamBuilder.SetRecordingDuration(recordDuration);
+        }
 
         if (RuleActionParameters.IsWebhookAction(actionType) && !string.IsNullOrWhiteSpace(WebhookUrlBox.Text))
             actionParamBuilder.SetWebhookUrl(WebhookUrlBox.Text.Trim());
