@@ -184,8 +184,13 @@ public partial class SearchTab : UserControl
             _lastResults = results;
             RenderResults(query, results);
         }
-        catch (HttpRequestException) when (!token.IsCancellationRequested)
+        catch (HttpRequestException)
         {
+            if (token.IsCancellationRequested)
+            {
+                return;
+            }
+
             ResultsHost.Children.Clear();
             NoResultsText.Visibility = Visibility.Visible;
             NoResultsText.Text = _locale.Get("searchTab.offline");
