@@ -344,6 +344,7 @@ public partial class SiteManagementTab : UserControl
             try
             {
                 SiteDetail detail = await _managementClient.GetDetailAsync(siteId);
+                if (_selectedSite?.Id != siteId) return;
                 _selectedDetail = detail;
                 PopulateDetailPanel(detail);
             }
