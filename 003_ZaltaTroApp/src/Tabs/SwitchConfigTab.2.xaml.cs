@@ -130,10 +130,12 @@ public partial class SwitchConfigTab : UserControl
             try
             {
                 SwitchPoeSummary poe = await _switchListClient.GetPoeAsync(selected.Id);
+                if (!Equals(FleetOverviewSwitchesGrid.SelectedItem, selected)) return;
                 FleetOverviewPoeGrid.ItemsSource = poe.Ports;
             }
             catch (SwitchListException error)
             {
+                if (!Equals(FleetOverviewSwitchesGrid.SelectedItem, selected)) return;
                 StatusText.Text = $"Failed to load PoE for {selected.Name}: {error.Message}";
                 // A server-side error clears the PoE grid so stale ports from another switch are
                 // not shown. The VLAN fetch still runs.
@@ -150,10 +152,12 @@ public partial class SwitchConfigTab : UserControl
             try
             {
                 IReadOnlyList<SwitchVlanSummary> vlans = await _switchListClient.GetVlansAsync(selected.Id);
+                if (!Equals(FleetOverviewSwitchesGrid.SelectedItem, selected)) return;
                 FleetOverviewVlansGrid.ItemsSource = vlans;
             }
             catch (SwitchListException error)
             {
+                if (!Equals(FleetOverviewSwitchesGrid.SelectedItem, selected)) return;
                 StatusText.Text = $"Failed to load VLANs for {selected.Name}: {error.Message}";
                 // The VLAN grid is cleared on a server error for the same reason as the PoE grid
                 // above.
