@@ -496,15 +496,18 @@ public partial class SwitchConfigTab : UserControl
             AccountEditResultText.Text = "Enter a username and password first.";
             return;
         }
+        // With nothing selected, or a tag that is not numeric, the account is not created.
+        if ((AccountPrivBox.SelectedItem as ComboBoxItem)?.Tag is not string tag || !int.TryParse(tag, out var priv))
+        {
+            AccountEditResultText.Text = "Select a privilege level first.";
+            return;
+        }
         var deviceLabel = string.IsNullOrWhiteSpace(NameBox.Text) ? $"device {deviceId}" : NameBox.Text;
         if (!ConfirmationDialog.Ask(Window.GetWindow(this), _locale.Get("switchConfigTab.confirmAccountAddTitle"), string.Format(_locale.Get("switchConfigTab.confirmAccountAddMessage"), deviceLabel, AccountUserBox.Text)))
         {
             return;
         }
 
-        // With nothing selected, or a tag that is not numeric, the account is created with
-        // privilege 15.
-        int priv = (AccountPrivBox.SelectedItem as ComboBoxItem)?.Tag is string tag && int.TryParse(tag, out var p) ? p : 15;
         var body = new AccountAdd(AccountUserBox.Text, AccountPasswordBox.Password, priv);
         await RunBusyAsync(async () =>
         {
