@@ -564,8 +564,14 @@ namespace ZaltaTro.App.Tabs
                 try
                 {
                     var result = await _switchConfigClient.SaveConfigAsync(deviceId);
-                    // SaveNote, when present, is appended to the success text. The result's status
-                    // is not checked here, so a returned result counts as saved.
+                    if (result.SavedToFlash == false)
+                    {
+                        SaveConfigResultText.Text = "Device rejected the save to flash.";
+                        StatusText.Text = $"Save to flash rejected by device {deviceId}.";
+                        return;
+                    }
+                    // SaveNote, when present, is appended to the success text. A SavedToFlash of
+                    // false is reported above; any other returned result counts as saved.
                     SaveConfigResultText.Text = result.SaveNote != null ? "Saved to flash. " + result.SaveNote : "Config saved to flash.";
                     StatusText.Text = $"Config saved to flash for device {deviceId} at {DateTime.Now:t}.";
                 }
