@@ -13,11 +13,18 @@ namespace ZaltaTro.App.Tabs
     {
         // -- Config History / Rollback ---------------------------------------
 
+        private bool _rollbackInFlight;
+
         private async void RollbackConfigVersionButton_Click(object sender, RoutedEventArgs e)
         {
             if (!int.TryParse(DeviceIdBox.Text, out var deviceId))
             {
                 StatusText.Text = _locale.Get("common.enterNumericDeviceId");
+                return;
+            }
+
+            if (_rollbackInFlight)
+            {
                 return;
             }
 
@@ -41,8 +48,10 @@ namespace ZaltaTro.App.Tabs
             }
 
             // The rollback runs inside RunBusyAsync, so the tab's buttons are locked while the
-            // request is in flight. A second click cannot start another rollback or save against
-            // the same device mid-operation.
+            // request is in flight, and the in-flight flag turns away the per-version buttons. A
+            // second click cannot start another rollback or save against the same device
+            // mid-operation.
+            _rollbackInFlight = true;
             await RunBusyAsync(async () =>
             {
                 try
@@ -77,6 +86,7 @@ namespace ZaltaTro.App.Tabs
                     StatusText.Text = _locale.Get("common.offlineError");
                 }
             });
+            _rollbackInFlight = false;
 
             // Reloads the history after the busy block on every path, including failure and
             // offline, so the list matches whatever state the device ended in. It runs after the
