@@ -92,8 +92,8 @@ public partial class SwitchConfigTab : UserControl, IDisposable
         {
             ["SystemLabel"] = NameBox.Text.Trim(),
             ["ManagementIpAddress"] = IpBox.Text.Trim(),
-            ["ManagementSubnetMask"] = "255.255.255.0",
-            ["ManagementGateway"] = "192.168.50.1",
+            ["ManagementSubnetMask"] = IpStaticMaskText.Text.Trim(),
+            ["ManagementGateway"] = IpGatewayText.Text.Trim(),
             ["ManagementPort"] = ushort.TryParse(PortBox.Text.Trim(), out var mgmtPort) && mgmtPort > 0 ? mgmtPort : (ushort)41790,
             ["Username"] = UsernameBox.Text.Trim(),
             ["Password"] = PasswordBox.Password,
