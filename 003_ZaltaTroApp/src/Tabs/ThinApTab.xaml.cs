@@ -47,6 +47,11 @@ namespace ZaltaTro.App.Tabs
                     ? _locale.Get("thinApTab.noAps")
                     : string.Format(_locale.Get("thinApTab.lastUpdated"), DateTime.Now.ToShortTimeString());
             }
+            catch (DeviceListException err)
+            {
+                if (token.IsCancellationRequested) return;
+                StatusText.Text = err.Message;
+            }
             catch (HttpRequestException)
             {
                 // A superseded refresh stays silent, even when it fails.
