@@ -225,7 +225,18 @@ public partial class VideoCenterTab : UserControl, IDisposable
         if (_selectedVideo is null) return;
         if (Player.Source is not null)
         {
-            Player.Play();
+            // The progress timer runs only while media is playing, so it doubles as the play state.
+            if (_progressTimer?.IsEnabled == true)
+            {
+                _progressTimer.Stop();
+                SaveCurrentProgress();
+                Player.Pause();
+            }
+            else
+            {
+                Player.Play();
+                _progressTimer?.Start();
+            }
         }
     }
 
