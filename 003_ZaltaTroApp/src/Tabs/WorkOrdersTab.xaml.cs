@@ -96,8 +96,8 @@ public partial class WorkOrdersTab : UserControl
         _sitesClient = sitesClient;
         _kpiCards = BuildDefaultKpiCards();
 
-        // Loaded can fire more than once if the tab is re-attached, so each activation reloads and
-        // appends the site/device options again.
+        // Loaded can fire more than once if the tab is re-attached, so each activation reloads; the
+        // site/device options are added only while a combo still holds just its "all" entry.
         Loaded += async (_, _) =>
         {
             // Kick the filter-options population (site +
@@ -130,9 +130,12 @@ public partial class WorkOrdersTab : UserControl
             {
                 // The first combo item is the "all" entry with an empty tag, so fetched items are
                 // appended after it and it stays selected.
-                var sites = await _sitesClient.GetSitesAsync();
-                foreach (var site in sites.OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase))
-                    SiteFilterCombo.Items.Add(new ComboBoxItem { Content = site.Name, Tag = site.Id.ToString() });
+                if (SiteFilterCombo.Items.Count <= 1)
+                {
+                    var sites = await _sitesClient.GetSitesAsync();
+                    foreach (var site in sites.OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase))
+                        SiteFilterCombo.Items.Add(new ComboBoxItem { Content = site.Name, Tag = site.Id.ToString() });
+                }
             }
             catch (HttpRequestException) { /* no API URL — site filter stays on "all" */ }
 
@@ -140,9 +143,12 @@ public partial class WorkOrdersTab : UserControl
             {
                 // The same device list is fetched again during name resolution; nothing is shared
                 // between the two calls.
-                var devices = await _deviceListClient.GetAllDevicesAsync(false);
-                foreach (var device in devices.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
-                    DeviceFilterCombo.Items.Add(new ComboBoxItem { Content = device.Name, Tag = device.Id.ToString() });
+                if (DeviceFilterCombo.Items.Count <= 1)
+                {
+                    var devices = await _deviceListClient.GetAllDevicesAsync(false);
+                    foreach (var device in devices.OrderBy(d => d.Name, StringComparer.OrdinalIgnoreCase))
+                        DeviceFilterCombo.Items.Add(new ComboBoxItem { Content = device.Name, Tag = device.Id.ToString() });
+                }
             }
             catch (DeviceListException) { /* no API URL — device filter stays on "all" */ }
             catch (HttpRequestException) { }
