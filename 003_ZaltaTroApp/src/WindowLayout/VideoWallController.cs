@@ -62,6 +62,11 @@ public sealed class VideoWallController
             _activePanes[placement.ScreenIndex] = new ActivePane(placement.GroupKey, created);
         }
 
+        // Screens that received no placement in this plan have their pane closed.
+        var placedScreens = plan.Placements.Select(p => p.ScreenIndex).ToHashSet();
+        foreach (var screenIndex in _activePanes.Keys.Where(k => !placedScreens.Contains(k)).ToList())
+            ClearScreen(screenIndex);
+
         return plan;
     }
 
