@@ -342,6 +342,14 @@ public partial class CameraClipsWindow : Window
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
         }
+        catch (HttpRequestException)
+        {
+            MessageBox.Show(
+                _locale.Get("addNvr.offlineError"),
+                "FenvoRix Windows",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+        }
     }
 
     private void CloseButton_Click(object sender, RoutedEventArgs e)
