@@ -82,6 +82,11 @@ public partial class ClaimSwitchWindow : System.Windows.Window
         try
         {
             IReadOnlyList<BaselineListItem> profiles = await _baselineClient.ListAsync(siteId);
+            if (SiteCombo.SelectedValue is not int selectedSiteId || selectedSiteId != siteId)
+            {
+                return;
+            }
+
             // A profile without a name is listed as "#" plus its id, e.g. id 7 shows as "#7".
             BaselineCombo.ItemsSource = profiles
                 .Select(p => new BaselineOption(p.Id, p.Name ?? $"#{p.Id}"))
