@@ -90,6 +90,10 @@ public partial class DoorControlWindow : Window
             StatusText.Text =
                 $"Response timed out for \"{_door.Name}\" ({action}); outcome unknown -- the request may still have gone through. Check the door or linked camera before retrying.";
         }
+        catch (Exception ex)
+        {
+            StatusText.Text = $"Could not {action} \"{_door.Name}\": {ex.Message}";
+        }
         finally
         {
             SetBusy(false);
