@@ -43,14 +43,14 @@ public partial class NvrChannelInfoWindow : Window
         IReadOnlyList<NvrSmartCapability> smartCaps = Array.Empty<NvrSmartCapability>();
         IReadOnlyList<NvrAlarmCapability> alarmCaps = Array.Empty<NvrAlarmCapability>();
 
-        // Only NvrException and HttpRequestException are collected as partial-load errors. Any
-        // other exception type is not caught here.
+        // Only NvrException, HttpRequestException and TaskCanceledException are collected as
+        // partial-load errors. Any other exception type is not caught here.
         try { info = await deviceInfoTask; }
-        catch (Exception ex) when (ex is NvrException or HttpRequestException) { errors.Add(ex.Message); }
+        catch (Exception ex) when (ex is NvrException or HttpRequestException or TaskCanceledException) { errors.Add(ex.Message); }
         try { smartCaps = await smartTask; }
-        catch (Exception ex) when (ex is NvrException or HttpRequestException) { errors.Add(ex.Message); }
+        catch (Exception ex) when (ex is NvrException or HttpRequestException or TaskCanceledException) { errors.Add(ex.Message); }
         try { alarmCaps = await alarmTask; }
-        catch (Exception ex) when (ex is NvrException or HttpRequestException) { errors.Add(ex.Message); }
+        catch (Exception ex) when (ex is NvrException or HttpRequestException or TaskCanceledException) { errors.Add(ex.Message); }
 
         // When the device-info request failed, info is null and every row shows "—" rather than
         // being removed.
