@@ -354,6 +354,10 @@ public partial class NvrChannelRecordingsWindow : Window
                 string.Format(_locale.Get("discovery.recordingsPlayFailed"), ex.Message),
                 "FenvoRix Windows", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
+        catch (HttpRequestException)
+        {
+            StatusText.Text = _locale.Get("addNvr.offlineError");
+        }
     }
 
     private void SyncButton_Click(object sender, RoutedEventArgs e)
