@@ -25,6 +25,9 @@ public partial class NvrChannelSourceWindow : Window
     /// configured) or PATCH (configured) on Save, and enables or disables the Remove button.</summary>
     private bool _configured;
 
+    /// <summary>The terminal (or last seen) state of the most recently polled operation.</summary>
+    private string _lastOperationState = "";
+
     public NvrChannelSourceWindow(INvrClient nvrClient, LocaleCatalog locale, int nvrId, int channelId, string channelLabel)
     {
         InitializeComponent();
@@ -101,7 +104,7 @@ public partial class NvrChannelSourceWindow : Window
             // A PATCH that ends failed or outcome_unknown still leaves the channel marked
             // configured, because it was configured before. A PUT marks it configured only when
             // its outcome is confirmed.
-            if (_configured || operation.State == "succeeded")
+            if (_configured || _lastOperationState == "succeeded")
             {
                 _configured = true;
                 RemoveButton.IsEnabled = true;
@@ -137,7 +140,7 @@ public partial class NvrChannelSourceWindow : Window
             await PollUntilTerminalAndReportAsync(operation);
             // Clears the form only when removal is confirmed. On failed or outcome_unknown the
             // channel stays marked configured and Remove comes back on.
-            if (operation.State == "succeeded")
+            if (_lastOperationState == "succeeded")
             {
                 _configured = false;
                 RemoveButton.IsEnabled = false;
@@ -174,6 +177,8 @@ public partial class NvrChannelSourceWindow : Window
             // Each poll uses the operation id from the latest status.
             current = await _nvrClient.GetChannelOperationAsync(_nvrId, current.OperationId);
         }
+
+        _lastOperationState = current.State;
 
         // For failed and outcome_unknown the detail shown falls back from ErrorDetail to ErrorCode
         // to the bare state name.
