@@ -15,6 +15,7 @@ public partial class NvrSmartRuleWindow : Window
     private readonly int _nvrId;
     private readonly int _channelId;
     private bool _isLoadingAreas;
+    private int _loadVersion;
 
     public NvrSmartRuleWindow(
         INvrClient nvrClient,
@@ -62,19 +63,22 @@ public partial class NvrSmartRuleWindow : Window
     /// </summary>
     private async Task LoadRuleAsync(string ruleName)
     {
+        var version = ++_loadVersion;
         ErrorText.Visibility = Visibility.Collapsed;
         AreasPanel.ItemsSource = null;
         AreasHeader.Visibility = Visibility.Collapsed;
-        EnabledCheckBox.IsEnabled = true;
-        SaveButton.IsEnabled = true;
+        EnabledCheckBox.IsEnabled = false;
+        SaveButton.IsEnabled = false;
         try
         {
             LoadingPanel.Visibility = Visibility.Visible;
             var rule = await _nvrClient.GetSmartRuleAsync(_nvrId, _channelId, ruleName);
+            if (version != _loadVersion) return;
 
             // An unsupported rule still shows its state and zones, but its checkbox and Save stay
             // disabled.
             EnabledCheckBox.IsEnabled = !rule.Unsupported;
+            SaveButton.IsEnabled = !rule.Unsupported;
             // A rule with no enabled state is shown as off.
             EnabledCheckBox.IsChecked = rule.Enabled ?? false;
 
@@ -104,6 +108,7 @@ public partial class NvrSmartRuleWindow : Window
         }
         catch (NvrException ex)
         {
+            if (version != _loadVersion) return;
             // After a failed load, nothing can be saved, because no rule state is known.
             EnabledCheckBox.IsEnabled = false;
             SaveButton.IsEnabled = false;
@@ -111,7 +116,8 @@ public partial class NvrSmartRuleWindow : Window
         }
         finally
         {
-            LoadingPanel.Visibility = Visibility.Collapsed;
+            if (version == _loadVersion)
+                LoadingPanel.Visibility = Visibility.Collapsed;
         }
     }
 
