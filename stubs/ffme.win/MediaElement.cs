@@ -81,6 +81,17 @@ public class MediaElement : Control
         return Task.FromResult(wasOpen);
     }
 
+    public Task<bool> Close()
+    {
+        bool wasOpen = IsOpen;
+        Source = null;
+        IsOpen = false;
+        IsPlaying = false;
+        Position = TimeSpan.Zero;
+        NaturalDuration = null;
+        return Task.FromResult(wasOpen);
+    }
+
     public Task<bool> StepForward()
     {
         Position += FrameStep;

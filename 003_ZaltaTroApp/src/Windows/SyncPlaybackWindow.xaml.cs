@@ -210,7 +210,7 @@ public partial class SyncPlaybackWindow : Window
             // captured message.
             player.MediaFailed -= OnFailed;
         }
-        // The player is deliberately left open here; Shutdown or the next load's reset stops it.
+        // The player is deliberately left open here; Shutdown closes it or the next load's reset stops it.
         if (version != _loadVersion) return; // closed mid-open: leave the player to Shutdown
 
         var outcome = PlaybackOpenOutcome.From(opened, playerMessage, credential?.Username, credential?.Password);
@@ -298,7 +298,7 @@ public partial class SyncPlaybackWindow : Window
         var anyPlaying = _players.Any(p => p.IsPlaying);
         foreach (var player in _players)
         {
-            if (!player.IsOpen) continue;
+            if (!player.IsOpen || _plans[Array.IndexOf(_players, player)] is not { State: SyncSlotState.Playing }) continue;
             if (anyPlaying) await player.Pause(); else await player.Play();
         }
         PlayPauseButton.Content = anyPlaying ? L("nvrTab.clipsResume") : L("nvrTab.clipsPause");
@@ -340,15 +340,22 @@ public partial class SyncPlaybackWindow : Window
         catch (Exception) { }
     }
 
-    /// <summary>Stop the clock and every player.</summary>
+    /// <summary>Best-effort close; a close that errors is ignored.</summary>
+    private static async Task CloseQuietly(MediaElement player)
+    {
+        try { await player.Close(); }
+        catch (Exception) { }
+    }
+
+    /// <summary>Stop the clock and close every player.</summary>
     private void Shutdown()
     {
         _loadVersion++; // a load still in flight sees it has been superseded
         _timer.Stop();
         foreach (var player in _players)
         {
-            // Discarded because Closed cannot await; each stop swallows its own errors.
-            _ = StopQuietly(player);
+            // Discarded because Closed cannot await; each close swallows its own errors.
+            _ = CloseQuietly(player);
         }
     }
 }
