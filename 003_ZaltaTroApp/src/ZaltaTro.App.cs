@@ -21,7 +21,8 @@ public static class WebView2AuthenticatedNavigateHelper
 		// Serializing the token yields a quoted JSON string literal, so quotes or backslashes in
 		// the token cannot break out of the script.
 		string jsonToken = JsonSerializer.Serialize(bearerToken);
-		await engine.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("window.localStorage.setItem('token', " + jsonToken + ");");
+		string jsonOrigin = JsonSerializer.Serialize(new Uri(baseUrl).GetLeftPart(UriPartial.Authority));
+		await engine.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync("if (window.location.origin === " + jsonOrigin + ") { window.localStorage.setItem('token', " + jsonToken + "); }");
 		if (!string.IsNullOrEmpty(extraHookScript))
 		{
 			// Scripts are registered before Navigate so they run on the first document and on
