@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using ZaltaTro.Core.Fiber;
 using ZaltaTro.Core.Pon;
@@ -128,6 +129,22 @@ public class PonFiberTests
 
         Assert.Equal(new FiberHealthEntry(3, "m3", "10.0.6.3", null, -26.5, "dirty connector"), Assert.Single(health));
         Assert.Equal((200, "OLT poller not running"), (failed.StatusCode, failed.Message));
+    }
+
+    [Fact]
+    public async Task Fiber_health_reads_a_string_rx_power_the_same_under_a_comma_decimal_culture()
+    {
+        var cloud = new FakeCloud().OnJson("GET", "/api/onu/fiber-health", """{"onus":[{"id":3,"rx_power":"-26.5"}]}""");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(-26.5, Assert.Single(await new FiberHealthClient(cloud.Client()).GetHealthAsync()).RxPower);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
