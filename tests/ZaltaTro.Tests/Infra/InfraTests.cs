@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using ZaltaTro.Core.Infra;
@@ -181,6 +182,22 @@ public class InfraTests
         Assert.Equal((3, 4), (pduId, bmcId));
         Assert.Equal("""{"name":"pdu-c","ip":"10.0.0.61","vendor":"apc"}""", cloud.Requests[2].Body);
         Assert.Equal("""{"name":"idrac","ip":"10.0.0.70","username":"root","password":"calvin","vendor":"dell","model":""}""", cloud.Requests[3].Body);
+    }
+
+    [Fact]
+    public async Task Infra_device_string_readings_parse_the_same_under_a_comma_decimal_culture()
+    {
+        var cloud = new FakeCloud().OnJson("GET", "/api/pdu", """{"items":[{"id":1,"name":"pdu-a","total_load_amps":"4.2"}]}""");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(4.2, Assert.Single(await new InfraDeviceClient(cloud.Client(), "pdu").GetListAsync("PDU")).TotalLoadAmps);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Theory]
