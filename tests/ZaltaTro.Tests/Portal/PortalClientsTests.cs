@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using ZaltaTro.Core.Portal;
 using ZaltaTro.Tests.Support;
@@ -54,6 +55,22 @@ public class PortalClientsTests
         Assert.Equal(["A1", "B2"], batch.Codes);
         Assert.Equal(("A1", (double?)null), (voucher.Code, voucher.DataLimitMb));
         Assert.Equal((3, 0, 150.0, 3), (revenue.Used.Count, revenue.Unused.Count, revenue.RevenueTotal, revenue.PortalId));
+    }
+
+    [Fact]
+    public async Task Voucher_string_amounts_parse_the_same_under_a_comma_decimal_culture()
+    {
+        var cloud = new FakeCloud().OnJson("GET", "/api/portal/vouchers/3", """[{"id":1,"portal_id":3,"code":"A1","data_limit_mb":"1.5"}]""");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(1.5, Assert.Single(await new PortalVoucherClient(cloud.Client()).GetVouchersAsync(3)).DataLimitMb);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
