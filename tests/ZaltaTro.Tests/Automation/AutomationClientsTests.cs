@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text.Json;
 using ZaltaTro.Core.Automation;
@@ -78,6 +79,22 @@ public class AutomationClientsTests
         Assert.Equal(("poe_restart", "4"), (runbook.Actions[0].Type, runbook.Actions[0].Params!["port"]));
         Assert.Equal((9, "dry_run", "poe_restart"), (dry.ExecutionId, dry.Status, dry.ActionResults[0].Type));
         await Assert.ThrowsAsync<RemediationException>(() => client.ExecuteAsync(3));
+    }
+
+    [Fact]
+    public async Task Runbook_string_threshold_parses_the_same_under_a_comma_decimal_culture()
+    {
+        var cloud = new FakeCloud().OnJson("GET", "/api/remediation/runbooks", """[{"id":3,"name":"PoE bounce","trigger_threshold":"0.5"}]""");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(0.5, Assert.Single(await new RemediationRunbooksClient(cloud.Client()).GetAllAsync()).TriggerThreshold);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
