@@ -46,6 +46,7 @@ public class AutomationRulesTests
     [InlineData("""{"type":"x"}""")]
     [InlineData("""[{"params":{}}]""")]
     [InlineData("""[{"type":7}]""")]
+    [InlineData("""["poe_restart"]""")]
     public void Runbook_actions_reject_malformed_input(string json)
     {
         Assert.Throws<FormatException>(() => RemediationActionsParser.Parse(json));
