@@ -62,6 +62,14 @@ public class AdoptionTests
     }
 
     [Fact]
+    public async Task Adopt_wizard_refusal_with_a_non_json_body_is_a_failed_result()
+    {
+        var cloud = new FakeCloud().OnJson("POST", "/api/devices/adopt-wizard", "Bad Gateway", HttpStatusCode.BadGateway);
+        var result = await new AdoptWizardClient(cloud.Client()).AdoptAsync(new AdoptWizardRequest("00:4F:4E:00:00:09", 2));
+        Assert.Equal(new AdoptWizardResult(false, null, "Adoption failed", 502), result);
+    }
+
+    [Fact]
     public async Task Queued_discoveries_are_reported_for_adoption_after_the_reachability_preflight()
     {
         SyncQueueItem Discovered(string mac, string ip, int minutesAgo) => new()
