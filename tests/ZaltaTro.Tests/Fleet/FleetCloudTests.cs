@@ -213,4 +213,12 @@ public class FleetCloudTests
             devices.Select(d => d.OfflineReasonCode));
         Assert.Equal(("Offline - no password saved", "model unknown"), (devices[3].OfflineReasonDisplay, devices[7].OfflineNextStep));
     }
+
+    [Fact]
+    public async Task Nms_refusal_with_a_structured_detail_is_an_error_result()
+    {
+        var cloud = new FakeCloud().OnJson("GET", "/api/snmp/credentials", """{"detail":[{"msg":"bad"}]}""", HttpStatusCode.UnprocessableEntity);
+        var result = await new NmsClient(cloud.Client()).GetCredentialsAsync();
+        Assert.Equal((false, """[{"msg":"bad"}]"""), (result.Success, result.ErrorMessage));
+    }
 }
