@@ -220,7 +220,7 @@ public class AssetInventoryClient : IAssetInventoryClient
         return prop.ValueKind switch
         {
             JsonValueKind.Number => prop.TryGetDouble(out var v) ? v : null,
-            JsonValueKind.String => double.TryParse(prop.GetString(), out var v) ? v : null,
+            JsonValueKind.String => double.TryParse(prop.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null,
             _ => null
         };
     }
