@@ -303,7 +303,7 @@ public class AiConfigAssistantClient : IAiConfigAssistantClient
         return prop.ValueKind switch
         {
             JsonValueKind.Number when prop.TryGetDouble(out var d) => d,
-            JsonValueKind.String when double.TryParse(prop.GetString(), out var d) => d,
+            JsonValueKind.String when double.TryParse(prop.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) => d,
             _ => null,
         };
     }
