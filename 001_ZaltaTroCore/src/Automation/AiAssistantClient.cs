@@ -395,7 +395,7 @@ public class AiAssistantClient : IAiAssistantClient
         return el.ValueKind switch
         {
             JsonValueKind.Number when el.TryGetDouble(out var n) => n,
-            JsonValueKind.String when double.TryParse(el.GetString(), out var d) => d,
+            JsonValueKind.String when double.TryParse(el.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) => d,
             _ => null,
         };
     }
