@@ -180,7 +180,7 @@ public class AiEventsClient : IAiEventsClient
         return el.ValueKind switch
         {
             JsonValueKind.Number when el.TryGetDouble(out var n) => n,
-            JsonValueKind.String when double.TryParse(el.GetString(), out var n) => n,
+            JsonValueKind.String when double.TryParse(el.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) => n,
             _ => null,
         };
     }
