@@ -260,8 +260,7 @@ public class AutopilotClient : IAutopilotClient
     }
 
     /// <summary>
-    /// double.TryParse on strings uses the current culture, so "0.5" may not parse on a machine
-    /// whose decimal separator is a comma.
+    /// Numeric strings are parsed with the invariant culture, so "0.5" parses on any machine.
     /// </summary>
     private static double? TryGetDouble(JsonElement obj, string propertyName)
     {
@@ -269,7 +268,7 @@ public class AutopilotClient : IAutopilotClient
         return prop.ValueKind switch
         {
             JsonValueKind.Number when prop.TryGetDouble(out var d) => d,
-            JsonValueKind.String when double.TryParse(prop.GetString(), out var d) => d,
+            JsonValueKind.String when double.TryParse(prop.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) => d,
             _ => null,
         };
     }
