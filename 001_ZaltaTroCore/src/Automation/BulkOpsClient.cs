@@ -370,7 +370,7 @@ public class BulkOpsClient : IBulkOpsClient
         return value.ValueKind switch
         {
             JsonValueKind.Number when value.TryGetDouble(out var n) => n,
-            JsonValueKind.String when double.TryParse(value.GetString(), out var s) => s,
+            JsonValueKind.String when double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s) => s,
             _ => null,
         };
     }
