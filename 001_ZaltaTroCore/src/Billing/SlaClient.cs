@@ -114,7 +114,7 @@ public class SlaClient : ISlaClient
         return value.ValueKind switch
         {
             JsonValueKind.Number when value.TryGetDouble(out var d) => d,
-            JsonValueKind.String when double.TryParse(value.GetString(), out var s) => s,
+            JsonValueKind.String when double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s) => s,
             _ => null,
         };
     }
