@@ -503,7 +503,7 @@ public class BaselineClient : IBaselineClient
         return v.ValueKind switch
         {
             System.Text.Json.JsonValueKind.Number when v.TryGetDouble(out var d) => d,
-            System.Text.Json.JsonValueKind.String when double.TryParse(v.GetString(), out var parsed) => parsed,
+            System.Text.Json.JsonValueKind.String when double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsed) => parsed,
             _ => null
         };
     }
