@@ -1063,8 +1063,8 @@ public class PonClient : IPonClient
     }
 
     /// <summary>
-    /// Like TryGetInt, but for doubles. A numeric string is parsed with the current culture, so
-    /// "1.5" can read differently depending on the machine's locale.
+    /// Like TryGetInt, but for doubles. A numeric string is parsed with the invariant culture, so
+    /// "1.5" reads the same whatever the machine's locale.
     /// </summary>
     private static double? TryGetDouble(JsonElement obj, string propertyName)
     {
@@ -1078,7 +1078,7 @@ public class PonClient : IPonClient
             case JsonValueKind.Number:
                 return prop.TryGetDouble(out var d) ? d : null;
             case JsonValueKind.String:
-                return double.TryParse(prop.GetString(), out var s) ? s : null;
+                return double.TryParse(prop.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s) ? s : null;
             default:
                 return null;
         }
