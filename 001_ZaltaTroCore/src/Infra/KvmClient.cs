@@ -184,7 +184,7 @@ public class KvmClient : IKvmClient
         return value.ValueKind switch
         {
             JsonValueKind.Number when value.TryGetDouble(out var d) => d,
-            JsonValueKind.String when double.TryParse(value.GetString(), out var d) => d,
+            JsonValueKind.String when double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) => d,
             _ => null,
         };
     }
