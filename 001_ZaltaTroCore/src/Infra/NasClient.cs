@@ -311,9 +311,7 @@ public class NasClient : INasClient
     {
         if (!item.TryGetProperty(property, out var value)) return null;
         if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var value2)) return value2;
-        // double.TryParse uses the current culture, so a string like "1.5" can parse differently
-        // on a comma-decimal locale.
-        if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), out value2)) return value2;
+        if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value2)) return value2;
         return null;
     }
 
