@@ -825,7 +825,7 @@ public class PowerManagementClient : IPowerManagementClient
         return prop.ValueKind switch
         {
             JsonValueKind.Number when prop.TryGetDouble(out var n) => n,
-            JsonValueKind.String when double.TryParse(prop.GetString(), out var n) => n,
+            JsonValueKind.String when double.TryParse(prop.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var n) => n,
             _ => null
         };
     }
