@@ -208,7 +208,7 @@ public class RouterClient : IRouterClient
     {
         if (!el.TryGetProperty(prop, out var v) || v.ValueKind == JsonValueKind.Null)
             return null;
-        if (v.ValueKind == JsonValueKind.String && double.TryParse(v.GetString(), out var asDouble))
+        if (v.ValueKind == JsonValueKind.String && double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var asDouble))
             return asDouble;
         if (v.ValueKind == JsonValueKind.Number)
             return v.GetDouble();
