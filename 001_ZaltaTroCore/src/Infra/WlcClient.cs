@@ -189,7 +189,7 @@ public class WlcClient : IWlcClient
     {
         if (!el.TryGetProperty(prop, out var v) || v.ValueKind == JsonValueKind.Null)
             return null;
-        if (v.ValueKind == JsonValueKind.String && double.TryParse(v.GetString(), out var asInt))
+        if (v.ValueKind == JsonValueKind.String && double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var asInt))
             return asInt;
         if (v.ValueKind == JsonValueKind.Number)
             return v.GetDouble();
