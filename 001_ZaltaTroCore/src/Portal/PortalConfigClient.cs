@@ -369,9 +369,7 @@ public class PortalConfigClient : IPortalConfigClient
         switch (value.ValueKind)
         {
             case JsonValueKind.String:
-                // double.TryParse without a culture reads "1.5" differently on locales that use a
-                // comma decimal separator.
-                return double.TryParse(value.GetString(), out var parsedStr) ? parsedStr : null;
+                return double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var parsedStr) ? parsedStr : null;
             case JsonValueKind.Number:
                 return value.TryGetDouble(out var parsedNum) ? parsedNum : null;
             default:
