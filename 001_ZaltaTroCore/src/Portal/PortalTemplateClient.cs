@@ -240,7 +240,7 @@ public class PortalTemplateClient : IPortalTemplateClient
         // gives null.
         return prop.ValueKind switch
         {
-            JsonValueKind.String when double.TryParse(prop.GetString(), out var d) => d,
+            JsonValueKind.String when double.TryParse(prop.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d) => d,
             JsonValueKind.Number when prop.TryGetDouble(out var n) => n,
             _ => null,
         };
