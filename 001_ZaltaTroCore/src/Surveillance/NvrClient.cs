@@ -2030,10 +2030,10 @@ public class NvrClient : INvrClient
         switch (el.ValueKind)
         {
             // Both JSON numbers and numeric strings are accepted. The string form is parsed with
-            // the current culture.
+            // the invariant culture.
             case JsonValueKind.Number when el.TryGetDouble(out double n):
                 return n;
-            case JsonValueKind.String when double.TryParse(el.GetString(), out double parsed):
+            case JsonValueKind.String when double.TryParse(el.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double parsed):
                 return parsed;
             default:
                 return null;
