@@ -481,7 +481,7 @@ public partial class ApConfigTab : UserControl, IDisposable
     private async void EnableRebootScheduleButton_Click(object sender, RoutedEventArgs e)
     {
         if (!TryGetAcSn(out string acSn)) return;
-        if (_subAps.Count == 0) { StatusText.Text = "Load the sub-AP list first (need a real device count to confirm)."; return; }
+        if (_subAps.Count == 0 || _subApsAcSn != acSn) { StatusText.Text = "Load the sub-AP list first (need a real device count to confirm)."; return; }
 
         // The hour is a 0–23 wall-clock hour. It is shown as "HH:00", so for example 3 reads
         // "03:00".
