@@ -86,6 +86,9 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
         }
     }
 
+    // The sidebar has its own guard, so an events load never cancels a camera refresh or the reverse.
+    private readonly ZaltaTro.Core.Async.TabLoadGuard _eventSidebarGuard = new();
+
     private async void EventSidebarToggle_Changed(object sender, System.Windows.RoutedEventArgs e)
     {
         EventSidebarPanel.Visibility = EventSidebarToggle.IsChecked == true
@@ -93,12 +96,12 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
             : System.Windows.Visibility.Collapsed;
 
         if (EventSidebarToggle.IsChecked == true)
-            await LoadEventSidebarAsync(_loadGuard.BeginLoad());
+            await LoadEventSidebarAsync(_eventSidebarGuard.BeginLoad());
     }
 
     private async void RefreshEventsButton_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        await LoadEventSidebarAsync(_loadGuard.BeginLoad());
+        await LoadEventSidebarAsync(_eventSidebarGuard.BeginLoad());
     }
 
     private async Task LoadEventSidebarAsync(CancellationToken token)
