@@ -455,15 +455,19 @@ public partial class ApConfigTab
         {
             return;
         }
+        var group = _selectedDeviceGroup;
         try
         {
-            await _deviceGroupsClient.RemoveMemberAsync(_selectedDeviceGroup.Id, mac);
-            DeviceGroupResultText.Text = $"Removed {mac} from \"{_selectedDeviceGroup.Name}\".";
+            await _deviceGroupsClient.RemoveMemberAsync(group.Id, mac);
+            DeviceGroupResultText.Text = $"Removed {mac} from \"{group.Name}\".";
             // The group is re-read after removal so the cached selection and the chip list match
             // the server state.
-            var refreshed = await _deviceGroupsClient.GetGroupAsync(_selectedDeviceGroup.Id);
-            _selectedDeviceGroup = refreshed;
-            RenderDeviceGroupMembers(refreshed);
+            var refreshed = await _deviceGroupsClient.GetGroupAsync(group.Id);
+            if (_selectedDeviceGroup == group)
+            {
+                _selectedDeviceGroup = refreshed;
+                RenderDeviceGroupMembers(refreshed);
+            }
         }
         catch (DeviceGroupsException ex)
         {
