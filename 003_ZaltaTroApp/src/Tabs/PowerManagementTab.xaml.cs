@@ -284,7 +284,7 @@ public partial class PowerManagementTab : UserControl
     {
         try
         {
-            var devices = await _deviceListClient.GetDevicesAsync(1, 100, null, true);
+            var devices = await _deviceListClient.GetAllDevicesAsync(bypassCache: true);
             if (token.IsCancellationRequested)
             {
                 return;
