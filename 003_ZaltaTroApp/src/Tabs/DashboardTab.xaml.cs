@@ -1758,7 +1758,7 @@ public partial class DashboardTab : UserControl, IDisposable
         {
             AiBarResultText.Text = "Failed to export baseline report: " + ex.Message;
         }
-        catch (System.IO.IOException ex)
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
         {
             AiBarResultText.Text = "Failed to save baseline report: " + ex.Message;
         }
