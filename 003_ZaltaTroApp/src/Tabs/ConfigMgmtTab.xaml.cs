@@ -221,7 +221,7 @@ public partial class ConfigMgmtTab : UserControl
             }
             catch (ConfigMgmtException ex) { StatusText.Text = "Export failed: " + ex.Message; }
             catch (HttpRequestException) { StatusText.Text = "Offline -- nothing exported."; }
-            catch (IOException ex) { StatusText.Text = "Could not write the export file: " + ex.Message; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { StatusText.Text = "Could not write the export file: " + ex.Message; }
         });
     }
 
