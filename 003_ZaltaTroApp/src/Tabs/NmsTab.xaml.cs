@@ -1511,7 +1511,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
                 await File.WriteAllBytesAsync(dialog.FileName, result.Bytes);
                 StatusText.Text = $"Report saved to {dialog.FileName} at {DateTime.Now:t}.";
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 StatusText.Text = $"Failed to save report: {ex.Message}";
             }
@@ -1589,7 +1589,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
                 await File.WriteAllBytesAsync(dialog.FileName, result.Bytes);
                 StatusText.Text = $"{filename} saved to {dialog.FileName} at {DateTime.Now:t}.";
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 StatusText.Text = $"Failed to save {filename}: {ex.Message}";
             }
