@@ -1129,6 +1129,7 @@ public partial class SiteManagementTab : UserControl
         try
         {
             SiteDetail detail = await _managementClient.GetDetailAsync(id);
+            if (_selectedSite?.Id != id) return;
             _selectedDetail = detail;
             PopulateDetailPanel(detail);
         }
