@@ -86,7 +86,7 @@ public partial class AuditLogTab : UserControl
             {
                 StatusText.Text = _locale.Get("common.offlineError");
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 StatusText.Text = string.Format(_locale.Get("auditLogTab.exportFailed"), ex.Message);
             }
