@@ -70,6 +70,10 @@ public partial class ConfigMgmtTab : UserControl
             DevicesListBox.ItemsSource = devices.OrderBy(d => d.Name).ToList();
             StatusText.Text = $"Loaded {devices.Count} device(s) at {DateTime.Now:t}.";
         }
+        catch (DeviceListException ex)
+        {
+            StatusText.Text = "Could not load the device list: " + ex.Message;
+        }
         catch (HttpRequestException)
         {
             StatusText.Text = "Offline -- could not load the device list.";
