@@ -92,7 +92,7 @@ public class OnvifPtzClient : IOnvifPtzClient
     private static string BuildSecurityHeader(string username, string password, byte[]? nonceOverride, string? createdOverride)
     {
         var nonce = nonceOverride ?? RandomNumberGenerator.GetBytes(16);
-        var created = createdOverride ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        var created = createdOverride ?? DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         var digest = Convert.ToBase64String(SHA1.HashData(
             nonce.Concat(Encoding.UTF8.GetBytes(created)).Concat(Encoding.UTF8.GetBytes(password)).ToArray()));
         return "<soap:Header><wsse:Security soap:mustUnderstand=\"1\"><wsse:UsernameToken>" +
