@@ -106,6 +106,33 @@ public class OnvifTests
     }
 
     [Fact]
+    public void The_token_created_time_and_the_set_clock_are_written_in_the_invariant_form_in_any_locale()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try
+        {
+            var envelopes = new[]
+            {
+                OnvifDeviceClient.BuildSetSystemDateAndTimeEnvelope("admin", "pw", new OnvifSystemDateTime("Manual", false, "", new DateTime(2024, 2, 29, 13, 4, 5, DateTimeKind.Utc))),
+                OnvifMediaClient.BuildGetProfilesEnvelope("admin", "pw"),
+                OnvifPtzClient.BuildStopEnvelope("admin", "pw", "Profile_1"),
+            };
+
+            foreach (var envelope in envelopes)
+            {
+                var created = XDocument.Parse(envelope).Descendants().Single(e => e.Name.LocalName == "Created").Value;
+                Assert.Equal(DateTime.UtcNow.Year, DateTime.ParseExact(created, "yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture).Year);
+            }
+            Assert.Contains("<tds:UTCDateTime><tt:Date><tt:Year>2024</tt:Year><tt:Month>2</tt:Month><tt:Day>29</tt:Day></tt:Date><tt:Time>", envelopes[0]);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public async Task Rejections_surface_as_the_failure_each_caller_handles()
     {
         using var camera = new LoopbackOnvifCamera { PtzFault = "Pan limit reached" };
