@@ -111,6 +111,22 @@ public class DetectionTests
     }
 
     [Fact]
+    public void The_frame_rate_reaches_ffmpeg_with_a_decimal_point_in_any_locale()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Contains("-vf fps=0.5 ", FrameExtractor.BuildFfmpegArguments("a.mp4", "out", 0.5));
+            Assert.Contains("-vf fps=0.5 ", FrameExtractor.BuildLiveFfmpegArguments("rtsp://cam/1", "out", 0.5, TimeSpan.FromSeconds(2)));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void An_unreadable_yolox_model_fails_when_loaded_not_on_the_first_frame()
     {
         using var dir = new TempDir();
