@@ -64,6 +64,8 @@ public class NvrSettingsTests
 
         Assert.Equal("day 2: 01:00:00-03:00:00 overlaps 02:00:00-04:00:00", Assert.Single(NvrWeekPlanCodec.Validate(overlap)));
         Assert.Equal("day 3 has 9 segments, device maximum is 8", Assert.Single(NvrWeekPlanCodec.Validate(crowded)));
+        var outOfDay = new NvrWeekPlan(null, [new NvrWeekPlanDay(1, [new(0, 1500, 0), new(60, 120, 0)])]);
+        Assert.Equal("day 1: time outside 00:00:00..24:00:00", Assert.Single(NvrWeekPlanCodec.Validate(outOfDay)));
         Assert.False(NvrWeekPlanCodec.TryParse(JsonDocument.Parse("""{"Days":[{"ID":1,"TimeSectionInfos":[{"Begin":"25:00:00","End":"26:00:00","ArmingType":0}]}]}""").RootElement, out _, out var error));
         Assert.Contains("Begin is not hh:mm:ss (25:00:00)", error);
     }
