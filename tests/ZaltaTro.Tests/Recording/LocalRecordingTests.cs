@@ -184,6 +184,14 @@ public class LocalRecordingTests
     }
 
     [Fact]
+    public async Task Ffmpeg_missing_with_no_downloader_is_a_provisioning_failure()
+    {
+        using var dir = new TempDir();
+
+        await Assert.ThrowsAsync<FfmpegProvisioningException>(() => new FfmpegLocator(dir["dl"], null).GetFfmpegPathAsync());
+    }
+
+    [Fact]
     public async Task Ffmpeg_missing_everywhere_stops_the_start_before_the_camera_counts_as_recording()
     {
         using var dir = new TempDir();
