@@ -205,6 +205,69 @@ public class LocalRecordingTests
         Assert.Empty(coordinator.GetActiveCameraIds());
     }
 
+    /// <summary>Hands out "ffmpeg" at once for the first <see cref="Free"/> calls, later ones only once <see cref="Gate"/> opens.</summary>
+    private sealed class GatedLocator : IFfmpegLocator
+    {
+        public int Free = 1, Calls;
+        public readonly TaskCompletionSource Gate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public async Task<string> GetFfmpegPathAsync(CancellationToken cancellationToken = default)
+        {
+            if (Interlocked.Increment(ref Calls) > Free) await Gate.Task;
+            return "ffmpeg";
+        }
+    }
+
+    /// <summary>Counts process starts and keeps the last exit callback, so a test can play an ffmpeg drop.</summary>
+    private sealed class CountingRunner : IProcessRunner
+    {
+        public int Starts;
+        public Action? Exit;
+
+        public bool Start(string exePath, string arguments, Action onExit)
+        {
+            Interlocked.Increment(ref Starts);
+            Exit = onExit;
+            return true;
+        }
+
+        public void Stop() { }
+    }
+
+    [Fact]
+    public async Task A_stop_during_the_restart_after_an_ffmpeg_drop_keeps_the_recorder_stopped()
+    {
+        using var dir = new TempDir();
+        var locator = new GatedLocator();
+        var runner = new CountingRunner();
+        var recorder = new RtspSegmentRecorder(Mac, "rtsp://cam/1", dir["rec"], locator, runner, 8, TimeSpan.Zero);
+        await recorder.StartAsync();
+
+        runner.Exit!();
+        Assert.True(await Net.WaitUntilAsync(() => locator.Calls == 2, TimeSpan.FromSeconds(5)));
+        await recorder.StopAsync();
+        locator.Gate.SetResult();
+
+        Assert.False(await Net.WaitUntilAsync(() => runner.Starts > 1, TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public async Task Two_concurrent_instant_replay_starts_for_one_camera_run_one_recorder()
+    {
+        using var dir = new TempDir();
+        var locator = new GatedLocator { Free = 0 };
+        var runner = new CountingRunner();
+        var replay = new InstantReplayCoordinator(dir["replay"], locator, () => runner);
+
+        var first = replay.StartAsync(Mac, "rtsp://cam/1");
+        var second = replay.StartAsync(Mac, "rtsp://cam/1");
+        locator.Gate.SetResult();
+        await Task.WhenAll(first, second);
+        await replay.StopAsync(Mac);
+
+        Assert.Equal(1, runner.Starts);
+    }
+
     [Fact]
     public async Task Instant_replay_buffers_the_live_stream_resolves_a_rewind_and_prunes_outside_its_window()
     {
