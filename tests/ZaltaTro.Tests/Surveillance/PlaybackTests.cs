@@ -133,4 +133,15 @@ public class PlaybackTests
         Assert.Equal(new[] { (3, 2.25), (1, 1.0), (0, 0.0) }, calendar.Select(d => (d.SegmentCount, d.RecordedDuration.TotalHours)));
         Assert.Throws<ArgumentException>(() => CrossChannelTimelineBuilder.Build(channels, day, day));
     }
+
+    [Fact]
+    public void A_recording_that_ends_exactly_at_midnight_stays_on_its_own_day()
+    {
+        var day = new DateTime(2024, 5, 1, 0, 0, 0);
+        var channels = new[] { new TimelineChannel(1, "CH1", [new NvrRecordingFile("a", 1, day.AddHours(22), day.AddDays(1))]) };
+
+        var calendar = CrossChannelTimelineBuilder.BuildCalendar(channels, new DateOnly(2024, 5, 1), new DateOnly(2024, 5, 2));
+
+        Assert.Equal(new[] { (1, 2.0, true), (0, 0.0, false) }, calendar.Select(d => (d.SegmentCount, d.RecordedDuration.TotalHours, d.HasRecordings)));
+    }
 }
