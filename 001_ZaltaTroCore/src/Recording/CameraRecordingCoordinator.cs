@@ -150,13 +150,25 @@ public partial class CameraRecordingCoordinator : IActiveCameraSource
         await recorder.StartAsync(cancellationToken);
 
         var cts = new CancellationTokenSource();
+        RtspSegmentRecorder? displaced;
+        CancellationTokenSource? displacedLoop;
         lock (_lock)
         {
+            // A concurrent start for the same camera may have registered first; its recorder and
+            // loop are stopped below instead of being left running unreachable.
+            _recorders.TryGetValue(cameraId, out displaced);
+            _maintenanceLoops.TryGetValue(cameraId, out displacedLoop);
             _recorders[cameraId] = recorder;
             _recording.Add(cameraId);
             // A new set on every start drops the names queued before a restart.
             _backedUpFileNames[cameraId] = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             _maintenanceLoops[cameraId] = cts;
+        }
+        displacedLoop?.Cancel();
+        displacedLoop?.Dispose();
+        if (displaced is not null)
+        {
+            await displaced.StopAsync();
         }
 
         // Fire-and-forget. The loop catches its own failures and exits when cts is cancelled by

@@ -221,7 +221,7 @@ public class LocalRecordingTests
     /// <summary>Counts process starts and keeps the last exit callback, so a test can play an ffmpeg drop.</summary>
     private sealed class CountingRunner : IProcessRunner
     {
-        public int Starts;
+        public int Starts, Stops;
         public Action? Exit;
 
         public bool Start(string exePath, string arguments, Action onExit)
@@ -231,7 +231,7 @@ public class LocalRecordingTests
             return true;
         }
 
-        public void Stop() { }
+        public void Stop() => Interlocked.Increment(ref Stops);
     }
 
     [Fact]
@@ -266,6 +266,25 @@ public class LocalRecordingTests
         await replay.StopAsync(Mac);
 
         Assert.Equal(1, runner.Starts);
+    }
+
+    [Fact]
+    public async Task Two_concurrent_recording_starts_for_one_camera_leave_one_recorder_running()
+    {
+        using var dir = new TempDir();
+        var locator = new GatedLocator { Free = 0 };
+        var runner = new CountingRunner();
+        var coordinator = new CameraRecordingCoordinator(dir["rec"], locator, () => runner,
+            new RecordingStorageManager(null), new NasBackupWriter(), 1_000_000_000L, null!, TimeSpan.FromMinutes(2));
+
+        var first = coordinator.StartCameraAsync(Mac, "rtsp://cam/1");
+        var second = coordinator.StartCameraAsync(Mac, "rtsp://cam/1");
+        locator.Gate.SetResult();
+        await Task.WhenAll(first, second);
+        var running = runner.Starts - runner.Stops;
+        await coordinator.StopAllAsync();
+
+        Assert.Equal(1, running);
     }
 
     [Fact]
