@@ -596,10 +596,7 @@ public class SelfHealingClient : ISelfHealingClient
         {
             case JsonValueKind.Number when value.TryGetDouble(out var d):
                 return d;
-            // double.TryParse here uses the current culture. A string like "1.5" can therefore
-            // parse differently, or fail, on machines whose decimal separator is a comma. JSON
-            // numbers are not affected.
-            case JsonValueKind.String when double.TryParse(value.GetString(), out var s):
+            case JsonValueKind.String when double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s):
                 return s;
             default:
                 return null;
