@@ -596,10 +596,7 @@ public class SelfHealingClient : ISelfHealingClient
         {
             case JsonValueKind.Number when value.TryGetDouble(out var d):
                 return d;
-            // double.TryParse here uses the current culture. A string like "1.5" can therefore
-            // parse differently, or fail, on machines whose decimal separator is a comma. JSON
-            // numbers are not affected.
-            case JsonValueKind.String when double.TryParse(value.GetString(), out var s):
+            case JsonValueKind.String when double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s):
                 return s;
             default:
                 return null;
@@ -621,17 +618,15 @@ public class SelfHealingClient : ISelfHealingClient
             // catch and return null. Callers then fall back to "HTTP <code>".
             var root = JsonDocument.Parse(body).RootElement;
             // Only an object root can be searched by TryGetProperty. An array or scalar root
-            // throws InvalidOperationException, which this catch does not handle.
-            if (!root.TryGetProperty("detail", out var detail))
+            // has no detail and returns null.
+            if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("detail", out var detail))
                 return null;
 
             switch (detail.ValueKind)
             {
-                // A "message" that is present but not a JSON string makes GetString throw
-                // InvalidOperationException. Only JsonException is caught below, so that error
-                // escapes to the caller.
+                // A "message" that is present but not a JSON string yields null.
                 case JsonValueKind.Object:  // {"status":"conflict","message":"..."}
-                    return detail.TryGetProperty("message", out var m) ? m.GetString() : null;
+                    return detail.TryGetProperty("message", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
 
                 case JsonValueKind.String:  // plain detail string
                     return detail.GetString();

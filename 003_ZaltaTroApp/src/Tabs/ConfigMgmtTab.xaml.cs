@@ -70,6 +70,10 @@ public partial class ConfigMgmtTab : UserControl
             DevicesListBox.ItemsSource = devices.OrderBy(d => d.Name).ToList();
             StatusText.Text = $"Loaded {devices.Count} device(s) at {DateTime.Now:t}.";
         }
+        catch (DeviceListException ex)
+        {
+            StatusText.Text = "Could not load the device list: " + ex.Message;
+        }
         catch (HttpRequestException)
         {
             StatusText.Text = "Offline -- could not load the device list.";
@@ -221,7 +225,7 @@ public partial class ConfigMgmtTab : UserControl
             }
             catch (ConfigMgmtException ex) { StatusText.Text = "Export failed: " + ex.Message; }
             catch (HttpRequestException) { StatusText.Text = "Offline -- nothing exported."; }
-            catch (IOException ex) { StatusText.Text = "Could not write the export file: " + ex.Message; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { StatusText.Text = "Could not write the export file: " + ex.Message; }
         });
     }
 

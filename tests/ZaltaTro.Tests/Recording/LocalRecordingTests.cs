@@ -171,6 +171,27 @@ public class LocalRecordingTests
     }
 
     [Fact]
+    public void Startup_disk_check_reads_the_drive_of_a_relative_recordings_root_that_does_not_exist_yet()
+    {
+        var coordinator = new CameraRecordingCoordinator(Path.Combine("no-such-root", "rec"), new FfmpegLocator("/dl", null), () => new ProcessRunner(),
+            new RecordingStorageManager(null), new NasBackupWriter(), 1, null!, TimeSpan.FromMinutes(2));
+        RecordingDiskSpaceWarning? warning = null;
+        coordinator.DiskSpaceWarning += (_, w) => warning = w;
+
+        coordinator.CheckDiskSpaceAtStartup();
+
+        Assert.Null(warning);
+    }
+
+    [Fact]
+    public async Task Ffmpeg_missing_with_no_downloader_is_a_provisioning_failure()
+    {
+        using var dir = new TempDir();
+
+        await Assert.ThrowsAsync<FfmpegProvisioningException>(() => new FfmpegLocator(dir["dl"], null).GetFfmpegPathAsync());
+    }
+
+    [Fact]
     public async Task Ffmpeg_missing_everywhere_stops_the_start_before_the_camera_counts_as_recording()
     {
         using var dir = new TempDir();
@@ -182,6 +203,88 @@ public class LocalRecordingTests
 
         Assert.False(coordinator.GetStatus(Mac).IsRecording);
         Assert.Empty(coordinator.GetActiveCameraIds());
+    }
+
+    /// <summary>Hands out "ffmpeg" at once for the first <see cref="Free"/> calls, later ones only once <see cref="Gate"/> opens.</summary>
+    private sealed class GatedLocator : IFfmpegLocator
+    {
+        public int Free = 1, Calls;
+        public readonly TaskCompletionSource Gate = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public async Task<string> GetFfmpegPathAsync(CancellationToken cancellationToken = default)
+        {
+            if (Interlocked.Increment(ref Calls) > Free) await Gate.Task;
+            return "ffmpeg";
+        }
+    }
+
+    /// <summary>Counts process starts and keeps the last exit callback, so a test can play an ffmpeg drop.</summary>
+    private sealed class CountingRunner : IProcessRunner
+    {
+        public int Starts, Stops;
+        public Action? Exit;
+
+        public bool Start(string exePath, string arguments, Action onExit)
+        {
+            Interlocked.Increment(ref Starts);
+            Exit = onExit;
+            return true;
+        }
+
+        public void Stop() => Interlocked.Increment(ref Stops);
+    }
+
+    [Fact]
+    public async Task A_stop_during_the_restart_after_an_ffmpeg_drop_keeps_the_recorder_stopped()
+    {
+        using var dir = new TempDir();
+        var locator = new GatedLocator();
+        var runner = new CountingRunner();
+        var recorder = new RtspSegmentRecorder(Mac, "rtsp://cam/1", dir["rec"], locator, runner, 8, TimeSpan.Zero);
+        await recorder.StartAsync();
+
+        runner.Exit!();
+        Assert.True(await Net.WaitUntilAsync(() => locator.Calls == 2, TimeSpan.FromSeconds(5)));
+        await recorder.StopAsync();
+        locator.Gate.SetResult();
+
+        Assert.False(await Net.WaitUntilAsync(() => runner.Starts > 1, TimeSpan.FromSeconds(1)));
+    }
+
+    [Fact]
+    public async Task Two_concurrent_instant_replay_starts_for_one_camera_run_one_recorder()
+    {
+        using var dir = new TempDir();
+        var locator = new GatedLocator { Free = 0 };
+        var runner = new CountingRunner();
+        var replay = new InstantReplayCoordinator(dir["replay"], locator, () => runner);
+
+        var first = replay.StartAsync(Mac, "rtsp://cam/1");
+        var second = replay.StartAsync(Mac, "rtsp://cam/1");
+        locator.Gate.SetResult();
+        await Task.WhenAll(first, second);
+        await replay.StopAsync(Mac);
+
+        Assert.Equal(1, runner.Starts);
+    }
+
+    [Fact]
+    public async Task Two_concurrent_recording_starts_for_one_camera_leave_one_recorder_running()
+    {
+        using var dir = new TempDir();
+        var locator = new GatedLocator { Free = 0 };
+        var runner = new CountingRunner();
+        var coordinator = new CameraRecordingCoordinator(dir["rec"], locator, () => runner,
+            new RecordingStorageManager(null), new NasBackupWriter(), 1_000_000_000L, null!, TimeSpan.FromMinutes(2));
+
+        var first = coordinator.StartCameraAsync(Mac, "rtsp://cam/1");
+        var second = coordinator.StartCameraAsync(Mac, "rtsp://cam/1");
+        locator.Gate.SetResult();
+        await Task.WhenAll(first, second);
+        var running = runner.Starts - runner.Stops;
+        await coordinator.StopAllAsync();
+
+        Assert.Equal(1, running);
     }
 
     [Fact]
