@@ -183,7 +183,7 @@ public partial class MainShellWindow : Window
         }, _recordingCoordinator);
     }
 
-    // repeated: BuildSwitchConfigTab and BuildPonTab are built from MainShellWindow.2.xaml.cs, which
+    // repeated: BuildSwitchConfigTab and BuildPonTab are built from MainShellWindow.BellsAndTabBuilders.cs, which
     // constructs the tabs; these copies asked GetOrBuildTab for their own key, whose factory is
     // this very method, so they are left out.
     //
