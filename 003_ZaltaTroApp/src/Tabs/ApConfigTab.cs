@@ -78,7 +78,7 @@ public partial class ApConfigTab : System.Windows.Controls.UserControl
         }
 
         // The payload carries the types the load reads back (a JSON boolean, numbers, a numeric portal_id); it is
-        // built and pushed by PushPortalConfigAsync in ApConfigTab.9.xaml.cs.
+        // built and pushed by PushPortalConfigAsync in ApConfigTab.PortalRouteAndSaves.cs.
         await PushPortalConfigAsync(deviceId);
     }
 
@@ -289,7 +289,7 @@ public partial class ApConfigTab : System.Windows.Controls.UserControl
         }
 
         // Looks the device up, prefills its MAC and picks the MAC or device-id route (DetectDeviceRouteAsync in
-        // ApConfigTab.9.xaml.cs); each sub-tab then loads its own section.
+        // ApConfigTab.PortalRouteAndSaves.cs); each sub-tab then loads its own section.
         await RunBusyAsync(() => DetectDeviceRouteAsync(deviceId));
     }
 

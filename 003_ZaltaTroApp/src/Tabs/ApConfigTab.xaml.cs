@@ -20,7 +20,7 @@ namespace ZaltaTro.App.Tabs;
 public partial class ApConfigTab : UserControl, IDisposable
 {
     // The clients, _deviceCache, _siteContext, _locale, _openDiscoveryWindow and _uiPreferencesStore:
-    // single copy declared in ApConfigTab.2.xaml.cs beside the constructor that sets them.
+    // single copy declared in ApConfigTab.SetupSecurityServices.cs beside the constructor that sets them.
     /// <summary>
     /// Kept as a field so the same delegate can be detached from the site context on dispose.
     /// </summary>

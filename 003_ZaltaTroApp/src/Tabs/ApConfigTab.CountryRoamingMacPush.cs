@@ -102,7 +102,7 @@ public partial class ApConfigTab : UserControl, IDisposable
         }
 
         // The push, and the check of the device's reply (a driver without roaming support reports it there), is
-        // PushRoamingAsync in ApConfigTab.3.cs.
+        // PushRoamingAsync in ApConfigTab.RoamingMeshVpn.cs.
         await RunBusyAsync(() => PushRoamingAsync(deviceId));
     }
 

@@ -19,6 +19,6 @@ internal sealed record VpnEntryRow(string Oname, string Proto, string Server);
 
 public partial class ApConfigTab : UserControl, IDisposable
 {
-    // WifiSaveButton_Click: single copy built in ApConfigTab.2.cs (SaveWifiButton_Click, with the password checks
+    // WifiSaveButton_Click: single copy built in ApConfigTab.NetworkWireless.cs (SaveWifiButton_Click, with the password checks
     // and the device's reply).
 }

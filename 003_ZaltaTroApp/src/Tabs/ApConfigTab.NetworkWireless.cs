@@ -48,7 +48,7 @@ public partial class ApConfigTab : UserControl, IDisposable
         });
     }
 
-    // AddNatRuleButton_Click: single copy built in ApConfigTab.9.xaml.cs (port range checks, confirmation, and the
+    // AddNatRuleButton_Click: single copy built in ApConfigTab.PortalRouteAndSaves.cs (port range checks, confirmation, and the
     // rule sent as the JSON object IApConfigClient.CreateNatRuleAsync takes).
 
     private async void DeleteNatRuleButton_Click(object sender, RoutedEventArgs e)

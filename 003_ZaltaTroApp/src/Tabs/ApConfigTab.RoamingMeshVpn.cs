@@ -11,7 +11,7 @@ namespace ZaltaTro.App.Tabs
 {
     public partial class ApConfigTab : UserControl, IDisposable
     {
-        // PushWifiAdvancedAsync, PushWpsAsync: single copy built in ApConfigTab.2.cs (SaveWifiAdvButton_Click,
+        // PushWifiAdvancedAsync, PushWpsAsync: single copy built in ApConfigTab.NetworkWireless.cs (SaveWifiAdvButton_Click,
         // SaveWpsButton_Click, which also read the device's reply).
 
         private async Task PushRoamingAsync(int deviceId)

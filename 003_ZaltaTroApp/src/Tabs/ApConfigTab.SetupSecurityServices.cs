@@ -545,7 +545,7 @@ public partial class ApConfigTab : UserControl, IDisposable
         }
 
         // The push (flags as "1"/"0" strings, as LoadMeshButton_Click reads them back, plus the mesh password) is
-        // PushMeshAsync in ApConfigTab.3.cs.
+        // PushMeshAsync in ApConfigTab.RoamingMeshVpn.cs.
         await RunBusyAsync(() => PushMeshAsync(deviceId));
     }
 
@@ -624,7 +624,7 @@ public partial class ApConfigTab : UserControl, IDisposable
             return;
         }
 
-        // The entry list is read and shown by LoadVpnEntriesAsync in ApConfigTab.3.cs.
+        // The entry list is read and shown by LoadVpnEntriesAsync in ApConfigTab.RoamingMeshVpn.cs.
         await RunBusyAsync(() => LoadVpnEntriesAsync(deviceId));
     }
 
@@ -653,7 +653,7 @@ public partial class ApConfigTab : UserControl, IDisposable
         }
 
         // The entry (name, protocol, server and credentials from the form) is created by AddVpnEntryAsync in
-        // ApConfigTab.3.cs. The list is not reloaded afterwards, so the new entry appears after the next load.
+        // ApConfigTab.RoamingMeshVpn.cs. The list is not reloaded afterwards, so the new entry appears after the next load.
         await RunBusyAsync(() => AddVpnEntryAsync(deviceId));
     }
 }

@@ -26,6 +26,6 @@ public partial class ApConfigTab : UserControl, IDisposable
 
     // The constructor over LocaleProvider / TabNavigator / DeviceStatusClient, its fields, ClearFields and the
     // Wi-Fi / guest Wi-Fi pushes belong to another version of this tab that nothing builds: the shell builds the
-    // constructor in ApConfigTab.2.xaml.cs, and the Wi-Fi and guest Wi-Fi saves are built in ApConfigTab.2.cs
+    // constructor in ApConfigTab.SetupSecurityServices.cs, and the Wi-Fi and guest Wi-Fi saves are built in ApConfigTab.NetworkWireless.cs
     // (SaveWifiButton_Click, SaveGuestWifiButton_Click).
 }
