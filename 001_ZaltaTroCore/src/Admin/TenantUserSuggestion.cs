@@ -5,6 +5,6 @@ namespace ZaltaTro.Core.Admin;
 
 /// <summary>
 /// Autocomplete suggestion for a tenant user — just id + email.
-/// Spec §6.9 Device Sharing.
+/// Used by Device Sharing.
 /// </summary>
 public record TenantUserSuggestion(int Id, string Email);

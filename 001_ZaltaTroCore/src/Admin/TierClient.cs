@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace ZaltaTro.Core.Admin;
 
 /// <summary>
-/// HttpClient wrapper for the Permission Tier admin endpoints (ADR 006 D2). Each call goes
+/// HttpClient wrapper for the Permission Tier admin endpoints. Each call goes
 /// through <see cref="FenvoRixApiClient"/>.
 /// </summary>
 public class TierClient : ITierClient
@@ -19,7 +19,7 @@ public class TierClient : ITierClient
         _api = api;
     }
 
-    /// <summary>Return the list of permission tiers from /tiers (ADR 006 D2).</summary>
+    /// <summary>Return the list of permission tiers from /tiers.</summary>
     public async Task<IReadOnlyList<TierSummary>> ListTiersAsync()
     {
         var request = new HttpRequestMessage(HttpMethod.Get, "/api/tiers");
@@ -60,7 +60,7 @@ public class TierClient : ITierClient
         }
     }
 
-    /// <summary>Return the page-access catalogue from /tiers/pages (ADR 006 D3).</summary>
+    /// <summary>Return the page-access catalogue from /tiers/pages.</summary>
     public async Task<IReadOnlyList<string>> ListAvailablePagesAsync()
     {
         var request = new HttpRequestMessage(HttpMethod.Get, "/api/tiers/pages");
@@ -98,7 +98,7 @@ public class TierClient : ITierClient
         }
     }
 
-    /// <summary>Create a custom tier (ADR 006 D2).</summary>
+    /// <summary>Create a custom tier.</summary>
     public async Task<TierSummary> CreateTierAsync(TierWrite tier)
     {
         var payload = JsonSerializer.Serialize(new Dictionary<string, object?>
@@ -125,7 +125,7 @@ public class TierClient : ITierClient
         return ParseTier(JsonDocument.Parse(body).RootElement);
     }
 
-    /// <summary>Update a tier's name and permission definition (ADR 006 D2).</summary>
+    /// <summary>Update a tier's name and permission definition.</summary>
     public async Task<TierSummary> UpdateTierAsync(int tierId, TierWrite tier)
     {
         var payload = JsonSerializer.Serialize(new Dictionary<string, object?>
@@ -150,7 +150,7 @@ public class TierClient : ITierClient
         return ParseTier(JsonDocument.Parse(body).RootElement);
     }
 
-    /// <summary>Delete a custom tier (ADR 006 D2).</summary>
+    /// <summary>Delete a custom tier.</summary>
     public async Task DeleteTierAsync(int tierId)
     {
         // The body is read only on failure, because a successful delete returns nothing that is
@@ -207,7 +207,7 @@ public class TierClient : ITierClient
         };
     }
 
-    /// <summary>Parse backend permission tier JSON into <see cref="TierSummary"/> (ADR 006 D2).</summary>
+    /// <summary>Parse backend permission tier JSON into <see cref="TierSummary"/>.</summary>
     private static TierSummary ParseTier(JsonElement entry)
     {
         var pages = new List<string>();

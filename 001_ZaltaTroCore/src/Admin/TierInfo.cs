@@ -3,12 +3,12 @@ using System.Collections.Generic;
 namespace ZaltaTro.Core.Admin;
 
 /// <summary>
-/// A user's tier plus the page-access filter (ADR 006 D3) derived from it.
-/// Spec §6.9 (&quot;Page Access&quot;): the UI shows only the pages in
+/// A user's tier plus the page-access filter derived from it.
+/// Page Access: the UI shows only the pages in
 /// <see cref="Pages"/> to non-Admin users.
 /// <paramref name="DeviceControl"/> drives the per-device Control write-gate and
 /// device-row context-menu Control actions; <paramref name="CanShare"/> / <paramref name="CanAdmin"/> /
-/// <paramref name="IsSuperadmin"/> drive Device Sharing (spec §6.9).
+/// <paramref name="IsSuperadmin"/> drive Device Sharing.
 /// </summary>
 public record TierInfo(
     string Tier,

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace ZaltaTro.Core.Alerts;
 
-/// <summary>T17 — joins triage annotations and SLA state onto the live alert inbox. Annotation is
+/// <summary>Joins triage annotations and SLA state onto the live alert inbox. Annotation is
 /// purely additive: the total item count and every prior field pass through unchanged — nothing
 /// ranks, filters, or rescores.</summary>
 public static class AlertTriageApplier

@@ -1,6 +1,6 @@
 namespace ZaltaTro.Core.Alerts;
 
-/// <summary>T17/T23 — the <c>&lt;source&gt;:&lt;id&gt;</c> composite key that joins an alert to its
+/// <summary>The <c>&lt;source&gt;:&lt;id&gt;</c> composite key that joins an alert to its
 /// <see cref="AlertInboxItem"/> and to its triage annotation, so the inbox surface and the triage
 /// store agree on exactly one composition.</summary>
 public static class AlertTriageKey

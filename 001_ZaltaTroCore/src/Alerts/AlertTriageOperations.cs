@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace ZaltaTro.Core.Alerts;
 
-/// <summary>T23 — the pure transitions over the triage set: upsert-one and prune-stale.
+/// <summary>The pure transitions over the triage set: upsert-one and prune-stale.
 /// Time is always a parameter — nothing queries a real clock.</summary>
 public static class AlertTriageOperations
 {

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace ZaltaTro.Core.Alerts;
 
-/// <summary>T17 — the triage priority vocabulary: a small ordered set with a uniform lowercase
+/// <summary>The triage priority vocabulary: a small ordered set with a uniform lowercase
 /// wire form (<c>low</c> / <c>normal</c> / <c>high</c> / <c>urgent</c>), and a tolerant parse that
 /// falls back to <see cref="Normal"/> for anything unrecognised (a stale or hand-edited triage
 /// file must never break the inbox).</summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace ZaltaTro.Core.Alerts;
 
-/// <summary>T23 — the collection of per-alert triage annotations. Immutable; every mutation
+/// <summary>The collection of per-alert triage annotations. Immutable; every mutation
 /// returns a new set. Serialisable as-is (an object carrying an array of <see cref="AlertTriageEntry"/>).</summary>
 public record AlertTriageSet(IReadOnlyList<AlertTriageEntry> Entries)
 {

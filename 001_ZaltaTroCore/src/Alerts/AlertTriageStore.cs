@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace ZaltaTro.Core.Alerts;
 
-/// <summary>T17/T23 — reads and persists the <see cref="AlertTriageSet"/> as a small JSON file.
+/// <summary>Reads and persists the <see cref="AlertTriageSet"/> as a small JSON file.
 /// Writes are atomic and a corrupt file degrades to an empty set.</summary>
 public class AlertTriageStore
 {

@@ -3,7 +3,7 @@ using ZaltaTro.Core.Sites;
 namespace ZaltaTro.Core.Infra;
 
 /// <summary>
-/// Health evaluation of a <c>repertoire.nas</c> device (#289) — the NAS analogue of
+/// Health evaluation of a <c>repertoire.nas</c> device — the NAS analogue of
 /// <see cref="NodeHealth"/>: it does NOT trust <c>DeviceHealth.Health</c>
 /// (<c>NasDataService</c> hardcodes it to a generic "reachable" on every device), it evaluates
 /// the backend-native disk and volume states exactly as stored, never translated to an

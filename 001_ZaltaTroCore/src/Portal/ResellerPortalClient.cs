@@ -18,7 +18,7 @@ public record PortalBranding(
 /// <summary>
 /// Thrown by every ResellerPortalClient method when the response isn't a
 /// 2xx. The HTTP status code is preserved on a `StatusCode` property so
-/// callers (design 09 §18.3 / #139) can branch on specific failures
+/// callers can branch on specific failures
 /// (503 = no PAC mapping → portalDegraded; 401/403 → AuthRequired;
 /// other 4xx with a server `detail` → keep the server's message so sales
 /// reps see "your quote exceeds your reseller cap", not a generic toast).

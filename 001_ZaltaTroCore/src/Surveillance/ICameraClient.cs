@@ -39,7 +39,7 @@ public interface ICameraClient
     /// <summary>Reads a camera's persisted display rotation from the backend
     /// <c>XmDataStore</c> mirror — OSD/image/rotation live in XM's own
     /// protocol and have no NVR-repeatable GET, so the backend synced them in
-    /// the clone (XAI-STUDIO-OSD-ROTATION-FALLBACK). <paramref name="ch"/> is
+    /// the clone. <paramref name="ch"/> is
     /// the device's NVR channel for child cameras (multi-channel NVRs key
     /// <c>rotationType{ch}</c>); standalone cameras use ch 0.</summary>
     Task<VideoRotationState> GetVideoRotationAsync(int cameraId, int ch = 0);

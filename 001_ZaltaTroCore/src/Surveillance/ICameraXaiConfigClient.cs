@@ -3,8 +3,8 @@ namespace ZaltaTro.Core.Surveillance;
 /// <summary>
 /// Direct LAN client for a camera's XAI config CGIs (<c>overlay_attr</c> /
 /// <c>js_config</c> / <c>get_videomask</c> and their <c>set_</c> twins) - the
-/// production GET/SET channel, now exposed by the firmware upgraded on
-/// XAI-STUDIO-CGI-TRANSPORT (Task 82); the cloud clone re-read stays the
+/// production GET/SET channel, now exposed by upgraded firmware; the
+/// cloud clone re-read stays the
 /// fallback for a device still on pre-upgrade firmware. Studio addresses
 /// each camera directly at its LAN-local IP, no backend hop.
 /// </summary>

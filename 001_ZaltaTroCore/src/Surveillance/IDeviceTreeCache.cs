@@ -14,7 +14,6 @@ namespace ZaltaTro.Core.Surveillance;
 /// the standalone group too.
 /// Tokens never live here — that's what <see cref="Credentials.ITokenStore"/>
 /// is for; this clears with Credentials → Delete all stored credentials.
-/// (XAI-STUDIO-CAMERAS-NVR-CACHE)
 /// </summary>
 public interface IDeviceTreeCache
 {

@@ -4,8 +4,8 @@ public interface ILiveViewClient
 {
     /// <summary>
     /// Starts a live stream for <paramref name="deviceId"/>.
-    /// <paramref name="stream"/> selects which encode the viewer opens
-    /// (XAI-STUDIO-LIVESTREAM-MAIN-SUB-FALLBACK): <c>null</c> resolves to
+    /// <paramref name="stream"/> selects which encode the viewer opens:
+    /// <c>null</c> resolves to
     /// <see cref="LiveStreamKind.Sub"/> for children of a Verified NVR and
     /// <see cref="LiveStreamKind.Main"/> otherwise; explicit values are
     /// forwarded as <c>?stream=</c>, flowing into the FFmpeg RTSP input the

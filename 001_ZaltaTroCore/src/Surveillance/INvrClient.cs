@@ -83,8 +83,8 @@ public interface INvrClient
     /// Backend-orchestrated multi-segment merge-export (<c>POST
     /// .../recordings/merge-export</c>) — the server appends the given
     /// gap-separated archive segments into ONE
-    /// contiguous file via its streaming ffmpeg pipeline
-    /// (XAI-STUDIO-EXPORT-FULLEST-COVERAGE-COMPLETION), timestamps
+    /// contiguous file via its streaming ffmpeg pipeline,
+    /// timestamps
     /// rewritten by the trim filter so NO inter-segment wall time is
     /// fabricated. Lifecycle contract is
     /// <see cref="NvrMergeExportResult"/>'s; an archive segment whose
@@ -106,7 +106,7 @@ public interface INvrClient
     Task<NvrSyncChannelsResult> SyncChannelsAsync(int nvrId);
 
     /// <summary>
-    /// Channel-source adapter-severity surface (XAI-STUDIO-CHANNEL-SOURCE).
+    /// Channel-source adapter-severity surface.
     /// Circuit-aware at the adapter — every call throws
     /// <see cref="NvrCircuitOpenException"/> when the NVR's circuit is Open,
     /// so bulk orchestration (ChannelMapService) fails fast on a dead NVR

@@ -1,11 +1,11 @@
 namespace ZaltaTro.Core.Surveillance;
 
 /// <summary>
-/// Resolves which encode a live-view consumer opens
-/// (XAI-STUDIO-LIVESTREAM-MAIN-SUB-FALLBACK). Studio presentation decisions
+/// Resolves which encode a live-view consumer opens.
+/// Studio presentation decisions
 /// only — the wire/backend default for a request that omits the stream
 /// query param is <see cref="LiveStreamKind.Main"/> independently
-/// (service Task 16 contract).
+/// (the service's contract).
 /// </summary>
 public static class LiveStreamPolicy
 {

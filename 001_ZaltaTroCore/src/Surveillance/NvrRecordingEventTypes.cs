@@ -7,7 +7,7 @@ namespace ZaltaTro.Core.Surveillance;
 /// <c>@selectedEventType</c>) and the <c>RelationOfTypes</c> grouping
 /// mask, which are documented as the same bitmask family. One source so
 /// the two call sites cannot drift.
-/// (XAI-STUDIO-RECORDING-EVENT-TYPE — the search accepts ONE integer
+/// (The search accepts ONE integer
 /// bitmask per call; the Event Type filter is single-select, never a
 /// checkbox list.)
 /// </summary>

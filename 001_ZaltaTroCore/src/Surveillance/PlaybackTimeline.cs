@@ -16,7 +16,7 @@ public readonly record struct TimelineLayout(
 /// Pure layout for the playback detection timeline.
 ///
 /// <para>
-/// Kept behind Avalonia-free seams (ADR-0002) so the interval mapping and the seek arithmetic
+/// Kept behind Avalonia-free seams so the interval mapping and the seek arithmetic
 /// are unit-testable - including the offset == duration boundary that only a real clip exercises.
 /// See <see cref="RecordingTimelineLayout" /> for the recording LANE. The same discipline is applied
 /// to markers: a marker drawn in the wrong place teaches the operator a lie.

@@ -3,8 +3,8 @@ namespace ZaltaTro.Core.Surveillance;
 /// <summary>
 /// XmEye PTZ <c>action=start</c> direction tokens, per the vendor SDK
 /// debug handbook chapter 9.1 — including the single-token diagonals
-/// and the combined zoom/focus steps. One source for the PTZ pad (6.4)
-/// and keyboard-joystick (11.C3) dispatch — the client's per-token
+/// and the combined zoom/focus steps. One source for the PTZ pad
+/// and keyboard-joystick dispatch — the client's per-token
 /// validation (<c>NvrCgiPollClient.PtzValidActions</c>) stays independent
 /// as the transport's defensive layer.
 /// </summary>

@@ -27,7 +27,7 @@ public readonly record struct RecordingTimelineSegment(
 /// short to draw proportionally at a far-zoomed-out view.
 /// </summary>
 /// <remarks>
-/// Kept behind the same Avalonia-free seam (see ADR-0002) as the rest of the NVR core logic:
+/// Kept behind the same Avalonia-free seam as the rest of the NVR core logic:
 /// the mapping from wall-clock recording time onto x-pixels - including the minimum-width
 /// floor so short footage does not vanish at extreme zoom-out - belongs in code that can be
 /// unit-tested without launching the UI.

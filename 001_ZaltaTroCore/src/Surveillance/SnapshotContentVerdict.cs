@@ -1,8 +1,8 @@
 namespace ZaltaTro.Core.Surveillance;
 
 /// <summary>
-/// Outcome of inspecting one captured photo's actual content
-/// (XAI-STUDIO-SS-OPEN-INTELLIGENCE). Internal instrumentation only —
+/// Outcome of inspecting one captured photo's actual content.
+/// Internal instrumentation only —
 /// never shown in an operator-facing Studio surface; it exists so the
 /// triple-failure question (BLANK capture vs FAILED save vs UNVIEWABLE view)
 /// has a definitive answer from the pixels, not an engineer's estimate.

@@ -11,6 +11,6 @@ public enum SyncFollowerAction
     /// <summary>The follower is outside its file mid-span and must be re-aimed.</summary>
     Seek,
 
-    /// <summary>The master sits in no-file time past the follower's end; it is dropped, never parked (S3A Q3, Q7.3).</summary>
+    /// <summary>The master sits in no-file time past the follower's end; it is dropped, never parked.</summary>
     OutOfFile,
 }

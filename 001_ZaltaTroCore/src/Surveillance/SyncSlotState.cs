@@ -2,7 +2,7 @@ namespace ZaltaTro.Core.Surveillance;
 
 /// <summary>
 /// A synchronized slot's own data state, orthogonal to its playback state. Extracted pure so
-/// read failures, gaps, and genuine no-recordings keep three distinct operator messages (S3B Q2).
+/// read failures, gaps, and genuine no-recordings keep three distinct operator messages.
 /// </summary>
 public enum SyncSlotState
 {

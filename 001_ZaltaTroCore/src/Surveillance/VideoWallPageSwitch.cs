@@ -7,7 +7,7 @@ namespace ZaltaTro.Core.Surveillance;
 /// <summary>
 /// A fetch that has been issued but not yet settled. The page a result belongs
 /// to is part of its identity — a still on its way back from page 1 must never
-/// paint a tile on page 2 (D-111).
+/// paint a tile on page 2.
 /// </summary>
 public readonly record struct VideoWallFetchInFlight(int PageIndex, int CellIndex, DateTimeOffset StartedAt);
 
@@ -22,7 +22,7 @@ public static class VideoWallPageSwitch
     /// <summary>
     /// The fetches that do not belong to the current page, in deterministic
     /// order. The shell cancels these rather than letting them repaint a tile on
-    /// a page nobody is looking at (D-109).
+    /// a page nobody is looking at.
     /// </summary>
     public static IReadOnlyList<VideoWallFetchInFlight> StaleAfterPageFlip(
         IReadOnlyList<VideoWallFetchInFlight> inFlight,
@@ -41,7 +41,7 @@ public static class VideoWallPageSwitch
     /// <summary>
     /// Whether a fetch, once it settles, should be applied at all: only while
     /// its page is the one on screen, otherwise it would write a still for a
-    /// tile on a page nobody is looking at (D-111).
+    /// tile on a page nobody is looking at.
     /// </summary>
     public static bool ShouldApplyResult(VideoWallFetchInFlight fetch, int currentPageIndex) =>
         fetch.PageIndex == currentPageIndex;
@@ -60,7 +60,7 @@ public static class VideoWallPageSwitch
 
         // A zero budget would starve the wall of stills forever — every tile
         // goes stale, none ever refills — so it is refused as a mistake rather
-        // than obeyed as an intention (D-094).
+        // than obeyed as an intention.
         if (policy.MaxConcurrent < 1)
         {
             throw new ArgumentOutOfRangeException(nameof(policy), policy.MaxConcurrent,

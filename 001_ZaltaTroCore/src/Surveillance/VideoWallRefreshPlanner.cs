@@ -8,7 +8,7 @@ namespace ZaltaTro.Core.Surveillance;
 /// When and how concurrently the wall is allowed to fetch.
 ///
 /// Pure value so the budget can be pinned in Core and moved between platforms
-/// without behavior change (D-110).
+/// without behavior change.
 /// </summary>
 public readonly record struct VideoWallRefreshPolicy(
     TimeSpan Interval,
@@ -18,7 +18,7 @@ public readonly record struct VideoWallRefreshPolicy(
 
 /// <summary>
 /// Decisions that fall out of what each tile's fetcher last did — when its next
-/// still is due and which tiles may fetch now within the wall's budget (D-094).
+/// still is due and which tiles may fetch now within the wall's budget.
 ///
 /// Stateless on purpose: the caller owns when "now" is.
 ///
@@ -91,7 +91,7 @@ public static class VideoWallRefreshPlanner
     /// Which occupied tiles, most overdue first, may start a fetch this tick.
     ///
     /// Ordered by how far past due the tile is, with the cell index breaking
-    /// ties. Empty cells are never fetched (D-093).
+    /// ties. Empty cells are never fetched.
     /// </summary>
     public static IReadOnlyList<int> Plan<TChannel>(
         VideoWallState<TChannel> wall,
@@ -111,7 +111,7 @@ public static class VideoWallRefreshPlanner
 
         // A zero budget would starve the wall of stills forever — every tile
         // goes stale, none ever refills — so it is refused as a mistake rather
-        // than obeyed as an intention (D-094).
+        // than obeyed as an intention.
         if (policy.MaxConcurrent < 1)
         {
             throw new ArgumentOutOfRangeException(nameof(policy), policy.MaxConcurrent,

@@ -5,7 +5,7 @@ namespace ZaltaTro.Core.Surveillance;
 
 /// <summary>
 /// Builds the ffmpeg <c>-vf</c> drawtext fragment for a burned-in timestamp
-/// watermark (WOI-056). Pure and side-effect free so the escaping — the part that
+/// watermark. Pure and side-effect free so the escaping — the part that
 /// breaks silently — is proved without spawning ffmpeg.
 /// </summary>
 public static class WatermarkFilterBuilder

@@ -1,8 +1,8 @@
 namespace ZaltaTro.Core.Surveillance;
 
 /// <summary>
-/// Per-camera outcome of one WHEP SDP exchange
-/// (XAI-STUDIO-WEBRTC-TILE-BITMAPS Path A). Carried per tile on
+/// Per-camera outcome of one WHEP SDP exchange.
+/// Carried per tile on
 /// <see cref="WhepExchangeResult"/>: the render tier reports the outcome of
 /// EACH camera's POST - ICE-response correlation is per-connection, so a
 /// gateway that serves some cameras and not others is a normal steady state,

@@ -7,7 +7,7 @@ namespace ZaltaTro.Core.Sync;
 /// </summary>
 public sealed record DiscoverySyncGapItem(ScannedDeviceRef Device, DiscoverySyncGapReason Reason);
 
-/// <summary>Gap-analysis verdict for the Sync panel (ST-07).</summary>
+/// <summary>Gap-analysis verdict for the Sync panel.</summary>
 public record DiscoverySyncGapResult(
     bool HasIssue,
     int ScannedCount,

@@ -4,16 +4,16 @@ namespace ZaltaTro.Core.Vpn;
 
 /// <summary>
 /// Watches the resolved address set of a VPN hub endpoint hostname and triggers
-/// an in-process tunnel reconnect when it changes (website-dual-wan-vpn phase 6).
+/// an in-process tunnel reconnect when it changes.
 /// </summary>
 /// <remarks>
-/// Why this exists (phase 3's consolidated recommendation -- see
+/// Why this exists (see
 /// <c>SITE-SETUP-vpn.md</c>'s "Dual-WAN failover and multi-homed VPN endpoints"
 /// section): ZaltaTro's point-to-point WireGuard tunnel
 /// (<see cref="VpnManager"/>'s userspace WireGuardNT path) is pinned to exactly
 /// one concrete endpoint host for its entire lifetime. That is correct for a
 /// single public-IP hub, and it also works fine on a split-horizon hub (distinct
-/// DNS for the public and LAN hostnames, phase 2's B-strict hub-wg firewalld
+/// DNS for the public and LAN hostnames and a strict hub-wg firewalld
 /// zone): the hostname genuinely resolves to the same public address everywhere.
 /// It is the multi-homed-hub-behind-dual-WAN case that is unresolved -- if the
 /// hub has two public interfaces with two different IPs sharing the same DNS
@@ -25,10 +25,10 @@ namespace ZaltaTro.Core.Vpn;
 /// Reconnecting (tearing down and recreating the userspace adapter and
 /// re-resolving the endpoint from scratch -- see
 /// <see cref="VpnManager.ReconnectActiveTunnelAsync"/>) lets a fresh resolution
-/// pick up whatever is actually live now. This is phase 6's in-scope fix for
+/// pick up whatever is actually live now. This is the fix for
 /// that unresolved question, with no kernel/OS WireGuard dependency: the
 /// companion's userspace adapter persists across a reconnect (same LUID), so
-/// Phase 3's per-adapter firewall rule and idle-quiesce pause both keep working
+/// the per-adapter firewall rule and idle-quiesce pause both keep working
 /// unmodified.
 ///
 /// This monitor is purely a <i>detector</i> -- it knows nothing about
@@ -43,7 +43,7 @@ namespace ZaltaTro.Core.Vpn;
 /// plus a confusing log line on every poll).
 ///
 /// <para><b>What only field validation against a real multi-WAN hub can prove</b>
-/// (phase 6's explicit constraint -- see <c>SITE-SETUP-vpn.md</c>'s
+/// (see <c>SITE-SETUP-vpn.md</c>'s
 /// "Dual-WAN failover and multi-homed VPN endpoints" section): the common
 /// recommended deployment shape (one VPN FQDN -> UDM Pro WAN DDNS CNAME ->
 /// current public IP) resolves to exactly the same single A record before and
@@ -54,7 +54,7 @@ namespace ZaltaTro.Core.Vpn;
 /// or the companion's own endpoint-probe both read the same "Endpoint =
 /// host:port" line), so there's no fresher resolution to reconnect onto; the
 /// tunnel's own WireGuard roaming handshake -- the resync-hardened re-handshake
-/// the phase-change doc references as already firing after a resume-from-sleep --
+/// already known to fire after a resume-from-sleep --
 /// is what actually picks up the new public IP in that shape, entirely without
 /// any companion-side action (the exact same mechanism a plain <c>wg-quick</c>
 /// tunnel would use; nothing about "the client connects to a hostname" is
@@ -71,7 +71,7 @@ namespace ZaltaTro.Core.Vpn;
 public sealed class HubEndpointFailoverMonitor : IDisposable
 {
     /// <summary>
-    /// The default cadence the issue suggests (order of tens of seconds to a
+    /// The default cadence (order of tens of seconds to a
     /// couple of minutes): a real multi-WAN failover is rare (hours apart, not
     /// seconds), and each poll's work is one local system DNS cache lookup for an
     /// already-cached name, so being generous here costs essentially nothing in
@@ -175,7 +175,7 @@ public sealed class HubEndpointFailoverMonitor : IDisposable
     /// the tunnel itself can, so acting on a failed lookup would risk a spurious
     /// reconnect storm for no benefit (the currently established tunnel is
     /// already working fine in that case -- leaving the configured endpoint
-    /// untouched is the safer default, exactly as the phase-3/5 resolver-failure
+    /// untouched is the safer default, exactly as the resolver-failure
     /// preservation behavior does for the kill-switch).</para> </summary>
     public async Task<bool> CheckAndReconcileAsync(CancellationToken ct = default)
     {

@@ -11,7 +11,7 @@ namespace ZaltaTro.Core.Recording.Detection;
 /// once: each
 /// listing includes the newest, so each file is judged as closed only by a LATER listing once something newer exists (touch-once-per-file is what keeps a frame-pull failure on one file from
 /// re-firing every quarter second). Newly discovered files return in ORDINAL filename order, NOT timestamps: lexicographic filename order coincides with segment-start order for the one fixed
-/// Camera.SavePath layout this IP fleet records (REPO-AUDIT.md §6), so create order and segment-start order agree.
+/// Camera.SavePath layout this IP fleet records, so create order and segment-start order agree.
 /// </remarks>
 public class SegmentWatcher
 {
