@@ -15,7 +15,7 @@ public static class AlarmSpotterDecision
     private static readonly HashSet<string> SupportedTriggerTypes = new(StringComparer.OrdinalIgnoreCase) { "motion", "device_offline" };
 
     /// <summary>If `evt` is a supported rule trigger naming a device, returns that device's Id; otherwise null (including for supported rule triggers that don't reference a device).</summary>
-    public static int? ShouldPopupForDevice(DeviceEvent evt)
+    public static int? PopupDeviceId(DeviceEvent evt)
     {
         if (evt.EventType != "RuleTrigger")
         {

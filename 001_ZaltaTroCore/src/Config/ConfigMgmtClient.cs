@@ -37,16 +37,16 @@ public class ConfigMgmtClient : IConfigMgmtClient
 
         var httpRequest = new HttpRequestMessage(HttpMethod.Post, $"/api/config-mgmt/configs/{deviceId}/backup") { Content = content };
         var response = await _api.SendAsync(httpRequest);
-        var body2 = await response.Content.ReadAsStringAsync();
+        var responseBody = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
             var fallback = $"Failed to back up config for device {deviceId} ({(int)response.StatusCode})";
-            throw new ConfigMgmtException((int)response.StatusCode, ExtractDetailMessage(body2, fallback));
+            throw new ConfigMgmtException((int)response.StatusCode, ExtractDetailMessage(responseBody, fallback));
         }
 
         try
         {
-            var root = JsonDocument.Parse(body2).RootElement;
+            var root = JsonDocument.Parse(responseBody).RootElement;
             // The server can answer with a success status but still report an error in the body. A
             // string "error" field is turned into an exception, and "message" is preferred over
             // the error text when it is also a string.

@@ -91,14 +91,14 @@ public class NasClient : INasClient
             .ConfigureAwait(continueOnCapturedContext: false);
         // A missing or non-array "devices" field gives an empty list instead of failing the
         // discovery.
-        var array = ((!root.TryGetProperty("devices", out var property) || property.ValueKind != JsonValueKind.Array)
+        var devices = ((!root.TryGetProperty("devices", out var devicesElement) || devicesElement.ValueKind != JsonValueKind.Array)
             ? Array.Empty<NasDiscoveredNasDevice>()
-            : (from item in property.EnumerateArray()
+            : (from item in devicesElement.EnumerateArray()
                select ReadDiscoveredDevice(item)).ToArray());
         // When the server omits them, site_id falls back to the requested site and found falls
         // back to the number of parsed devices.
         return new NasDiscoveryResult(TryGetInt(root, "site_id") ?? siteId, ReadStringArray(root, "scanned_subnets"),
-            TryGetInt(root, "found") ?? array.Length, array, TryGetString(root, "note"));
+            TryGetInt(root, "found") ?? devices.Length, devices, TryGetString(root, "note"));
     }
 
     public async Task<IReadOnlyList<NasAlert>> GetAlertsAsync()
@@ -210,8 +210,8 @@ public class NasClient : INasClient
 
     private static NasDevice ReadDevice(JsonElement item)
     {
-        var array = item.TryGetProperty("volumes", out var property) && property.ValueKind == JsonValueKind.Array
-            ? (from volume in property.EnumerateArray()
+        var volumes = item.TryGetProperty("volumes", out var volumesElement) && volumesElement.ValueKind == JsonValueKind.Array
+            ? (from volume in volumesElement.EnumerateArray()
                 select new NasVolume(TryGetString(volume, "name") ?? string.Empty, TryGetString(volume, "status"),
                     TryGetDouble(volume, "used_pct"), TryGetDouble(volume, "total_bytes"), TryGetDouble(volume, "used_bytes"),
                     TryGetDouble(volume, "free_bytes"), TryGetString(volume, "raid_type"), TryGetString(volume, "raid_status"),
@@ -219,8 +219,8 @@ public class NasClient : INasClient
             : Array.Empty<NasVolume>();
         // A missing disks array yields null, unlike volumes, which yields an empty array. This
         // lets callers tell "not reported" apart from "no volumes".
-        var disks = (item.TryGetProperty("disks", out var property2) && property2.ValueKind == JsonValueKind.Array)
-            ? (from disk in property2.EnumerateArray()
+        var disks = (item.TryGetProperty("disks", out var disksElement) && disksElement.ValueKind == JsonValueKind.Array)
+            ? (from disk in disksElement.EnumerateArray()
                 select new NasDisk(TryGetInt(disk, "slot"), TryGetString(disk, "name"), TryGetString(disk, "status"),
                     TryGetString(disk, "smart_status"), TryGetDouble(disk, "temperature_c"), TryGetString(disk, "model"),
                     TryGetString(disk, "serial"), TryGetDouble(disk, "capacity_bytes"), TryGetString(disk, "capacity_label"),
@@ -232,7 +232,7 @@ public class NasClient : INasClient
             TryGetString(item, "ip") ?? string.Empty, TryGetString(item, "vendor") ?? "unknown", TryGetString(item, "model") ?? "unknown",
             TryGetString(item, "status") ?? "unknown", TryGetDouble(item, "cpu_usage"), TryGetDouble(item, "memory_usage"),
             TryGetInt(item, "disk_count"), TryGetString(item, "disk_health"), TryGetInt(item, "temperature"), TryGetInt(item, "uptime_hours"),
-            array, TryGetString(item, "poll_source"), disks, TryGetString(item, "serial_number"), TryGetString(item, "firmware_version"),
+            volumes, TryGetString(item, "poll_source"), disks, TryGetString(item, "serial_number"), TryGetString(item, "firmware_version"),
             TryGetDouble(item, "cpu_temperature_c"), TryGetString(item, "uptime_human"));
     }
 
@@ -278,8 +278,8 @@ public class NasClient : INasClient
         if (!item.TryGetProperty(property, out var value)) return null;
         // Numbers are accepted as JSON numbers or numeric strings. Fractional or out-of-range
         // values return null.
-        if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var value2)) return value2;
-        if (value.ValueKind == JsonValueKind.String && int.TryParse(value.GetString(), out value2)) return value2;
+        if (value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var parsed)) return parsed;
+        if (value.ValueKind == JsonValueKind.String && int.TryParse(value.GetString(), out parsed)) return parsed;
         return null;
     }
 
@@ -302,16 +302,16 @@ public class NasClient : INasClient
     private static long? TryGetLong(JsonElement item, string property)
     {
         if (!item.TryGetProperty(property, out var value)) return null;
-        if (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var value2)) return value2;
-        if (value.ValueKind == JsonValueKind.String && long.TryParse(value.GetString(), out value2)) return value2;
+        if (value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var parsed)) return parsed;
+        if (value.ValueKind == JsonValueKind.String && long.TryParse(value.GetString(), out parsed)) return parsed;
         return null;
     }
 
     private static double? TryGetDouble(JsonElement item, string property)
     {
         if (!item.TryGetProperty(property, out var value)) return null;
-        if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var value2)) return value2;
-        if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value2)) return value2;
+        if (value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var parsed)) return parsed;
+        if (value.ValueKind == JsonValueKind.String && double.TryParse(value.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out parsed)) return parsed;
         return null;
     }
 
@@ -325,8 +325,8 @@ public class NasClient : INasClient
             var root = document.RootElement;
             // "detail" is checked before "error". A JSON body whose root is not an object would
             // throw InvalidOperationException here, which this catch does not handle.
-            if (root.TryGetProperty("detail", out var property) && property.ValueKind == JsonValueKind.String) return property.GetString() ?? fallback;
-            if (root.TryGetProperty("error", out var property2) && property2.ValueKind == JsonValueKind.String) return property2.GetString() ?? fallback;
+            if (root.TryGetProperty("detail", out var detail) && detail.ValueKind == JsonValueKind.String) return detail.GetString() ?? fallback;
+            if (root.TryGetProperty("error", out var error) && error.ValueKind == JsonValueKind.String) return error.GetString() ?? fallback;
         }
         catch (JsonException)
         {

@@ -104,12 +104,12 @@ public class SiteTemplateClient : ISiteTemplateClient
         };
 
         var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-        var request2 = new HttpRequestMessage(HttpMethod.Post, "/api/site-templates")
+        var httpRequest = new HttpRequestMessage(HttpMethod.Post, "/api/site-templates")
         {
             Content = content,
         };
 
-        var response = await _api.SendAsync(request2);
+        var response = await _api.SendAsync(httpRequest);
         var body = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
@@ -137,12 +137,12 @@ public class SiteTemplateClient : ISiteTemplateClient
         if (request.ThumbnailUrl is not null) payload["thumbnail_url"] = request.ThumbnailUrl;
 
         var content = new StringContent(JsonSerializer.Serialize(payload), Encoding.UTF8, "application/json");
-        var request2 = new HttpRequestMessage(HttpMethod.Put, $"/api/site-templates/{templateId}")
+        var httpRequest = new HttpRequestMessage(HttpMethod.Put, $"/api/site-templates/{templateId}")
         {
             Content = content,
         };
 
-        var response = await _api.SendAsync(request2);
+        var response = await _api.SendAsync(httpRequest);
         var body = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {

@@ -51,10 +51,10 @@ public sealed class LiveViewClient : ILiveViewClient
         var hlsPath = root.TryGetProperty("hls_url", out var hlsEl) ? hlsEl.GetString() ?? string.Empty : string.Empty;
         var message = root.TryGetProperty("message", out var msgEl) ? msgEl.GetString() : null;
         // Optional stream fields; absent ones read as null / false.
-        var stream2 = ReadString(root, "stream");
+        var streamServed = ReadString(root, "stream");
         var streamRequested = ReadString(root, "stream_requested");
         var streamFallback = root.TryGetProperty("stream_fallback", out var fellBackEl) && fellBackEl.ValueKind == JsonValueKind.True;
-        return new LiveViewStartResult(success, deviceIdParsed, hlsPath, message, stream2, streamRequested, streamFallback);
+        return new LiveViewStartResult(success, deviceIdParsed, hlsPath, message, streamServed, streamRequested, streamFallback);
     }
 
     private static string? ReadString(JsonElement obj, string name) =>

@@ -74,7 +74,7 @@ public sealed class AlarmSpotterController : IDisposable
 
     private async Task HandleEventAsync(DeviceEvent evt)
     {
-        var deviceId = AlarmSpotterDecision.ShouldPopupForDevice(evt);
+        var deviceId = AlarmSpotterDecision.PopupDeviceId(evt);
         if (deviceId is null) return;
 
         // Resolve the device from the cached fleet. On a cache miss,

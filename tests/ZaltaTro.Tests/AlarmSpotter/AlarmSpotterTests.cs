@@ -16,7 +16,7 @@ public class AlarmSpotterTests
         var evt = EventsWebSocketClient.ParseEvent(raw);
 
         Assert.NotNull(evt);
-        Assert.Equal(deviceId, AlarmSpotterDecision.ShouldPopupForDevice(evt));
+        Assert.Equal(deviceId, AlarmSpotterDecision.PopupDeviceId(evt));
     }
 
     [Fact]
