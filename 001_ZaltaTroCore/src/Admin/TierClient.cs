@@ -312,8 +312,8 @@ public class TierClient : ITierClient
         // Non-integral or out-of-range numbers, and unparseable strings, give null.
         return prop.ValueKind switch
         {
-            JsonValueKind.String  => int.TryParse(prop.GetString(), out var s) ? s : (int?)null,
-            JsonValueKind.Number  => prop.TryGetInt32(out var n) ? n : (int?)null,
+            JsonValueKind.String  => int.TryParse(prop.GetString(), out var s) ? s : null,
+            JsonValueKind.Number  => prop.TryGetInt32(out var n) ? n : null,
             _                     => null
         };
     }

@@ -218,7 +218,7 @@ public class SwitchConfigClient : ISwitchConfigClient
             // format text, not an exception.
             var root = System.Text.Json.JsonDocument.Parse(body).RootElement;
             return new IpConfigResult(
-                Dhcp:       root.TryGetProperty("dhcp",    out var d) && (d.ValueKind == System.Text.Json.JsonValueKind.True || d.ValueKind == System.Text.Json.JsonValueKind.False) ? d.GetBoolean() : (bool?)null,
+                Dhcp:       root.TryGetProperty("dhcp",    out var d) && (d.ValueKind == System.Text.Json.JsonValueKind.True || d.ValueKind == System.Text.Json.JsonValueKind.False) ? d.GetBoolean() : null,
                 StaticIp:   root.TryGetProperty("staticIp",   out var s) && s.ValueKind == System.Text.Json.JsonValueKind.String ? s.GetString() : null,
                 StaticMask: root.TryGetProperty("staticMask", out var m) && m.ValueKind == System.Text.Json.JsonValueKind.String ? m.GetString() : null,
                 AdminGw:    root.TryGetProperty("adminGw",    out var g) && g.ValueKind == System.Text.Json.JsonValueKind.String ? g.GetString() : null,
@@ -343,8 +343,8 @@ public class SwitchConfigClient : ISwitchConfigClient
             // "12%", reads as null.
             var el = System.Text.Json.JsonDocument.Parse(body).RootElement;
             return new ResourcesResult(
-                Cpu: el.TryGetProperty("cpu", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.Number ? c.GetDouble() : (double?)null,
-                Mem: el.TryGetProperty("mem", out var m) && m.ValueKind == System.Text.Json.JsonValueKind.Number ? m.GetDouble() : (double?)null);
+                Cpu: el.TryGetProperty("cpu", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.Number ? c.GetDouble() : null,
+                Mem: el.TryGetProperty("mem", out var m) && m.ValueKind == System.Text.Json.JsonValueKind.Number ? m.GetDouble() : null);
         }
         catch (System.Text.Json.JsonException) { return new ResourcesResult(null, null); }
     }
@@ -609,9 +609,9 @@ public class SwitchConfigClient : ISwitchConfigClient
                 {
                     // Each field falls back to null on its own, so a row can carry a trust flag
                     // without a port number.
-                    int? port = item.TryGetProperty("port", out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number ? p.GetInt32() : (int?)null;
-                    bool? trust = item.TryGetProperty("trust", out var t) && (t.ValueKind == System.Text.Json.JsonValueKind.True || t.ValueKind == System.Text.Json.JsonValueKind.False) ? t.GetBoolean() : (bool?)null;
-                    int? rateLimit = item.TryGetProperty("rate_limit", out var r) && r.ValueKind == System.Text.Json.JsonValueKind.Number ? r.GetInt32() : (int?)null;
+                    int? port = item.TryGetProperty("port", out var p) && p.ValueKind == System.Text.Json.JsonValueKind.Number ? p.GetInt32() : null;
+                    bool? trust = item.TryGetProperty("trust", out var t) && (t.ValueKind == System.Text.Json.JsonValueKind.True || t.ValueKind == System.Text.Json.JsonValueKind.False) ? t.GetBoolean() : null;
+                    int? rateLimit = item.TryGetProperty("rate_limit", out var r) && r.ValueKind == System.Text.Json.JsonValueKind.Number ? r.GetInt32() : null;
                     rows.Add(new DhcpSnoopingPortEntry(port, trust, rateLimit));
                 }
             }
@@ -650,9 +650,9 @@ public class SwitchConfigClient : ISwitchConfigClient
         try
         {
             var root = System.Text.Json.JsonDocument.Parse(body).RootElement;
-            int? code = root.TryGetProperty("code", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.Number ? c.GetInt32() : (int?)null;
+            int? code = root.TryGetProperty("code", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.Number ? c.GetInt32() : null;
             // savedToFlash null means the reply did not say. It does not mean the save failed.
-            bool? savedToFlash = root.TryGetProperty("saved_to_flash", out var s) && (s.ValueKind == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : (bool?)null;
+            bool? savedToFlash = root.TryGetProperty("saved_to_flash", out var s) && (s.ValueKind == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : null;
             string? saveWarning = root.TryGetProperty("save_warning", out var w) && w.ValueKind == System.Text.Json.JsonValueKind.String ? w.GetString() : null;
             return new DhcpSnoopingUpdateResult(code, savedToFlash, saveWarning);
         }
@@ -706,8 +706,8 @@ public class SwitchConfigClient : ISwitchConfigClient
         try
         {
             var root = System.Text.Json.JsonDocument.Parse(respBody).RootElement;
-            int? code = root.TryGetProperty("code", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.Number ? c.GetInt32() : (int?)null;
-            bool? savedToFlash = root.TryGetProperty("saved_to_flash", out var s) && (s.ValueKind == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : (bool?)null;
+            int? code = root.TryGetProperty("code", out var c) && c.ValueKind == System.Text.Json.JsonValueKind.Number ? c.GetInt32() : null;
+            bool? savedToFlash = root.TryGetProperty("saved_to_flash", out var s) && (s.ValueKind == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : null;
             string? saveWarning = root.TryGetProperty("save_warning", out var w) && w.ValueKind == System.Text.Json.JsonValueKind.String ? w.GetString() : null;
             return new StormGlobalUpdateResult(code, savedToFlash, saveWarning);
         }
@@ -1147,14 +1147,14 @@ public class SwitchConfigClient : ISwitchConfigClient
             var el = System.Text.Json.JsonDocument.Parse(body).RootElement;
             return new PingResult(
                 Host:        el.TryGetProperty("host",        out var h)  && h.ValueKind  == System.Text.Json.JsonValueKind.String ? h.GetString()       : null,
-                Transmitted: el.TryGetProperty("transmitted", out var tx) && tx.ValueKind == System.Text.Json.JsonValueKind.Number ? tx.GetInt32()    : (int?)null,
-                Received:    el.TryGetProperty("received",    out var rx) && rx.ValueKind == System.Text.Json.JsonValueKind.Number ? rx.GetInt32()    : (int?)null,
-                LossPct:     el.TryGetProperty("loss_pct",    out var lp) && lp.ValueKind == System.Text.Json.JsonValueKind.Number ? lp.GetDouble()   : (double?)null,
-                RttMin:      el.TryGetProperty("rtt_min",     out var n)  && n.ValueKind  == System.Text.Json.JsonValueKind.Number ? n.GetDouble()    : (double?)null,
-                RttAvg:      el.TryGetProperty("rtt_avg",     out var a)  && a.ValueKind  == System.Text.Json.JsonValueKind.Number ? a.GetDouble()    : (double?)null,
-                RttMax:      el.TryGetProperty("rtt_max",     out var x)  && x.ValueKind  == System.Text.Json.JsonValueKind.Number ? x.GetDouble()    : (double?)null,
+                Transmitted: el.TryGetProperty("transmitted", out var tx) && tx.ValueKind == System.Text.Json.JsonValueKind.Number ? tx.GetInt32()    : null,
+                Received:    el.TryGetProperty("received",    out var rx) && rx.ValueKind == System.Text.Json.JsonValueKind.Number ? rx.GetInt32()    : null,
+                LossPct:     el.TryGetProperty("loss_pct",    out var lp) && lp.ValueKind == System.Text.Json.JsonValueKind.Number ? lp.GetDouble()   : null,
+                RttMin:      el.TryGetProperty("rtt_min",     out var n)  && n.ValueKind  == System.Text.Json.JsonValueKind.Number ? n.GetDouble()    : null,
+                RttAvg:      el.TryGetProperty("rtt_avg",     out var a)  && a.ValueKind  == System.Text.Json.JsonValueKind.Number ? a.GetDouble()    : null,
+                RttMax:      el.TryGetProperty("rtt_max",     out var x)  && x.ValueKind  == System.Text.Json.JsonValueKind.Number ? x.GetDouble()    : null,
                 Output:      el.TryGetProperty("output",      out var o)  && o.ValueKind  == System.Text.Json.JsonValueKind.String ? o.GetString()    : null,
-                Success:     el.TryGetProperty("success",     out var s)  && (s.ValueKind == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : (bool?)null);
+                Success:     el.TryGetProperty("success",     out var s)  && (s.ValueKind == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : null);
         }
         catch (System.Text.Json.JsonException)
         {
@@ -1291,7 +1291,7 @@ public class SwitchConfigClient : ISwitchConfigClient
             }
 
             return new SwitchDnsResolveResult(
-                Ok:         el.TryGetProperty("ok",        out var ok) && (ok.ValueKind  == System.Text.Json.JsonValueKind.True || ok.ValueKind  == System.Text.Json.JsonValueKind.False) ? ok.GetBoolean() : (bool?)null,
+                Ok:         el.TryGetProperty("ok",        out var ok) && (ok.ValueKind  == System.Text.Json.JsonValueKind.True || ok.ValueKind  == System.Text.Json.JsonValueKind.False) ? ok.GetBoolean() : null,
                 Hostname:   el.TryGetProperty("hostname",  out var h)  && h.ValueKind   == System.Text.Json.JsonValueKind.String ? h.GetString() : null,
                 Ips:        ips,
                 PrimaryIp:  el.TryGetProperty("primary_ip",out var p)  && p.ValueKind   == System.Text.Json.JsonValueKind.String ? p.GetString() : null,
@@ -1340,9 +1340,9 @@ public class SwitchConfigClient : ISwitchConfigClient
             // the manager's HTTP status, which was already checked above.
             var el = System.Text.Json.JsonDocument.Parse(body).RootElement;
             return new SwitchProxyTestResult(
-                Ok:         el.TryGetProperty("ok",          out var ok) && (ok.ValueKind == System.Text.Json.JsonValueKind.True || ok.ValueKind == System.Text.Json.JsonValueKind.False) ? ok.GetBoolean() : (bool?)null,
+                Ok:         el.TryGetProperty("ok",          out var ok) && (ok.ValueKind == System.Text.Json.JsonValueKind.True || ok.ValueKind == System.Text.Json.JsonValueKind.False) ? ok.GetBoolean() : null,
                 Target:     el.TryGetProperty("target",      out var t)  && t.ValueKind  == System.Text.Json.JsonValueKind.String ? t.GetString()  : null,
-                StatusCode: el.TryGetProperty("status_code", out var sc) && sc.ValueKind == System.Text.Json.JsonValueKind.Number ? sc.GetInt32()  : (int?)null,
+                StatusCode: el.TryGetProperty("status_code", out var sc) && sc.ValueKind == System.Text.Json.JsonValueKind.Number ? sc.GetInt32()  : null,
                 Proxy:      el.TryGetProperty("proxy",       out var p)  && p.ValueKind  == System.Text.Json.JsonValueKind.String ? p.GetString()  : null,
                 DeviceIp:   el.TryGetProperty("device_ip",   out var di) && di.ValueKind == System.Text.Json.JsonValueKind.String ? di.GetString() : null,
                 Message:    el.TryGetProperty("message",     out var m)  && m.ValueKind  == System.Text.Json.JsonValueKind.String ? m.GetString()  : null);
@@ -1373,8 +1373,8 @@ public class SwitchConfigClient : ISwitchConfigClient
             // SavedToFlash is null unless the reply holds a real boolean. A string "true" reads as
             // unknown.
             return new SaveConfigResult(
-                SavedToFlash: el.TryGetProperty("saved_to_flash", out var s) && (s.ValueKind == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : (bool?)null,
-                Detail:       el.TryGetProperty("detail",        out var d) ? d.Clone() : (System.Text.Json.JsonElement?)null,
+                SavedToFlash: el.TryGetProperty("saved_to_flash", out var s) && (s.ValueKind == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : null,
+                Detail:       el.TryGetProperty("detail",        out var d) ? d.Clone() : null,
                 SaveNote:     el.TryGetProperty("save_note",     out var n) && n.ValueKind == System.Text.Json.JsonValueKind.String ? n.GetString() : null);
         }
         catch (System.Text.Json.JsonException)
@@ -1393,15 +1393,15 @@ public class SwitchConfigClient : ISwitchConfigClient
             // off.
             var el = System.Text.Json.JsonDocument.Parse(body).RootElement;
             return new SyslogResult(
-                LogState:     el.TryGetProperty("logState",     out var ls)  && (ls.ValueKind  == System.Text.Json.JsonValueKind.True || ls.ValueKind  == System.Text.Json.JsonValueKind.False) ? ls.GetBoolean()  : (bool?)null,
-                AggState:     el.TryGetProperty("aggState",     out var as_) && (as_.ValueKind == System.Text.Json.JsonValueKind.True || as_.ValueKind == System.Text.Json.JsonValueKind.False) ? as_.GetBoolean() : (bool?)null,
-                AggAgingTime: el.TryGetProperty("aggAgingTime", out var at)  && at.ValueKind   == System.Text.Json.JsonValueKind.Number ? at.GetInt32()             : (int?)null,
-                ConsoleState: el.TryGetProperty("consoleState", out var cs)  && (cs.ValueKind  == System.Text.Json.JsonValueKind.True || cs.ValueKind  == System.Text.Json.JsonValueKind.False) ? cs.GetBoolean()  : (bool?)null,
-                RamState:     el.TryGetProperty("ramState",     out var rs)  && (rs.ValueKind  == System.Text.Json.JsonValueKind.True || rs.ValueKind  == System.Text.Json.JsonValueKind.False) ? rs.GetBoolean()  : (bool?)null,
-                FileState:    el.TryGetProperty("fileState",    out var fs)  && (fs.ValueKind  == System.Text.Json.JsonValueKind.True || fs.ValueKind  == System.Text.Json.JsonValueKind.False) ? fs.GetBoolean()  : (bool?)null,
-                ConsoleSev:   el.TryGetProperty("console_sev",  out var cv)  && cv.ValueKind   == System.Text.Json.JsonValueKind.Number ? cv.GetInt32()             : (int?)null,
-                RamSev:       el.TryGetProperty("ram_sev",      out var rv)  && rv.ValueKind   == System.Text.Json.JsonValueKind.Number ? rv.GetInt32()             : (int?)null,
-                FileSev:      el.TryGetProperty("file_sev",     out var fv)  && fv.ValueKind   == System.Text.Json.JsonValueKind.Number ? fv.GetInt32()             : (int?)null,
+                LogState:     el.TryGetProperty("logState",     out var ls)  && (ls.ValueKind  == System.Text.Json.JsonValueKind.True || ls.ValueKind  == System.Text.Json.JsonValueKind.False) ? ls.GetBoolean()  : null,
+                AggState:     el.TryGetProperty("aggState",     out var as_) && (as_.ValueKind == System.Text.Json.JsonValueKind.True || as_.ValueKind == System.Text.Json.JsonValueKind.False) ? as_.GetBoolean() : null,
+                AggAgingTime: el.TryGetProperty("aggAgingTime", out var at)  && at.ValueKind   == System.Text.Json.JsonValueKind.Number ? at.GetInt32()             : null,
+                ConsoleState: el.TryGetProperty("consoleState", out var cs)  && (cs.ValueKind  == System.Text.Json.JsonValueKind.True || cs.ValueKind  == System.Text.Json.JsonValueKind.False) ? cs.GetBoolean()  : null,
+                RamState:     el.TryGetProperty("ramState",     out var rs)  && (rs.ValueKind  == System.Text.Json.JsonValueKind.True || rs.ValueKind  == System.Text.Json.JsonValueKind.False) ? rs.GetBoolean()  : null,
+                FileState:    el.TryGetProperty("fileState",    out var fs)  && (fs.ValueKind  == System.Text.Json.JsonValueKind.True || fs.ValueKind  == System.Text.Json.JsonValueKind.False) ? fs.GetBoolean()  : null,
+                ConsoleSev:   el.TryGetProperty("console_sev",  out var cv)  && cv.ValueKind   == System.Text.Json.JsonValueKind.Number ? cv.GetInt32()             : null,
+                RamSev:       el.TryGetProperty("ram_sev",      out var rv)  && rv.ValueKind   == System.Text.Json.JsonValueKind.Number ? rv.GetInt32()             : null,
+                FileSev:      el.TryGetProperty("file_sev",     out var fv)  && fv.ValueKind   == System.Text.Json.JsonValueKind.Number ? fv.GetInt32()             : null,
                 Status:       el.TryGetProperty("status",       out var ss)  && ss.ValueKind   == System.Text.Json.JsonValueKind.String ? ss.GetString()            : null,
                 MsgType:      el.TryGetProperty("msgType",      out var m)   && m.ValueKind    == System.Text.Json.JsonValueKind.String ? m.GetString()             : null,
                 Msg:          el.TryGetProperty("msg",          out var msg) && msg.ValueKind  == System.Text.Json.JsonValueKind.String ? msg.GetString()           : null);
@@ -1415,7 +1415,7 @@ public class SwitchConfigClient : ISwitchConfigClient
         {
             var el = System.Text.Json.JsonDocument.Parse(body).RootElement;
             return new DnsResult(
-                State:    el.TryGetProperty("state",    out var s) && s.ValueKind   == System.Text.Json.JsonValueKind.Number ? s.GetInt32()  : (int?)null,
+                State:    el.TryGetProperty("state",    out var s) && s.ValueKind   == System.Text.Json.JsonValueKind.Number ? s.GetInt32()  : null,
                 Hostname: el.TryGetProperty("hostname", out var h) && h.ValueKind   == System.Text.Json.JsonValueKind.String ? h.GetString() : null,
                 Status:   el.TryGetProperty("status",   out var st) && st.ValueKind == System.Text.Json.JsonValueKind.String ? st.GetString(): null,
                 MsgType:  el.TryGetProperty("msgType",  out var m)  && m.ValueKind  == System.Text.Json.JsonValueKind.String ? m.GetString()  : null,
@@ -1429,12 +1429,12 @@ public class SwitchConfigClient : ISwitchConfigClient
         // The global element may be the default JsonElement (kind Undefined) when the body has no
         // "global" key. The Object check comes before each TryGetProperty so that case yields all
         // nulls instead of throwing.
-        bool? enable = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("enable", out var e) && (e.ValueKind == System.Text.Json.JsonValueKind.True || e.ValueKind == System.Text.Json.JsonValueKind.False) ? e.GetBoolean() : (bool?)null;
+        bool? enable = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("enable", out var e) && (e.ValueKind == System.Text.Json.JsonValueKind.True || e.ValueKind == System.Text.Json.JsonValueKind.False) ? e.GetBoolean() : null;
         string? mode      = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("mode",       out var m) && m.ValueKind   == System.Text.Json.JsonValueKind.String ? m.GetString()  : null;
-        int? pri          = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("pri",        out var p) && p.ValueKind   == System.Text.Json.JsonValueKind.Number ? p.GetInt32()         : (int?)null;
-        int? helloTime    = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("helloTime",  out var h) && h.ValueKind   == System.Text.Json.JsonValueKind.Number ? h.GetInt32()         : (int?)null;
-        int? age          = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("age",        out var a) && a.ValueKind   == System.Text.Json.JsonValueKind.Number ? a.GetInt32()         : (int?)null;
-        int? fwdDelay     = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("fwdDelay",   out var f) && f.ValueKind   == System.Text.Json.JsonValueKind.Number ? f.GetInt32()         : (int?)null;
+        int? pri          = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("pri",        out var p) && p.ValueKind   == System.Text.Json.JsonValueKind.Number ? p.GetInt32()         : null;
+        int? helloTime    = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("helloTime",  out var h) && h.ValueKind   == System.Text.Json.JsonValueKind.Number ? h.GetInt32()         : null;
+        int? age          = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("age",        out var a) && a.ValueKind   == System.Text.Json.JsonValueKind.Number ? a.GetInt32()         : null;
+        int? fwdDelay     = g.ValueKind == System.Text.Json.JsonValueKind.Object && g.TryGetProperty("fwdDelay",   out var f) && f.ValueKind   == System.Text.Json.JsonValueKind.Number ? f.GetInt32()         : null;
         return new StpGlobalResult(enable, mode, pri, helloTime, age, fwdDelay);
     }
 
@@ -1442,32 +1442,32 @@ public class SwitchConfigClient : ISwitchConfigClient
     {
         // p2pAdminLink is read as a number and adminEdge as a boolean. Sending the wrong kind
         // gives null, not an error.
-        int? port            = p.TryGetProperty("port",            out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32() : (int?)null;
-        bool? adminEdge      = p.TryGetProperty("adminEdge",       out var ae) && (ae.ValueKind == System.Text.Json.JsonValueKind.True || ae.ValueKind == System.Text.Json.JsonValueKind.False) ? ae.GetBoolean() : (bool?)null;
-        int? p2pAdminLink    = p.TryGetProperty("p2pAdminLink",    out var pa) && pa.ValueKind == System.Text.Json.JsonValueKind.Number ? pa.GetInt32() : (int?)null;
+        int? port            = p.TryGetProperty("port",            out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32() : null;
+        bool? adminEdge      = p.TryGetProperty("adminEdge",       out var ae) && (ae.ValueKind == System.Text.Json.JsonValueKind.True || ae.ValueKind == System.Text.Json.JsonValueKind.False) ? ae.GetBoolean() : null;
+        int? p2pAdminLink    = p.TryGetProperty("p2pAdminLink",    out var pa) && pa.ValueKind == System.Text.Json.JsonValueKind.Number ? pa.GetInt32() : null;
         return new StpPortResult(port, adminEdge, p2pAdminLink);
     }
 
     private static QosPortResult ParseQosPort(System.Text.Json.JsonElement p)
     {
-        int? port        = p.TryGetProperty("port",       out var pt)  && pt.ValueKind  == System.Text.Json.JsonValueKind.Number ? pt.GetInt32() : (int?)null;
-        int? cos         = p.TryGetProperty("cos",        out var c)   && c.ValueKind   == System.Text.Json.JsonValueKind.Number ? c.GetInt32()  : (int?)null;
+        int? port        = p.TryGetProperty("port",       out var pt)  && pt.ValueKind  == System.Text.Json.JsonValueKind.Number ? pt.GetInt32() : null;
+        int? cos         = p.TryGetProperty("cos",        out var c)   && c.ValueKind   == System.Text.Json.JsonValueKind.Number ? c.GetInt32()  : null;
         // state, remarkCos and remarkDscp must be real booleans. A 0 or 1 reads as null.
-        bool? state      = p.TryGetProperty("state",      out var s)   && (s.ValueKind  == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : (bool?)null;
-        bool? remarkCos  = p.TryGetProperty("remarkCos",  out var rc)  && (rc.ValueKind == System.Text.Json.JsonValueKind.True || rc.ValueKind == System.Text.Json.JsonValueKind.False) ? rc.GetBoolean(): (bool?)null;
-        bool? remarkDscp = p.TryGetProperty("remarkDscp", out var rd)  && (rd.ValueKind == System.Text.Json.JsonValueKind.True || rd.ValueKind == System.Text.Json.JsonValueKind.False) ? rd.GetBoolean(): (bool?)null;
+        bool? state      = p.TryGetProperty("state",      out var s)   && (s.ValueKind  == System.Text.Json.JsonValueKind.True || s.ValueKind == System.Text.Json.JsonValueKind.False) ? s.GetBoolean() : null;
+        bool? remarkCos  = p.TryGetProperty("remarkCos",  out var rc)  && (rc.ValueKind == System.Text.Json.JsonValueKind.True || rc.ValueKind == System.Text.Json.JsonValueKind.False) ? rc.GetBoolean(): null;
+        bool? remarkDscp = p.TryGetProperty("remarkDscp", out var rd)  && (rd.ValueKind == System.Text.Json.JsonValueKind.True || rd.ValueKind == System.Text.Json.JsonValueKind.False) ? rd.GetBoolean(): null;
         return new QosPortResult(port, cos, state, remarkCos, remarkDscp);
     }
 
     private static QosRateResult ParseQosRate(System.Text.Json.JsonElement r)
     {
-        int? port        = r.TryGetProperty("port",          out var pt)  && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32()  : (int?)null;
+        int? port        = r.TryGetProperty("port",          out var pt)  && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32()  : null;
         // Each rate and enable flag is read on its own, so a port can report a rate with no enable
         // flag.
-        bool? ingressOn  = r.TryGetProperty("ingressEnable", out var ie)  && (ie.ValueKind == System.Text.Json.JsonValueKind.True || ie.ValueKind == System.Text.Json.JsonValueKind.False) ? ie.GetBoolean() : (bool?)null;
-        int? ingressRate = r.TryGetProperty("ingressRate",   out var ir)  && ir.ValueKind == System.Text.Json.JsonValueKind.Number ? ir.GetInt32()  : (int?)null;
-        bool? egressOn   = r.TryGetProperty("egressEnable",  out var ee)  && (ee.ValueKind == System.Text.Json.JsonValueKind.True || ee.ValueKind == System.Text.Json.JsonValueKind.False) ? ee.GetBoolean() : (bool?)null;
-        int? egressRate  = r.TryGetProperty("egressRate",    out var er)  && er.ValueKind == System.Text.Json.JsonValueKind.Number ? er.GetInt32()  : (int?)null;
+        bool? ingressOn  = r.TryGetProperty("ingressEnable", out var ie)  && (ie.ValueKind == System.Text.Json.JsonValueKind.True || ie.ValueKind == System.Text.Json.JsonValueKind.False) ? ie.GetBoolean() : null;
+        int? ingressRate = r.TryGetProperty("ingressRate",   out var ir)  && ir.ValueKind == System.Text.Json.JsonValueKind.Number ? ir.GetInt32()  : null;
+        bool? egressOn   = r.TryGetProperty("egressEnable",  out var ee)  && (ee.ValueKind == System.Text.Json.JsonValueKind.True || ee.ValueKind == System.Text.Json.JsonValueKind.False) ? ee.GetBoolean() : null;
+        int? egressRate  = r.TryGetProperty("egressRate",    out var er)  && er.ValueKind == System.Text.Json.JsonValueKind.Number ? er.GetInt32()  : null;
         return new QosRateResult(port, ingressOn, ingressRate, egressOn, egressRate);
     }
 
@@ -1490,15 +1490,15 @@ public class SwitchConfigClient : ISwitchConfigClient
                         ChassisId:  item.TryGetProperty("chassisId",  out var ci) && ci.ValueKind == System.Text.Json.JsonValueKind.String ? ci.GetString() : null,
                         PortId:     item.TryGetProperty("portId",     out var pi) ? pi.ToString() : null,
                         SysName:    item.TryGetProperty("sysName",    out var sn) && sn.ValueKind == System.Text.Json.JsonValueKind.String ? sn.GetString() : null,
-                        Ttl:        item.TryGetProperty("ttl",        out var tt) && tt.ValueKind == System.Text.Json.JsonValueKind.Number ? tt.GetInt32() : (int?)null));
+                        Ttl:        item.TryGetProperty("ttl",        out var tt) && tt.ValueKind == System.Text.Json.JsonValueKind.Number ? tt.GetInt32() : null));
 
             // TryGetProperty throws on a non-object element, so the ValueKind check has to come
             // first. Without it, a non-object root used as the fallback would throw instead of
             // yielding nulls.
             return new LldpResult(
-                LldpStatus: propEl.ValueKind == System.Text.Json.JsonValueKind.Object && propEl.TryGetProperty("lldpStatus", out var ls) && (ls.ValueKind == System.Text.Json.JsonValueKind.True || ls.ValueKind == System.Text.Json.JsonValueKind.False) ? ls.GetBoolean() : (bool?)null,
-                TlvAdvIntv: propEl.ValueKind == System.Text.Json.JsonValueKind.Object && propEl.TryGetProperty("tlvAdvIntv", out var ti) && ti.ValueKind == System.Text.Json.JsonValueKind.Number ? ti.GetInt32()            : (int?)null,
-                HoldMulti:  propEl.ValueKind == System.Text.Json.JsonValueKind.Object && propEl.TryGetProperty("holdMulti",  out var hm) && hm.ValueKind == System.Text.Json.JsonValueKind.Number ? hm.GetInt32()            : (int?)null,
+                LldpStatus: propEl.ValueKind == System.Text.Json.JsonValueKind.Object && propEl.TryGetProperty("lldpStatus", out var ls) && (ls.ValueKind == System.Text.Json.JsonValueKind.True || ls.ValueKind == System.Text.Json.JsonValueKind.False) ? ls.GetBoolean() : null,
+                TlvAdvIntv: propEl.ValueKind == System.Text.Json.JsonValueKind.Object && propEl.TryGetProperty("tlvAdvIntv", out var ti) && ti.ValueKind == System.Text.Json.JsonValueKind.Number ? ti.GetInt32()            : null,
+                HoldMulti:  propEl.ValueKind == System.Text.Json.JsonValueKind.Object && propEl.TryGetProperty("holdMulti",  out var hm) && hm.ValueKind == System.Text.Json.JsonValueKind.Number ? hm.GetInt32()            : null,
                 Neighbors:  nbrs);
         }
         catch (System.Text.Json.JsonException)
@@ -1510,14 +1510,14 @@ public class SwitchConfigClient : ISwitchConfigClient
     private static StormPortResult ParseStormPort(System.Text.Json.JsonElement p)
     {
         // Thresholds and enable flags are read on their own. A missing flag gives null, not false.
-        int? port       = p.TryGetProperty("port",       out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32()  : (int?)null;
-        bool? bcEnable  = p.TryGetProperty("bcEnable",   out var be) && (be.ValueKind == System.Text.Json.JsonValueKind.True || be.ValueKind == System.Text.Json.JsonValueKind.False) ? be.GetBoolean() : (bool?)null;
-        int? broadcast  = p.TryGetProperty("broadcast",  out var b)  && b.ValueKind == System.Text.Json.JsonValueKind.Number ? b.GetInt32()         : (int?)null;
-        bool? umcEnable = p.TryGetProperty("umcEnable",  out var ue) && (ue.ValueKind == System.Text.Json.JsonValueKind.True || ue.ValueKind == System.Text.Json.JsonValueKind.False) ? ue.GetBoolean() : (bool?)null;
-        int? unknownMC  = p.TryGetProperty("unknownMC",  out var u)  && u.ValueKind == System.Text.Json.JsonValueKind.Number ? u.GetInt32()         : (int?)null;
-        bool? uncEnable = p.TryGetProperty("uncEnable",  out var ue2) && (ue2.ValueKind == System.Text.Json.JsonValueKind.True || ue2.ValueKind == System.Text.Json.JsonValueKind.False) ? ue2.GetBoolean() : (bool?)null;
-        int? unknownUC  = p.TryGetProperty("unknownUC",  out var u2) && u2.ValueKind == System.Text.Json.JsonValueKind.Number ? u2.GetInt32()        : (int?)null;
-        int? action     = p.TryGetProperty("action",     out var a)  && a.ValueKind == System.Text.Json.JsonValueKind.Number ? a.GetInt32()         : (int?)null;
+        int? port       = p.TryGetProperty("port",       out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32()  : null;
+        bool? bcEnable  = p.TryGetProperty("bcEnable",   out var be) && (be.ValueKind == System.Text.Json.JsonValueKind.True || be.ValueKind == System.Text.Json.JsonValueKind.False) ? be.GetBoolean() : null;
+        int? broadcast  = p.TryGetProperty("broadcast",  out var b)  && b.ValueKind == System.Text.Json.JsonValueKind.Number ? b.GetInt32()         : null;
+        bool? umcEnable = p.TryGetProperty("umcEnable",  out var ue) && (ue.ValueKind == System.Text.Json.JsonValueKind.True || ue.ValueKind == System.Text.Json.JsonValueKind.False) ? ue.GetBoolean() : null;
+        int? unknownMC  = p.TryGetProperty("unknownMC",  out var u)  && u.ValueKind == System.Text.Json.JsonValueKind.Number ? u.GetInt32()         : null;
+        bool? uncEnable = p.TryGetProperty("uncEnable",  out var ue2) && (ue2.ValueKind == System.Text.Json.JsonValueKind.True || ue2.ValueKind == System.Text.Json.JsonValueKind.False) ? ue2.GetBoolean() : null;
+        int? unknownUC  = p.TryGetProperty("unknownUC",  out var u2) && u2.ValueKind == System.Text.Json.JsonValueKind.Number ? u2.GetInt32()        : null;
+        int? action     = p.TryGetProperty("action",     out var a)  && a.ValueKind == System.Text.Json.JsonValueKind.Number ? a.GetInt32()         : null;
         return new StormPortResult(port, bcEnable, broadcast, umcEnable, unknownMC, uncEnable, unknownUC, action);
     }
 
@@ -1525,10 +1525,10 @@ public class SwitchConfigClient : ISwitchConfigClient
     {
         // Only port, descp and the two status flags are type-checked. The rest go through ToString
         // below.
-        int? port = p.TryGetProperty("port", out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32() : (int?)null;
+        int? port = p.TryGetProperty("port", out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32() : null;
         string? descp = p.TryGetProperty("descp", out var dp) && dp.ValueKind == System.Text.Json.JsonValueKind.String ? dp.GetString() : null;
-        bool? adminStatus = p.TryGetProperty("adminStatus", out var ad) && (ad.ValueKind == System.Text.Json.JsonValueKind.True || ad.ValueKind == System.Text.Json.JsonValueKind.False) ? ad.GetBoolean() : (bool?)null;
-        bool? operStatus = p.TryGetProperty("operStatus", out var os) && (os.ValueKind == System.Text.Json.JsonValueKind.True || os.ValueKind == System.Text.Json.JsonValueKind.False) ? os.GetBoolean() : (bool?)null;
+        bool? adminStatus = p.TryGetProperty("adminStatus", out var ad) && (ad.ValueKind == System.Text.Json.JsonValueKind.True || ad.ValueKind == System.Text.Json.JsonValueKind.False) ? ad.GetBoolean() : null;
+        bool? operStatus = p.TryGetProperty("operStatus", out var os) && (os.ValueKind == System.Text.Json.JsonValueKind.True || os.ValueKind == System.Text.Json.JsonValueKind.False) ? os.GetBoolean() : null;
         return new PortResult(
             Port: port, Descp: descp, AdminStatus: adminStatus, OperStatus: operStatus,
             AdminSpeed:   p.TryGetProperty("adminSpeed",   out var asp) ? asp.ToString() : null,
@@ -1541,12 +1541,12 @@ public class SwitchConfigClient : ISwitchConfigClient
 
     private static PoePortResult ParsePoePort(System.Text.Json.JsonElement p)
     {
-        int? port = p.TryGetProperty("port", out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32() : (int?)null;
-        bool? portEnable = p.TryGetProperty("portEnable", out var pe) && (pe.ValueKind == System.Text.Json.JsonValueKind.True || pe.ValueKind == System.Text.Json.JsonValueKind.False) ? pe.GetBoolean() : (bool?)null;
+        int? port = p.TryGetProperty("port", out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32() : null;
+        bool? portEnable = p.TryGetProperty("portEnable", out var pe) && (pe.ValueKind == System.Text.Json.JsonValueKind.True || pe.ValueKind == System.Text.Json.JsonValueKind.False) ? pe.GetBoolean() : null;
         // portType is read only as a string. A numeric type gives null.
         string? portType = p.TryGetProperty("portType", out var pyt) && pyt.ValueKind == System.Text.Json.JsonValueKind.String ? pyt.GetString() : null;
-        int? portPowerLimit = p.TryGetProperty("portPowerLimit", out var pl) && pl.ValueKind == System.Text.Json.JsonValueKind.Number ? pl.GetInt32() : (int?)null;
-        bool? portWatchDog = p.TryGetProperty("portWatchDog", out var pw) && (pw.ValueKind == System.Text.Json.JsonValueKind.True || pw.ValueKind == System.Text.Json.JsonValueKind.False) ? pw.GetBoolean() : (bool?)null;
+        int? portPowerLimit = p.TryGetProperty("portPowerLimit", out var pl) && pl.ValueKind == System.Text.Json.JsonValueKind.Number ? pl.GetInt32() : null;
+        bool? portWatchDog = p.TryGetProperty("portWatchDog", out var pw) && (pw.ValueKind == System.Text.Json.JsonValueKind.True || pw.ValueKind == System.Text.Json.JsonValueKind.False) ? pw.GetBoolean() : null;
         return new PoePortResult(port, portEnable, portType, portPowerLimit, portWatchDog);
     }
 
@@ -1557,10 +1557,10 @@ public class SwitchConfigClient : ISwitchConfigClient
             var el = System.Text.Json.JsonDocument.Parse(body).RootElement;
             // sntp is read as a number, not a boolean, so a true/false value from the device gives
             // null.
-            int? sntp     = el.TryGetProperty("sntp",     out var s)  && s.ValueKind  == System.Text.Json.JsonValueKind.Number ? s.GetInt32()  : (int?)null;
+            int? sntp     = el.TryGetProperty("sntp",     out var s)  && s.ValueKind  == System.Text.Json.JsonValueKind.Number ? s.GetInt32()  : null;
             string? srv   = el.TryGetProperty("srvHost",  out var sh) && sh.ValueKind == System.Text.Json.JsonValueKind.String ? sh.GetString() : null;
-            int? port     = el.TryGetProperty("port",     out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32()  : (int?)null;
-            int? tz       = el.TryGetProperty("timezone", out var tzEl) && tzEl.ValueKind == System.Text.Json.JsonValueKind.Number ? tzEl.GetInt32()  : (int?)null;
+            int? port     = el.TryGetProperty("port",     out var pt) && pt.ValueKind == System.Text.Json.JsonValueKind.Number ? pt.GetInt32()  : null;
+            int? tz       = el.TryGetProperty("timezone", out var tzEl) && tzEl.ValueKind == System.Text.Json.JsonValueKind.Number ? tzEl.GetInt32()  : null;
             return new TimeResult(sntp, srv, port, tz,
                 Status:  el.TryGetProperty("status",  out var st) && st.ValueKind == System.Text.Json.JsonValueKind.String ? st.GetString() : null,
                 MsgType: el.TryGetProperty("msgType", out var m)  && m.ValueKind  == System.Text.Json.JsonValueKind.String ? m.GetString()  : null,
@@ -1649,8 +1649,8 @@ public class SwitchConfigClient : ISwitchConfigClient
             if (root.TryGetProperty("rolled_back_to", out var rb) && rb.ValueKind == JsonValueKind.Object)
             {
                 rolled = new RolledBackToInfo(
-                    Id:           rb.TryGetProperty("id",            out var id) && id.ValueKind == JsonValueKind.Number ? id.GetInt32() : (int?)null,
-                    Version:      rb.TryGetProperty("version",       out var v)  && v.ValueKind  == JsonValueKind.Number ? v.GetInt32()  : (int?)null,
+                    Id:           rb.TryGetProperty("id",            out var id) && id.ValueKind == JsonValueKind.Number ? id.GetInt32() : null,
+                    Version:      rb.TryGetProperty("version",       out var v)  && v.ValueKind  == JsonValueKind.Number ? v.GetInt32()  : null,
                     VersionLabel: rb.TryGetProperty("version_label", out var l)  && l.ValueKind  == JsonValueKind.String ? l.GetString() : null);
             }
             IReadOnlyList<string> applied = root.TryGetProperty("applied", out var ap) && ap.ValueKind == JsonValueKind.Array
@@ -1672,7 +1672,7 @@ public class SwitchConfigClient : ISwitchConfigClient
             // A missing or non-boolean "success" gives null. Callers should use the applied list
             // and errors list along with it, not only this flag.
             bool? success = root.TryGetProperty("success", out var sx) && (sx.ValueKind == JsonValueKind.True || sx.ValueKind == JsonValueKind.False)
-                ? sx.GetBoolean() : (bool?)null;
+                ? sx.GetBoolean() : null;
             return new RollbackResult(success, rolled, applied, errs);
         }
         catch (JsonException)
@@ -1716,13 +1716,13 @@ public class SwitchConfigClient : ISwitchConfigClient
                         ? secs.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.String).Select(x => x.GetString() ?? "").ToList()
                         : new List<string>();
                     list.Add(new ConfigVersionEntry(
-                        Id:           item.TryGetProperty("id",            out var id) && id.ValueKind == System.Text.Json.JsonValueKind.Number ? id.GetInt32() : (int?)null,
-                        Version:      item.TryGetProperty("version",       out var v)  && v.ValueKind  == System.Text.Json.JsonValueKind.Number ? v.GetInt32()  : (int?)null,
+                        Id:           item.TryGetProperty("id",            out var id) && id.ValueKind == System.Text.Json.JsonValueKind.Number ? id.GetInt32() : null,
+                        Version:      item.TryGetProperty("version",       out var v)  && v.ValueKind  == System.Text.Json.JsonValueKind.Number ? v.GetInt32()  : null,
                         Source:       item.TryGetProperty("source",        out var s)  && s.ValueKind  == System.Text.Json.JsonValueKind.String ? s.GetString() : null,
                         VersionLabel: item.TryGetProperty("version_label", out var l)  && l.ValueKind  == System.Text.Json.JsonValueKind.String ? l.GetString() : null,
                         CreatedBy:    item.TryGetProperty("created_by",    out var cb) && cb.ValueKind == System.Text.Json.JsonValueKind.String ? cb.GetString() : null,
                         IsActive: item.TryGetProperty("is_active", out var iac) && (iac.ValueKind == System.Text.Json.JsonValueKind.True || iac.ValueKind == System.Text.Json.JsonValueKind.False)
-                                ? iac.GetBoolean() : (bool?)null,
+                                ? iac.GetBoolean() : null,
                         CreatedAt:    item.TryGetProperty("created_at",    out var ca) && ca.ValueKind == System.Text.Json.JsonValueKind.String ? ca.GetString() : null,
                         Sections:     sections));
                 }

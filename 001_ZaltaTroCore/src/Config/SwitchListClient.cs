@@ -182,7 +182,7 @@ public class SwitchListClient : ISwitchListClient
         }
         catch (JsonException)
         {
-            return new SwitchPoeSummary((IReadOnlyList<SwitchPoePort>)Array.Empty<SwitchPoePort>(), null);
+            return new SwitchPoeSummary(Array.Empty<SwitchPoePort>(), null);
         }
     }
 

@@ -172,11 +172,11 @@ public class OnuAssignmentClient : IOnuAssignmentClient
         {
             case JsonValueKind.String:
                 // Accepts ids sent as strings, e.g. "42" gives 42; "4.2" or "" give null.
-                return int.TryParse(value.GetString(), out var parsedString) ? parsedString : (int?)null;
+                return int.TryParse(value.GetString(), out var parsedString) ? parsedString : null;
             case JsonValueKind.Number:
                 // Non-integral or out-of-range numbers, such as 4.5 or 3000000000, give null
                 // rather than throwing.
-                return value.TryGetInt32(out var parsedNumber) ? parsedNumber : (int?)null;
+                return value.TryGetInt32(out var parsedNumber) ? parsedNumber : null;
             default:
                 return null;
         }

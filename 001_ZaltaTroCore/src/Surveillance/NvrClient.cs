@@ -551,7 +551,7 @@ public class NvrClient : INvrClient
                         // normal, and a missing or non-numeric Status leaves the health unknown
                         // (null) instead of guessing.
                         bool? normal = status is null
-                            ? (bool?)null
+                            ? null
                             : status is not (2 or 3);
                         disks.Add(new NvrDisk(
                             Name: TryGetString(disk, "Name") ?? TryGetString(disk, "Manufacturer"),
@@ -750,7 +750,7 @@ public class NvrClient : INvrClient
                     JsonElement? enc = s.TryGetProperty("VideoEncodeInfo", out JsonElement ve) &&
                                        ve.ValueKind == JsonValueKind.Object
                         ? ve
-                        : (JsonElement?)null;
+                        : null;
                     streams.Add(new NvrVideoStream(
                         id.Value,
                         enc is null ? null : TryGetInt(enc.Value, "EncodeFormat"),
@@ -1806,7 +1806,7 @@ public class NvrClient : INvrClient
         JsonElement? device = root.TryGetProperty("device", out JsonElement dev)
                               && dev.ValueKind == JsonValueKind.Object
             ? dev
-            : (JsonElement?)null;
+            : null;
         DateTime? verified = null;
         if (root.TryGetProperty("last_verified_at", out JsonElement lva)
             && lva.ValueKind == JsonValueKind.String
