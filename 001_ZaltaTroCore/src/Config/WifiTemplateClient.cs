@@ -279,7 +279,6 @@ public class WifiTemplateClient : IWifiTemplateClient
         int id = doc.TryGetProperty("id", out var idEl) ? idEl.GetInt32() : 0;
         string name = doc.TryGetProperty("name", out var nameEl) ? nameEl.GetString() ?? "" : "";
         string description = doc.TryGetProperty("description", out var descEl) ? descEl.GetString() ?? "" : "";
-        var contentLocal = content;
         string created_by = doc.TryGetProperty("created_by", out var cbEl) ? cbEl.GetString() ?? "" : "";
         // A timestamp that is missing, not a string, or not parseable as a DateTime becomes null
         // rather than failing the whole template.
@@ -287,7 +286,7 @@ public class WifiTemplateClient : IWifiTemplateClient
         DateTime? updated_at = doc.TryGetProperty("updated_at", out var uaEl) && uaEl.ValueKind == JsonValueKind.String && DateTime.TryParse(uaEl.GetString(), out var ua) ? ua : null;
         int device_count = doc.TryGetProperty("device_count", out var dcEl) ? dcEl.GetInt32() : 0;
 
-        return new WifiTemplateInfo(id, name, description, contentLocal, created_by, created_at, updated_at, device_count);
+        return new WifiTemplateInfo(id, name, description, content, created_by, created_at, updated_at, device_count);
     }
 
     private static WifiTemplateContent ParseContent(JsonElement content)

@@ -245,10 +245,7 @@ public class NasClient : INasClient
     {
         if (!root.TryGetProperty(property, out var value) || value.ValueKind != JsonValueKind.Object)
         {
-            int value2 = 0;
-            string[] value3 = Array.Empty<string>();
-            int? value4 = null;
-            return new NasVendorModels(value2, value3, null, value4, null);
+            return new NasVendorModels(0, Array.Empty<string>(), null, null, null);
         }
 
         return new NasVendorModels(TryGetInt(value, "count") ?? 0, ReadStringArray(value, "models"),
