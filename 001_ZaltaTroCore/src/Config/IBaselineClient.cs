@@ -15,7 +15,7 @@ public interface IBaselineClient
     /// </summary>
     Task<BaselineDiff?> CompareAsync(int baselineIdA, int baselineIdB);
     Task<BaselineDeviation?> GetDeviationAsync(int siteId, int snapshotId);
-    Task<IReadOnlyList<BaselineListItem>> ListAsync(int siteId, int limit = 100);
+    Task<IReadOnlyList<BaselineListItem>> ListAsync(int siteId, int limit = BaselineClient.MaxListLimit);
     /// <summary>
     /// A null siteId lists reports across all sites.
     /// </summary>

@@ -40,7 +40,7 @@ public class DiscoveryService
 
     public async Task<IReadOnlyList<ProbedDevice>> DiscoverAsync(IEnumerable<string> cidrs, CancellationToken cancellationToken = default)
     {
-        var arpResults = await _arpSweeper.SweepAsync(cidrs, 254, cancellationToken);
+        var arpResults = await _arpSweeper.SweepAsync(cidrs, ArpSweeper.DefaultSweepConcurrency, cancellationToken);
         var candidates = arpResults
             .Where(e => OuiFilter.IsAldaTecDevice(e.Mac))
             .ToList();
@@ -103,7 +103,7 @@ public class DiscoveryService
         {
             return await DiscoverAsync(cidrs, cancellationToken);
         }
-        var arpResults = await _arpSweeper.SweepAsync(cidrs, 254, cancellationToken);
+        var arpResults = await _arpSweeper.SweepAsync(cidrs, ArpSweeper.DefaultSweepConcurrency, cancellationToken);
         var candidates = arpResults.Where(e => OuiFilter.IsAldaTecDevice(e.Mac)).ToList();
         var probed = await ProbeCandidatesAsync(candidates, cancellationToken);
         var results = new List<ProbedDevice>(candidates.Count);
@@ -146,7 +146,7 @@ public class DiscoveryService
         }
 
         // Probe order: recognized OUI devices first, then all other live hosts.
-        var arpResults = await _arpSweeper.SweepAsync(cidrs, 254, default);
+        var arpResults = await _arpSweeper.SweepAsync(cidrs, ArpSweeper.DefaultSweepConcurrency, default);
         var ouiDevices = arpResults.Where(e => OuiFilter.IsAldaTecDevice(e.Mac));
         var otherLive = arpResults.Where(e => !OuiFilter.IsAldaTecDevice(e.Mac));
         var results = new List<ProbedDevice>();
@@ -165,12 +165,12 @@ public class DiscoveryService
 
     public async Task<IReadOnlyList<ArpEntry>> DiscoverAllAsync(string cidr, CancellationToken cancellationToken = default)
     {
-        return await _arpSweeper.SweepAsync(cidr, 254, cancellationToken);
+        return await _arpSweeper.SweepAsync(cidr, ArpSweeper.DefaultSweepConcurrency, cancellationToken);
     }
 
     public async Task<IReadOnlyList<ArpEntry>> DiscoverAllAsync(IEnumerable<string> cidrs, CancellationToken cancellationToken = default)
     {
-        return await _arpSweeper.SweepAsync(cidrs, 254, cancellationToken);
+        return await _arpSweeper.SweepAsync(cidrs, ArpSweeper.DefaultSweepConcurrency, cancellationToken);
     }
 
     public async Task<string?> ResolveMacForIpAsync(string ip)

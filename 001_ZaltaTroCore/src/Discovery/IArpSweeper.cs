@@ -5,8 +5,8 @@ namespace ZaltaTro.Core.Discovery;
 /// </summary>
 public interface IArpSweeper
 {
-    Task<IReadOnlyList<ArpEntry>> SweepAsync(string cidr, int maxConcurrent = 254, CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<ArpEntry>> SweepAsync(IEnumerable<string> cidrs, int maxConcurrent = 254, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ArpEntry>> SweepAsync(string cidr, int maxConcurrent = ArpSweeper.DefaultSweepConcurrency, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ArpEntry>> SweepAsync(IEnumerable<string> cidrs, int maxConcurrent = ArpSweeper.DefaultSweepConcurrency, CancellationToken cancellationToken = default);
     /// <summary>
     /// Returns null when the MAC for the IP cannot be resolved.
     /// </summary>
