@@ -37,7 +37,7 @@ namespace ZaltaTro.App;
 
 public partial class MainShellWindow : Window
 {
-    // APP-CHANG-16 + APP-CHANG-38 (APP-CHANG-41): every tab key that is
+    // Every tab key that is
     // a ManagedFeatureRenderer hosting target. Sidebar visibility for
     // admin/operator is keyed on the renderer's FeatureId (kebab-slug
     // per CloudFeatureCatalog) and resolves to the tab key here. Keys not
@@ -49,7 +49,7 @@ public partial class MainShellWindow : Window
         "DeviceListTabItem", "DiscoverTabItem", "UnifiedDeviceTabItem", "ThinApTabItem",
         // Site topology
         "TopologyTabItem", "DeviceMapTabItem", "NmsTabItem", "M2MTabItem",
-        // APP-CHANG-41: Config & Staging feature tabs
+        // Config & Staging feature tabs
         "BulkDeviceRegistrationTabItem", "BulkOpsTabItem", "BulkConfigPushTabItem",
         "SwitchConfigTabItem", "VlanManagementTabItem", "ApConfigTabItem",
         // Firmware & Maintenance
@@ -59,7 +59,7 @@ public partial class MainShellWindow : Window
         "FiberHealthTabItem", "OltTabItem", "PonTabItem", "OnuProfilesTabItem", "OnuAssignmentsTabItem",
         "SpeedTestTabItem", "DataMeterTabItem",
         "SelfHealingTabItem", "RoutersTabItem", "WlcTabItem", "SdwanTabItem", "LoadBalancerTabItem", "GatewayTabItem", "VoipTabItem", "PduTabItem", "UpsTabItem", "PowerManagementTabItem", "EnvSensorsTabItem", "BmcTabItem", "ConnectivityTabItem",
-        // APP-CHANG-38 P1.2 + P6: cognitive ops + automation MANAGED-flagged tabs
+        // Cognitive ops + automation MANAGED-flagged tabs
         "RemediationRunbooksTabItem", "AutopilotTabItem", "RulesTabItem", "NasTabItem",
         "CameraWallTabItem", "CameraHealthTabItem", "NvrTabItem", "KvmTabItem", "VideoCenterTabItem", "AiTrackingTabItem",
         // Misc dynamic
@@ -113,7 +113,7 @@ public partial class MainShellWindow : Window
 
     void OnDevicesSynced(int syncedCount)
     {
-        // APP-CHANG-53 P1.4 — refresh the device cache from Cloud after any
+        // Refresh the device cache from Cloud after any
         // device mutation. Operator changes a device in Cloud's UI → sync
         // engine push settles → cache invalidates → next Monitor poll picks
         // up the new field loadout / capability set / connection protocol

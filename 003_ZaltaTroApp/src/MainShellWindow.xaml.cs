@@ -59,21 +59,21 @@ public partial class MainShellWindow : Window
 
     private List<AlertInboxItem> _alertBellItems = new();
 
-    // §3.224 — active announcements to display in the banner strip.
+    // Active announcements to display in the banner strip.
     private List<AnnouncementItem> _activeAnnouncements = new();
 
     private readonly Dictionary<string, FrameworkElement> _tabContent = new();
     private readonly Dictionary<string, Func<FrameworkElement>> _tabContentFactories = new();
-    // §37 commercial gating: license tier and RBAC group together decide which
+    // Commercial gating: license tier and RBAC group together decide which
     // sidebar items are shown.
     private readonly LicenseGateService _licenseGate = new LicenseGateService();
     private readonly UiPreferencesStore _uiPreferencesStore = new UiPreferencesStore();
     private readonly Dictionary<ListBoxItem, bool> _tierAllowed = new();
     private readonly Dictionary<ListBoxItem, bool> _deviceTypeAllowed = new();
     private readonly Dictionary<ListBoxItem, bool> _vendorAdminAllowed = new();
-    // §65 Endpoint Pricing — sidebar visibility of the pricing item.
+    // Endpoint Pricing — sidebar visibility of the pricing item.
     private readonly Dictionary<ListBoxItem, bool> _pricingAllowed = new();
-    // §77 Demo Catalog — sidebar visibility of the demo catalog item.
+    // Demo Catalog — sidebar visibility of the demo catalog item.
     private readonly Dictionary<ListBoxItem, bool> _demoCatalogAllowed = new();
 
     public MainShellWindow(
@@ -100,7 +100,7 @@ public partial class MainShellWindow : Window
         // Tag the shell with the embedded build version and SHA.
         BuildInfoText.Text = ZaltaTro.App.Diagnostics.BuildInfo.VersionAndShaLine;
 
-        // §37: license evaluation and banner.
+        // License evaluation and banner.
         EvaluateLicenseAndApplyBanner();
 
         // Window layout is restored before the rest of setup; the API token and stores are
@@ -112,11 +112,11 @@ public partial class MainShellWindow : Window
         _globalSearchDebounceTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         _globalSearchDebounceTimer.Tick += GlobalSearchDebounceTimer_Tick;
 
-        // §3.222 — alert bell.
+        // Alert bell.
         _alertBellPollTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         _alertBellPollTimer.Tick += AlertBellPollTimer_Tick;
 
-        // §24 — Site context. Initialized here so it's available before any
+        // Site context. Initialized here so it's available before any
         // tab loads; the per-site entries get appended once the sites list arrives.
         _siteContext = new SiteContext(credentialStore);
         _siteContext.SiteChanged += OnSiteContextChanged;
@@ -136,7 +136,7 @@ public partial class MainShellWindow : Window
         // from this client.
         _api.SetBearerToken(apiToken);
 
-        // §39 — populate the "Signed in as {email}" row beneath the brand.
+        // Populate the "Signed in as {email}" row beneath the brand.
         // The row stays hidden if no identity is available.
         var signedInAs = _api.GetAccountIdentityClaim();
         if (!string.IsNullOrWhiteSpace(signedInAs))
@@ -148,12 +148,12 @@ public partial class MainShellWindow : Window
             _releaseNotesAccountKey = signedInAs;
         }
 
-        // §3.220 — adopt-progress clients shared across tabs.
+        // Adopt-progress clients shared across tabs.
         _claimStatusClient = new ClaimStatusClient(_api);
         _deviceClaimClient = new DeviceClaimClient(_api);
         _scanLabelClient = new ScanLabelClient(_api);
 
-        // §14.13 — bring the offline sync store + connectivity monitor + background
+        // Bring the offline sync store + connectivity monitor + background
         // engine online.
         _syncStore = new SqliteSyncStore();
         _connectivityMonitor = new ConnectivityMonitor(_api);
@@ -165,7 +165,7 @@ public partial class MainShellWindow : Window
             new CompanionSyncClient(_api, Assembly.GetExecutingAssembly().GetName().Version?.ToString()));
         _connectivityMonitor.OnlineStatusChanged += OnConnectivityChanged;
 
-        // §51 — drain the sync queue on a slow timer (45s).
+        // Drain the sync queue on a slow timer (45s).
         _syncDrainTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(45) };
         // The drain runs on the UI dispatcher; an exception thrown by TryDrainAsync surfaces
         // through this async void handler.
@@ -176,7 +176,7 @@ public partial class MainShellWindow : Window
         // until the user clicks Retry once.
         RefreshSyncIssuesBadgeAsync();
 
-        // §3.281 auto-discovery orchestrator. The CGI probes share one HttpClient.
+        // Auto-discovery orchestrator. The CGI probes share one HttpClient.
         var discoveryHttpClient = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
 
         // The null arguments leave the mDNS, SSDP and EMS sources out; only the ARP sweep, the CGI
@@ -191,13 +191,13 @@ public partial class MainShellWindow : Window
                 new RouterDiscoveryProbe(discoveryHttpClient)),
                     null,   // no mDNS client
                     null,   // no SSDP client
-            new OnvifWsDiscoveryClient(),  // §3.302 ONVIF WS-Discovery
+            new OnvifWsDiscoveryClient(),  // ONVIF WS-Discovery
             null);  // no EMS probe
 
-        // §3.310 bulk-register client.
+        // Bulk-register client.
         _siteManagementClient = new ZaltaTro.Core.Sites.SiteManagementClient(_api);
 
-        // §3.39 — open the WebSocket now that the bearer token exists.
+        // Open the WebSocket now that the bearer token exists.
         _eventsClient = new EventsWebSocketClient(ServerEndpoint.WebSocketBaseUri);
         // Connect is fired without awaiting, so the constructor does not block on the network; the
         // Disconnected and Reconnected handlers are attached right after and can miss an event
@@ -207,7 +207,7 @@ public partial class MainShellWindow : Window
         _eventsClient.Reconnected += OnEventsClientReconnectedBackground;
 
         _dashboardClient = new DashboardClient(_api);
-        // §81 — DeviceListClient observes _eventsClient.
+        // DeviceListClient observes _eventsClient.
         var deviceListClient = new DeviceListClient(_api, _eventsClient);
         _deviceListClient = deviceListClient;
         // The cache and the device-list client both observe the same WebSocket client, so live
@@ -222,7 +222,7 @@ public partial class MainShellWindow : Window
         _qrConfigImportClient = new ZaltaTro.Core.Config.QrConfigImportClient(_api);
         _liveViewClient = new LiveViewClient(_api);
 
-        // §3.134 — Alarm Spotter: subscribed to the WS client + cache.
+        // Alarm Spotter: subscribed to the WS client + cache.
         _alarmSpotterController = new ZaltaTro.App.AlarmSpotter.AlarmSpotterController(
             _eventsClient,
             _deviceCache,
@@ -236,7 +236,7 @@ public partial class MainShellWindow : Window
             null);
         _alarmSpotterController.Start();
 
-        // §3.117 — fleet-wide search client.
+        // Fleet-wide search client.
         _searchClient = new SearchClient(_api);
 
         // Tab content is created lazily: each factory is keyed by the sidebar item name and runs
@@ -246,36 +246,36 @@ public partial class MainShellWindow : Window
         _tabContentFactories["DiscoverTabItem"] = () => BuildDiscoverTab();
         _tabContentFactories["BulkDeviceRegistrationTabItem"] = () => BuildBulkDeviceRegistrationTab();
 
-        // §3.277 — topology client + tab content factory.
+        // Topology client + tab content factory.
         _topologyClient = new TopologyClient(_api);
         _tabContentFactories["TopologyTabItem"] = () => BuildTopologyTab();
         _tabContentFactories["WifiClientsTabItem"] = () => BuildWifiClientsTab();
 
-        // §3.284 — NMS client + tab content factory.
+        // NMS client + tab content factory.
         _nmsClient = new NmsClient(_api);
         _tabContentFactories["NmsTabItem"] = () => BuildNmsTab();
 
-        // §3.303 — M2M client + tab content factory.
+        // M2M client + tab content factory.
         _m2mClient = new M2MClient(_api);
         _tabContentFactories["M2MTabItem"] = () => BuildM2MTab();
 
-        // §3.304 — AccessControl client + tab content factory.
+        // AccessControl client + tab content factory.
         _accessControlClient = new AccessControlClient(_api);
         _tabContentFactories["AccessControlTabItem"] = () => BuildAccessControlTab();
 
-        // §3.278 — AI Tracking tab.
+        // AI Tracking tab.
         _tabContentFactories["AiTrackingTabItem"] = () => BuildAiTrackingTab();
 
-        // §3.280 Self-Healing Network status dashboard client.
+        // Self-Healing Network status dashboard client.
         _selfHealingClient = new SelfHealingClient(_api);
         _tabContentFactories["SelfHealingTabItem"] = () => BuildSelfHealingTab();
 
-        // §75 Speed Test + Data Meter client.
+        // Speed Test + Data Meter client.
         _throughputClient = new ThroughputClient(_api);
         _tabContentFactories["DataMeterTabItem"] = () => BuildDataMeterTab();
         _tabContentFactories["NetworkToolsTabItem"] = () => BuildNetworkToolsTab();
 
-        // §3.211 SwitchConfigTab deps.
+        // SwitchConfigTab deps.
         _switchConfigClient = new SwitchConfigClient(_api);
         _vlanConfigClient = new VlanConfigClient(_api, _eventsClient);
         _switchListClient = new SwitchListClient(_api);
@@ -283,7 +283,7 @@ public partial class MainShellWindow : Window
         _tabContentFactories["SwitchesTabItem"] = () => BuildSwitchesTab();
         _tabContentFactories["VlanManagementTabItem"] = () => BuildVlanManagementTab();
 
-        // §3.212 ApConfig tab.
+        // ApConfig tab.
         _apConfigClient = new ApConfigClient(_api);
         _apConfigMacClient = new ApConfigMacClient(_api);
         _subApConfigClient = new SubApConfigClient(_api);
@@ -292,20 +292,20 @@ public partial class MainShellWindow : Window
         _deviceGroupsClient = new DeviceGroupsClient(_api);
         _tabContentFactories["ApConfigTabItem"] = () => BuildApConfigTab();
 
-        // §3.216 Firmware Updates tab.
+        // Firmware Updates tab.
         _firmwareClient = new FirmwareClient(_api);
         _tabContentFactories["FirmwareTabItem"] = () => BuildFirmwareTab();
 
-        // §3.213 Configuration Management tab.
+        // Configuration Management tab.
         _configMgmtClient = new ConfigMgmtClient(_api);
         _tabContentFactories["ConfigMgmtTabItem"] = () => BuildConfigMgmtTab();
 
-        // §3.214 Baseline Config tab.
+        // Baseline Config tab.
         _baselineClient = new BaselineClient(_api);
         _tabContentFactories["BaselineTabItem"] = () => BuildBaselineTab();
         _tabContentFactories["BaselineReportsTabItem"] = () => BuildBaselineReportsTab();
 
-        // §3.219 Fiber Health + §3.217 OLT devices + §3.218 PON segments tabs.
+        // Fiber Health + OLT devices + PON segments tabs.
         _fiberHealthClient = new ZaltaTro.Core.Fiber.FiberHealthClient(_api);
         _tabContentFactories["FiberHealthTabItem"] = () => BuildFiberHealthTab();
         _tabContentFactories["OltTabItem"] = () => BuildOltTab();
@@ -320,7 +320,7 @@ public partial class MainShellWindow : Window
 
         _cameraClient = new CameraClient(_api);
 
-        // §3.125 — Camera Health tab.
+        // Camera Health tab.
         _cameraHealthClient = new CameraHealthClient(_api);
         _tabContentFactories["CameraHealthTabItem"] = () => BuildCameraHealthTab();
 
@@ -331,7 +331,7 @@ public partial class MainShellWindow : Window
 
         var recordingDataDir = UserDataPaths.Combine("Recordings");
         var ffmpegDownloadDir = UserDataPaths.Combine("ffmpeg");
-        // §3.113 bundled-binary directory next to the .exe is searched as well.
+        // The bundled-binary directory next to the .exe is searched as well.
         var bundledFfmpeg = System.IO.Path.Combine(AppContext.BaseDirectory, "runtimes", "win-x64", "native", "ffmpeg");
         // ffmpeg is looked up in the download directory and the bundled runtimes folder, and
         // downloaded into the download directory when neither has it.
@@ -341,14 +341,14 @@ public partial class MainShellWindow : Window
             extraDirectories: new[] { bundledFfmpeg });
         _recordingFfmpegLocator = ffmpegLocator;
 
-        // §3.244 Ops MQTT publishing — one long-lived MQTTnet client for recording notices.
+        // Ops MQTT publishing — one long-lived MQTTnet client for recording notices.
         var recordingMqttClient = new MQTTnet.MqttClientFactory().CreateMqttClient();
         var recordingMqttPublisher = new ZaltaTro.Core.Mqtt.RecordingMqttPublisher(recordingMqttClient);
         // Connecting runs on the thread pool so startup is not held up by the broker; the
         // publisher is used by recording and detection even before it connects.
         _ = System.Threading.Tasks.Task.Run(() => recordingMqttPublisher.ConnectAsync());
 
-        // §3.121–§3.123 — Camera detection pipeline: local SQLite event store
+        // Camera detection pipeline: local SQLite event store
         // plus an object detector reused by the DetectionPipelineScheduler.
         var companionDbPath = UserDataPaths.Combine("companion.db");
         // Detection events and bookmarks share companion.db, each store creating its own schema
@@ -398,7 +398,7 @@ public partial class MainShellWindow : Window
             : new YoloXObjectDetector(modelPath);
         _ = System.Threading.Tasks.Task.Run(() => detectionEventStore.EnsureInstalledAsync());
 
-        // §3.185 Bookmark store — shares the companion database.
+        // Bookmark store — shares the companion database.
         var bookmarkStore = new ZaltaTro.Core.Recording.Bookmarks.BookmarkStore("Data Source=" + companionDbPath);
         // Singleton accessor for the BookmarkCameraOverlay UI surface.
         BookmarkServices.Store = bookmarkStore;
@@ -421,10 +421,10 @@ public partial class MainShellWindow : Window
             dueTime: TimeSpan.FromMinutes(2),
             period: System.Threading.Timeout.InfiniteTimeSpan);
 
-        // §3.5/§3.7/§3.126 — AI Events client.
+        // AI Events client.
         _aiEventsClient = new AiEventsClient(_api);
 
-        // §3.220 unified event bus, shared via UnifiedEventServices.Service.
+        // Unified event bus, shared via UnifiedEventServices.Service.
         var alarmClient = new AlarmClient(_api);
         // Local analytics contribute at most 200 detection events to each unified query.
         UnifiedEventServices.Service = new UnifiedEventQueryService(
@@ -453,95 +453,95 @@ public partial class MainShellWindow : Window
         _distributorClient = new DistributorClient(_api);
         _tabContentFactories["AdminTabItem"] = () => BuildAdminTab();
 
-        // §3.253 MQTT diagnostics tab.
+        // MQTT diagnostics tab.
         _mqttDiagnosticsClient = new ZaltaTro.Core.Admin.MqttDiagnosticsClient(_api);
         _tabContentFactories["MqttDiagnosticsTabItem"] = () => BuildMqttDiagnosticsTab();
 
-        // §3.251 Vendor-Admin Branding tab.
+        // Vendor-Admin Branding tab.
         _vendorAdminClient = new VendorAdminClient(_api);
         _tabContentFactories["VendorAdminTabItem"] = () => BuildVendorAdminTab();
 
-        // §3.252 Google OAuth one-click sign-in. The client id is a placeholder
+        // Google OAuth one-click sign-in. The client id is a placeholder
         // so missing configuration is visible on the first sign-in attempt.
         _googleOAuthClient = new GoogleOAuthClient(new System.Net.Http.HttpClient(),
             clientId: "REPLACE_WITH_REAL_CLIENT_ID");
         _tabContentFactories["ProfileTabItem"] = () => BuildProfileTab();
 
-        // §3.294 Audit Log tab.
+        // Audit Log tab.
         _auditLogClient = new AuditLogClient(_api);
         _tabContentFactories["AuditLogTabItem"] = () => BuildAuditLogTab();
 
-        // §3.301 MAC Lookup tab.
+        // MAC Lookup tab.
         _assetInventoryClient = new AssetInventoryClient(_api);
         _tabContentFactories["AssetInventoryTabItem"] = () => BuildAssetInventoryTab();
         _macLookupClient = new MacLookupClient(_api);
         _tabContentFactories["MacLookupTabItem"] = () => BuildMacLookupTab();
         _tabContentFactories["DeviceMapTabItem"] = () => BuildDeviceMapTab();
 
-        // §3.274 Notifications tab.
+        // Notifications tab.
         _notificationsClient = new NotificationsClient(_api);
         _tabContentFactories["NotificationsTabItem"] = () => BuildNotificationsTab();
 
-        // §3.275 Connectivity Check tab.
+        // Connectivity Check tab.
         _connectivityClient = new ConnectivityClient(_api);
         _tabContentFactories["ConnectivityTabItem"] = () => BuildConnectivityTab();
 
-        // §3.315 PDU tab — uses the generic InfraDeviceClient.
+        // PDU tab — uses the generic InfraDeviceClient.
         _pduClient = new ZaltaTro.Core.Infra.InfraDeviceClient(_api, "pdu");
         _tabContentFactories["PduTabItem"] = () => BuildPduTab();
 
-        // §3.330 UPS tab.
+        // UPS tab.
         _upsClient = new ZaltaTro.Core.Infra.InfraDeviceClient(_api, "ups");
         _tabContentFactories["UpsTabItem"] = () => BuildUpsTab();
 
-        // §3.331 BMC tab.
+        // BMC tab.
         _bmcClient = new ZaltaTro.Core.Infra.InfraDeviceClient(_api, "bmc");
         _tabContentFactories["BmcTabItem"] = () => BuildBmcTab();
 
-        // §3.332 Load Balancer tab.
+        // Load Balancer tab.
         _lbClient = new ZaltaTro.Core.Infra.InfraDeviceClient(_api, "lb");
         _tabContentFactories["LoadBalancerTabItem"] = () => BuildLoadBalancerTab();
 
-        // §3.333 SD-WAN tab.
+        // SD-WAN tab.
         _sdwanClient = new ZaltaTro.Core.Infra.InfraDeviceClient(_api, "sdwan");
         _tabContentFactories["SdwanTabItem"] = () => BuildSdwanTab();
 
-        // §3.337 Power Management tab.
+        // Power Management tab.
         _powerManagementClient = new ZaltaTro.Core.Infra.PowerManagementClient(_api);
         _tabContentFactories["PowerManagementTabItem"] = () => BuildPowerManagementTab();
 
-        // §3.334 VOIP tab.
+        // VOIP tab.
         _voipClient = new ZaltaTro.Core.Infra.InfraDeviceClient(_api, "voip");
         _tabContentFactories["VoipTabItem"] = () => BuildVoipTab();
 
-        // §3.282 Autopilot dashboard.
+        // Autopilot dashboard.
         _autopilotClient = new AutopilotClient(_api);
         _tabContentFactories["AutopilotTabItem"] = () => BuildAutopilotTab();
 
-        // §3.283 Rules + Maintenance windows.
+        // Rules + Maintenance windows.
         _rulesClient = new ZaltaTro.Core.Automation.RulesClient(_api);
         _tabContentFactories["RulesTabItem"] = () => BuildRulesTab();
 
         _maintenanceClient = new ZaltaTro.Core.Automation.MaintenanceClient(_api);
         _tabContentFactories["MaintenanceTabItem"] = () => BuildMaintenanceTab();
 
-        // §3.286 Work Orders.
+        // Work Orders.
         _workOrdersClient = new ZaltaTro.Core.Dispatch.WorkOrdersClient(_api);
         _tabContentFactories["WorkOrdersTabItem"] = () => BuildWorkOrdersTab();
         _tabContentFactories["AiEventsTabItem"] = () => BuildAiEventsTab();
 
-        // §3.308 AI Suggestions tab.
+        // AI Suggestions tab.
         _aiSuggestionsClient = new ZaltaTro.Core.Ai.AiSuggestionsClient(_api);
         _tabContentFactories["AiSuggestionsTabItem"] = () => BuildAiSuggestionsTab();
 
-        // §3.222 Alert inbox.
+        // Alert inbox.
         _alertInboxClient = new AlertInboxClient(_api);
         _tabContentFactories["AlertInboxTabItem"] = () => BuildAlertInboxTab();
 
-        // §3.228 Sync Issues tab.
+        // Sync Issues tab.
         _tabContentFactories["SyncIssuesTabItem"] = () => BuildSyncIssuesTab();
 
-        // §3.295 Inbox tab.
+        // Inbox tab.
         _inboxClient = new ZaltaTro.Core.Inbox.InboxClient(_api);
         // Shares the main HttpClient, whose infinite timeout lets the stream stay open
         // indefinitely.
@@ -554,45 +554,45 @@ public partial class MainShellWindow : Window
         _ = PollAlertBellAsync();
         _alertBellPollTimer.Start();
 
-        // §3.224 In-app Announcements — load active items and surface in the banner.
+        // In-app Announcements — load active items and surface in the banner.
         _announcementsClient = new AnnouncementsClient(_api);
         _ = LoadAnnouncementsAsync();
 
         _ = LoadCurrentUserEmailAsync();
 
-        // §3.291 Remediation Runbooks.
+        // Remediation Runbooks.
         _remediationRunbooksClient = new ZaltaTro.Core.Automation.RemediationRunbooksClient(_api);
         _tabContentFactories["RemediationRunbooksTabItem"] = () => BuildRemediationRunbooksTab();
 
-        // §3.293 Bulk Operations.
+        // Bulk Operations.
         _bulkOpsClient = new ZaltaTro.Core.Automation.BulkOpsClient(_api);
         _tabContentFactories["BulkOpsTabItem"] = () => BuildBulkOpsTab();
 
-        // §7 Bulk Config Push.
+        // Bulk Config Push.
         _bulkConfigPushClient = new ZaltaTro.Core.Automation.BulkConfigPushClient(_api);
         _tabContentFactories["BulkConfigPushTabItem"] = () => BuildBulkConfigPushTab();
 
-        // §3.292 AI Assistant.
+        // AI Assistant.
         _aiAssistantClient = new ZaltaTro.Core.Automation.AiAssistantClient(_api);
         _tabContentFactories["AiAssistantTabItem"] = () => BuildAiAssistantTab();
 
-        // §3.310 Billing & Plans tab.
+        // Billing & Plans tab.
         _billingClient = new ZaltaTro.Core.Billing.BillingClient(_api);
         _tabContentFactories["BillingTabItem"] = () => BuildBillingTab();
 
-        // §3.305 Reports tab.
+        // Reports tab.
         _reportsClient = new ZaltaTro.Core.Billing.ReportsClient(_api);
         _tabContentFactories["ReportsTabItem"] = () => BuildReportsTab();
 
-        // §3.309 SLA Reports tab.
+        // SLA Reports tab.
         _slaClient = new ZaltaTro.Core.Billing.SlaClient(_api);
         _tabContentFactories["SlaTabItem"] = () => BuildSlaTab();
 
-        // §3.297 Reseller Portal.
+        // Reseller Portal.
         _resellerPortalClient = new ZaltaTro.Core.Portal.ResellerPortalClient(_api);
         _tabContentFactories["ResellerPortalTabItem"] = () => BuildResellerPortalTab();
 
-        // §3.312 Channel Partners tab — built on its own API client with an
+        // Channel Partners tab — built on its own API client with an
         // InfiniteTimeSpan timeout.
         var sadminHttp = new System.Net.Http.HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         var sadminSession = new ZaltaTro.Core.FenvoRixApiClient(sadminHttp, () => ServerEndpoint.BaseUrl);
@@ -600,7 +600,7 @@ public partial class MainShellWindow : Window
         _channelPartnerClient = new ZaltaTro.Core.Channel.ChannelPartnerClient(sadminSession);
         _tabContentFactories["ChannelPartnersTabItem"] = () => BuildChannelPartnersTab();
 
-        // §3.224 — site management + gateway.
+        // Site management + gateway.
         _sitesClient = new ZaltaTro.Core.Sites.SitesClient(_api);
         _siteCache = new ZaltaTro.Core.Sites.SiteCache(_sitesClient);
         _siteTemplateClient = new ZaltaTro.Core.Sites.SiteTemplateClient(_api);
@@ -612,58 +612,58 @@ public partial class MainShellWindow : Window
         _tabContentFactories["GatewayTabItem"] = () => BuildGatewayTab();
         _tabContentFactories["SiteTemplatesTabItem"] = () => BuildSiteTemplatesTab();
 
-        // §32 — AI Configuration Assistant tab.
+        // AI Configuration Assistant tab.
         _aiConfigAssistantClient = new ZaltaTro.Core.Ai.AiConfigAssistantClient(_api);
         _tabContentFactories["AiConfigAssistantTabItem"] = () => BuildAiConfigAssistantTab();
 
-        // §63.7 — unified device dashboard.
+        // Unified device dashboard.
         _unifiedDeviceClient = new ZaltaTro.Core.Fleet.UnifiedDeviceClient(_api);
         _tabContentFactories["UnifiedDeviceTabItem"] = () => BuildUnifiedDeviceTab();
 
-        // §64 — Companion Dashboard.
+        // Companion Dashboard.
         _tabContentFactories["DashboardTabItem"] = () => BuildDashboardTab();
 
-        // §3.313 — WhatsApp Bridge tab.
+        // WhatsApp Bridge tab.
         _whatsAppClient = new ZaltaTro.Core.Messaging.WhatsAppClient(_api);
         _tabContentFactories["WhatsAppTabItem"] = () => BuildWhatsAppTab();
 
-        // §3.317 Portal self-service.
+        // Portal self-service.
         _portalConfigClient = new ZaltaTro.Core.Portal.PortalConfigClient(_api);
         _portalTemplateClient = new ZaltaTro.Core.Portal.PortalTemplateClient(_api);
         _portalVoucherClient = new ZaltaTro.Core.Portal.PortalVoucherClient(_api);
         _portalAnalyticsClient = new ZaltaTro.Core.Portal.PortalAnalyticsClient(_api);
         _tabContentFactories["PortalManagementTabItem"] = () => BuildPortalManagementTab();
 
-        // §65 Endpoint Pricing.
+        // Endpoint Pricing.
         _tabContentFactories["PricingTabItem"] = () => BuildPricingTab();
 
-        // §3.318 API Docs tab.
+        // API Docs tab.
         _tabContentFactories["ApiDocsTabItem"] = () => BuildApiDocsTab();
 
-        // §65 Help Centre.
+        // Help Centre.
         _helpCentreClient = new ZaltaTro.Core.Content.HelpCentreClient(_api);
         _tabContentFactories["HelpCentreTabItem"] = () => BuildHelpCentreTab();
 
-        // §3.318 Product Catalog bridge tab.
+        // Product Catalog bridge tab.
         _tabContentFactories["ProductCatalogTabItem"] = () => BuildProductCatalogTab();
 
-        // §3.318 Video Center bridge tab.
+        // Video Center bridge tab.
         _tabContentFactories["VideoCenterTabItem"] = () => BuildVideoCenterTab();
         _tabContentFactories["VideoTutorialsTabItem"] = () => BuildVideoTutorialsTab();
 
-        // §3.318 Device Support bridge tab.
+        // Device Support bridge tab.
         _deviceSupportClient = new ZaltaTro.Core.Admin.DeviceSupportClient(_api);
         _tabContentFactories["DeviceSupportTabItem"] = () => BuildDeviceSupportTab();
 
-        // §85 Device Model catalog.
+        // Device Model catalog.
         _deviceModelsClient = new ZaltaTro.Core.Admin.DeviceModelsClient(_api);
         _tabContentFactories["DeviceModelCatalogTabItem"] = () => BuildDeviceModelCatalogTab();
 
-        // §84 Approved Connectivity Devices.
+        // Approved Connectivity Devices.
         _certifiedDevicesClient = new ZaltaTro.Core.Admin.CertifiedDevicesClient(_api);
         _tabContentFactories["CertifiedDevicesTabItem"] = () => BuildCertifiedDevicesTab();
 
-        // §51 — per-tier tab visibility.
+        // Per-tier tab visibility.
         var tierClient = new ZaltaTro.Core.Auth.TierCapabilityClient(_api);
         // Pricing and demo visibility apply synchronously before the async gating tasks, so the
         // sidebar is trimmed on first paint; tier, group and vendor results arrive later and can
@@ -678,7 +678,7 @@ public partial class MainShellWindow : Window
         _ = System.Threading.Tasks.Task.WhenAll(tierTask, vendorSidebarTask, vendorTask).ContinueWith(
             OnLocalizedUiInitialized, System.Threading.Tasks.TaskScheduler.Default);
 
-        // §3.260 locale picker. On LocaleChanged the sidebar labels are rebuilt.
+        // Locale picker. On LocaleChanged the sidebar labels are rebuilt.
         var localePicker = new LocalePicker(locale, new ZaltaTro.App.Theming.ThemeCatalog(locale));
         // The same LocaleCatalog instance is passed so the rebuild reads the newly selected
         // language.

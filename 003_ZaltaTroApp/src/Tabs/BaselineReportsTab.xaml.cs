@@ -14,7 +14,7 @@ using System.Net.Http;
 namespace ZaltaTro.App.Tabs;
 
 /// <summary>
-/// The "Baseline reports" tab (v2.19.0 Release Polish & Demo-Readiness #7): an
+/// The "Baseline reports" tab: an
 /// intentionally smaller surface than <see cref="BaselineTab"/>, focused on the
 /// demo/exec-readiness story — capture a point-in-time network-state snapshot,
 /// list past reports with summary cards (total reports, total devices, average
@@ -167,7 +167,7 @@ public partial class BaselineReportsTab : UserControl
     }
 
     /// <summary>
-    /// Derives the summary card values (#14) from the loaded reports.
+    /// Derives the summary card values from the loaded reports.
     /// </summary>
     private void UpdateSummaryCards(IReadOnlyList<BaselineReportSummary> reports)
     {

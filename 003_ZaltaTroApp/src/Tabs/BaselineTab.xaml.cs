@@ -12,7 +12,7 @@ using System.Net.Http;
 namespace ZaltaTro.App.Tabs;
 
 /// <summary>
-/// The Baseline tab (BASELINE_SNAPSHOT_HANDOFF.md §12.6). Captures a point-in-time
+/// The Baseline tab. Captures a point-in-time
 /// network-state snapshot for a site, lists past snapshots, loads a snapshot's full
 /// detail, and diffs two snapshots. Driven by <see cref="IBaselineClient"/>; all
 /// network/IO work is wrapped in a busy flag so the UI never freezes.
