@@ -19,7 +19,7 @@ public partial class CameraWallTab
         // with 8 cells. Changing the 8 case here without changing the matching span check in the
         // cell loop breaks that arrangement.
         var size = Math.Max(1, pageSize);
-        // 8-split (G1, operator 2026-09-05): an 8-way split is the classic
+        // 8-split (operator 2026-09-05): an 8-way split is the classic
         // control-room 1+7 arrangement, not a 3x3-with-a-hole. The page's
         // FIRST cell spans 3x3 and the seven remaining cells fill an L
         // (right column + bottom row). Both the streaming wall and the
@@ -45,8 +45,8 @@ public partial class CameraWallTab
     .pager {{ display: none; align-items: center; gap: 12px; padding: 6px 10px; background: #111; border-bottom: 1px solid #333; font-size: 12px; flex: 0 0 auto; }}
     .pager button {{ background: #222; color: #fff; border: 1px solid #444; border-radius: 4px; padding: 4px 12px; font-size: 12px; cursor: pointer; }}
     .pager button:disabled {{ opacity: .4; cursor: default; }}
-    /* Auto-tour on/off is signalled on the button itself
-       (camwall_feature_auto_tour_sequence_20260923): a running timer with
+    /* Auto-tour on/off is signalled on the button itself:
+       a running timer with
        no visible state is indistinguishable from a dead one, so the button
        IS the indicator -- amber-green when touring, plain when stopped. */
     .pager button.on {{ background: #1f7a3d; border-color: #2ecc71; }}
@@ -58,7 +58,7 @@ public partial class CameraWallTab
        is what lets a grid actually shrink inside a flex parent. */
     .wall {{ position: relative; flex: 1 1 auto; min-height: 0; display: grid; grid-template-columns: repeat({cols}, minmax(0, 1fr)); grid-auto-rows: 1fr; gap: 6px; padding: 6px; box-sizing: border-box; }}
     .tile {{ position: relative; background: #111; border: 1px solid #333; overflow: hidden; }}
-    /* adaptive_fit (camwall_feature_adaptive_fit_labeled_empty_cells_20260923):
+    /* adaptive_fit:
        object-fit: contain, not cover. A camera stream and its tile rarely
        share an aspect ratio; cover fills the tile by CROPPING (a 16:9 stream
        in a squarish 8x8 tile loses the top and bottom of frame -- exactly the
@@ -97,14 +97,14 @@ public partial class CameraWallTab
     .overlay.empty .detail {{ color: #666; }}
     .reason {{ font-size: 13px; font-weight: 600; }}
     .detail {{ color: #bbb; word-break: break-all; max-width: 100%; }}
-    /* Auto-reconnect status line (camwall_feature_auto_retry_backoff_20260923):
+    /* Auto-reconnect status line:
        a failed tile re-attempts on a backoff, and the countdown must be
        VISIBLE -- a silent reconnect is indistinguishable from a dead tile. */
     .detail.retrying {{ color: #ffcc66; font-weight: 600; }}
     .retry {{ background: #2d6cdf; color: #fff; border: 0; border-radius: 4px; padding: 6px 14px; font-size: 12px; cursor: pointer; }}
     .spinner {{ width: 22px; height: 22px; border: 3px solid #444; border-top-color: #aaa; border-radius: 50%; animation: spin 1s linear infinite; }}
     @keyframes spin {{ to {{ transform: rotate(360deg); }} }}
-    /* Tile fullscreen (camwall_feature_wall_tile_fullscreen_20260923): an
+    /* Tile fullscreen: an
        operator double-clicks a tile (or its maximize button) to make ONE
        camera fill the whole wall viewport; Esc or the close control returns
        to the grid at the same page. CLIENT-ONLY: it enlarges the tile's
@@ -122,7 +122,7 @@ public partial class CameraWallTab
     .fsclose {{ position: absolute; top: 10px; right: 10px; z-index: 5; display: none; padding: 6px 12px; font-size: 13px; color: #fff; background: rgba(0,0,0,.7); border: 1px solid #666; border-radius: 4px; cursor: pointer; }}
     .fsclose:hover {{ background: rgba(0,0,0,.92); }}
     .wall.fs-active .fsclose {{ display: block; }}
-    /* Per-tile health badge (camwall_feature_per_tile_health_badge_20260923):
+    /* Per-tile health badge:
        a compact, semantic-color dot an operator reads at a glance -- good (up),
        warn (reconnecting), bad (down/unavailable). It is DERIVED from the state
        the wall already computes (Available/Reason, the connect/verify/retry
@@ -138,7 +138,7 @@ public partial class CameraWallTab
     .badge.good {{ background: #2ecc71; }}
     .badge.warn {{ background: #ffcc66; color: #3a2a00; }}
     .badge.bad {{ background: #e74c3c; color: #2a0000; }}
-    /* Digital zoom (G4, AirCam64 II parity): drag box + zoom indicator.
+    /* Digital zoom (AirCam64 II parity): drag box + zoom indicator.
        Shared with LiveViewWindow's two player pages via DigitalZoomHtml.
        .dz-ind sits at right:36px so it never covers the 24px maximize
        button that owns the tile's top-right corner. */
@@ -146,7 +146,7 @@ public partial class CameraWallTab
 .dz-rect { position: absolute; z-index: 6; border: 1px dashed #2ecc71; background: rgba(46,204,113,.12); pointer-events: none; }
 .dz-ind { position: absolute; top: 6px; right: 36px; z-index: 4; background: rgba(0,0,0,.6); color: #2ecc71; font-size: 11px; padding: 2px 6px; border-radius: 4px; pointer-events: none; }
 """}
-    /* Drag-to-tile (G1): the cell under a camera drag lights up so
+    /* Drag-to-tile: the cell under a camera drag lights up so
        the operator can see exactly which tile the drop will claim.
        outline (not border) so the tile's geometry never shifts. */
     .tile.droptarget {{ outline: 2px solid #2d6cdf; outline-offset: -2px; }}
@@ -178,9 +178,7 @@ public partial class CameraWallTab
     // rather than hoped for: whatever the network or hls.js does, the
     // timer fires and the tile becomes an error with a reason.
     const HARD_TIMEOUT_MS = 10000;
-    // Semantic-layer check (FENVORIX_MASTER 2026-09-11 section 5, derived from ticket
-    // fenvorix_camera_snapshot_returns_grey_image_instead_of_error_20260902).
-    // That ticket's own words: any automated check passes (200 OK, content-type OK,
+    // Semantic-layer check: any automated check passes (200 OK, content-type OK,
     // length OK, decodes OK, resolution OK); the only thing that tells them apart is
     // the PIXELS. Four online cameras returned a uniform grey JPEG, mean luma exactly
     // 130.0 and stddev near zero, and the detector honestly reported zero objects.
@@ -213,7 +211,7 @@ public partial class CameraWallTab
     // a user who never presses Next never triggers a teardown.
     const HLS_CONFIG = {{ maxBufferLength: 6, maxMaxBufferLength: 6, backBufferLength: 0, liveBackBufferLength: 0 }};
 
-    // Auto-reconnect backoff (fleet:tasks:camwall_feature_auto_retry_backoff_20260923).
+    // Auto-reconnect backoff.
     // A tile whose stream fails re-attempts ON ITS OWN, so a camera that
     // recovers (NVR reboot, transient 502, network blip) comes back without
     // the user clicking Retry -- Blue Iris / Frigate reconnect-loop parity.
@@ -224,7 +222,7 @@ public partial class CameraWallTab
     // fresh locals; a successful verified() resets it to 0.
     const RETRY_BACKOFF_MS = [1000, 2000, 4000, 8000, 16000, 32000, 60000];
 
-    // Digital zoom (G4, AirCam64 II parity): wheel zoom at cursor,
+    // Digital zoom (AirCam64 II parity): wheel zoom at cursor,
     // left-drag a box to zoom to it, right-click resets to 1x.
     // Defined once here (DigitalZoomHtml.Script), attached per tile in
     // startTile on the freshly created <video> -- the video element is
@@ -322,8 +320,8 @@ function attachDigitalZoom(host, video) {
     }}
 
     // Map a backend HTTP status the stream reported into a human-readable reason
-    // AND whether retrying can ever change the outcome (camwall codec followups
-    // 2026-09-24). Before this, the overlay showed only hls.js's raw string
+    // AND whether retrying can ever change the outcome.
+    // Before this, the overlay showed only hls.js's raw string
     // (""manifestLoadError (503)""), which tells a viewer nothing. The `terminal`
     // flag is the other half: 503 (capacity) and 502 (detection) clear on their
     // own, so they auto-retry; 415 (unsupported codec) does NOT change on its own,
@@ -331,7 +329,7 @@ function attachDigitalZoom(host, video) {
     // Retry button only. Unknown codes fall through to the raw hls.js detail so
     // nothing is swallowed (an unmapped real error must stay visible).
     //
-    // codecFallback (aw-h264-fallback-camerawalltab, 2026-11-16): 415/501 both mean
+    // codecFallback: 415/501 both mean
     // ""this camera's HEVC/H.265 stream cannot be decoded here"" -- the one failure
     // shape a manual Retry genuinely cannot fix (the camera's own encoder setting
     // has to change), so fail() offers a second recovery action for exactly these
@@ -383,7 +381,7 @@ function attachDigitalZoom(host, video) {
       }}
     }}
 
-    // Per-tile health badge (camwall_feature_per_tile_health_badge_20260923).
+    // Per-tile health badge.
     // One dot per tile whose semantic color is DERIVED from the state the wall
     // already tracks -- good=up, warn=reconnecting, bad=down/unavailable -- with
     // NO new health poll and NO new endpoint. It is a direct child of the host at
@@ -563,7 +561,7 @@ function attachDigitalZoom(host, video) {
         const d = document.createElement('div'); d.className = 'detail';
         d.textContent = maskUrl(tile.StreamUrl);
         overlay.appendChild(d);
-        // Manual retry stays (feature #1): it lets the user skip the backoff
+        // Manual retry stays: it lets the user skip the backoff
         // wait. It cancels the scheduled auto-attempt first so the two paths
         // cannot both fire startTile.
         const b = document.createElement('button'); b.className = 'retry'; b.textContent = 'Retry now';
@@ -734,7 +732,7 @@ function attachDigitalZoom(host, video) {
     for (let i = 0; i < PAGE_SIZE; i++) {{
       const host = document.createElement('div');
       host.className = 'tile';
-      // 8-split (G1): the first cell is the featured ""big"" tile --
+      // 8-split: the first cell is the featured ""big"" tile --
       // spanning 3x3 of the 4-column grid makes CSS auto-placement
       // put the remaining seven cells in the right column (3) and
       // the bottom row (4), the classic VMS 1+7 arrangement.
@@ -742,12 +740,12 @@ function attachDigitalZoom(host, video) {
         host.style.gridColumn = 'span 3';
         host.style.gridRow = 'span 3';
       }}
-      // Fullscreen trigger (camwall_feature_wall_tile_fullscreen_20260923):
+      // Fullscreen trigger:
       // double-click toggles this tile in/out of fullscreen. Bound on the HOST
       // once, so it survives the innerHTML wipes startTile/renderEmptyCell do to
       // the host's children on every page turn and retry.
       host.addEventListener('dblclick', function () {{ toggleFullscreen(i); }});
-      // Drag-drop tile assignment (G1, the ""not-yet-wired second half"" the
+      // Drag-drop tile assignment (the ""not-yet-wired second half"" the
       // saved-views comment reserved): a row dragged out of the WPF camera
       // DataGrid lands here as an OS text drag (WebView2 external drop).
       // During dragover the payload is sealed (Chromium exposes only
@@ -791,7 +789,7 @@ function attachDigitalZoom(host, video) {
       cells.push(host);
     }}
 
-    // Fullscreen one tile over the whole wall (camwall_feature_wall_tile_fullscreen_20260923).
+    // Fullscreen one tile over the whole wall.
     // fsIndex is the cell index currently fullscreened, or -1. Entering STOPS the
     // auto-tour (like manual paging does) so a page turn cannot swap the camera
     // out from under the operator. Exiting returns to the grid at the SAME page
@@ -811,11 +809,10 @@ function attachDigitalZoom(host, video) {
       // is nothing to enlarge.
       return !!host && !host.querySelector('.overlay.empty');
     }}
-    // Wired (camwall_feature_substream_grid_mainstream_fullscreen_20260923): the
-    // backend param this used to wait for has landed -- fenvorix PR #755
-    // (?stream=main|sub on /live/start, merged 2026-10-19) and the client half,
-    // fenvorixwin PR #172 (LiveViewClient.StartAsync(stream) + LiveStreamPolicy:
-    // WallTile=Sub, FullView=Main, merged+shipped in v2.19.7). This hook asks the
+    // Wired: the backend param this used to wait for has landed
+    // (?stream=main|sub on /live/start) and so has the client half
+    // (LiveViewClient.StartAsync(stream) + LiveStreamPolicy:
+    // WallTile=Sub, FullView=Main). This hook asks the
     // HOST APP (not this page) to re-provision the SAME camera's live session at
     // the quality matching the new fullscreen state: main on entering, back to the
     // normal wall policy (sub) on exiting. It cannot call StartAsync itself -- that
@@ -855,8 +852,8 @@ function attachDigitalZoom(host, video) {
     }};
 
     // Host app calls this once HandleH264FallbackRequestAsync's EncodeFormat
-    // switch + fresh StartAsync round trip returns (aw-h264-fallback-camerawalltab,
-    // 2026-11-16 -- the ""Switch to H.264"" button fail() adds for 415/501). Looked
+    // switch + fresh StartAsync round trip returns (the
+    // ""Switch to H.264"" button fail() adds for 415/501). Looked
     // up by deviceId rather than threaded through as an idx, same as
     // __spotlightCamera: the click that triggered this can be seconds in the past,
     // long enough for a page turn or a drop to have moved this camera's tile (or
@@ -914,7 +911,7 @@ function attachDigitalZoom(host, video) {
     }}
     function toggleFullscreen(i) {{ (fsIndex === i) ? exitFullscreen() : enterFullscreen(i); }}
 
-    // Event-to-wall spotlight (VN parity #27): the host app calls this
+    // Event-to-wall spotlight (VN parity): the host app calls this
     // when a NEW AI event should bring its camera fullscreen. Returns
     // 'ok' when the spotlight landed, 'absent' when the camera has no
     // tile on this wall (e.g. filtered out) -- two different answers on
@@ -1021,7 +1018,7 @@ function attachDigitalZoom(host, video) {
       nextEl.disabled = page >= PAGE_COUNT - 1;
     }}
 
-    // Auto-tour (camwall_feature_auto_tour_sequence_20260923): cycle the
+    // Auto-tour: cycle the
     // pages hands-free on a dwell interval so one operator can watch every
     // camera without touching the keyboard. It only exists when there is
     // more than one page to tour -- with a single page there is nothing to
