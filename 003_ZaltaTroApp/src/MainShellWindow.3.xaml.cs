@@ -104,7 +104,7 @@ public partial class MainShellWindow : Window
         // A null HttpClient is handed to the portal client, which decides how to connect.
         var portalClient = new Core.Vendor.VendorPortalClient(
             ServerEndpoint.BaseUrl,
-            (HttpClient?)null);
+            null);
 
         var portalWindow = new VendorPortalWindow(portalClient, _locale);
         portalWindow.Show();
@@ -297,7 +297,7 @@ public partial class MainShellWindow : Window
     /// </summary>
     private bool IsGroupCollapsed(ListBoxItem header)
     {
-        var chevron = (Path?)FindVisualChild<Path>(header, "ChevronIcon");
+        var chevron = FindVisualChild<Path>(header, "ChevronIcon");
         // Collapsed state is read from the chevron transform and nothing else. Only a rotation of
         // exactly -90 counts, and a missing chevron reads as expanded.
         return chevron?.RenderTransform is RotateTransform { Angle: -90 };
@@ -798,7 +798,7 @@ public partial class MainShellWindow : Window
             // The 30-second cancellation surfaces as OperationCanceledException. It must be caught
             // before the general catch to be recorded as a timeout.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            var updateInfo = await new UpdateChecker(api, (Action<string>?)null).CheckAsync(currentVersion, timeout.Token);
+            var updateInfo = await new UpdateChecker(api, null).CheckAsync(currentVersion, timeout.Token);
 
             // The outcome is stored before any prompt, so the status line is current even if the
             // dialog stays open.

@@ -440,7 +440,7 @@ public partial class AlertInboxTab : UserControl
         UpdateSummaryCards();
 
         // Re-select the row so the editor keeps showing the just-saved triage.
-        var grid = AlertsGrid.ItemsSource as System.Collections.IEnumerable;
+        var grid = AlertsGrid.ItemsSource;
         var resynced = grid?.OfType<AlertInboxItem>().FirstOrDefault(
             a => AlertTriageKey.For(a) == key);
         if (resynced != null)

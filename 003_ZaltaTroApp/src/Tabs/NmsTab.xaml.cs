@@ -1923,7 +1923,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
         if (sender is not System.Windows.Controls.Button { Tag: AlarmTemplate template }) return;
         // The template's position in the grid is sent as its identity. This assumes the grid keeps
         // the order in which the server returned the templates.
-        int index = ((System.Collections.IList)TemplatesGrid.Items).IndexOf(template);
+        int index = TemplatesGrid.Items.IndexOf(template);
         if (index < 0)
         {
             StatusText.Text = _locale.Get("nmsTab.templateIndexUnknown");

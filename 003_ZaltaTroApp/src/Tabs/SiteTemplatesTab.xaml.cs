@@ -152,7 +152,7 @@ public partial class SiteTemplatesTab : UserControl
         // "all" is a display-only entry added in the constructor. Both it and a missing selection
         // mean no category filter is sent, which is a null argument.
         var categoryFilter = string.IsNullOrEmpty(selectedCategory) || selectedCategory == "all"
-            ? (string?)null
+            ? null
             : selectedCategory;
 
         await RunBusyAsync(async () =>

@@ -79,12 +79,12 @@ public partial class SwitchConfigTab : UserControl
 
         // Blank or whitespace text fields become null rather than empty strings, so they are sent
         // as "no value" instead of an empty setting.
-        var descp = string.IsNullOrWhiteSpace(PortDescpBox.Text) ? (string?)null : PortDescpBox.Text;
+        var descp = string.IsNullOrWhiteSpace(PortDescpBox.Text) ? null : PortDescpBox.Text;
         var adminStatus = PortAdminStatusBox.IsChecked;
         // The speed sent is the Tag of the selected item, not its display text. A selection of -1,
         // or an item without a string Tag, yields null.
         var adminSpeed = (PortAdminSpeedBox.SelectedItem as ComboBoxItem)?.Tag as string;
-        var adminDuplex = string.IsNullOrWhiteSpace(PortAdminDuplexBox.Text) ? (string?)null : PortAdminDuplexBox.Text;
+        var adminDuplex = string.IsNullOrWhiteSpace(PortAdminDuplexBox.Text) ? null : PortAdminDuplexBox.Text;
         var update = new PortUpdate(
             Port: port,
             Descp: descp,
@@ -305,7 +305,7 @@ public partial class SwitchConfigTab : UserControl
 
         // A non-numeric or blank power limit is sent as null. It is not reported as an input
         // error, so a typo silently drops the limit from the request.
-        int? powerLimit = int.TryParse(PoePortPowerLimitBox.Text, out var pl) ? pl : (int?)null;
+        int? powerLimit = int.TryParse(PoePortPowerLimitBox.Text, out var pl) ? pl : null;
         var update = new PoePortUpdateRequest(
             Port: port,
             PortEnable: PoePortEnableBox.IsChecked,
@@ -388,9 +388,9 @@ public partial class SwitchConfigTab : UserControl
 
         // Each unparsable or blank numeric field becomes null without warning. For example, a
         // timezone of "+2" parses as 2, while "UTC+2" is sent as null.
-        int? sntp = int.TryParse(TimeSntpBox.Text, out var sntpVal) ? sntpVal : (int?)null;
-        int? port = int.TryParse(TimePortBox.Text, out var portVal) ? portVal : (int?)null;
-        int? timezone = int.TryParse(TimeTimezoneBox.Text, out var tzVal) ? tzVal : (int?)null;
+        int? sntp = int.TryParse(TimeSntpBox.Text, out var sntpVal) ? sntpVal : null;
+        int? port = int.TryParse(TimePortBox.Text, out var portVal) ? portVal : null;
+        int? timezone = int.TryParse(TimeTimezoneBox.Text, out var tzVal) ? tzVal : null;
         var update = new TimeUpdate(
             Sntp: sntp,
             SrvHost: string.IsNullOrWhiteSpace(TimeSrvHostBox.Text) ? null : TimeSrvHostBox.Text,
@@ -469,8 +469,8 @@ public partial class SwitchConfigTab : UserControl
 
         var status = LldpStatusBox.IsChecked;
         // Non-numeric interval or multiplier text is sent as null rather than rejected.
-        int? tlvAdvIntv = int.TryParse(LldpTlvAdvIntvBox.Text, out var tlvVal) ? tlvVal : (int?)null;
-        int? holdMulti = int.TryParse(LldpHoldMultiBox.Text, out var holdVal) ? holdVal : (int?)null;
+        int? tlvAdvIntv = int.TryParse(LldpTlvAdvIntvBox.Text, out var tlvVal) ? tlvVal : null;
+        int? holdMulti = int.TryParse(LldpHoldMultiBox.Text, out var holdVal) ? holdVal : null;
         var update = new LldpUpdate(
             LldpStatus: status,
             TlvAdvIntv: tlvAdvIntv,

@@ -78,9 +78,9 @@ public partial class NvrChannelSourceWindow : Window
     {
         // Blank or non-numeric text parses to null rather than failing. For example "abc" in the
         // port box sends DevicePort null.
-        int? port = int.TryParse(PortBox.Text, out var parsedPort) ? parsedPort : (int?)null;
-        int? accessProtocol = int.TryParse(AccessProtocolBox.Text, out var parsedProtocol) ? parsedProtocol : (int?)null;
-        int? cameraDeviceId = int.TryParse(CameraDeviceIdBox.Text, out var parsedDeviceId) ? parsedDeviceId : (int?)null;
+        int? port = int.TryParse(PortBox.Text, out var parsedPort) ? parsedPort : null;
+        int? accessProtocol = int.TryParse(AccessProtocolBox.Text, out var parsedProtocol) ? parsedProtocol : null;
+        int? cameraDeviceId = int.TryParse(CameraDeviceIdBox.Text, out var parsedDeviceId) ? parsedDeviceId : null;
         // Sending DevicePasswordProvided along with the secret lets a blank box mean "leave the
         // stored password alone" rather than "set it empty".
         var passwordProvided = PasswordBox.Password.Length > 0;

@@ -164,7 +164,7 @@ public partial class NvrSystemInfoWindow : Window
                 fault ? _locale.Get("nvrSystemInfo.fault") : _locale.Get("nvrSystemInfo.normal"),
                 string.Format(_locale.Get("nvrSystemInfo.diskUsage"), d.UsedGb, d.TotalGb, pct),
                 pct, bar,
-                fault ? (Brush)Brushes.Red : Brushes.Green);
+                fault ? Brushes.Red : Brushes.Green);
         }).ToList();
     }
 
