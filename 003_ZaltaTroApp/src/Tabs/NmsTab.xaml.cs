@@ -191,8 +191,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
     internal static IReadOnlyList<FleetDevice> ApplyOfflineOnlyFilter(IReadOnlyList<FleetDevice> devices, bool offlineOnly)
     {
         if (!offlineOnly) return devices;
-        IReadOnlyList<FleetDevice> filtered = devices.Where(d => !DeviceOnline.IsOnline(d, OnlineWindow.AssumedDefault(), DateTime.UtcNow)).ToList();
-        return filtered;
+        return devices.Where(d => !DeviceOnline.IsOnline(d, OnlineWindow.AssumedDefault(), DateTime.UtcNow)).ToList();
     }
 
     private void OfflineOnlyCheck_Changed(object sender, System.Windows.RoutedEventArgs e) => ApplyMonitoredDevicesFilter();

@@ -34,10 +34,9 @@ public sealed record PowerManagementCategory(
         {
             // Filtering always builds a fresh list, so a caller that mutates the result cannot
             // touch SubTabs. Order is kept, so overview in basic mode yields devices then alerts.
-            IReadOnlyList<PowerManagementSubTab> basic = SubTabs
+            return SubTabs
                 .Where(t => !t.IsAdvanced)
                 .ToList();
-            return basic;
         }
 
         // Advanced mode hands back SubTabs itself, not a copy. The result must not be cast back to

@@ -129,10 +129,9 @@ public partial class SyncIssuesTab : UserControl
                 OccurredAt = DateTime.UtcNow,
                 Synced = false,
             });
-            string error = null;
             // Removal comes last so the record is only dropped after the adoption_intent is in the
             // queue.
-            _trustConflictStore.TryRemove(conflict.Id, out error);
+            _trustConflictStore.TryRemove(conflict.Id, out _);
             // The grid is rebuilt before the badge refresh, so both reflect the same store state
             // after the action.
             await LoadAsync();
@@ -177,8 +176,7 @@ public partial class SyncIssuesTab : UserControl
                 OccurredAt = DateTime.UtcNow,
                 Synced = false,
             });
-            string error = null;
-            _trustConflictStore.TryRemove(conflict.Id, out error);
+            _trustConflictStore.TryRemove(conflict.Id, out _);
             await LoadAsync();
             _refreshBadge();
             return;
