@@ -128,8 +128,7 @@ public partial class MainShellWindow : Window
 
     private async Task LoadSiteContextSitesAsync()
     {
-        const int maxAttempts = 3;
-        for (var attempt = 1; attempt <= maxAttempts; attempt++)
+        for (var attempt = 1; attempt <= LoadSiteContextSitesMaxAttempts; attempt++)
         {
             try
             {
@@ -151,7 +150,7 @@ public partial class MainShellWindow : Window
                 SiteSwitcherCombo.SelectedValue = _siteContext.CurrentSiteId;
                 return;
             }
-            catch (HttpRequestException) when (attempt < maxAttempts)
+            catch (HttpRequestException) when (attempt < LoadSiteContextSitesMaxAttempts)
             {
                 // Backoff doubles with each attempt: 2 seconds after the first failure and 4 after
                 // the second. The third failure returns quietly, so the longest wait across all

@@ -124,15 +124,15 @@ public partial class NvrChannelRecordingsWindow : Window
         // filtered search and its row labels agree. A mask of 0 means no filter (null), not "no
         // types".
         int mask = 0;
-        if (EventMotionCheck.IsChecked == true) mask |= 4;
-        if (EventFaceCheck.IsChecked == true) mask |= 256;
-        if (EventCrossLineCheck.IsChecked == true) mask |= 512;
-        if (EventIntrusionCheck.IsChecked == true) mask |= 1024;
-        if (EventLoiteringCheck.IsChecked == true) mask |= 8388608;
-        if (EventPeopleGatheringCheck.IsChecked == true) mask |= 16777216;
-        if (EventQuickMovingCheck.IsChecked == true) mask |= 33554432;
-        if (EventObjectLeftCheck.IsChecked == true) mask |= 32768;
-        if (EventHumanBodyCheck.IsChecked == true) mask |= 2097152;
+        if (EventMotionCheck.IsChecked == true) mask |= NvrRecordingEventTypes.MotionDetection;
+        if (EventFaceCheck.IsChecked == true) mask |= NvrRecordingEventTypes.FaceDetection;
+        if (EventCrossLineCheck.IsChecked == true) mask |= NvrRecordingEventTypes.CrossLine;
+        if (EventIntrusionCheck.IsChecked == true) mask |= NvrRecordingEventTypes.Intrusion;
+        if (EventLoiteringCheck.IsChecked == true) mask |= NvrRecordingEventTypes.Loitering;
+        if (EventPeopleGatheringCheck.IsChecked == true) mask |= NvrRecordingEventTypes.PeopleGathering;
+        if (EventQuickMovingCheck.IsChecked == true) mask |= NvrRecordingEventTypes.QuickMoving;
+        if (EventObjectLeftCheck.IsChecked == true) mask |= NvrRecordingEventTypes.ObjectLeft;
+        if (EventHumanBodyCheck.IsChecked == true) mask |= NvrRecordingEventTypes.HumanBodyDetection;
         return mask == 0 ? null : mask;
     }
 
@@ -214,15 +214,15 @@ public partial class NvrChannelRecordingsWindow : Window
     private static string DescribeRecordType(long recordType)
     {
         var names = new List<string>();
-        if ((recordType & 4L) != 0) names.Add("Motion");
-        if ((recordType & 256L) != 0) names.Add("Face");
-        if ((recordType & 512L) != 0) names.Add("Cross Line");
-        if ((recordType & 1024L) != 0) names.Add("Intrusion");
-        if ((recordType & 32768L) != 0) names.Add("Object Left");
-        if ((recordType & 2097152L) != 0) names.Add("Human Body");
-        if ((recordType & 8388608L) != 0) names.Add("Loitering");
-        if ((recordType & 16777216L) != 0) names.Add("People Gathering");
-        if ((recordType & 33554432L) != 0) names.Add("Quick Moving");
+        if ((recordType & NvrRecordingEventTypes.MotionDetection) != 0) names.Add("Motion");
+        if ((recordType & NvrRecordingEventTypes.FaceDetection) != 0) names.Add("Face");
+        if ((recordType & NvrRecordingEventTypes.CrossLine) != 0) names.Add("Cross Line");
+        if ((recordType & NvrRecordingEventTypes.Intrusion) != 0) names.Add("Intrusion");
+        if ((recordType & NvrRecordingEventTypes.ObjectLeft) != 0) names.Add("Object Left");
+        if ((recordType & NvrRecordingEventTypes.HumanBodyDetection) != 0) names.Add("Human Body");
+        if ((recordType & NvrRecordingEventTypes.Loitering) != 0) names.Add("Loitering");
+        if ((recordType & NvrRecordingEventTypes.PeopleGathering) != 0) names.Add("People Gathering");
+        if ((recordType & NvrRecordingEventTypes.QuickMoving) != 0) names.Add("Quick Moving");
 
         // Bits outside the known event types are shown as a raw hex value.
         var unknownBits = recordType & ~60851972L;
