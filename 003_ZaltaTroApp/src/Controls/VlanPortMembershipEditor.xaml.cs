@@ -41,14 +41,14 @@ public partial class VlanPortMembershipEditor : UserControl
         // Tag holds the bound Port; a non-int Tag is ignored.
         if (sender is not Button { Tag: int port }) return;
         var source = VlanMembershipGrid.ItemsSource as IEnumerable<VlanMembershipPortResult>;
-        var port_ = source?.FirstOrDefault(p => p.Port == port);
-        if (port_ is null) return;
+        var membership = source?.FirstOrDefault(p => p.Port == port);
+        if (membership is null) return;
 
         VlanMembershipPortNumberBox.Text = port.ToString();
         // A null PVID leaves the box empty, which Save then sends as null.
-        VlanMembershipPvidBox.Text = port_.Pvid?.ToString() ?? string.Empty;
+        VlanMembershipPvidBox.Text = membership.Pvid?.ToString() ?? string.Empty;
         // An unknown mode gives -1, clearing the selection so Save sends mode null.
-        VlanMembershipModeBox.SelectedIndex = ModeToComboIndex(port_.Mode);
+        VlanMembershipModeBox.SelectedIndex = ModeToComboIndex(membership.Mode);
         VlanMembershipResultText.Text = string.Empty;
     }
 
