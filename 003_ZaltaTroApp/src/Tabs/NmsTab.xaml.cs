@@ -191,8 +191,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
     internal static IReadOnlyList<FleetDevice> ApplyOfflineOnlyFilter(IReadOnlyList<FleetDevice> devices, bool offlineOnly)
     {
         if (!offlineOnly) return devices;
-        IReadOnlyList<FleetDevice> filtered = devices.Where(d => !DeviceOnline.IsOnline(d, OnlineWindow.AssumedDefault(), DateTime.UtcNow)).ToList();
-        return filtered;
+        return devices.Where(d => !DeviceOnline.IsOnline(d, OnlineWindow.AssumedDefault(), DateTime.UtcNow)).ToList();
     }
 
     private void OfflineOnlyCheck_Changed(object sender, System.Windows.RoutedEventArgs e) => ApplyMonitoredDevicesFilter();
@@ -1923,7 +1922,7 @@ public partial class NmsTab : System.Windows.Controls.UserControl, IDisposable
         if (sender is not System.Windows.Controls.Button { Tag: AlarmTemplate template }) return;
         // The template's position in the grid is sent as its identity. This assumes the grid keeps
         // the order in which the server returned the templates.
-        int index = ((System.Collections.IList)TemplatesGrid.Items).IndexOf(template);
+        int index = TemplatesGrid.Items.IndexOf(template);
         if (index < 0)
         {
             StatusText.Text = _locale.Get("nmsTab.templateIndexUnknown");
