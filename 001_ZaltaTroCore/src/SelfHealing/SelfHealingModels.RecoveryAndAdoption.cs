@@ -38,7 +38,7 @@ public record RecoveryBackupResult(
         new(Success: false, ErrorMessage: errorMessage);
 }
 
-// ── E14: Adoption-Event-Projektion ────────────────────────────────────────────────────────────
+// ── Adoption-Event-Projektion ─────────────────────────────────────────────────────────────────
 
 /// <summary>
 /// Einzelner Eintrag aus der identity-Domäne: Adopt / Claim / MAC-Änderung.
