@@ -3,10 +3,10 @@ using System.Linq;
 namespace ZaltaTro.Core.Recording.Detection;
 
 /// <summary>
-/// Finds the recording segments that are NEW and whose hymmnos ClosePolicy.NEW_FILE has closed -- the detection pipeline's sole trigger (SurveillanceDetectionCoordinator.cs TriggerAsync).
+/// Finds the recording segments that are NEW and that ffmpeg's segment muxer has closed -- the detection pipeline's sole trigger (SurveillanceDetectionCoordinator.cs TriggerAsync).
 /// </summary>
 /// <remarks>
-/// The newest file in the directory is excluded because it is still being written to (hymmnos opens a new file at a segment boundary and leaves the previous one closed). This replaces
+/// The newest file in the directory is excluded because it is still being written to (ffmpeg's segment muxer opens a new file at a segment boundary and leaves the previous one closed). This replaces
 /// FileSystemWatcher as the trigger, which dropped or coalesced Windows events under load and could MISS the exact file-create at the segment boundary. Every analyzable file is covered exactly
 /// once: each
 /// listing includes the newest, so each file is judged as closed only by a LATER listing once something newer exists (touch-once-per-file is what keeps a frame-pull failure on one file from
@@ -16,7 +16,7 @@ namespace ZaltaTro.Core.Recording.Detection;
 public class SegmentWatcher
 {
     /// <summary>
-    /// Lists the files in a camera's recording directory, excludes the newest one (the one hymmnos is still writing), and returns those not yet seen by
+    /// Lists the files in a camera's recording directory, excludes the newest one (the one ffmpeg is still writing), and returns those not yet seen by
     /// <paramref name="alreadySeenFileNames"/>, in ordinal filename order (segment-start order under this fleet's fixed layout).
     /// </summary>
     /// <param name="cameraDirectory">The camera's recording directory. A missing directory yields an empty result.</param>
