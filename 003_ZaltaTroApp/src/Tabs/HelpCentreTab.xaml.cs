@@ -570,13 +570,9 @@ public partial class HelpCentreTab : UserControl, IDisposable
                 await File.WriteAllBytesAsync(dialog.FileName, bytes);
                 StatusText.Text = $"\"{title}\" saved to {dialog.FileName} at {DateTime.Now:t}.";
             }
-            catch (IOException ioEx)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                StatusText.Text = "Failed to save file: " + ioEx.Message;
-            }
-            catch (UnauthorizedAccessException accessEx)
-            {
-                StatusText.Text = "Failed to save file: " + accessEx.Message;
+                StatusText.Text = "Failed to save file: " + ex.Message;
             }
         });
     }

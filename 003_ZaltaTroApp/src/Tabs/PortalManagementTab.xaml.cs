@@ -1498,11 +1498,7 @@ public partial class PortalManagementTab : UserControl
                 await File.WriteAllBytesAsync(dialog.FileName, bytes);
                 StatusText.Text = string.Format(_locale.Get("portalManagementTab.exportedSessionsAt"), portalId, dialog.FileName, DateTime.Now.ToShortTimeString());
             }
-            catch (IOException exception)
-            {
-                StatusText.Text = string.Format(_locale.Get("portalManagementTab.failedToSaveExport"), exception.Message);
-            }
-            catch (UnauthorizedAccessException exception)
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
                 StatusText.Text = string.Format(_locale.Get("portalManagementTab.failedToSaveExport"), exception.Message);
             }
