@@ -409,36 +409,18 @@ public partial class ApConfigTab : UserControl, IDisposable
         if (canEditPassword)
         {
             password2g = Wifi2gPasswordBox.Password;
-            // Allows only characters 0x21 through 0x7E: printable ASCII without the space.
-            if (Regex.IsMatch(password2g, "[^\x21-\x7e]"))
+            if (WifiPasswordRuleError(password2g, key) is { } error2g)
             {
-                StatusText.Text = "Passwords may only contain printable ASCII characters (no spaces or non-ASCII).";
-                return;
-            }
-            // The minimum length is 5 for "psk" and 8 for every other mode that takes a password.
-            var minLength = key == "psk" ? 5 : 8;
-            if (password2g.Length < minLength)
-            {
-                StatusText.Text = key == "psk"
-                    ? "PSK encryption requires a password of at least 5 ASCII characters."
-                    : "This encryption mode requires a password of at least 8 ASCII characters.";
+                StatusText.Text = error2g;
                 return;
             }
         }
         if (canEditPassword5g)
         {
             password5g = Wifi5gPasswordBox.Password;
-            if (Regex.IsMatch(password5g, "[^\x21-\x7e]"))
+            if (WifiPasswordRuleError(password5g, key5g) is { } error5g)
             {
-                StatusText.Text = "Passwords may only contain printable ASCII characters (no spaces or non-ASCII).";
-                return;
-            }
-            var minLength5g = key5g == "psk" ? 5 : 8;
-            if (password5g.Length < minLength5g)
-            {
-                StatusText.Text = key5g == "psk"
-                    ? "PSK encryption requires a password of at least 5 ASCII characters."
-                    : "This encryption mode requires a password of at least 8 ASCII characters.";
+                StatusText.Text = error5g;
                 return;
             }
         }
@@ -510,6 +492,28 @@ public partial class ApConfigTab : UserControl, IDisposable
                 StatusText.Text = _locale.Get("common.offlineError");
             }
         });
+    }
+
+    /// <summary>
+    /// The message that refuses a band's password under its encryption mode, or null when the
+    /// password passes.
+    /// </summary>
+    private static string? WifiPasswordRuleError(string password, string? mode)
+    {
+        // Allows only characters 0x21 through 0x7E: printable ASCII without the space.
+        if (Regex.IsMatch(password, "[^\x21-\x7e]"))
+        {
+            return "Passwords may only contain printable ASCII characters (no spaces or non-ASCII).";
+        }
+        // The minimum length is 5 for "psk" and 8 for every other mode that takes a password.
+        var minLength = mode == "psk" ? 5 : 8;
+        if (password.Length < minLength)
+        {
+            return mode == "psk"
+                ? "PSK encryption requires a password of at least 5 ASCII characters."
+                : "This encryption mode requires a password of at least 8 ASCII characters.";
+        }
+        return null;
     }
 
     // --- Guest WiFi ---
