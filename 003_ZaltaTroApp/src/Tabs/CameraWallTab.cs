@@ -68,7 +68,6 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
     private int _spotlightHighWaterMark = -1;
     private bool _disposed;
     private readonly TabLoadGuard _initGuard = new();
-    private bool _suppressLiveWallRestart;
     private int _snapshotRequestId;
 
     public CameraWallTab(
@@ -350,7 +349,7 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
         NvrFilterCombo.SelectedItem = options.FirstOrDefault(option => option.NvrId == current) ?? options[0];
     }
 
-    private void ApplyCameraFilter()
+    private void ApplyCameraFilter(bool restartLiveWall = true)
     {
         var selectedNvr = (NvrFilterCombo.SelectedItem as NvrFilterOption)?.NvrId;
         // Passing int.MaxValue lifts the wall's camera cap, so the list shows every camera that
@@ -379,7 +378,7 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
 
         // A live wall restarts here whenever the camera list is rebuilt, which happens on refresh
         // and on a filter change, but not on a badge update.
-        if (_liveWallActive && !_suppressLiveWallRestart)
+        if (_liveWallActive && restartLiveWall)
         {
             // Restart the wall so it reflects the new camera pool.
             _ = StartLiveWallAsync();
@@ -468,15 +467,7 @@ public partial class CameraWallTab : System.Windows.Controls.UserControl, IDispo
 
             // Force a rerender of the camera list grid so the badges show
             // up without waiting for the next full RefreshAsync.
-            _suppressLiveWallRestart = true;
-            try
-            {
-                ApplyCameraFilter();
-            }
-            finally
-            {
-                _suppressLiveWallRestart = false;
-            }
+            ApplyCameraFilter(restartLiveWall: false);
         }
         finally
         {
