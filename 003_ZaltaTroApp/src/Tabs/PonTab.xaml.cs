@@ -23,7 +23,7 @@ public partial class PonTab : UserControl
     private readonly LocaleCatalog _locale;
     private readonly TabLoadGuard _loadGuard = new();
     private OnuProfile? _selectedProfile;
-    private int? _editingProfileId; // null while in create mode, the id being edited while editing.
+    private OnuProfile? _editingProfile; // null while in create mode, the profile being edited while editing.
     private readonly UiPreferencesStore _uiPreferencesStore;
     // Previous ONU traffic-counter snapshot, keyed by "<device-id>:<pon-port>:<onu-id>",
     // so each refresh can compute a live-ish byte delta against the last one.
@@ -149,16 +149,18 @@ public partial class PonTab : UserControl
         int? downstream = int.TryParse(NewDownstreamBox.Text, out var parsedDown) ? parsedDown : null;
         int? upstream = int.TryParse(NewUpstreamBox.Text, out var parsedUp) ? parsedUp : null;
 
-        // A non-null _editingProfileId means the form is in edit mode, so Create acts as Save for
-        // that id.
-        if (_editingProfileId is { } editingId)
+        // A non-null _editingProfile means the form is in edit mode, so Create acts as Save for
+        // that profile. An update carries every field, so those the form does not show keep the
+        // profile's own values.
+        if (_editingProfile is { } editing)
         {
-            var updates = new OnuProfileUpdate(name, null, vlanId, downstream, upstream, false, true, true, false, null);
+            var updates = new OnuProfileUpdate(name, editing.Description, vlanId, downstream, upstream,
+                editing.MulticastEnabled, editing.IgmpSnooping, editing.DhcpSnooping, editing.VoipPriority, editing.ConfigJson);
             await RunBusyAsync(async () =>
             {
                 try
                 {
-                    await _ponClient.UpdateProfileAsync(editingId, updates);
+                    await _ponClient.UpdateProfileAsync(editing.Id, updates);
                     StatusText.Text = $"Profile \"{name}\" updated at {DateTime.Now:t}.";
                     // Edit mode ends only after a successful update. On failure the form stays
                     // filled so the user can retry.
@@ -210,9 +212,9 @@ public partial class PonTab : UserControl
             StatusText.Text = "Select a profile to edit.";
             return;
         }
-        // Enters edit mode. The id is copied now, so changing the grid selection afterwards does
-        // not change which profile gets saved.
-        _editingProfileId = _selectedProfile.Id;
+        // Enters edit mode. The profile is copied now, so changing the grid selection afterwards
+        // does not change which profile gets saved.
+        _editingProfile = _selectedProfile;
         NewNameBox.Text = _selectedProfile.Name;
         // Null optional values become empty boxes, which CreateButton_Click turns back into null.
         NewVlanIdBox.Text = _selectedProfile.VlanId?.ToString() ?? string.Empty;
@@ -234,7 +236,7 @@ public partial class PonTab : UserControl
     /// </summary>
     private void ExitEditMode()
     {
-        _editingProfileId = null;
+        _editingProfile = null;
         NewNameBox.Text = string.Empty;
         NewVlanIdBox.Text = string.Empty;
         NewDownstreamBox.Text = string.Empty;
