@@ -219,7 +219,14 @@ namespace ZaltaTro.App.Tabs
             {
                 try
                 {
-                    await operation();
+                    // The service can answer without an error while the action failed; only a
+                    // Status of "failed" (any case) counts as that, and it is left on screen.
+                    var result = await operation();
+                    if (string.Equals(result.Status, "failed", StringComparison.OrdinalIgnoreCase))
+                    {
+                        StatusText.Text = $"Could not {action} \"{door.Name}\": the door service reported a failure.";
+                        return;
+                    }
                     StatusText.Text = $"Door \"{door.Name}\" {action}.";
                     await RefreshAsync(_loadGuard.BeginLoad());
                 }

@@ -74,10 +74,12 @@ public partial class DoorControlWindow : Window
         SetBusy(true);
         try
         {
-            // The returned DoorActionResult is not inspected; any completion without an exception
-            // is shown as success.
-            await operation();
-            StatusText.Text = $"Door \"{_door.Name}\" {action}.";
+            // The service can answer without an error while the action failed; only a Status of
+            // "failed" (any case) counts as that.
+            var result = await operation();
+            StatusText.Text = string.Equals(result.Status, "failed", StringComparison.OrdinalIgnoreCase)
+                ? $"Could not {action} \"{_door.Name}\": the door service reported a failure."
+                : $"Door \"{_door.Name}\" {action}.";
         }
         catch (System.Net.Http.HttpRequestException ex)
         {
