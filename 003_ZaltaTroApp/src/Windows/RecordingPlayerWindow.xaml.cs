@@ -331,12 +331,14 @@ public partial class RecordingPlayerWindow : Window
         if (screenIndex < 0 || screenIndex >= screens.Length) return;
 
         var target = screens[screenIndex].WorkingArea;
-        Left = target.Left;
-        Top = target.Top;
+        // Screen reports device pixels, while a window is placed in device-independent units.
+        var dpi = VisualTreeHelper.GetDpi(this);
+        Left = target.Left / dpi.DpiScaleX;
+        Top = target.Top / dpi.DpiScaleY;
         // Fills the target screen's working area, which excludes the taskbar; Normal state keeps
         // these bounds from being overridden by maximised state.
-        Width = target.Width;
-        Height = target.Height;
+        Width = target.Width / dpi.DpiScaleX;
+        Height = target.Height / dpi.DpiScaleY;
         WindowState = WindowState.Normal;
     }
 
